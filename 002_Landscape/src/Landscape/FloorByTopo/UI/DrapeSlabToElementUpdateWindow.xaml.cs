@@ -1,0 +1,27 @@
+using System;
+using System.Windows;
+using DA.Common;
+using DA.IoC.Revit;
+using ZENBERA.Revit;
+using DA.WPF;
+using Autodesk.Revit.DB;
+using ZENBERA.Revit.ExtendedApplication;
+using DA.WPF.Common;
+using DA.WPF.Common.Inputs;
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using ZENBERA.Revit.UI.Utils;
+
+namespace Landscape.FloorByTopo.UI
+{
+    public partial class DrapeSlabToElementUpdateWindow : DA_HC.Controls.Window
+    {
+        public DrapeSlabToElementUpdateWindow()
+        {
+            InitializeComponent();
+            // Disposes the view model when the window closes, so its resources are released
+            // whatever way the window is closed.
+            this.Closed += (o, e) => ((o as System.Windows.Window)?.DataContext as IDisposable)?.Dispose();
+        }
+    }
+}

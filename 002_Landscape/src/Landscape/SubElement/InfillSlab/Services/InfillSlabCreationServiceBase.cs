@@ -1,0 +1,8 @@
+namespace Landscape.SubElement.InfillSlab.Services;
+
+internal class InfillSlabCreationServiceBase
+{
+    public InfillSlabCreationServiceBase()
+    {
+    }
+}

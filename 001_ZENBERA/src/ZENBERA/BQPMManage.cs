@@ -3,7 +3,7 @@ using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Threading;
-using ZENBERA.Common.SavedSettings;
+using DA.Common.SavedSettings;
 using ZENBERA.NLM;
 using ZENBERA.NLM.View;
 using System.Management;
@@ -54,13 +54,13 @@ namespace ZENBERA
 
         public LicenseType LicenseType
         {
-            get { return LicenseType.Network; }
+            get { return m_Settings.Instance.LicenseType; }
             set { m_Settings.Instance.LicenseType = value; }
         }
 
         public string ServerNameOrIp
         {
-            get { return "license.user@mail.example"; }
+            get { return m_Settings.Instance.ServerNameOrIP; }
             // Null becomes an empty string and surrounding whitespace is trimmed before storing.
             set { m_Settings.Instance.ServerNameOrIP = value?.Trim() ?? ""; }
         }

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
 using System.Web.Script.Serialization;
-using ZENBERA.Common.SavedSettings;
+using DA.Common.SavedSettings;
 using Newtonsoft.Json;
 
 namespace ZENBERA.NLM
@@ -148,6 +148,7 @@ namespace ZENBERA.NLM
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             ModuleNo = moduleNumber;
+            httpClient.BaseAddress = new Uri(m_SavedSettings.Instance.ApiBaseAddress);
 
             m_internetTime = new InternetTime(true);
 

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Management;
 
-using ZENBERA.Common.SavedSettings;
 using System.Collections.Concurrent;
 using static System.Environment;
 

@@ -1,0 +1,23 @@
+// Stand-in for the host's API (Autodesk Revit 2025): the built-in parameters the add-in reads.
+namespace Autodesk.Revit.DB
+{
+    public enum BuiltInParameter : long
+    {
+        INVALID = -1,
+        ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        BASEPOINT_ANGLETON_PARAM = -1002485,
+        FLOOR_ATTR_THICKNESS_PARAM = -1001329,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001529,
+        LEVEL_PARAM = -1001204,
+        STAIRS_RAILING_HEIGHT_OFFSET = -1152301,
+        STAIRS_RAILING_PLACEMENT_OFFSET = -1152300,
+        TOPOSOLID_HEIGHTABOVELEVEL_PARAM = -1001530,
+        WALL_BASE_CONSTRAINT = -1001107,
+        WALL_BASE_OFFSET = -1001108,
+        WALL_BOTTOM_IS_ATTACHED = -1001109,
+        WALL_HEIGHT_TYPE = -1001103,
+        WALL_TOP_IS_ATTACHED = -1001110,
+        WALL_TOP_OFFSET = -1001105,
+        WALL_USER_HEIGHT_PARAM = -1001101,
+    }
+}

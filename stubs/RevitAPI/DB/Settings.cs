@@ -1,0 +1,10 @@
+// Stand-in for the host's API (Autodesk Revit 2025): a document's settings (its categories).
+namespace Autodesk.Revit.DB
+{
+    public class Settings : APIObject
+    {
+        internal Settings(Document document) { Document = document; }
+
+        internal Document Document { get; }
+    }
+}

@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
     public class Categories { }
     public class Category { }
     public class CategoryNameMap { }
-    public class EditScope { }
     public class ElementCategoryFilter : ElementFilter { public override bool PassesFilter(Element element) => throw new System.NotImplementedException(); }
     public class ElementClassFilter : ElementFilter { public override bool PassesFilter(Element element) => throw new System.NotImplementedException(); }
     public class ElementIdSetFilter : ElementFilter { public override bool PassesFilter(Element element) => throw new System.NotImplementedException(); }

@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
     public class SchedulableField { }
     public class ScheduleDefinition { }
     public class Sketch : Element { }
-    public class SketchEditScope : EditScope { }
+    public class SketchEditScope : EditScope { public SketchEditScope(Document document, string name) : base(document, name) { } }
     public class SketchPlane : Element { }
     public class SlabShapeCrease { }
     public class SlabShapeCreaseArray { }
@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB.Architecture
     public class RailingType : ElementType { }
     public class Room : SpatialElement { }
     public class Stairs : Element { }
-    public class TopographyEditScope : EditScope { }
+    public class TopographyEditScope : EditScope { public TopographyEditScope(Document document, string name) : base(document, name) { } }
     public class TopographySurface : Element { }
 }
 namespace Autodesk.Revit.DB.Mechanical

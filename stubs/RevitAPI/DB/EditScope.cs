@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
 
         internal string Name { get; }
 
-        public bool IsActive { get; private set; }
+        internal bool IsActive { get; private set; }
 
         /// <summary>
         /// Called by the subclass's Start once it has checked its element.

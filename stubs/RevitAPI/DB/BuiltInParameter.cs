@@ -1,4 +1,6 @@
 // Stand-in for the host's API (Autodesk Revit 2025): the built-in parameters the add-in reads.
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
     public enum BuiltInParameter : long
@@ -19,5 +21,32 @@ namespace Autodesk.Revit.DB
         WALL_TOP_IS_ATTACHED = -1001110,
         WALL_TOP_OFFSET = -1001105,
         WALL_USER_HEIGHT_PARAM = -1001101,
+    }
+
+    /// <summary>
+    /// Revit's English parameter names.
+    /// </summary>
+    internal static class BuiltInParameterNames
+    {
+        private static readonly Dictionary<BuiltInParameter, string> Names = new Dictionary<BuiltInParameter, string>
+        {
+            [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = "Comments",
+            [BuiltInParameter.BASEPOINT_ANGLETON_PARAM] = "Angle to True North",
+            [BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM] = "Thickness",
+            [BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM] = "Height Offset From Level",
+            [BuiltInParameter.LEVEL_PARAM] = "Level",
+            [BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET] = "Base Offset",
+            [BuiltInParameter.STAIRS_RAILING_PLACEMENT_OFFSET] = "Offset from Path",
+            [BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM] = "Height Offset From Level",
+            [BuiltInParameter.WALL_BASE_CONSTRAINT] = "Base Constraint",
+            [BuiltInParameter.WALL_BASE_OFFSET] = "Base Offset",
+            [BuiltInParameter.WALL_BOTTOM_IS_ATTACHED] = "Base is Attached",
+            [BuiltInParameter.WALL_HEIGHT_TYPE] = "Top Constraint",
+            [BuiltInParameter.WALL_TOP_IS_ATTACHED] = "Top is Attached",
+            [BuiltInParameter.WALL_TOP_OFFSET] = "Top Offset",
+            [BuiltInParameter.WALL_USER_HEIGHT_PARAM] = "Unconnected Height",
+        };
+
+        internal static string Get(BuiltInParameter parameter) => Names.TryGetValue(parameter, out var name) ? name : parameter.ToString();
     }
 }

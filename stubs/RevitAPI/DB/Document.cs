@@ -44,6 +44,28 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<Element> Elements => elements.Values;
 
         /// <summary>
+        /// Failures the next Commit raises (queued by a test or by a regeneration); cleared by a rollback.
+        /// </summary>
+        internal readonly List<FailureMessageAccessor> QueuedFailures = new List<FailureMessageAccessor>();
+
+        /// <summary>
+        /// The failures left after the last commit's processing, which Revit would show to the user.
+        /// </summary>
+        internal List<FailureMessageAccessor> PostedFailures = new List<FailureMessageAccessor>();
+
+        internal FailureMessageAccessor QueueFailure(FailureDefinitionId failureId, IEnumerable<ElementId> failingElementIds = null, bool isError = false)
+        {
+            var failure = new FailureMessageAccessor(failureId, failingElementIds, isError);
+            QueuedFailures.Add(failure);
+            return failure;
+        }
+
+        /// <summary>
+        /// The next id of the document's id sequence, for things that are not stored elements (subcategories).
+        /// </summary>
+        internal ElementId NewElementId() => new ElementId(nextId++);
+
+        /// <summary>
         /// Throws as Revit does when the model is changed with no transaction open.
         /// </summary>
         internal void EnsureModifiable()
@@ -59,7 +81,7 @@ namespace Autodesk.Revit.DB
         {
             EnsureModifiable();
             element.Document = this;
-            element.Id = new ElementId(nextId++);
+            element.Id = NewElementId();
             element.UniqueId = Guid.NewGuid().ToString() + "-" + element.Id.Value.ToString("x8");
             elements.Add(element.Id.Value, element);
             return element;
@@ -118,8 +140,16 @@ namespace Autodesk.Revit.DB
             }
         }
 
+        /// <summary>
+        /// A no-op in the stand-in.
+        /// </summary>
         public void Regenerate() { }
 
         public void Dispose() { }
+    }
+
+    public enum ElementTypeGroup
+    {
+        TextNoteType,
     }
 }

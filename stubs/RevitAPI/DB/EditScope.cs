@@ -5,8 +5,9 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// While started, the document may be changed as inside a transaction; Commit keeps the changes,
-    /// Cancel puts the document back as Start found it.
+    /// While started, the document may be changed, directly or in transactions started inside the
+    /// scope; Commit applies the edits (OnCommit) and runs failure processing, Cancel puts the
+    /// document back as Start found it.
     /// </summary>
     public abstract class EditScope : IDisposable
     {
@@ -38,18 +39,27 @@ namespace Autodesk.Revit.DB
 
         public void Commit(IFailuresPreprocessor failuresPreprocessor)
         {
-            if (!IsActive) throw new InvalidOperationException("The edit scope is not active.");
+            EnsureActive();
             OnCommit();
+            var result = new FailureHandlingOptions().SetFailuresPreprocessor(failuresPreprocessor).Process(Document);
+            if (result == FailureProcessingResult.ProceedWithRollBack) Document.RestoreSnapshot(snapshot);
             Document.OpenChange = null;
             IsActive = false;
         }
 
         public void Cancel()
         {
-            if (!IsActive) throw new InvalidOperationException("The edit scope is not active.");
+            EnsureActive();
             Document.RestoreSnapshot(snapshot);
+            Document.QueuedFailures.Clear();
             Document.OpenChange = null;
             IsActive = false;
+        }
+
+        private void EnsureActive()
+        {
+            if (!IsActive) throw new InvalidOperationException("The edit scope is not active.");
+            if (Document.OpenChange != this) throw new InvalidOperationException("A transaction inside the edit scope is still open.");
         }
 
         /// <summary>
@@ -59,7 +69,7 @@ namespace Autodesk.Revit.DB
 
         public void Dispose()
         {
-            if (IsActive) Cancel();
+            if (IsActive && Document.OpenChange == this) Cancel();
         }
     }
 }

@@ -12,6 +12,16 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal Dictionary<long, Parameter> ParameterTable = new Dictionary<long, Parameter>();
 
+        /// <summary>
+        /// Extensible storage entities by schema Guid.
+        /// </summary>
+        internal Dictionary<Guid, object> EntityTable = new Dictionary<Guid, object>();
+
+        /// <summary>
+        /// Pieces of geometry that references were made to; a stable representation names one by its index here.
+        /// </summary>
+        internal List<GeometryObject> ReferencedGeometry = new List<GeometryObject>();
+
         internal ElementId TypeId = ElementId.InvalidElementId;
 
         /// <summary>
@@ -54,12 +64,30 @@ namespace Autodesk.Revit.DB
             => ParameterTable.TryGetValue((long)parameterId, out var parameter) ? parameter : null;
 
         /// <summary>
-        /// Adds or replaces a built-in parameter holding value (double, int, string or ElementId).
+        /// Adds or replaces a built-in parameter holding value (double, int, string or ElementId);
+        /// the name defaults to Revit's English one.
         /// </summary>
-        internal Parameter SetParameter(BuiltInParameter parameterId, object value, string name = null)
+        internal Parameter SetParameter(BuiltInParameter parameterId, object value, string name = null, ForgeTypeId dataType = null)
         {
-            var parameter = new Parameter(this, new InternalDefinition(name ?? parameterId.ToString(), parameterId), value);
+            var definition = new InternalDefinition(name ?? BuiltInParameterNames.Get(parameterId), parameterId) { DataType = dataType };
+            var parameter = new Parameter(this, definition, value);
             ParameterTable[(long)parameterId] = parameter;
+            return parameter;
+        }
+
+        private static readonly Dictionary<string, long> namedParameterIds = new Dictionary<string, long>();
+
+        /// <summary>
+        /// Adds or replaces a non-built-in (family or project) parameter; one name has one positive id everywhere.
+        /// </summary>
+        internal Parameter AddParameter(string name, object value, ForgeTypeId dataType = null)
+        {
+            long key;
+            lock (namedParameterIds)
+                if (!namedParameterIds.TryGetValue(name, out key)) namedParameterIds[name] = key = 900000000 + namedParameterIds.Count;
+            var definition = new InternalDefinition(name, BuiltInParameter.INVALID) { DataType = dataType, Id = new ElementId(key) };
+            var parameter = new Parameter(this, definition, value);
+            ParameterTable[key] = parameter;
             return parameter;
         }
 
@@ -70,7 +98,7 @@ namespace Autodesk.Revit.DB
 
         public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
 
-        public GeometryObject GetGeometryObjectFromReference(Reference reference) => throw new NotImplementedException();
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => reference?.GeometryObject;
 
         public IList<ElementId> GetDependentElements(ElementFilter filter)
             => Document.Elements.Where(e => e.IsDependentOn(this) && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
@@ -87,6 +115,40 @@ namespace Autodesk.Revit.DB
 
         public static ChangeType GetChangeTypeGeometry() => ChangeType.Geometry;
 
+        // ElementTransformUtils calls these; element kinds override what they support.
+
+        internal virtual void MoveBy(XYZ translation)
+        {
+            Document?.EnsureModifiable();
+            if (Location == null) throw new NotImplementedException($"The stand-in cannot move a {GetType().Name}.");
+            Location.Move(translation);
+        }
+
+        internal virtual void RotateBy(Line axis, double angle)
+            => throw new NotImplementedException($"The stand-in cannot rotate a {GetType().Name}.");
+
+        internal virtual bool CanMirror => true;
+
+        /// <summary>
+        /// Mirrors this element in place (ElementTransformUtils.MirrorElement calls it on a fresh copy).
+        /// </summary>
+        internal virtual void MirrorBy(Plane plane)
+            => throw new NotImplementedException($"The stand-in cannot mirror a {GetType().Name}.");
+
+        /// <summary>
+        /// Adds a copy of this element (and of what it owns) to its document, moved by translation;
+        /// returns the new ids, this element's copy first. The default copies through Snapshot.
+        /// </summary>
+        internal virtual ICollection<ElementId> CopyBy(XYZ translation)
+        {
+            var copy = Snapshot();
+            copy.IsValidObject = true;
+            copy.ReferencedGeometry = new List<GeometryObject>();
+            Document.AddElement(copy);
+            if (!translation.IsZeroLength()) copy.MoveBy(translation);
+            return new List<ElementId> { copy.Id };
+        }
+
         /// <summary>
         /// A copy of this element's state, for a transaction's rollback.
         /// </summary>
@@ -94,6 +156,7 @@ namespace Autodesk.Revit.DB
         {
             var copy = (Element)MemberwiseClone();
             copy.ParameterTable = ParameterTable.ToDictionary(p => p.Key, p => p.Value.CloneFor(copy));
+            copy.EntityTable = new Dictionary<Guid, object>(EntityTable);
             return copy;
         }
 
@@ -111,5 +174,13 @@ namespace Autodesk.Revit.DB
         }
 
         public void Dispose() { }
+    }
+
+    /// <summary>
+    /// Passed to IExternalCommand.Execute.
+    /// </summary>
+    public class ElementSet : APIObject
+    {
+        internal ElementSet() { }
     }
 }

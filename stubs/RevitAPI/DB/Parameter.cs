@@ -1,5 +1,4 @@
 // Stand-in for the host's API (Autodesk Revit 2025): parameters, stored as plain values.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -27,7 +26,7 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
 
         public ElementId Id => Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID
-            ? new ElementId(d.BuiltInParameter) : ElementId.InvalidElementId;
+            ? new ElementId(d.BuiltInParameter) : Definition.Id ?? ElementId.InvalidElementId;
 
         public bool HasValue => value != null;
 
@@ -64,7 +63,17 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; }
 
-        public ForgeTypeId GetDataType() => throw new NotImplementedException();
+        /// <summary>
+        /// The spec (SpecTypeId.Length …) set by whoever makes the parameter; null when not set.
+        /// </summary>
+        internal ForgeTypeId DataType;
+
+        /// <summary>
+        /// The id of a non-built-in parameter.
+        /// </summary>
+        internal ElementId Id;
+
+        public ForgeTypeId GetDataType() => DataType;
     }
 
     public class InternalDefinition : Definition

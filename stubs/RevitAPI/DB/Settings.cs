@@ -3,8 +3,14 @@ namespace Autodesk.Revit.DB
 {
     public class Settings : APIObject
     {
-        internal Settings(Document document) { Document = document; }
+        internal Settings(Document document)
+        {
+            Document = document;
+            Categories = new Categories(document);
+        }
 
         internal Document Document { get; }
+
+        public Categories Categories { get; }
     }
 }

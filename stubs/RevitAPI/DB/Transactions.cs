@@ -16,13 +16,15 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Changes to a document happen only while one is started; RollBack puts every element back as
-    /// Start found it.
+    /// Changes to a document happen only while one is started (on its own or inside a started edit
+    /// scope); RollBack puts every element back as Start found it. Commit first runs failure
+    /// processing on the failures queued on the document.
     /// </summary>
     public class Transaction : IDisposable
     {
         private readonly Document document;
         private List<(Element element, Element state)> snapshot;
+        private object outerChange;
         private FailureHandlingOptions failureHandlingOptions = new FailureHandlingOptions();
 
         public Transaction(Document document, string name)
@@ -37,18 +39,19 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Start()
         {
-            if (document.OpenChange != null)
-                throw new InvalidOperationException("Another transaction or edit scope is already open.");
+            if (Status == TransactionStatus.Started || (document.OpenChange != null && !(document.OpenChange is EditScope)))
+                throw new InvalidOperationException("Another transaction is already open.");
             snapshot = document.TakeSnapshot();
+            outerChange = document.OpenChange;
             document.OpenChange = this;
             return Status = TransactionStatus.Started;
         }
 
         public TransactionStatus Commit()
         {
-            if (Status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
+            EnsureStarted();
             var result = failureHandlingOptions.Process(document);
-            document.OpenChange = null;
+            document.OpenChange = outerChange;
             if (result == FailureProcessingResult.ProceedWithRollBack)
             {
                 document.RestoreSnapshot(snapshot);
@@ -59,10 +62,17 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus RollBack()
         {
-            if (Status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
+            EnsureStarted();
             document.RestoreSnapshot(snapshot);
-            document.OpenChange = null;
+            document.QueuedFailures.Clear();
+            document.OpenChange = outerChange;
             return Status = TransactionStatus.RolledBack;
+        }
+
+        private void EnsureStarted()
+        {
+            if (Status != TransactionStatus.Started || document.OpenChange != this)
+                throw new InvalidOperationException("The transaction has not been started.");
         }
 
         public FailureHandlingOptions GetFailureHandlingOptions() => failureHandlingOptions;
@@ -71,7 +81,7 @@ namespace Autodesk.Revit.DB
 
         public void Dispose()
         {
-            if (Status == TransactionStatus.Started) RollBack();
+            if (Status == TransactionStatus.Started && document.OpenChange == this) RollBack();
         }
     }
 
@@ -86,25 +96,44 @@ namespace Autodesk.Revit.DB
 
         public TransactionGroup(Document document) : this(document, "") { }
 
-        public TransactionGroup(Document document, string name) { this.document = document; }
+        public TransactionGroup(Document document, string name)
+        {
+            this.document = document;
+            Name = name;
+        }
+
+        internal string Name { get; }
 
         public TransactionStatus Start()
         {
+            if (status == TransactionStatus.Started || document.OpenChange is Transaction)
+                throw new InvalidOperationException("A transaction group cannot start while a transaction is open.");
             snapshot = document.TakeSnapshot();
             return status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Assimilate() => status = TransactionStatus.Committed;
+        public TransactionStatus Assimilate()
+        {
+            EnsureStarted();
+            return status = TransactionStatus.Committed;
+        }
 
         public TransactionStatus RollBack()
         {
+            EnsureStarted();
             document.RestoreSnapshot(snapshot);
             return status = TransactionStatus.RolledBack;
         }
 
+        private void EnsureStarted()
+        {
+            if (status != TransactionStatus.Started) throw new InvalidOperationException("The transaction group has not been started.");
+            if (document.OpenChange is Transaction) throw new InvalidOperationException("A transaction inside the group is still open.");
+        }
+
         public void Dispose()
         {
-            if (status == TransactionStatus.Started) RollBack();
+            if (status == TransactionStatus.Started && !(document.OpenChange is Transaction)) RollBack();
         }
     }
 }

@@ -1,0 +1,167 @@
+// Stand-in for the host's API (Autodesk Revit 2025): dynamic model updaters and their registry.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class AddInId
+    {
+        internal AddInId(Guid guid) { Guid = guid; }
+
+        internal Guid Guid { get; }
+
+        public override bool Equals(object obj) => obj is AddInId other && other.Guid == Guid;
+
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    public class UpdaterId
+    {
+        public UpdaterId(AddInId addInId, Guid guid)
+        {
+            AddInId = addInId;
+            Guid = guid;
+        }
+
+        internal AddInId AddInId { get; }
+
+        internal Guid Guid { get; }
+
+        public override bool Equals(object obj) => obj is UpdaterId other && other.Guid == Guid && Equals(other.AddInId, AddInId);
+
+        public override int GetHashCode() => Guid.GetHashCode() ^ (AddInId?.GetHashCode() ?? 0);
+    }
+
+    public enum ChangePriority
+    {
+        Annotations,
+        FloorsRoofsStructuralWalls,
+    }
+
+    public interface IUpdater
+    {
+        void Execute(UpdaterData data);
+
+        string GetAdditionalInformation();
+
+        ChangePriority GetChangePriority();
+
+        UpdaterId GetUpdaterId();
+
+        string GetUpdaterName();
+    }
+
+    public class UpdaterData
+    {
+        private readonly Document document;
+        private readonly List<ElementId> modifiedElementIds;
+
+        internal UpdaterData(Document document, IEnumerable<ElementId> modifiedElementIds)
+        {
+            this.document = document;
+            this.modifiedElementIds = modifiedElementIds?.ToList() ?? new List<ElementId>();
+        }
+
+        public Document GetDocument() => document;
+
+        public ICollection<ElementId> GetModifiedElementIds() => modifiedElementIds.ToList();
+    }
+
+    /// <summary>
+    /// A recorded AddTrigger call: Document null = every document; either ElementIds or Filter is set.
+    /// </summary>
+    internal class UpdaterTrigger
+    {
+        internal Document Document;
+        internal ICollection<ElementId> ElementIds;
+        internal ElementFilter Filter;
+        internal ChangeType ChangeType;
+
+        internal bool Matches(Document document, Element element)
+            => (Document == null || Document == document)
+            && (ElementIds != null ? ElementIds.Contains(element.Id) : Filter.PassesFilter(element));
+    }
+
+    /// <summary>
+    /// Process-wide, as in Revit. Nothing fires updaters by itself: tests call IUpdater.Execute or Run.
+    /// </summary>
+    public static class UpdaterRegistry
+    {
+        private static readonly Dictionary<UpdaterId, (IUpdater Updater, List<UpdaterTrigger> Triggers)> updaters
+            = new Dictionary<UpdaterId, (IUpdater, List<UpdaterTrigger>)>();
+
+        public static void RegisterUpdater(IUpdater updater)
+        {
+            var id = updater.GetUpdaterId();
+            lock (updaters)
+            {
+                if (updaters.ContainsKey(id)) throw new InvalidOperationException("An updater with this id is already registered.");
+                updaters[id] = (updater, new List<UpdaterTrigger>());
+            }
+        }
+
+        public static bool IsUpdaterRegistered(UpdaterId id)
+        {
+            lock (updaters) return updaters.ContainsKey(id);
+        }
+
+        public static void UnregisterUpdater(UpdaterId id)
+        {
+            lock (updaters)
+                if (!updaters.Remove(id)) throw new Exceptions.ArgumentException("The updater is not registered.");
+        }
+
+        public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
+            => Add(id, new UpdaterTrigger { Filter = filter, ChangeType = change });
+
+        public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change)
+            => Add(id, new UpdaterTrigger { Document = document, Filter = filter, ChangeType = change });
+
+        public static void AddTrigger(UpdaterId id, Document document, ICollection<ElementId> elementIds, ChangeType change)
+            => Add(id, new UpdaterTrigger { Document = document, ElementIds = new HashSet<ElementId>(elementIds), ChangeType = change });
+
+        private static void Add(UpdaterId id, UpdaterTrigger trigger)
+        {
+            lock (updaters)
+            {
+                if (!updaters.TryGetValue(id, out var entry)) throw new Exceptions.ArgumentException("The updater is not registered.");
+                entry.Triggers.Add(trigger);
+            }
+        }
+
+        internal static IUpdater GetUpdater(UpdaterId id)
+        {
+            lock (updaters) return updaters.TryGetValue(id, out var entry) ? entry.Updater : null;
+        }
+
+        internal static IList<UpdaterTrigger> GetTriggers(UpdaterId id)
+        {
+            lock (updaters) return updaters.TryGetValue(id, out var entry) ? entry.Triggers.ToList() : new List<UpdaterTrigger>();
+        }
+
+        /// <summary>
+        /// Forgets every updater (between tests).
+        /// </summary>
+        internal static void Clear()
+        {
+            lock (updaters) updaters.Clear();
+        }
+
+        /// <summary>
+        /// Executes each registered updater on those of the modified elements its triggers match,
+        /// whatever the kind of change, in ChangePriority order.
+        /// </summary>
+        internal static void Run(Document document, ICollection<ElementId> modifiedElementIds)
+        {
+            List<(IUpdater Updater, List<UpdaterTrigger> Triggers)> entries;
+            lock (updaters) entries = updaters.Values.OrderBy(e => e.Updater.GetChangePriority()).ToList();
+            foreach (var (updater, triggers) in entries)
+            {
+                var ids = modifiedElementIds.Select(document.GetElement)
+                    .Where(e => e != null && triggers.Any(t => t.Matches(document, e))).Select(e => e.Id).ToList();
+                if (ids.Count > 0) updater.Execute(new UpdaterData(document, ids));
+            }
+        }
+    }
+}

@@ -1,0 +1,279 @@
+// Stand-in for the host's API (Autodesk Revit 2025): views, their graphic overrides, sun settings, view ranges and schedules.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType
+    {
+        FloorPlan = 1,
+        CeilingPlan = 2,
+        Elevation = 3,
+        DraftingView = 10,
+        EngineeringPlan = 115,
+        AreaPlan = 116,
+        Section = 117,
+        Detail = 118,
+    }
+
+    public enum ViewDetailLevel
+    {
+        Medium = 2,
+        Fine = 3,
+    }
+
+    /// <summary>
+    /// A view's data. Element overrides are kept per element id in a dictionary that is replaced,
+    /// never changed in place, so a rollback restores it.
+    /// </summary>
+    public class View : Element
+    {
+        /// <summary>
+        /// A view of the given type looking down (-Z) with +Y up; add it with Document.AddElement.
+        /// </summary>
+        internal View(ViewType viewType) { ViewType = viewType; }
+
+        internal Dictionary<long, OverrideGraphicSettings> Overrides = new Dictionary<long, OverrideGraphicSettings>();
+        internal ElementId SketchPlaneId = ElementId.InvalidElementId;
+        private ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
+        private int scale = 100;
+        private SunAndShadowSettings sunAndShadowSettings;
+
+        public ViewType ViewType { get; internal set; }
+
+        public bool IsTemplate { get; internal set; }
+
+        public bool CanBePrinted { get; internal set; } = true;
+
+        public XYZ Origin { get; internal set; } = XYZ.Zero;
+
+        /// <summary>
+        /// Points from the screen towards the viewer.
+        /// </summary>
+        public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
+
+        public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
+
+        public int Scale
+        {
+            get => scale;
+            set
+            {
+                if (value < 1 || value > 24000) throw new Exceptions.ArgumentException("The scale must be between 1 and 24000.");
+                Document?.EnsureModifiable();
+                scale = value;
+            }
+        }
+
+        public ViewDetailLevel DetailLevel
+        {
+            get => detailLevel;
+            set
+            {
+                Document?.EnsureModifiable();
+                detailLevel = value;
+            }
+        }
+
+        public SketchPlane SketchPlane
+        {
+            get => Document?.GetElement(SketchPlaneId) as SketchPlane;
+            set
+            {
+                Document?.EnsureModifiable();
+                SketchPlaneId = value?.Id ?? ElementId.InvalidElementId;
+            }
+        }
+
+        public SunAndShadowSettings SunAndShadowSettings => sunAndShadowSettings ?? (sunAndShadowSettings = new SunAndShadowSettings());
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId)
+            => Overrides.TryGetValue(elementId.Value, out var settings) ? new OverrideGraphicSettings(settings) : new OverrideGraphicSettings();
+
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            Document?.EnsureModifiable();
+            Overrides = new Dictionary<long, OverrideGraphicSettings>(Overrides) { [elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings) };
+        }
+    }
+
+    public class View3D : View
+    {
+        // Revit's ViewType.ThreeD (4), which the stand-in does not name.
+        internal View3D() : base((ViewType)4) { }
+
+        /// <summary>
+        /// An isometric view from the south-east, above.
+        /// </summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            if (!(document.GetElement(viewFamilyTypeId) is ViewFamilyType type) || type.ViewFamily != ViewFamily.ThreeDimensional)
+                throw new Exceptions.ArgumentException("viewFamilyTypeId is not a 3D view family type.");
+            var view = new View3D
+            {
+                TypeId = viewFamilyTypeId,
+                Name = "{3D}",
+                ViewDirection = new XYZ(1, -1, 1).Normalize(),
+                UpDirection = new XYZ(-1, 1, 2).Normalize(),
+            };
+            return document.AddElement(view);
+        }
+    }
+
+    public enum PlanViewPlane
+    {
+        CutPlane = 1,
+    }
+
+    public class PlanViewRange : APIObject
+    {
+        internal readonly Dictionary<PlanViewPlane, double> Offsets = new Dictionary<PlanViewPlane, double>();
+
+        internal PlanViewRange(double cutPlaneOffset) { Offsets[PlanViewPlane.CutPlane] = cutPlaneOffset; }
+
+        public double GetOffset(PlanViewPlane planViewPlane) => Offsets.TryGetValue(planViewPlane, out var offset) ? offset : 0;
+
+        internal PlanViewRange Copy()
+        {
+            var copy = new PlanViewRange(0);
+            foreach (var pair in Offsets) copy.Offsets[pair.Key] = pair.Value;
+            return copy;
+        }
+    }
+
+    public class ViewPlan : View
+    {
+        internal ViewPlan(ViewType viewType = ViewType.FloorPlan) : base(viewType) { }
+
+        /// <summary>
+        /// Offsets from the view's level; the cut plane at 4 ft, as Revit's default.
+        /// </summary>
+        internal PlanViewRange ViewRange = new PlanViewRange(4.0);
+
+        public PlanViewRange GetViewRange() => ViewRange.Copy();
+    }
+
+    public class ViewSection : View
+    {
+        internal ViewSection(ViewType viewType = ViewType.Section) : base(viewType) { }
+    }
+
+    public enum ScheduleFieldType
+    {
+        Instance = 0,
+    }
+
+    public class SchedulableField : APIObject
+    {
+        internal SchedulableField(ScheduleFieldType fieldType, ElementId parameterId)
+        {
+            FieldType = fieldType;
+            ParameterId = parameterId;
+        }
+
+        public ScheduleFieldType FieldType { get; }
+
+        public ElementId ParameterId { get; }
+    }
+
+    public class ScheduleDefinition : APIObject
+    {
+        internal ScheduleDefinition(ElementId categoryId) { CategoryId = categoryId; }
+
+        internal ElementId CategoryId;
+
+        /// <summary>
+        /// Fields a test set, or else one instance field per parameter of the category's instances.
+        /// </summary>
+        internal List<SchedulableField> Fields;
+
+        internal Document Document;
+
+        public IList<SchedulableField> GetSchedulableFields()
+            => Fields?.ToList() ?? Document.Elements
+                .Where(e => !(e is ElementType) && e.Category != null && e.Category.Id == CategoryId)
+                .SelectMany(e => e.Parameters.Cast<Parameter>().Select(p => p.Id))
+                .Where(id => id != ElementId.InvalidElementId)
+                .Distinct()
+                .Select(id => new SchedulableField(ScheduleFieldType.Instance, id))
+                .ToList();
+    }
+
+    public class ViewSchedule : View
+    {
+        // Revit's ViewType.Schedule (5), which the stand-in does not name.
+        internal ViewSchedule(ElementId categoryId) : base((ViewType)5) { Definition = new ScheduleDefinition(categoryId); }
+
+        public ScheduleDefinition Definition { get; }
+
+        public static ViewSchedule CreateSchedule(Document document, ElementId categoryId)
+        {
+            var schedule = document.AddElement(new ViewSchedule(categoryId));
+            schedule.Definition.Document = document;
+            return schedule;
+        }
+    }
+
+    public class OverrideGraphicSettings : APIObject
+    {
+        public OverrideGraphicSettings() { }
+
+        public OverrideGraphicSettings(OverrideGraphicSettings other)
+        {
+            ProjectionLineColor = other.ProjectionLineColor;
+            SurfaceTransparency = other.SurfaceTransparency;
+        }
+
+        internal Color ProjectionLineColor;
+
+        internal int SurfaceTransparency;
+
+        public OverrideGraphicSettings SetProjectionLineColor(Color color)
+        {
+            ProjectionLineColor = color;
+            return this;
+        }
+
+        public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
+        {
+            if (transparency < 0 || transparency > 100) throw new Exceptions.ArgumentException("The transparency must be between 0 and 100.");
+            SurfaceTransparency = transparency;
+            return this;
+        }
+    }
+
+    public enum SunAndShadowType
+    {
+        StillImage = 0,
+        OneDayStudy = 1,
+        MultiDayStudy = 2,
+        Lighting = 3,
+    }
+
+    /// <summary>
+    /// Stored sun values (angles in radians); a frame's angles come from Frames, or else the still values.
+    /// </summary>
+    public class SunAndShadowSettings : Element
+    {
+        internal SunAndShadowSettings() { }
+
+        internal readonly Dictionary<double, (double Altitude, double Azimuth)> Frames = new Dictionary<double, (double, double)>();
+
+        public SunAndShadowType SunAndShadowType { get; set; } = SunAndShadowType.StillImage;
+
+        public double Altitude { get; set; } = Math.PI / 4;
+
+        public double Azimuth { get; set; } = Math.PI * 5 / 4;
+
+        public double ActiveFrame { get; set; } = 1;
+
+        public DateTime ActiveFrameTime { get; internal set; } = new DateTime(2025, 6, 21, 12, 0, 0, DateTimeKind.Utc);
+
+        public string ProjectLocationName { get; internal set; } = "Project Location";
+
+        public double GetFrameAltitude(double frame) => Frames.TryGetValue(frame, out var angles) ? angles.Altitude : Altitude;
+
+        public double GetFrameAzimuth(double frame) => Frames.TryGetValue(frame, out var angles) ? angles.Azimuth : Azimuth;
+    }
+}

@@ -1,0 +1,171 @@
+// Stand-in for the host's API (Autodesk Revit 2025): the custom exporter, which walks a view's visible elements through an export context.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum RenderNodeAction
+    {
+        Proceed = 0,
+        Skip = 1,
+    }
+
+    public interface IExportContext
+    {
+        bool Start();
+
+        void Finish();
+
+        bool IsCanceled();
+
+        RenderNodeAction OnViewBegin(ViewNode node);
+
+        void OnViewEnd(ElementId elementId);
+
+        RenderNodeAction OnElementBegin(ElementId elementId);
+
+        void OnElementEnd(ElementId elementId);
+
+        RenderNodeAction OnInstanceBegin(InstanceNode node);
+
+        void OnInstanceEnd(InstanceNode node);
+
+        RenderNodeAction OnLinkBegin(LinkNode node);
+
+        void OnLinkEnd(LinkNode node);
+
+        RenderNodeAction OnFaceBegin(FaceNode node);
+
+        void OnFaceEnd(FaceNode node);
+
+        void OnRPC(RPCNode node);
+
+        void OnLight(LightNode node);
+
+        void OnMaterial(MaterialNode node);
+
+        void OnPolymesh(PolymeshTopology node);
+    }
+
+    public abstract class RenderNode
+    {
+        internal RenderNode() { }
+    }
+
+    public class ViewNode : RenderNode
+    {
+        internal ViewNode(ElementId viewId) { ViewId = viewId; }
+
+        internal ElementId ViewId { get; }
+    }
+
+    public class GroupNode : RenderNode
+    {
+        private readonly Transform transform;
+
+        internal GroupNode(Transform transform) { this.transform = transform; }
+
+        public Transform GetTransform() => transform;
+    }
+
+    public class InstanceNode : GroupNode
+    {
+        internal InstanceNode(Transform transform) : base(transform) { }
+    }
+
+    public class LinkNode : GroupNode
+    {
+        private readonly Document document;
+
+        internal LinkNode(Document document, Transform transform) : base(transform) { this.document = document; }
+
+        public Document GetDocument() => document;
+    }
+
+    public class FaceNode : RenderNode
+    {
+        internal FaceNode() { }
+    }
+
+    public class LightNode : RenderNode
+    {
+        internal LightNode() { }
+    }
+
+    public class MaterialNode : RenderNode
+    {
+        internal MaterialNode() { }
+    }
+
+    public class RPCNode : RenderNode
+    {
+        internal RPCNode() { }
+    }
+
+    public class PolymeshTopology
+    {
+        internal PolymeshTopology() { }
+    }
+
+    /// <summary>
+    /// Export(viewIds) calls Start; per view OnViewBegin, then for each visible element
+    /// OnElementBegin … OnElementEnd (a link instance nests OnLinkBegin, the linked document's
+    /// visible elements and OnLinkEnd), then OnViewEnd; finally Finish. No geometry nodes (faces,
+    /// instances, meshes, materials) are sent. The End calls follow a Skip too (inferred).
+    /// </summary>
+    public class CustomExporter
+    {
+        private readonly Document document;
+        private readonly IExportContext context;
+
+        public CustomExporter(Document document, IExportContext context)
+        {
+            this.document = document;
+            this.context = context;
+        }
+
+        public void Export(IList<ElementId> viewIds)
+        {
+            var views = viewIds.Select(id => document.GetElement(id) as View
+                ?? throw new Exceptions.ArgumentException($"{id} is not a view of the document.")).ToList();
+            if (!context.Start()) return;
+            foreach (var view in views)
+            {
+                if (context.IsCanceled()) break;
+                if (context.OnViewBegin(new ViewNode(view.Id)) == RenderNodeAction.Proceed)
+                    ExportElements(document, view.Id);
+                context.OnViewEnd(view.Id);
+            }
+            context.Finish();
+        }
+
+        private void ExportElements(Document doc, ElementId viewId)
+        {
+            foreach (var element in doc.Elements.Where(e => IsVisible(e, viewId)).ToList())
+            {
+                if (context.IsCanceled()) return;
+                if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed
+                    && element is RevitLinkInstance link && link.GetLinkDocument() is Document linkDocument)
+                {
+                    var node = new LinkNode(linkDocument, link.GetTotalTransform());
+                    if (context.OnLinkBegin(node) == RenderNodeAction.Proceed)
+                        ExportElements(linkDocument, ElementId.InvalidElementId);
+                    context.OnLinkEnd(node);
+                }
+                context.OnElementEnd(element.Id);
+            }
+        }
+
+        /// <summary>
+        /// Link instances, and elements with a category and geometry that are model elements or
+        /// belong to the exported view; not types or views.
+        /// </summary>
+        private static bool IsVisible(Element element, ElementId viewId)
+        {
+            if (element is RevitLinkInstance) return true;
+            if (element.Category == null || element is ElementType || element is View) return false;
+            if (element.OwnerViewId != ElementId.InvalidElementId && element.OwnerViewId != viewId) return false;
+            return element.get_Geometry(new Options()) != null;
+        }
+    }
+}

@@ -1,0 +1,125 @@
+// Stand-in for the host's API (Autodesk Revit 2025): the UI application, the add-in entry interfaces, ribbon panels and UI events.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+using Application = Autodesk.Revit.ApplicationServices.Application;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result
+    {
+        Failed = -1,
+        Succeeded = 0,
+        Cancelled = 1,
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public class UIApplication
+    {
+        // The latest UIApplication made for each Application, so that a UIDocument built from a
+        // bare Document finds it.
+        private static readonly ConditionalWeakTable<Application, UIApplication> byApplication = new ConditionalWeakTable<Application, UIApplication>();
+
+        internal UIApplication(Application application)
+        {
+            Application = application;
+            if (application == null) return;
+            byApplication.Remove(application);
+            byApplication.Add(application, this);
+        }
+
+        internal static UIApplication For(Application application)
+            => application == null ? null : byApplication.TryGetValue(application, out var uiapp) ? uiapp : new UIApplication(application);
+
+        public Application Application { get; }
+
+        public AddInId ActiveAddInId { get; internal set; }
+
+        public UIDocument ActiveUIDocument { get; internal set; }
+
+        public bool IsValidObject { get; internal set; } = true;
+
+        /// <summary>
+        /// The add-in's panels per tab name; tests fill it.
+        /// </summary>
+        internal readonly Dictionary<string, List<RibbonPanel>> RibbonTabs = new Dictionary<string, List<RibbonPanel>>();
+
+        // A tab with no panels gives an empty list (inferred).
+        public List<RibbonPanel> GetRibbonPanels(string tabName)
+            => RibbonTabs.TryGetValue(tabName, out var panels) ? new List<RibbonPanel>(panels) : new List<RibbonPanel>();
+
+        public event EventHandler<IdlingEventArgs> Idling;
+
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+
+        internal void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+
+        internal void RaiseViewActivated(View currentActiveView) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(currentActiveView));
+    }
+
+    public class UIControlledApplication
+    {
+        // Named and typed as in the real API: the add-in's bootstrapper reads it by reflection.
+        private readonly UIApplication m_uiapplication;
+
+        internal UIControlledApplication(UIApplication uiapplication) { m_uiapplication = uiapplication; }
+
+        public AddInId ActiveAddInId => m_uiapplication.ActiveAddInId;
+    }
+
+    public class ExternalCommandData
+    {
+        internal ExternalCommandData(UIApplication application) { Application = application; }
+
+        public UIApplication Application { get; }
+    }
+
+    public class RibbonPanel
+    {
+        internal readonly List<RibbonItem> Items = new List<RibbonItem>();
+
+        internal RibbonPanel(string name) { Name = name; }
+
+        internal string Name { get; }
+
+        public IList<RibbonItem> GetItems() => new List<RibbonItem>(Items);
+    }
+
+    public class RibbonItem
+    {
+        private readonly Autodesk.Windows.RibbonItem item;
+
+        internal RibbonItem(Autodesk.Windows.RibbonItem item) { this.item = item; }
+
+        // Non-public as in the real API; the add-in reaches it by reflection.
+        internal Autodesk.Windows.RibbonItem getRibbonItem() => item;
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class IdlingEventArgs : EventArgs
+    {
+        internal IdlingEventArgs() { }
+    }
+
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        internal ViewActivatedEventArgs(View currentActiveView) { CurrentActiveView = currentActiveView; }
+
+        public View CurrentActiveView { get; }
+    }
+}

@@ -119,7 +119,7 @@ public class SlabShapeWrapper
         // Only vertices within twice the tolerance in plan are checked, so a vertex outside this
         // box is never considered even if the edge search found nothing closer.
         var bb = XYZExtensions.CreateBoundingBox(point, point).AddOffset(2 * snapTolerence);
-        foreach (var vertex in SlabShapeEditor.SlabShapeVertices)
+        foreach (SlabShapeVertex vertex in SlabShapeEditor.SlabShapeVertices)
             if (bb.IsPoint2DInside(vertex.Position))
             {
                 var dis = vertex.Position.ChangeElevation(goal.Z).DistanceTo(goal);
@@ -190,7 +190,7 @@ public class SlabShapeWrapper
                 var slope = (endPoint.Z - startPoint.Z) / vec.GetLength();
                 // Existing vertices that lie on the segment in plan are lifted onto the slope, so
                 // that new split lines do not cross stale heights.
-                foreach (var vertex in SlabShapeEditor.SlabShapeVertices)
+                foreach (SlabShapeVertex vertex in SlabShapeEditor.SlabShapeVertices)
                     if (bb.IsPoint2DInside(vertex.Position))
                     {
                         var vertexPoint = vertex.Position.ChangeElevation(0);

@@ -124,14 +124,14 @@ namespace Landscape.Curb
                                     // The remembered railing may no longer exist after an undo or
                                     // redo, so reversing is disabled until a new curb is placed.
                                     viewModel.PreviousRailing = null;
-                                    UIFrameworkServices.QuickAccessToolBarService.performMultipleUndoRedoOperations(true);
+                                    UIFrameworkServices.QuickAccessToolBarService.performMultipleUndoRedoOperations(true, 1);
                                     continue;
                                 }
                                 else if (viewModel.IsRedo)
                                 {
                                     viewModel.IsRedo = false;
                                     viewModel.PreviousRailing = null;
-                                    UIFrameworkServices.QuickAccessToolBarService.performMultipleUndoRedoOperations(false);
+                                    UIFrameworkServices.QuickAccessToolBarService.performMultipleUndoRedoOperations(false, 1);
                                     continue;
                                 }
                                 else if (viewModel.IsReverse && viewModel.PreviousRailing != null)
@@ -264,7 +264,7 @@ namespace Landscape.Curb
                                             {
                                                 try
                                                 {
-                                                    newRailing.get_Parameter(BuiltInParameter.STAIRS_RAILING_BASE_OFFSET)?.Set(viewModel.Options.VerticalOffset);
+                                                    newRailing.get_Parameter(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET)?.Set(viewModel.Options.VerticalOffset);
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -276,7 +276,7 @@ namespace Landscape.Curb
                                             {
                                                 try
                                                 {
-                                                    newRailing.get_Parameter(BuiltInParameter.STAIRS_RAILING_OFFSET)?.Set(viewModel.Options.HorizontalOffset);
+                                                    newRailing.get_Parameter(BuiltInParameter.STAIRS_RAILING_PLACEMENT_OFFSET)?.Set(viewModel.Options.HorizontalOffset);
                                                 }
                                                 catch (Exception ex)
                                                 {

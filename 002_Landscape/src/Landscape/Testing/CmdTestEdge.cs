@@ -486,7 +486,7 @@ public class CmdTestEdge : IExternalCommand
                 c1.Intersect(c2, out var resultsArr);
                 if (resultsArr != null && resultsArr.Size > 0)
                 {
-                    var arr = Enumerable.Range(0, resultsArr.Size).Select(x => resultsArr[x]).Select(x => x.UVPoint.U).ToArray();
+                    var arr = Enumerable.Range(0, resultsArr.Size).Select(x => resultsArr.get_Item(x)).Select(x => x.UVPoint.U).ToArray();
                     // Null pieces are left out before drawing.
                     foreach (var c in c1.SplitCurveByParameters(arr).Where(x => x != null))
                     {

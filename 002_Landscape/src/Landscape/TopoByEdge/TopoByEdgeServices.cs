@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.Visual;
 using BQPMM.TagService;
 using DA.Common.Json;
 using DA.LogHelper;

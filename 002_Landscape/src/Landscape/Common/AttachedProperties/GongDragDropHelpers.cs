@@ -37,10 +37,10 @@ namespace Landscape.Common.AttachedProperties {
             switch ((DragDropEffects)e.NewValue)
             {
                 case DragDropEffects.Move:
-                    DragDrop.SetIsDragSource(hostObject, true);
-                    DragDrop.SetIsDropTarget(hostObject, true);
+                    GongSolutions.Wpf.DragDrop.DragDrop.SetIsDragSource(hostObject, true);
+                    GongSolutions.Wpf.DragDrop.DragDrop.SetIsDropTarget(hostObject, true);
                     // The handler captures this host to reach its ItemsSource on drop.
-                    DragDrop.SetDropHandler(hostObject, new DropTargetMoveImplementation(hostObject));
+                    GongSolutions.Wpf.DragDrop.DragDrop.SetDropHandler(hostObject, new DropTargetMoveImplementation(hostObject));
                     break;
 
                 case DragDropEffects.Link:

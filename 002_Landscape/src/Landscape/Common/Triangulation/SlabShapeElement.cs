@@ -40,7 +40,7 @@ internal class SlabShapeElement : ISlabShapeElement
         Thickness = toposolid.GetToposolidType().GetThickness();
         // Base height is the level's project elevation plus the level offset parameter, e.g. level
         // at 10.0 with offset -0.5 gives 9.5.
-        BaseOffsetElevation = (toposolid.Document.GetElement(toposolid.LevelId) as Level).ProjectElevation + toposolid.get_Parameter(BuiltInParameter.LEVEL_OFFSET_PARAM).AsDouble();
+        BaseOffsetElevation = (toposolid.Document.GetElement(toposolid.LevelId) as Level).ProjectElevation + toposolid.get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM).AsDouble();
         SlabShapeEditor = toposolid.GetSlabShapeEditor();
         BoundingBox = toposolid.get_BoundingBox(null);
         lazyBoundaryCurves2D = new Lazy<List<List<Curve>>>(() =>

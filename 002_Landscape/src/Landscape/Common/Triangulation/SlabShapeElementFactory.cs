@@ -39,7 +39,7 @@ namespace Landscape.Common.Triangulation
         {
             if (!sse.BoundingBox.IsPoint2DInside(point)) return null;
 
-            foreach (var vtx in sse.SlabShapeEditor.SlabShapeVertices)
+            foreach (SlabShapeVertex vtx in sse.SlabShapeEditor.SlabShapeVertices)
             {
                 if (point.IsTooClose2D(vtx.Position))
                 {
@@ -81,7 +81,7 @@ namespace Landscape.Common.Triangulation
             var line2dBB = XYZExtensions.CreateBoundingBoxUV(startPoint, endPoint);
             if (!line2dBB.IsIntersect(sse.BoundingBox)) return null;
 
-            foreach (var vertex in sse.SlabShapeEditor.SlabShapeVertices)
+            foreach (SlabShapeVertex vertex in sse.SlabShapeEditor.SlabShapeVertices)
             {
                 // Existing vertices lying on the line, within this plan tolerance, are lifted to
                 // the line's height interpolated at their position.

@@ -122,7 +122,7 @@ internal class SetContourElevationService
                         && results.Size == 1
                     )
                     {
-                        IntersectionResult result = results[0];
+                        IntersectionResult result = results.get_Item(0);
                         double intersectOnLine = line.ComputeNormalizedParameter(result.UVPoint.U);
                         // the param of the intersecting point
                         double param = startLength + (line.Length * intersectOnLine);

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 using ZENBERA.Revit;
 using ZENBERA.Revit.TransientGraphics;
 using ExtensibleStorageExtension.SimpleXData;

@@ -107,13 +107,13 @@ internal class SunAndShadowSettingsViewModel : ObservableObject
 		case SunAndShadowType.StillImage:
 			SolarStudyMethod = "Still Image";
 			break;
-		case SunAndShadowType.OneDay:
+		case SunAndShadowType.OneDayStudy:
 			SolarStudyMethod = "Single Day";
 			break;
 		case SunAndShadowType.Lighting:
 			SolarStudyMethod = "Lighting";
 			break;
-		case SunAndShadowType.MultiDay:
+		case SunAndShadowType.MultiDayStudy:
 			SolarStudyMethod = "Multi-Day";
 			break;
 		}

@@ -71,7 +71,7 @@ namespace Landscape.SubElement.EditEdgeElevation
                         }
 
                         return false;
-                    }), m_AllowDuplicates: false), message: message1);
+                    }), m_AllowDuplicates: false), message1);
                     slab = doc.GetElement(selection);
                 }
                 catch (Exception)
@@ -161,7 +161,7 @@ namespace Landscape.SubElement.EditEdgeElevation
                                     var selection = uidoc.Selection.PickObject(ObjectType.PointOnElement,
                                         new CustomSelectionFilter(
                                             geometryObjectFilterAction: go => go is Edge or Curve),
-                                        message: vm.Prompt);
+                                        vm.Prompt);
 
                                     var selectedObject = selection.GetGeometryObject(doc);
 
@@ -184,7 +184,7 @@ namespace Landscape.SubElement.EditEdgeElevation
                                     var selection = uidoc.Selection.PickObject(ObjectType.PointOnElement,
                                         new CustomSelectionFilter(
                                             geometryObjectFilterAction: go => go is Face or Mesh),
-                                        message: vm.Prompt);
+                                        vm.Prompt);
 
                                     if (selection.LinkedElementId == ElementId.InvalidElementId)
                                     {

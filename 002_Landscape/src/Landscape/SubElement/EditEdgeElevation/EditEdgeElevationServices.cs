@@ -338,7 +338,7 @@ namespace Landscape.SubElement.EditEdgeElevation
 						if (resultArray.Size > 1)
 							return true;
 						else
-							return !pointOnSlab.IsAlmostEquals2D(resultArray[0].XYZPoint, 0.00001);
+							return !pointOnSlab.IsAlmostEquals2D(resultArray.get_Item(0).XYZPoint, 0.00001);
 				}
 
 				return true;

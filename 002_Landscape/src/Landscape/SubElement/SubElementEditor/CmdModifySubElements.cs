@@ -109,7 +109,7 @@ namespace Landscape.SubElement.SubElementEditor
                                 FailurePreproccessor.Implement(trans);
                                 trans.Start();
 
-                                foreach (var slabShapeVertex in slabShapeWrapper.SlabShapeEditor.SlabShapeVertices)
+                                foreach (SlabShapeVertex slabShapeVertex in slabShapeWrapper.SlabShapeEditor.SlabShapeVertices)
                                 {
                                     if (bb.IsPoint2DInside(slabShapeVertex.Position))
                                     {

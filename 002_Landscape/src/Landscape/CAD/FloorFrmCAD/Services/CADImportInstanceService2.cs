@@ -938,7 +938,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                                             List<XYZ> thisIntersectionPoints = new List<XYZ>();
                                             for (int i = 0; i < intersectAry.Size; i++)
                                             {
-                                                IntersectionResult thisIntersection = intersectAry[i];
+                                                IntersectionResult thisIntersection = intersectAry.get_Item(i);
                                                 thisIntersectionPoints.Add(thisIntersection.XYZPoint);
                                             }
                                             List<XYZ> thisConnectPoints = new List<XYZ>();

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using DA.Common.Extensions;
 using DA.Common.SavedSettings;
 using DA.WPF.Extensions;
-using GongSolutions.Wpf.DragDrop;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -406,7 +406,7 @@ namespace Landscape.Slab.SplitSlab.Services
 
                         for (int i = 0; i < resultArray.Size; i++)
                         {
-                            IntersectionResult result = resultArray[i];
+                            IntersectionResult result = resultArray.get_Item(i);
 
                             // The intersection parameter is on the flattened copy. Normalizing it
                             // and evaluating the 3D edge at the same fraction gives the surface
@@ -745,7 +745,7 @@ namespace Landscape.Slab.SplitSlab.Services
                 // The sketch edit scope is required to change a floor or toposolid boundary. The
                 // curves are deleted and created in an inner transaction, and the scope commit
                 // rebuilds the element.
-                _ = etScoSketch.Start(sketch.Id);
+                etScoSketch.Start(sketch.Id);
 
                 try
                 {
@@ -760,13 +760,13 @@ namespace Landscape.Slab.SplitSlab.Services
                         _ = txfSketch.Commit();
                     }
 
-                    _ = etScoSketch.Commit(new SketchFailuresPreprocessor());
+                    etScoSketch.Commit(new SketchFailuresPreprocessor());
                 }
                 catch (Exception)
                 {
                     // Cancelling rolls back the partly edited sketch before the exception is
                     // rethrown to the caller, which reports it.
-                    _ = etScoSketch.Cancel();
+                    etScoSketch.Cancel();
                     throw;
                 }
             }

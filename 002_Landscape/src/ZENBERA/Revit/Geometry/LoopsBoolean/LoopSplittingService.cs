@@ -158,7 +158,7 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
                         // For example, a hit at normalized 0.25 on the third cutter segment (index
                         // 2) gets the parameter 2.25.
                         IEnumerable<IntersectionInfo> intInfoCol = Enumerable.Range(0, intResArr.Size)
-                            .Select(i => intResArr[i])
+                            .Select(i => intResArr.get_Item(i))
                             .Select(intRes => new IntersectionInfo
                             {
                                 Point = intRes.XYZPoint,

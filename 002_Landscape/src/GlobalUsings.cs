@@ -1,0 +1,8 @@
+// Names the project's files use with no using of their own.
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using Autodesk.Revit.DB;
+global using Autodesk.Revit.DB.ExtensibleStorage;
+global using Autodesk.Revit.UI;

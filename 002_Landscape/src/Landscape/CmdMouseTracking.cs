@@ -6,7 +6,6 @@ using Autodesk.Revit.UI.Selection;
 
 using ZENBERA.Revit.ObjectGrips;
 using ZENBERA.Revit.TransientGraphics;
-using ZENBERA.Revit.ZoomAndPan;
 
 using Gma.System.MouseKeyHook;
 

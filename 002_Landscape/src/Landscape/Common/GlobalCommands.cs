@@ -1,5 +1,4 @@
 using System;
-using System.Reflection.Metadata;
 using System.Windows;
 using System.Diagnostics;
 using System.Windows.Input;

@@ -41,7 +41,7 @@ namespace Landscape.Curb
                 var revitContext = new RevitContext(commandData);
                 PlaceCurbViewModel viewModel = new PlaceCurbViewModel(revitContext);
                 PlaceCurbView win = new PlaceCurbView { DataContext = viewModel };
-                ZENBERA.Common.WPF.WPFUtils.AssignCurrentProcessAsOwner(win);
+                DA.WPF.WPFUtils.AssignCurrentProcessAsOwner(win);
                 win.Show();
                 var pathService = new PathBetweenPointsService(doc);
                 try

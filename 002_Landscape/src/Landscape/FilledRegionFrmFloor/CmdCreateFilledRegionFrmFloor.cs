@@ -17,7 +17,6 @@ using static System.Windows.Forms.LinkLabel;
 using Landscape.Common.Views;
 using System.Collections.Generic;
 using DA.Common.SavedSettings;
-using DA.CSVHandler;
 using DA.Common;
 
 namespace Landscape.FilledRegionFrmFloor

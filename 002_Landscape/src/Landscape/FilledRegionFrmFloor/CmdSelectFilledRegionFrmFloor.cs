@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using DA.WPF.ComboCheckboxes;
-using System.Text.Json.Serialization;
 
 namespace Landscape.FilledRegionFrmFloor
 {

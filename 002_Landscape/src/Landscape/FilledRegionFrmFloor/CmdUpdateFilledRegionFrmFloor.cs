@@ -79,7 +79,7 @@ namespace Landscape.FilledRegionFrmFloor
                     }
 
                     var total = filledRegions.Count;
-                    using (var pi = new ZENBERA.WPF.ProgressInformation(
+                    using (var pi = new DA.WPF.ProgressInformation(
                                () => new ProgressWindow(), "Update filled regions",
                                total, true, cancellable: true))
                     {

@@ -2,7 +2,6 @@ using Landscape.Plant;
 using Landscape.Plant.Service;
 using Landscape.SharedData;
 using Landscape.UI.UI;
-using LandscapeSurface;
 using Shared_Revit;
 using System;
 using System.Linq;

@@ -27,7 +27,7 @@ public class CMD_QuickMound : IExternalCommand
 				}
 				string text = Support.GenerateRandomString(8);
 				Encryption_V3.Decrypt(BQPM.BQPM.Instance.CheckLicense_V3(text));
-				SMPApp app = ZENBERA.IoC.Revit.RevitAppBootStrapper<SMPApp>.TryInit(commandData.Application);
+				SMPApp app = RevitAppBootStrapper<SMPApp>.TryInit(commandData.Application);
 				// A fresh DI scope per run, so scoped services from earlier runs are not reused.
 				using (app.NewScope())
 				{

@@ -10,7 +10,6 @@ using ExtensibleStorageExtension.SimpleXData;
 using Landscape.BQPM;
 using Landscape.TopoByEdge.UI;
 using Shared_Revit;
-using Shared_Revit.TransientGraphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;

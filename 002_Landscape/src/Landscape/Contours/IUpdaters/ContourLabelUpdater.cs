@@ -1,6 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
-using ZENBERA.Revit.Extensions.ExtensibleStorageExtension.SimpleXData;
+using ExtensibleStorageExtension.SimpleXData;
 using Landscape.Common;
 using Landscape.Contours.Services;
 using Serilog;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Autodesk.Windows;
-using LexLibrary.WindowsInput2;
 using static Landscape.Contours.UI.SetContourElevationWindow;
 
 namespace Landscape.Contours.UI;

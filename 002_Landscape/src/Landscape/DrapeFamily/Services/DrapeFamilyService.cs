@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DA.Common.Extensions.Documents;
-using DA.Common.Extensions.Elements;
-using DA.Common.Extensions.Geometry;
 using ZENBERA.Revit.Extensions;
 using DA.WPF;
 using ExtensibleStorageExtension.SimpleXData;

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB.Structure;
 using ExtensibleStorageExtension.SimpleXData;
 using Landscape.ElementOnPath;
 using System.Data;
-using Cysario.WPF;
 
 namespace Landscape.ElementOnPath.Services
 {

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using ExtensibleStorageExtension.SimpleXData;
-using IoC;
 using Landscape.FilledRegionFrmFloor.Models;
 using Landscape.FilledRegionFrmFloor.ViewModels;
 using System;
@@ -13,9 +12,9 @@ namespace Landscape.FilledRegionFrmFloor.Services
     internal class FilledRegionFromFloorService
     {
         private readonly Document doc;
-        private readonly ZENBERA.WPF.ProgressInformation progressDia;
+        private readonly DA.WPF.ProgressInformation progressDia;
         private Type typeOfFR = typeof(FilledRegion);
-        public FilledRegionFromFloorService(Document m_doc, ZENBERA.WPF.ProgressInformation progressDia)
+        public FilledRegionFromFloorService(Document m_doc, DA.WPF.ProgressInformation progressDia)
         {
             this.doc = m_doc;
             this.progressDia = progressDia;

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using BQPMM.UnitConveter;
 using DA.Common;
 using DA.WPF;
 using Landscape.FilledRegionFrmFloor.Models;

@@ -5,12 +5,8 @@ using DA.IoC.Revit;
 using ZENBERA.Revit;
 using DA.WPF;
 using Autodesk.Revit.DB;
-using ZENBERA.Revit.ExtendedApplication;
-using DA.WPF.Common;
-using DA.WPF.Common.Inputs;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using ZENBERA.Revit.UI.Utils;
 
 namespace Landscape.FloorByTopo.UI
 {

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DA.Common.Models;
 using DA.Common.SavedSettings;
 using DA.IoC.Core.Dialogs;
 using ExtensibleStorageExtension.SimpleXData;

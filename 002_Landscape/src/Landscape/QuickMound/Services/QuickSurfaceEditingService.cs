@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ZENBERA.Revit;
 using ZENBERA.Revit.TransientGraphics;
-using ZENBERA.Revit.UI;
 using DA.WPF;
 using DA.WPF.Extensions;
 using Landscape.QuickMound.Services;

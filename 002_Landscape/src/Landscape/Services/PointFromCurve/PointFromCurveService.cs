@@ -138,7 +138,7 @@ internal class PointFromCurveService
             }
         }
         points.Add(end);
-        var planPointComparer = new XYZEqualInPlan();
+        var planPointComparer = XYZEqualOnPlan.Instance;
         // Distinct keeps the first point of each plan position, so intermediate points never
         // replace the exact start.
         if (options.VerticalOffset.IsAlmostEqual(0))

@@ -1,8 +1,6 @@
 using Autodesk.Revit.DB;
 
 using DA.Common;
-using ZENBERA.Revit.Database;
-using ZENBERA.Revit.DirectX;
 using ZENBERA.Revit.TransientGraphics;
 
 using Landscape.Common.Triangulation;

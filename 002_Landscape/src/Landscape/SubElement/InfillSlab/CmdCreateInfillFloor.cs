@@ -47,7 +47,7 @@ namespace Landscape.SubElement.InfillSlab
 
                     // The picked element is passed to the dialog so its settings can refer to the
                     // host.
-                    var result1 = smpApp.ActiveServiceProvider.ShowModal<CreateInfillSlabWindow>(new ZENBERA.IoC.Core.Dialogs.DialogParameters(new (string, object)[]
+                    var result1 = smpApp.ActiveServiceProvider.ShowModal<CreateInfillSlabWindow>(new DA.IoC.Core.Dialogs.DialogParameters(new (string, object)[]
                     {
                         ("SelectedElement", selectedElement)
                     }), null, true);

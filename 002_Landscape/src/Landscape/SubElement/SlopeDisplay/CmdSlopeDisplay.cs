@@ -3,7 +3,6 @@ using System.Windows;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using DA.AutoUpdate.Revit.Base;
 using DA.IoC.Core;
 using DA.IoC.Revit;
 using ZENBERA.Revit;
@@ -21,7 +20,7 @@ namespace Landscape.SubElement.SlopeDisplay
                 return Result.Cancelled;
 
             string str = Support.GenerateRandomString(8);
-            if (ZENBERA.AutoUpdate.Revit.RLN.Encryption_V3.Decrypt(BQPM.BQPM.Instance.CheckLicense_V3(str)).IndexOf(str) != 1)
+            if (Encryption_V3.Decrypt(BQPM.BQPM.Instance.CheckLicense_V3(str)).IndexOf(str) != 1)
             { }
 
             UIApplication uiApp = commandData.Application;

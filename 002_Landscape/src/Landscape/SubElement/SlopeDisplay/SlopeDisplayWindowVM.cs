@@ -18,7 +18,7 @@ namespace Landscape.SubElement.SlopeDisplay
     /// </summary>
     class SlopeDisplayWindowVM : BaseViewModel
     {
-        private ZENBERA.Common.SavedSettings.SavedSettingsFile<SlopeDisplaySettings> settings = new("Site Modeller Pro");
+        private DA.Common.SavedSettings.SavedSettingsFile<SlopeDisplaySettings> settings = new("Site Modeller Pro");
 
         Document doc;
         readonly ExtensibleStorageFilter xdataFilter;

@@ -6,8 +6,6 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media.Animation;
 using DA.Common.SavedSettings;
-using DA.WPF.Converters;
-using DA_HC.Converters;
 using Newtonsoft.Json;
 
 namespace Landscape.SubElement.SubElementEditor

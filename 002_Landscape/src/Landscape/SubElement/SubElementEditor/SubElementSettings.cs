@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Autodesk.Windows;
-using DA.AutoUpdate.Revit.Base;
 using DA.Common.SavedSettings;
 using DA.IoC.Revit;
 using Landscape.Common;

@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using ZENBERA.IoC.Revit;
 using ZENBERA.Revit.ShadowFinder;
 using ZENBERA.Revit.TransientGraphics;
 using System.Linq;

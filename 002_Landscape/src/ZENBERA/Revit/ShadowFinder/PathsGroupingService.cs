@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZENBERA.Clipper2Lib;
-using ZENBERA.Common.Services;
+using DA.Common.Services;
 
 namespace ZENBERA.Revit.ShadowFinder
 {

@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using ZENBERA.Clipper2Lib;
 using ZENBERA.Revit;
-using ZENBERA.WPF;
+using DA.WPF;
 using Landscape.Common.Services;
 using System;
 using System.Collections.Concurrent;

@@ -26,7 +26,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
         /// <summary>
         /// Dialog for displaying progress information.
         /// </summary>
-        private readonly ZENBERA.WPF.ProgressInformation progressDialog;
+        private readonly DA.WPF.ProgressInformation progressDialog;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="FloorFrmCADService"/> class.
@@ -37,7 +37,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
         public FloorFrmCADService(
             ICADImportInstanceService importInstanceService,
             IClosedLoopsToSlabsService closedLoopsToFloorsService,
-            ZENBERA.WPF.ProgressInformation progressDialog)
+            DA.WPF.ProgressInformation progressDialog)
         {
             this.importInstanceService = importInstanceService;
             this.closedLoopsToFloorsService = closedLoopsToFloorsService;

@@ -54,7 +54,7 @@ namespace Landscape.SubElement.EditEdgeElevation.UI
 
 		public EditEdgeElevationSettings Options => savedSetting.Instance;
 
-		private ZENBERA.Common.SavedSettings.SavedSettingsFile<EditEdgeElevationSettings> savedSetting = new("Site Modeller Pro");
+		private DA.Common.SavedSettings.SavedSettingsFile<EditEdgeElevationSettings> savedSetting = new("Site Modeller Pro");
 
 		public EditEdgeElevationViewModel(RevitContext revitState)
 		{

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
-using System.Ext;
 
 namespace Landscape.SubElement.InfillSlab.Models;
 

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using System.Collections.Generic;
-using System.Ext;
 using System.Linq;
 
 namespace Landscape.SubElement.InfillSlab.Models;

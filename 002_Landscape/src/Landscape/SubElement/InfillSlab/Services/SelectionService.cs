@@ -8,7 +8,6 @@ using Landscape.SubElement.InfillSlab.Models;
 using Shared_Revit;
 using System;
 using System.Collections.Generic;
-using System.Ext;
 using System.Linq;
 using OErrors = Autodesk.Revit.Exceptions.OperationCanceledException;
 using SelectionType = Autodesk.Revit.UI.Selection.ObjectType;

@@ -25,7 +25,7 @@ namespace Landscape.WallEditor.SlopeWall.Services
         {
         }
 
-        public void Start(ELVOVEXApp revitApp, SlopeWallEditorView window, List<Wall> selectedWalls)
+        public void Start(SMPApp revitApp, SlopeWallEditorView window, List<Wall> selectedWalls)
         {
             // Revit API calls are only allowed in a valid API context, so the whole session runs
             // inside an external event.

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
-using ZENBERA.Common.Extensions;
-using Landscape.Common.Geometry;
+using DA.Common.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 using static Landscape.Common.EnumerableHelper;

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Reflection;
 
+namespace Landscape;
+
 /// <summary>
 /// While an instance exists, assemblies the runtime cannot find are loaded from one folder, by
 /// default the folder holding this assembly.
@@ -13,9 +15,9 @@ public class DLLLocator : IDisposable
     #endregion
 
     #region Constractor
-    public DLLLocator(string searchingFolder = null)
+    public DLLLocator(string dllPath = null)
     {
-        _path = !string.IsNullOrWhiteSpace(searchingFolder) && Directory.Exists(searchingFolder) ? searchingFolder : Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        _path = !string.IsNullOrWhiteSpace(dllPath) && Directory.Exists(dllPath) ? dllPath : Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         // The handler stays attached until Dispose, so the instance should be disposed when
         // loading is complete.
         AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolve;

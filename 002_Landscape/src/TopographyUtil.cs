@@ -142,7 +142,7 @@ internal static class TopographyUtil
 		return retVal;
 	}
 
-	public static IEnumerable<IEnumerable<XYZ>> GetTopographySurfaceBoundariesPoints(TopographySurface surface)
+	public static IEnumerable<IEnumerable<XYZ>> GetTopographySurfaceBoundariesPoints(this TopographySurface surface)
 	{
 		Mesh mesh = surface.GetTopoMesh().First();
 		List<MeshEdge> boundaryEdges = (from x in (from triangle in Enumerable.Range(0, mesh.NumTriangles).Select(mesh.get_Triangle)
@@ -209,7 +209,7 @@ internal static class TopographyUtil
 	/// Closes the outline by joining the last point back to the first; needs at least two points
 	/// that remain after filtering.
 	/// </summary>
-	public static CurveArray CreateFloorBoundariesFromPoints(IList<XYZ> points, double shortCurveTolerance)
+	public static CurveArray CreateFloorBoundariesFromPoints(this IList<XYZ> points, double shortCurveTolerance)
 	{
 		CurveArray curveArray = new CurveArray();
 		IList<XYZ> list = FilterClosestPoints(points, shortCurveTolerance);
@@ -243,7 +243,7 @@ internal static class TopographyUtil
 		return list;
 	}
 
-	public static double ComputeArea(CurveArray curveArray)
+	public static double ComputeArea(this CurveArray curveArray)
 	{
 		CurveLoop item = CurveLoop.Create(curveArray.OfType<Curve>().ToList());
 		// The curves must form one closed, continuous loop, or CurveLoop.Create throws.

@@ -1,6 +1,7 @@
 using Autodesk.Revit.DB;
 
 using ZENBERA.Revit.Geometry;
+using ZENBERA.Revit.Geometry.LoopsBoolean;
 
 namespace Landscape.Common.Services;
 internal class CurveLoopGroup<TLoop> where TLoop : class
@@ -31,11 +32,11 @@ internal class CurveLoopGroup<TLoop> where TLoop : class
             foreach (var storedCurve in curveloopFunction.Invoke(loopObject))
             {
                 var relativePosition = storedCurve.GetEndPoint(0).PointLocationInCurveLoop(curveloop);
-                if(relativePosition == PointRelativePosition.Outside)
+                if(relativePosition == Loop.PointLocation.Outside)
                 {
                     break;
                 }
-                if(relativePosition == PointRelativePosition.Inside)
+                if(relativePosition == Loop.PointLocation.Inside)
                 {
                     var curveLoopGroup = new CurveLoopGroup<TLoop>(loopObject);
                     InnerGroups.Add(curveLoopGroup);
@@ -59,11 +60,11 @@ internal class CurveLoopGroup<TLoop> where TLoop : class
             foreach (var storedCurve in curvesFunction.Invoke(loopObject))
             {
                 var relativePosition = storedCurve.GetEndPoint(0).PointLocationInCurveLoop(curveloop);
-                if (relativePosition == PointRelativePosition.Outside)
+                if (relativePosition == Loop.PointLocation.Outside)
                 {
                     break;
                 }
-                if (relativePosition == PointRelativePosition.Inside)
+                if (relativePosition == Loop.PointLocation.Inside)
                 {
                     var curveLoopGroup = new CurveLoopGroup<TLoop>(loopObject);
                     InnerGroups.Add(curveLoopGroup);

@@ -54,12 +54,12 @@ namespace Landscape.Common.Services {
         /// <summary>
         /// Grows a loop from the last edge by attaching any remaining edge that connects. When
         /// nothing connects, it starts a new loop. Loops that never close are discarded. An empty
-        /// input throws at edgeList[^1].
+        /// input throws at edgeList[edgeList.Count - 1].
         /// </summary>
         private static List<EdgeLoop> FindLoops( this IEnumerable<EdgeInfo> edgeInfos ) {
             var edgeList = edgeInfos.ToList();
 
-            EdgeLoop singleLoop = new EdgeLoop( edgeList[^1] );
+            EdgeLoop singleLoop = new EdgeLoop( edgeList[edgeList.Count - 1] );
             edgeList.RemoveAt( edgeList.Count - 1 );
 
             List<EdgeLoop> result = new List<EdgeLoop> { singleLoop };

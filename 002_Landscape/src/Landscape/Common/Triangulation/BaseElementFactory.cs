@@ -10,7 +10,7 @@ namespace Landscape.Common.Triangulation
     /// </summary>
     class BaseElementFactory
     {
-        public static IBaseElement Create(Element element, RevitLinkInstance linkInstance)
+        public static IBaseElement Create(Element element, RevitLinkInstance linkInstance = null)
         {
             switch (element)
             {

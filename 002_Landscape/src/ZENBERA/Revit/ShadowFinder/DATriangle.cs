@@ -276,7 +276,7 @@ namespace ZENBERA.Revit.ShadowFinder
             if (points.Count < 3) return;
             // The list is treated as closed, so trailing points that repeat the first point are
             // dropped. At least 2 points are always kept.
-            while (points.Count > 2 && points[0].IsAlmostEqualTo(points[^1]))
+            while (points.Count > 2 && points[0].IsAlmostEqualTo(points[points.Count - 1]))
             {
                 points.RemoveAt(points.Count - 1);
             }

@@ -6,7 +6,7 @@ using ZENBERA.Clipper2Lib;
 
 namespace ZENBERA.Revit.ShadowFinder {
     #region Helpers
-    class Helpers {
+    static class Helpers {
         private const double closePointTolerance = 0.0005120529999999999;
         private const double precision = 0.000001;
 
@@ -16,7 +16,7 @@ namespace ZENBERA.Revit.ShadowFinder {
         /// Returns null when fewer than three distinct points remain after merging collinear and
         /// near-coincident points, or when the resulting loop is not closed.
         /// </summary>
-        public static CurveLoop? PointsToCurveLoop(IList<XYZ> sourcePoints) {
+        public static CurveLoop? PointsToCurveLoop(this IList<XYZ> sourcePoints) {
 
             // TryJoinParallelSegments changes the list it is given, so a copy is passed to keep
             // the caller's list intact.
@@ -97,7 +97,7 @@ namespace ZENBERA.Revit.ShadowFinder {
             return points;
         }
 
-        public static PathD PointsTo2DPathD(IEnumerable<XYZ> points) {
+        public static PathD PointsTo2DPathD(this IEnumerable<XYZ> points) {
             // Z is discarded; Clipper.MakePath reads the flat array as x,y pairs.
             return Clipper.MakePath((points.SelectMany<XYZ, double>((x) => new double[] { x.X, x.Y })).ToArray());
         }

@@ -119,7 +119,7 @@ namespace ZENBERA.Revit.ShadowFinder
                     // Each match records the midpoint between the vertex and its projection, so
                     // both paths meet halfway.
                     List<PointSegmentIntersectionInfo> intersections = new List<PointSegmentIntersectionInfo>();
-                    if (A0.IsCloseToLine(from: B0, to: B1, tolerance, out ZENBERA.Clipper2Lib.PointD A0_Proj) is double B_f1)
+                    if (A0.IsCloseToLine(from: B0, to: B1, tolerance, out PointD A0_Proj) is double B_f1)
                     {
                         intersections.Add(new PointSegmentIntersectionInfo(PointOnPathA: new PoinOnPathInfo(PathA: path_A, IsPathA_CCW: isPathA_CCW, A0_Index: A0_Index, A1_Index: A1_Index, A_factor: 0),
                                                                            PointOnPathB: new PoinOnPathInfo(PathA: path_B, IsPathA_CCW: isPathB_CCW, A0_Index: B0_Index, A1_Index: B1_Index, A_factor: B_f1),
@@ -127,7 +127,7 @@ namespace ZENBERA.Revit.ShadowFinder
                                                         ));
                     }
 
-                    if (A1.IsCloseToLine(from: B0, to: B1, tolerance, out ZENBERA.Clipper2Lib.PointD A1_Proj) is double B_f2)
+                    if (A1.IsCloseToLine(from: B0, to: B1, tolerance, out PointD A1_Proj) is double B_f2)
                     {
                         intersections.Add(new PointSegmentIntersectionInfo(PointOnPathA: new PoinOnPathInfo(PathA: path_A, IsPathA_CCW: isPathA_CCW, A0_Index: A0_Index, A1_Index: A1_Index, A_factor: 1),
                                                                            PointOnPathB: new PoinOnPathInfo(PathA: path_B, IsPathA_CCW: isPathB_CCW, A0_Index: B0_Index, A1_Index: B1_Index, A_factor: B_f2),
@@ -142,13 +142,13 @@ namespace ZENBERA.Revit.ShadowFinder
                     }
                     else
                     {
-                        if (B0.IsCloseToLine(from: A0, to: A1, tolerance, out ZENBERA.Clipper2Lib.PointD B0_Proj) is double A_f1)
+                        if (B0.IsCloseToLine(from: A0, to: A1, tolerance, out PointD B0_Proj) is double A_f1)
                             intersections.Add(new PointSegmentIntersectionInfo(PointOnPathA: new PoinOnPathInfo(PathA: path_A, IsPathA_CCW: isPathA_CCW, A0_Index: A0_Index, A1_Index: A1_Index, A_factor: A_f1),
                                                                            PointOnPathB: new PoinOnPathInfo(PathA: path_B, IsPathA_CCW: isPathB_CCW, A0_Index: B0_Index, A1_Index: B1_Index, 0),
                                                                            (B0_Proj.Add(B0).Multiply(0.5))
                                         ));
 
-                        if (B1.IsCloseToLine(from: A0, to: A1, tolerance, out ZENBERA.Clipper2Lib.PointD B1_Proj) is double A_f2)
+                        if (B1.IsCloseToLine(from: A0, to: A1, tolerance, out PointD B1_Proj) is double A_f2)
                             intersections.Add(new PointSegmentIntersectionInfo(PointOnPathA: new PoinOnPathInfo(PathA: path_A, IsPathA_CCW: isPathA_CCW, A0_Index: A0_Index, A1_Index: A1_Index, A_factor: A_f2),
                                                                            PointOnPathB: new PoinOnPathInfo(PathA: path_B, IsPathA_CCW: isPathB_CCW, A0_Index: B0_Index, A1_Index: B1_Index, 1),
                                                                            (B1_Proj.Add(B1).Multiply(0.5))
@@ -451,7 +451,7 @@ namespace ZENBERA.Revit.ShadowFinder
                 var A2 = new_path0[A2_Index];
 
                 List<int> indexes_to_remove = new List<int>();
-                if (A0.IsCloseToLine(from: A1, to: A2, tolerance, out ZENBERA.Clipper2Lib.PointD A0_Proj) is double B_f1)
+                if (A0.IsCloseToLine(from: A1, to: A2, tolerance, out PointD A0_Proj) is double B_f1)
                 {
                     if (B_f1 == 0)
                     {
@@ -470,7 +470,7 @@ namespace ZENBERA.Revit.ShadowFinder
                         indexes_to_remove.Add(A1_Index);
                     }
                 }
-                else if (A2.IsCloseToLine(from: A0, to: A1, tolerance, out ZENBERA.Clipper2Lib.PointD A2_Proj) is double A_f2)
+                else if (A2.IsCloseToLine(from: A0, to: A1, tolerance, out PointD A2_Proj) is double A_f2)
                 {//A2 is near segment AO--> A1
                     if (A_f2 == 0)
                     {
@@ -572,7 +572,7 @@ namespace ZENBERA.Revit.ShadowFinder
                     // Edges adjacent to vertex i always contain it, so they are skipped.
                     if (A0_Index != i && A1_Index != i)
                     {
-                        if (p0.IsCloseToLine(from: A0, to: A1, tolerance, out ZENBERA.Clipper2Lib.PointD point_on_segment) is double B_f1)
+                        if (p0.IsCloseToLine(from: A0, to: A1, tolerance, out PointD point_on_segment) is double B_f1)
                         {
                             var mid_point = p0.Add(point_on_segment).Multiply(0.5);
 

@@ -17,7 +17,7 @@ namespace ZENBERA.Revit.ShadowFinder
         private const double pointTestingLength = 1000;
         private class TriangulatedFace
         {
-            public List<ZENBERA.Revit.DATriangle> Triangles { get; private set; }
+            public List<ZENBERA.Revit.ShadowFinder.DATriangle> Triangles { get; private set; }
             public BoundingBoxXYZ BoundingBox { get; private set; }
             public TriangulatedFace(Mesh mesh, bool PositiveNormalOnly = false)
             {
@@ -169,7 +169,7 @@ namespace ZENBERA.Revit.ShadowFinder
 
             if (subjects == null || subjects.Length == 0) return null;
 
-            ZENBERA.Revit.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
+            ZENBERA.Revit.ShadowFinder.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
             TriangulatedFace[] subjectTriangulatedFaces = GetTriangulatedFacesFromShadowSubjects(subjects, progress);
 
             progress?.UpdateProgress("Finding Shadow");
@@ -232,7 +232,7 @@ namespace ZENBERA.Revit.ShadowFinder
                 .ToArray();
             if (subjects.Length == 0) return null;
 
-            ZENBERA.Revit.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
+            ZENBERA.Revit.ShadowFinder.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
             TriangulatedFace[] subjectTriangulatedFaces = GetTriangulatedFacesFromShadowSubjects(subjects);
 
             List<ShadowOnFace> shadowOnFaces = baseTriangles
@@ -261,7 +261,7 @@ namespace ZENBERA.Revit.ShadowFinder
               .Where(x => IsBoundingBoxIntersect(x, boundingBoxes)).ToArray();
             }
 
-            ZENBERA.Revit.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
+            ZENBERA.Revit.ShadowFinder.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
             
 			// Subjects are checked only after filtering, so elements that are all base elements or
 			// all out of range also lead here.
@@ -355,7 +355,7 @@ namespace ZENBERA.Revit.ShadowFinder
         {
             InitializeBasePlaneAndTransforms(baseElements, out var _);
 
-            ZENBERA.Revit.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
+            ZENBERA.Revit.ShadowFinder.DATriangle[] baseTriangles = GetTopFaceTrianglesFromBaseElements(baseElements);
             TriangulatedFace[] subjectTriangulatedFaces = GetTriangulatedFacesFromShadowSubjects(subjects);
 
             List<ShadowOnFace> shadowOnFaces = baseTriangles
@@ -370,7 +370,7 @@ namespace ZENBERA.Revit.ShadowFinder
             };
         }
 
-        private ShadowOnFace PlaneLoopsToShadowOnFace(ZENBERA.Revit.DATriangle topFaceTriangle, List<List<XYZ>> paths)
+        private ShadowOnFace PlaneLoopsToShadowOnFace(ZENBERA.Revit.ShadowFinder.DATriangle topFaceTriangle, List<List<XYZ>> paths)
         {
             if (paths != null && paths.Count > 0)
             {
@@ -406,7 +406,7 @@ namespace ZENBERA.Revit.ShadowFinder
             }
         }
 
-        private ZENBERA.Revit.DATriangle[] GetTopFaceTrianglesFromBaseElements(IList<(Element element, Autodesk.Revit.DB.Transform transform)> baseElements)
+        private ZENBERA.Revit.ShadowFinder.DATriangle[] GetTopFaceTrianglesFromBaseElements(IList<(Element element, Autodesk.Revit.DB.Transform transform)> baseElements)
         {
             var options = new Options()
             {
@@ -590,7 +590,7 @@ namespace ZENBERA.Revit.ShadowFinder
             baseElementsBoundingBoxes = allBBs;
         }
 
-        private List<List<XYZ>> FindShadow(IList<TriangulatedFace> subjectTriangulatedFaces, ZENBERA.Revit.DATriangle baseTriangle)
+        private List<List<XYZ>> FindShadow(IList<TriangulatedFace> subjectTriangulatedFaces, ZENBERA.Revit.ShadowFinder.DATriangle baseTriangle)
         {
             // A base triangle facing downward (negative Z in plane space) is treated as fully
             // shaded and returned whole. The tolerance keeps vertical faces, whose Z is near zero,
@@ -617,7 +617,7 @@ namespace ZENBERA.Revit.ShadowFinder
                 if (baseTriangle.BoundingBox.IsIntersectIn2D(subjectTriangulatedFace.BoundingBox))
                 {
                     PathsD tempD = new();
-                    foreach (ZENBERA.Revit.DATriangle triangle in subjectTriangulatedFace.Triangles)
+                    foreach (ZENBERA.Revit.ShadowFinder.DATriangle triangle in subjectTriangulatedFace.Triangles)
                     {
                         // Only the part of the subject triangle above the base triangle can cast
                         // shadow on it; null means nothing is above.
@@ -653,7 +653,7 @@ namespace ZENBERA.Revit.ShadowFinder
             return result;
         }
 
-        private List<List<XYZ>> FindNonShadow(IList<TriangulatedFace> subjectTriangulatedFaces, ZENBERA.Revit.DATriangle baseTriangle, bool isTakingTopPartOnly = true)
+        private List<List<XYZ>> FindNonShadow(IList<TriangulatedFace> subjectTriangulatedFaces, ZENBERA.Revit.ShadowFinder.DATriangle baseTriangle, bool isTakingTopPartOnly = true)
         {
             // Downward-facing base triangles have no sunlit part, so null is returned and the
             // caller stores them as faces without loops.
@@ -680,7 +680,7 @@ namespace ZENBERA.Revit.ShadowFinder
                 if (baseTriangle.BoundingBox.IsIntersectIn2D(subjectTriangulatedFace.BoundingBox))
                 {
                     PathsD tempD = new PathsD();
-                    foreach (ZENBERA.Revit.DATriangle triangle in subjectTriangulatedFace.Triangles)
+                    foreach (ZENBERA.Revit.ShadowFinder.DATriangle triangle in subjectTriangulatedFace.Triangles)
                     {
                         // With isTakingTopPartOnly false the whole subject triangle counts, even
                         // parts below the base surface.
@@ -816,12 +816,12 @@ namespace ZENBERA.Revit.ShadowFinder
             }
         }
 
-        private List<ZENBERA.Revit.DATriangle> GetTrianglesFromSolid(Solid solid)
+        private List<ZENBERA.Revit.ShadowFinder.DATriangle> GetTrianglesFromSolid(Solid solid)
         {
             // Null, not an empty list, is returned for solids that cannot be tessellated.
             if (!SolidUtils.IsValidForTessellation(solid)) return null;
 
-            List<ZENBERA.Revit.DATriangle> rlt = new();
+            List<ZENBERA.Revit.ShadowFinder.DATriangle> rlt = new();
             SolidOrShellTessellationControls STriangles = new() { LevelOfDetail = 0.5 };
             TriangulatedSolidOrShell triangles = SolidUtils.TessellateSolidOrShell(solid, STriangles);
 
@@ -838,7 +838,7 @@ namespace ZENBERA.Revit.ShadowFinder
                         XYZ p1 = triangleComponent.GetVertex(triangle.VertexIndex0);
                         XYZ p2 = triangleComponent.GetVertex(triangle.VertexIndex1);
                         XYZ p3 = triangleComponent.GetVertex(triangle.VertexIndex2);
-                        rlt.Add(new ZENBERA.Revit.DATriangle(p1, p2, p3));
+                        rlt.Add(new ZENBERA.Revit.ShadowFinder.DATriangle(p1, p2, p3));
                     }
                     catch (Exception)
                     {
@@ -849,7 +849,7 @@ namespace ZENBERA.Revit.ShadowFinder
             return rlt;
         }
 
-        private List<ZENBERA.Revit.DATriangle> TakeTopPart(ZENBERA.Revit.DATriangle triangle, Autodesk.Revit.DB.Face[] topFaces)
+        private List<ZENBERA.Revit.ShadowFinder.DATriangle> TakeTopPart(ZENBERA.Revit.ShadowFinder.DATriangle triangle, Autodesk.Revit.DB.Face[] topFaces)
         {
             // Return the part of the segment which is above
             XYZ[] TakeTopSegment(XYZ p0, bool p0_Ablove, XYZ p1, bool p1_Ablove, Autodesk.Revit.DB.Face[] f)
@@ -894,12 +894,12 @@ namespace ZENBERA.Revit.ShadowFinder
                 return new XYZ[] { pin, p1 };
             }
 
-            List<ZENBERA.Revit.DATriangle> GetTriangles(List<XYZ> points)
+            List<ZENBERA.Revit.ShadowFinder.DATriangle> GetTriangles(List<XYZ> points)
             {
-                var subTriangles = new List<ZENBERA.Revit.DATriangle>();
+                var subTriangles = new List<ZENBERA.Revit.ShadowFinder.DATriangle>();
                 if (points.Count == 3)
                 {
-                    subTriangles.Add(new ZENBERA.Revit.DATriangle(
+                    subTriangles.Add(new ZENBERA.Revit.ShadowFinder.DATriangle(
                         points[0], points[1], points[2]));
                 }
                 else
@@ -909,7 +909,7 @@ namespace ZENBERA.Revit.ShadowFinder
                     // convex.
                     for (int i = 1; i < points.Count - 1; i++)
                     {
-                        subTriangles.Add(new ZENBERA.Revit.DATriangle(p0, points[i], points[i + 1]));
+                        subTriangles.Add(new ZENBERA.Revit.ShadowFinder.DATriangle(p0, points[i], points[i + 1]));
                     }
                 }
 
@@ -924,7 +924,7 @@ namespace ZENBERA.Revit.ShadowFinder
 
             if(p0_Above && p1_Above && p2_Above)
             {
-                return new List<ZENBERA.Revit.DATriangle>() { triangle };
+                return new List<ZENBERA.Revit.ShadowFinder.DATriangle>() { triangle };
             }
 
             if (!p0_Above && !p1_Above && !p2_Above)

@@ -58,10 +58,10 @@ public class TransientGraphicsDisplayOptions
     /// <summary>
     /// A null size falls back to the default for the chosen mode, either relative or absolute.
     /// </summary>
-    public TransientGraphicsDisplayOptions(bool isRelativeToView, double? pointSize = null, double? lineThickness = null)
+    public TransientGraphicsDisplayOptions(bool isRelativeToView, double? markerSize = null, double? lineThickness = null)
     {
         IsRelativeToView = isRelativeToView;
-        PointSize = pointSize.HasValue ? pointSize.Value :
+        PointSize = markerSize.HasValue ? markerSize.Value :
             IsRelativeToView ? defaultPointSizeRelative : defaultPointSizeAbsolute;
         LineThickness = lineThickness.HasValue ? lineThickness.Value :
             IsRelativeToView ? defaultLineThicknessRelative : defaultLineThicknessAbsolute;

@@ -38,9 +38,9 @@ namespace ZENBERA.Revit.TransientGraphics
         /// <summary>
         ///   Add arrow along <paramref name="curve" /> direction.
         /// </summary>
-        public void AddArrow(Curve curve, Transform transform = null, string objectKey = null, string groupName = null)
+        public void AddArrow(Curve curve, Transform transform = null, string objectKey = null, string group = null)
         {
-            this.transientGraphicsServer.AddArrow(curve, transform, objectKey, groupName);
+            this.transientGraphicsServer.AddArrow(curve, transform, objectKey, group);
         }
         #endregion AxisSlider/Arrow
 
@@ -52,9 +52,9 @@ namespace ZENBERA.Revit.TransientGraphics
             this.Add(point, (ColorWithTransparency)null, default(double?), (Transform)null, (string)null, (string)null);
         }
 
-        public void Add(XYZ point, ColorWithTransparency color = null, double? size = null, Transform transform = null, string objectKey = null, string groupName = null)
+        public void Add(XYZ point, ColorWithTransparency color = null, double? size = null, Transform transform = null, string identifier = null, string group = null)
         {
-            this.transientGraphicsServer.Add(point, color, size, transform, objectKey, groupName);
+            this.transientGraphicsServer.Add(point, color, size, transform, identifier, group);
         }
 
         public void AddCubePoint(XYZ point, ColorWithTransparency color = null, double? size = null, Transform transform = null, string objectKey = null, string groupName = null)
@@ -71,9 +71,9 @@ namespace ZENBERA.Revit.TransientGraphics
             this.Add(curve, (ColorWithTransparency)null, default(double?), (Transform)null, (string)null, (string)null);
         }
 
-        public void Add(Curve curve, ColorWithTransparency color = null, double? size = null, Transform transform = null, string objectKey = null, string groupName = null)
+        public void Add(Curve curve, ColorWithTransparency color = null, double? size = null, Transform transform = null, string identifier = null, string groupId = null)
         {
-            this.transientGraphicsServer.Add(curve, color, size, transform, objectKey, groupName);
+            this.transientGraphicsServer.Add(curve, color, size, transform, identifier, groupId);
         }
         #endregion Curve
 

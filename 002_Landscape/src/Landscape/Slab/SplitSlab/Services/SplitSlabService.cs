@@ -166,7 +166,7 @@ namespace Landscape.Slab.SplitSlab.Services
             var areaInfos = clipResult.Select(x => (x, x.CalculareArea())).OrderBy(x => Math.Abs(x.Item2)).ToList();
             while (areaInfos.Count > 0)
             {
-                var outerLoopInfo = areaInfos[^1];
+                var outerLoopInfo = areaInfos[areaInfos.Count - 1];
                 areaInfos.RemoveAt(areaInfos.Count - 1);
                 // A hole that no remaining outer loop has taken is dropped.
                 if (outerLoopInfo.Item2 < 0)
@@ -188,7 +188,7 @@ namespace Landscape.Slab.SplitSlab.Services
                     // A hole belongs to this outer loop only if every node lies strictly inside
                     // it, with a tolerance of minDis. A hole that touches the boundary is left for
                     // a later outer loop or dropped.
-                    if (innerLoop.Item1.GetAllNodes().Any(x => outerLoopInfo.Item1.CheckPointLocation(x.Point, minDis) != PointLocation.Inside))
+                    if (innerLoop.Item1.GetAllNodes().Any(x => outerLoopInfo.Item1.CheckPointLocation(x.Point, minDis) != Loop.PointLocation.Inside))
                     {
                         continue;
                     }

@@ -13,6 +13,14 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
     class Loop : IDisposable
     {
         /// <summary>
+        /// The answers of <see cref="CheckPointLocation"/>.
+        /// </summary>
+        public static class PointLocation
+        {
+            public const int Outside = -1, OnBoundary = 0, Inside = 1;
+        }
+
+        /// <summary>
         /// A Starting <see cref="Node"/> of the Closed Loop.
         /// </summary>
         public Node StartNode { get; private set; }

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace ZENBERA.Revit.Geometry.LoopsBoolean
 {
-    internal class LoopsBooleanService
+    internal static class LoopsBooleanService
     {
         /// <summary>
         /// The epsilon is passed to the point location tests used to classify edges. It is in model
@@ -23,7 +23,7 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
             return clipper.GetResult();
         }
 
-        public static List<Loop> Cut(IList<Loop> subjects, IList<Loop> clippings, double epsilon = 0.003)
+        public static List<Loop> Cut(this IList<Loop> subjects, IList<Loop> clippings, double epsilon = 0.003)
         {
             Clipper clipper = new Clipper(subjects, clippings, BooleanType.Cut, epsilon);
             return clipper.GetResult();

@@ -18,7 +18,7 @@ internal class AppInfo
         set => _UIApp = value;
     }
 
-    public static bool CheckVersion(UIApplication uiapp, bool isShowWarning)
+    public static bool CheckVersion(UIApplication uiapp, bool isShowWarning = false)
     {
         void ShowMessage()
         {

@@ -8,6 +8,6 @@ namespace Landscape.BQPM
         /// Identifier under which this module is registered with the licensing manager.
         /// </summary>
         private const int ModuleNo = 30100;
-        public static BQPMManage Instance { get; } = new BQPMManage(() => ModuleNo);
+        public static BQPMManage Instance { get; } = new BQPMManage(ModuleNo);
     }
 }

@@ -30,7 +30,7 @@ namespace Landscape.TopoByEdge
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            if (!AppInfo.CheckVersion(commandData.Application, displayErrorMessage: true))
+            if (!AppInfo.CheckVersion(commandData.Application, true))
             {
                 return Result.Cancelled;
             }

@@ -19,7 +19,7 @@ namespace Landscape.CAD.FamilyByBlock
         {
             #region DEVELOPMENT ONLY
             #if !DEVELOPMENT
-            if (!AppInfo.CheckVersion(commandData.Application, isVersion: true))
+            if (!AppInfo.CheckVersion(commandData.Application, true))
                 return Result.Cancelled;
             #endif
             #endregion

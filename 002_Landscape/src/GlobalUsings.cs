@@ -6,3 +6,5 @@ global using System.Linq;
 global using Autodesk.Revit.DB;
 global using Autodesk.Revit.DB.ExtensibleStorage;
 global using Autodesk.Revit.UI;
+global using DA.Common.Extensions;
+global using Landscape.FloorByTopo.Services;

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+
+namespace Landscape.FloorByTopo.Services
+{
+    /// <summary>
+    /// Geometry helpers shared across the add-in, callable statically or as extension methods.
+    /// </summary>
+    public static class GeometryUtil
+    {
+        /// <summary>
+        /// Default tolerance of IsAlmostEqual: the value most explicit callers pass, and the host's
+        /// own default for XYZ.IsAlmostEqualTo.
+        /// </summary>
+        private const double DefaultTolerance = 1e-9;
+
+        /// <summary>
+        /// The host's vertex tolerance: curve ends closer than this are joined, and points closer
+        /// than this to a loop lie on it.
+        /// </summary>
+        private const double VertexTolerance = 0.0005233;
+
+        public static bool IsAlmostEqual(this double a, double b, double tolerance = DefaultTolerance)
+            => Math.Abs(a - b) <= tolerance;
+
+        /// <summary>
+        /// A line gets both ends at elevation z, so a sloped line is flattened; any other curve is
+        /// moved vertically so its start lies at z.
+        /// </summary>
+        public static Curve ChangeCurveElevation(this Curve curve, double z = 0)
+        {
+            XYZ p0 = curve.GetEndPoint(0), p1 = curve.GetEndPoint(1);
+            if (curve is Line)
+                return Line.CreateBound(new XYZ(p0.X, p0.Y, z), new XYZ(p1.X, p1.Y, z));
+            return curve.CreateTransformed(Transform.CreateTranslation(new XYZ(0, 0, z - p0.Z)));
+        }
+
+        /// <summary>
+        /// The solids with faces in the element's geometry, nested instances included. Without
+        /// options, references are computed (callers pick and compare edges). Empty when the
+        /// element has no geometry.
+        /// </summary>
+        public static List<Solid> GetAllSolids(this Element element, Options options = null)
+        {
+            var solids = new List<Solid>();
+            AddSolids(element.get_Geometry(options ?? new Options { ComputeReferences = true }), solids);
+            return solids;
+        }
+
+        private static void AddSolids(GeometryElement geometry, List<Solid> solids)
+        {
+            if (geometry is null) return;
+            foreach (var geometryObject in geometry)
+            {
+                if (geometryObject is Solid solid && solid.Faces.Size > 0)
+                    solids.Add(solid);
+                else if (geometryObject is GeometryInstance instance)
+                    AddSolids(instance.GetInstanceGeometry(), solids);
+            }
+        }
+
+        /// <summary>
+        /// The sketches that depend on the element (a slab's boundary sketch); empty for an
+        /// element without one.
+        /// </summary>
+        public static List<Sketch> GetSketch(this Element element)
+            => element.GetDependentElements(new ElementClassFilter(typeof(Sketch)))
+                .Select(id => element.Document.GetElement(id))
+                .OfType<Sketch>()
+                .ToList();
+
+        public static IList<Mesh> GetTopoMesh(this TopographySurface topography)
+            => topography.get_Geometry(new Options()).OfType<Mesh>().ToList();
+
+        /// <summary>
+        /// Plane space to world: origin, X and Y vectors and normal of the plane.
+        /// </summary>
+        public static Transform GetTransform(this Plane plane)
+        {
+            var transform = Transform.CreateTranslation(plane.Origin);
+            transform.BasisX = plane.XVec;
+            transform.BasisY = plane.YVec;
+            transform.BasisZ = plane.Normal;
+            return transform;
+        }
+
+        /// <summary>
+        /// The box around the curves' tessellated points.
+        /// </summary>
+        public static BoundingBoxXYZ GetBoundingBox(IEnumerable<Curve> curves)
+        {
+            var points = curves.SelectMany(x => x.Tessellate()).ToList();
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
+            };
+        }
+
+        /// <summary>
+        /// The point at towards' plan position whose height rises from start by slope percent of
+        /// the plan distance, e.g. slope 5 over a run of 10 rises 0.5.
+        /// </summary>
+        public static XYZ GetNewPointBySlope(XYZ start, double slope, XYZ towards)
+        {
+            double dx = towards.X - start.X, dy = towards.Y - start.Y;
+            return new XYZ(towards.X, towards.Y, start.Z + slope / 100 * Math.Sqrt(dx * dx + dy * dy));
+        }
+
+        /// <summary>
+        /// Chains curves that meet end to end, each chain ordered and oriented head to tail (curves
+        /// are reversed where needed), so a closed chain can make a CurveLoop. A chain stops
+        /// growing once it closes.
+        /// </summary>
+        public static List<List<Curve>> GroupConnectedCurves(this IEnumerable<Curve> curves)
+        {
+            var rest = curves.ToList();
+            var groups = new List<List<Curve>>();
+            while (rest.Count > 0)
+            {
+                var chain = new List<Curve> { rest[0] };
+                rest.RemoveAt(0);
+                while (!IsJoined(chain[chain.Count - 1].GetEndPoint(1), chain[0].GetEndPoint(0)) && TryExtendChain(chain, rest)) { }
+                groups.Add(chain);
+            }
+            return groups;
+        }
+
+        /// <summary>
+        /// Moves the first curve of rest that meets the chain's tail or head onto that end.
+        /// </summary>
+        private static bool TryExtendChain(List<Curve> chain, List<Curve> rest)
+        {
+            XYZ head = chain[0].GetEndPoint(0), tail = chain[chain.Count - 1].GetEndPoint(1);
+            for (int i = 0; i < rest.Count; i++)
+            {
+                var curve = rest[i];
+                if (IsJoined(curve.GetEndPoint(0), tail)) chain.Add(curve);
+                else if (IsJoined(curve.GetEndPoint(1), tail)) chain.Add(curve.CreateReversed());
+                else if (IsJoined(curve.GetEndPoint(1), head)) chain.Insert(0, curve);
+                else if (IsJoined(curve.GetEndPoint(0), head)) chain.Insert(0, curve.CreateReversed());
+                else continue;
+                rest.RemoveAt(i);
+                return true;
+            }
+            return false;
+        }
+
+        private static bool IsJoined(XYZ a, XYZ b) => a.DistanceTo(b) <= VertexTolerance;
+
+        /// <summary>
+        /// Whether the point lies inside the closed loop in plan (the point is taken to the loop's
+        /// elevation). A point on the loop counts as inside only with includeBoundary.
+        /// </summary>
+        public static bool IsPointInsideLoop(this IEnumerable<Curve> loop, XYZ point, bool includeBoundary = true)
+        {
+            var curves = loop.ToList();
+            var p = new XYZ(point.X, point.Y, curves[0].GetEndPoint(0).Z);
+            if (curves.Any(x => x.Distance(p) <= VertexTolerance))
+                return includeBoundary;
+
+            // Even-odd rule on the tessellated segments, counting crossings of a ray towards +X.
+            bool isInside = false;
+            foreach (var curve in curves)
+            {
+                var points = curve.Tessellate();
+                for (int i = 1; i < points.Count; i++)
+                {
+                    XYZ a = points[i - 1], b = points[i];
+                    if ((a.Y > p.Y) != (b.Y > p.Y) && p.X < a.X + (p.Y - a.Y) * (b.X - a.X) / (b.Y - a.Y))
+                        isInside = !isInside;
+                }
+            }
+            return isInside;
+        }
+
+        /// <summary>
+        /// Stretches the curve so it keeps its start and ends at newEnd: a line is rebuilt, any
+        /// other curve is turned and scaled about its start. newEnd is expected near the old end.
+        /// </summary>
+        public static Curve ScaleCurveToFit(Curve curve, XYZ newEnd)
+        {
+            XYZ start = curve.GetEndPoint(0);
+            if (curve is Line)
+                return Line.CreateBound(start, newEnd);
+            XYZ from = curve.GetEndPoint(1) - start, to = newEnd - start;
+            var axis = from.CrossProduct(to);
+            var rotation = axis.IsZeroLength() ? Transform.Identity : Transform.CreateRotation(axis.Normalize(), from.AngleTo(to));
+            var transform = rotation.ScaleBasis(to.GetLength() / from.GetLength());
+            transform.Origin = start - transform.OfVector(start);
+            return curve.CreateTransformed(transform);
+        }
+    }
+}

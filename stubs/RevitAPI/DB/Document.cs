@@ -41,6 +41,11 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal object OpenChange;
 
+        /// <summary>
+        /// True while a transaction, sub-transaction or edit scope is open.
+        /// </summary>
+        public bool IsModifiable => OpenChange != null;
+
         internal IEnumerable<Element> Elements => elements.Values;
 
         /// <summary>

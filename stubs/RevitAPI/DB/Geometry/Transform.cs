@@ -135,8 +135,8 @@ namespace Autodesk.Revit.DB
             Min = new UV(minU, minV); Max = new UV(maxU, maxV);
         }
 
-        internal UV Min { get; set; }
-        internal UV Max { get; set; }
+        public UV Min { get; set; }
+        public UV Max { get; set; }
     }
 
     public class Outline : APIObject

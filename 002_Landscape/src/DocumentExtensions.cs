@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+/// <summary>
+/// Running code in a transaction, finding elements by class, resolving references through links.
+/// </summary>
+internal static class DocumentExtensions
+{
+	/// <summary>
+	/// Runs action in a new transaction that is rolled back unless useCommit: changes made only
+	/// to read something back leave the model as it was.
+	/// </summary>
+	public static void NewTransaction(this Document document, string name, Action action) => document.NewTransaction(name, false, action);
+
+	public static void NewTransaction(this Document document, string name, bool useCommit, Action action) => Run(document, name, useCommit, action);
+
+	/// <summary>
+	/// Runs action in a new transaction that is committed unless commit is false.
+	/// </summary>
+	public static void RunInTransaction(this Document document, string name, Action action) => document.RunInTransaction(name, true, action);
+
+	public static void RunInTransaction(this Document document, string name, bool commit, Action action) => Run(document, name, commit, action);
+
+	// Inside a caller's open transaction (or edit scope) a sub-transaction is used, since a second
+	// transaction cannot start there. An exception rolls back and propagates.
+	private static void Run(Document document, string name, bool commit, Action action)
+	{
+		if (document.IsModifiable)
+		{
+			using var subTransaction = new SubTransaction(document);
+			subTransaction.Start();
+			action();
+			if (commit) subTransaction.Commit();
+			else subTransaction.RollBack();
+			return;
+		}
+		using var transaction = new Transaction(document, name);
+		transaction.Start();
+		action();
+		if (commit) transaction.Commit();
+		else transaction.RollBack();
+	}
+
+	public static IEnumerable<T> OfType<T>(this Document document) where T : Element
+		=> new FilteredElementCollector(document).OfClass(typeof(T)).OfType<T>();
+
+	/// <summary>
+	/// The referenced element; for a reference into a link, the element in the link document,
+	/// with the link instance in linkInstance (else null).
+	/// </summary>
+	public static Element GetElementAndLinkInstance(this Document document, Reference reference, out RevitLinkInstance linkInstance)
+	{
+		var element = document.GetElement(reference);
+		linkInstance = element as RevitLinkInstance;
+		if (linkInstance == null || reference.LinkedElementId == null || reference.LinkedElementId == ElementId.InvalidElementId)
+		{
+			linkInstance = null;
+			return element;
+		}
+		return linkInstance.GetLinkDocument()?.GetElement(reference.LinkedElementId);
+	}
+}

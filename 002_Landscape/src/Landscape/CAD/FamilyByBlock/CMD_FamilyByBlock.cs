@@ -65,14 +65,14 @@ namespace Landscape.CAD.FamilyByBlock
             {
                 DataContext = vm,
             };
-            RevitUtils.AssignRevitWindowAsOwner(view);
+            WPFUtils.AssignCurrentProcessAsOwner(view);
 
             if (!(view?.ShowDialog()).GetValueOrDefault())
                 return Result.Cancelled;
 
             using ProgressInformation progress = new ProgressInformation(
                 () => new Landscape.Common.Views.ProgressWindow(),
-                formName: $"Create Family from Block");
+                title: $"Create Family from Block");
 
             try
             {

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using DA.Common;
+using DA.WPF.Extensions;
 using ZENBERA.Revit.TransientGraphics;
 using Landscape.Common;
 using Landscape.Common.Triangulation;
@@ -131,7 +132,7 @@ namespace Landscape.SubElement.EditEdgeElevation
 
             wd.SetPositionByOwner(Process.GetCurrentProcess().MainWindowHandle,
                 HorizontalAlignment.Center, VerticalAlignment.Top,
-                x: 0, y: 30);
+                xoffset: 0, yoffset: 30);
             ExternalEventUtility.Initialize(uiapp, SynchronizationContext.Current);
             ExternalEventUtility.Run(() =>
             {

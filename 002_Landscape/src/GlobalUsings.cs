@@ -6,3 +6,4 @@ global using System.Linq;
 global using Autodesk.Revit.DB;
 global using Autodesk.Revit.DB.ExtensibleStorage;
 global using Autodesk.Revit.UI;
+global using Shared_Revit;

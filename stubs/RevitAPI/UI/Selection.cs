@@ -13,6 +13,7 @@ namespace Autodesk.Revit.UI.Selection
         PointOnElement = 2,
         Edge = 3,
         Face = 4,
+        LinkedElement = 5,
     }
 
     [Flags]

@@ -36,10 +36,14 @@ namespace Autodesk.Revit.UI
         internal UIApplication(Application application)
         {
             Application = application;
+            Last = this;
             if (application == null) return;
             byApplication.Remove(application);
             byApplication.Add(application, this);
         }
+
+        // The last one made in the process: the one an external event's handler gets.
+        internal static UIApplication Last { get; private set; }
 
         internal static UIApplication For(Application application)
             => application == null ? null : byApplication.TryGetValue(application, out var uiapp) ? uiapp : new UIApplication(application);

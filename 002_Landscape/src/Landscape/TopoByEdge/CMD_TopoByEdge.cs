@@ -99,7 +99,7 @@ namespace Landscape.TopoByEdge
                                             (ObjectType.PointOnElement,
                                             new CustomSelectionFilter
                                             (e => schemaFilter == null || !schemaFilter.PassesFilter(e),
-                                            goPredicate: go => go is Edge || go is Curve),
+                                            geometryObjectFilterAction: go => go is Edge || go is Curve),
                                             viewmodel.Prompt)
                                             ?.GlobalPoint;
                                         commandServiecs.Execute(viewmodel.Options, p);
@@ -111,7 +111,7 @@ namespace Landscape.TopoByEdge
                                             (ObjectType.PointOnElement,
                                             new CustomSelectionFilter
                                             (e => schemaFilter == null || !schemaFilter.PassesFilter(e),
-                                            goPredicate: go => go is Edge || go is Curve),
+                                            geometryObjectFilterAction: go => go is Edge || go is Curve),
                                             viewmodel.Prompt);
                                         var geo = p.GetGeometryObject(doc);
                                         if (p.LinkedElementId == ElementId.InvalidElementId)

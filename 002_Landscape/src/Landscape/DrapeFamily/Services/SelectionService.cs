@@ -59,8 +59,7 @@ namespace Landscape.DrapeFamily.Services
                         .PickObjects(
                             ObjectType.Element,
                             new CustomSelectionFilter(
-                                e => e is FamilyInstance fi && IsValidFamilyInstance(fi),
-                                showPrompt: false),
+                                e => e is FamilyInstance fi && IsValidFamilyInstance(fi)),
                             selectFamilyInstanceMessage)
                         .Select(uidoc.Document.GetElement)
                         .OfType<FamilyInstance>()
@@ -207,8 +206,7 @@ namespace Landscape.DrapeFamily.Services
                         .PickObjects(
                             ObjectType.Element,
                             new CustomSelectionFilter(
-                                e => e is FamilyInstance && drapedInstanceFilter.PassesFilter(e),
-                                showPrompt: false),
+                                e => e is FamilyInstance && drapedInstanceFilter.PassesFilter(e)),
                             selectDrapeFamilyPrompt)
                         .Select(uidoc.Document.GetElement)
                         .OfType<FamilyInstance>()

@@ -75,7 +75,7 @@ internal class SelectionService
                 // Only edges belonging to one of the slab's inner loops can be picked, so
                 // FindIndex below always finds a match.
                 var edgeFilter = new CustomSelectionFilter(elementFilter,
-                    objectFilter: go => go is Edge edge
+                    geometryObjectFilterAction: go => go is Edge edge
                      && innerEdgeLoops.SelectMany(edgeloop => edgeloop.EdgeInfos.Select(edgeInfo => edgeInfo.Edge))
                      .Any(x => x == edge)
                 );

@@ -7,4 +7,6 @@ global using Autodesk.Revit.DB;
 global using Autodesk.Revit.DB.ExtensibleStorage;
 global using Autodesk.Revit.UI;
 global using DA.Common.Extensions;
+global using DA.WPF;
 global using Landscape.FloorByTopo.Services;
+global using Shared_Revit;

@@ -1,6 +1,5 @@
 using Autodesk.Revit.DB;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using DA.Common.Extensions;
 using DA.Common.SavedSettings;
 using DA.WPF.Extensions;

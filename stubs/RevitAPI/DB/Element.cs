@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
@@ -15,7 +16,7 @@ namespace Autodesk.Revit.DB
         /// <summary>
         /// Extensible storage entities by schema Guid.
         /// </summary>
-        internal Dictionary<Guid, object> EntityTable = new Dictionary<Guid, object>();
+        internal Dictionary<Guid, Entity> EntityTable = new Dictionary<Guid, Entity>();
 
         /// <summary>
         /// Pieces of geometry that references were made to; a stable representation names one by its index here.
@@ -109,6 +110,24 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal virtual bool IsDependentOn(Element owner) => false;
 
+        /// <summary>
+        /// A copy of the element's entity of the schema, or an invalid entity.
+        /// </summary>
+        public Entity GetEntity(Schema schema) => EntityTable.TryGetValue(schema.GUID, out var entity) ? entity.Copy() : new Entity();
+
+        public void SetEntity(Entity entity)
+        {
+            if (!entity.IsValid()) throw new Exceptions.ArgumentException("The entity is not valid.");
+            Document?.EnsureModifiable();
+            EntityTable[entity.Schema.GUID] = entity.Copy();
+        }
+
+        public bool DeleteEntity(Schema schema)
+        {
+            Document?.EnsureModifiable();
+            return EntityTable.Remove(schema.GUID);
+        }
+
         public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
 
         public static ChangeType GetChangeTypeAny() => ChangeType.Any;
@@ -156,7 +175,7 @@ namespace Autodesk.Revit.DB
         {
             var copy = (Element)MemberwiseClone();
             copy.ParameterTable = ParameterTable.ToDictionary(p => p.Key, p => p.Value.CloneFor(copy));
-            copy.EntityTable = new Dictionary<Guid, object>(EntityTable);
+            copy.EntityTable = new Dictionary<Guid, Entity>(EntityTable);
             return copy;
         }
 

@@ -28,10 +28,14 @@ internal static class BoundingBoxExtensions
 		return new BoundingBoxXYZ { Min = box.Min - delta, Max = box.Max + delta };
 	}
 
+	/// <summary>
+	/// The outline, in model coordinates, of the box placed by its transform and widened by offset.
+	/// </summary>
 	public static Outline ToOutline(this BoundingBoxXYZ box, double offset = 0)
 	{
+		var placed = box.CreateTransformed(box.Transform);
 		var delta = new XYZ(offset, offset, offset);
-		return new Outline(box.Min - delta, box.Max + delta);
+		return new Outline(placed.Min - delta, placed.Max + delta);
 	}
 
 	/// <summary>

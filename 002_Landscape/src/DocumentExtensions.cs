@@ -61,4 +61,26 @@ internal static class DocumentExtensions
 		}
 		return linkInstance.GetLinkDocument()?.GetElement(reference.LinkedElementId);
 	}
+
+	/// <summary>
+	/// Maps shared coordinates to internal ones.
+	/// </summary>
+	public static Transform GetSharedCoordinateTransform(this Document document) => document.ActiveProjectLocation.GetTotalTransform();
+
+	/// <summary>
+	/// The internal Z of an elevation read from the shared origin (isShared) or from the project
+	/// base point.
+	/// </summary>
+	public static double GetInternalElevation(this Document document, double elevation, bool isShared)
+		=> elevation + BaseElevation(document, isShared);
+
+	/// <summary>
+	/// The elevation, from the shared origin (isShared) or from the project base point, of an
+	/// internal Z.
+	/// </summary>
+	public static double GetActualElevation(this Document document, double internalElevation, bool isShared)
+		=> internalElevation - BaseElevation(document, isShared);
+
+	private static double BaseElevation(Document document, bool isShared)
+		=> isShared ? document.GetSharedCoordinateTransform().Origin.Z : BasePoint.GetProjectBasePoint(document)?.Position.Z ?? 0;
 }

@@ -26,6 +26,8 @@ namespace Autodesk.Revit.DB
 
         public View ActiveView { get; internal set; }
 
+        public ProjectLocation ActiveProjectLocation { get; internal set; } = new ProjectLocation();
+
         public bool IsLinked { get; internal set; }
 
         public string PathName { get; internal set; } = "";

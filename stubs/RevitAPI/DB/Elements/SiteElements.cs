@@ -45,6 +45,24 @@ namespace Autodesk.Revit.DB
             Category = category;
             SetParameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM, angleToTrueNorth, dataType: SpecTypeId.Angle);
         }
+
+        public XYZ Position { get; internal set; } = XYZ.Zero;
+
+        public static BasePoint GetProjectBasePoint(Document document)
+            => document.Elements.OfType<BasePoint>().FirstOrDefault(b => b.Category?.Id == new ElementId(BuiltInCategory.OST_ProjectBasePoint));
+    }
+
+    /// <summary>
+    /// A named placement of the project in the shared coordinates.
+    /// </summary>
+    public class ProjectLocation : Element
+    {
+        /// <summary>
+        /// Maps shared coordinates to the internal ones.
+        /// </summary>
+        internal Transform SharedToInternal = Transform.Identity;
+
+        public Transform GetTotalTransform() => new Transform(SharedToInternal);
     }
 
     public class SpatialElementBoundaryOptions : APIObject

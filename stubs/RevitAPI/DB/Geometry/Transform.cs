@@ -126,6 +126,7 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Min { get; set; } = new XYZ(0, 0, 0);
         public XYZ Max { get; set; } = new XYZ(0, 0, 0);
+        public Transform Transform { get; set; } = Transform.Identity;
     }
 
     public class BoundingBoxUV : APIObject

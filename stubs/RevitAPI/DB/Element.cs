@@ -144,7 +144,11 @@ namespace Autodesk.Revit.DB
         }
 
         internal virtual void RotateBy(Line axis, double angle)
-            => throw new NotImplementedException($"The stand-in cannot rotate a {GetType().Name}.");
+        {
+            Document?.EnsureModifiable();
+            if (Location == null) throw new NotImplementedException($"The stand-in cannot rotate a {GetType().Name}.");
+            Location.TransformBy(Location.RotationAbout(axis, angle));
+        }
 
         internal virtual bool CanMirror => true;
 
@@ -152,7 +156,11 @@ namespace Autodesk.Revit.DB
         /// Mirrors this element in place (ElementTransformUtils.MirrorElement calls it on a fresh copy).
         /// </summary>
         internal virtual void MirrorBy(Plane plane)
-            => throw new NotImplementedException($"The stand-in cannot mirror a {GetType().Name}.");
+        {
+            Document?.EnsureModifiable();
+            if (Location == null) throw new NotImplementedException($"The stand-in cannot mirror a {GetType().Name}.");
+            Location.TransformBy(Location.ReflectionIn(plane));
+        }
 
         /// <summary>
         /// Adds a copy of this element (and of what it owns) to its document, moved by translation;
@@ -176,6 +184,7 @@ namespace Autodesk.Revit.DB
             var copy = (Element)MemberwiseClone();
             copy.ParameterTable = ParameterTable.ToDictionary(p => p.Key, p => p.Value.CloneFor(copy));
             copy.EntityTable = new Dictionary<Guid, Entity>(EntityTable);
+            Location.Snapshot(this, copy);
             return copy;
         }
 
@@ -184,12 +193,14 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal virtual void Restore(Element snapshot)
         {
+            var held = Location;
             for (var type = GetType(); type != typeof(object); type = type.BaseType)
             {
                 foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                     field.SetValue(this, field.GetValue(snapshot));
             }
             foreach (var parameter in ParameterTable.Values) parameter.Element = this;
+            Location.Restore(this, held);
         }
 
         public void Dispose() { }

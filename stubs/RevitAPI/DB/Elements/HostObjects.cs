@@ -216,32 +216,6 @@ namespace Autodesk.Revit.DB
         public bool IsStackedWall { get; internal set; }
 
         public WallCrossSection CrossSection { get; set; } = WallCrossSection.Vertical;
-
-        internal override void RotateBy(Line axis, double angle)
-        {
-            Document.EnsureModifiable();
-            Location.TransformBy(Location.RotationAbout(axis, angle));
-        }
-
-        internal override void MirrorBy(Plane plane)
-        {
-            Document.EnsureModifiable();
-            Location.TransformBy(Location.ReflectionIn(plane));
-        }
-
-        internal override Element Snapshot()
-        {
-            var copy = base.Snapshot();
-            Location.Snapshot(this, copy);
-            return copy;
-        }
-
-        internal override void Restore(Element snapshot)
-        {
-            var held = Location;
-            base.Restore(snapshot);
-            Location.Restore(this, held);
-        }
     }
 
     public class Opening : Element

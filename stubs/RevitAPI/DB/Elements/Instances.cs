@@ -30,20 +30,6 @@ namespace Autodesk.Revit.DB
             Document.EnsureModifiable();
             InstanceTransform = Transform.CreateTranslation(translation).Multiply(InstanceTransform);
         }
-
-        internal override Element Snapshot()
-        {
-            var copy = base.Snapshot();
-            Location.Snapshot(this, copy);
-            return copy;
-        }
-
-        internal override void Restore(Element snapshot)
-        {
-            var held = Location;
-            base.Restore(snapshot);
-            Location.Restore(this, held);
-        }
     }
 
     /// <summary>

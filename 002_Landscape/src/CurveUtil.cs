@@ -102,4 +102,22 @@ internal static class CurveUtil
 		foreach (var curve in loop) array.Append(curve);
 		return array;
 	}
+
+	/// <summary>
+	/// Where the line meets the plane: Overlap with the point, or Disjoint when it runs parallel
+	/// to the plane or, bounded, ends before reaching it.
+	/// </summary>
+	public static SetComparisonResult Intersect(this Line line, Plane plane, bool isBounded, out XYZ point)
+	{
+		point = null;
+		var direction = line.Direction;
+		double along = plane.Normal.DotProduct(direction);
+		if (Math.Abs(along) < 1e-12)
+			return SetComparisonResult.Disjoint;
+		double t = plane.Normal.DotProduct(plane.Origin - line.Origin) / along;
+		if (isBounded && (t < -1e-9 || t > line.Length + 1e-9))
+			return SetComparisonResult.Disjoint;
+		point = line.Origin + t * direction;
+		return SetComparisonResult.Overlap;
+	}
 }

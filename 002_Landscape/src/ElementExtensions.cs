@@ -118,4 +118,15 @@ internal static class ElementExtensions
 			if (index >= 0) yield return (symbolName.Substring(index + 4).Trim(' ', '.'), main.Transform.Multiply(block.Transform));
 		}
 	}
+
+	/// <summary>
+	/// The curves of the roof's footprint sketch.
+	/// </summary>
+	public static List<Curve> GetBoundaryCurves(this FootPrintRoof roof)
+		=> roof.GetSketch().SelectMany(sketch => sketch.Profile.Cast<CurveArray>()).SelectMany(curves => curves.Cast<Curve>()).ToList();
+
+	/// <summary>
+	/// The total width of the type's layers.
+	/// </summary>
+	public static double GetThickness(this HostObjAttributes type) => type.GetCompoundStructure()?.GetWidth() ?? 0;
 }

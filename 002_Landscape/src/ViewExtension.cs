@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 /// </summary>
 internal static class ViewExtension
 {
-	public static Transform GetView2WorldTransform(this View view) => new Transform(Transform.Identity)
+	public static Transform GetView2WorldTransform(View view) => new Transform(Transform.Identity)
 	{
 		Origin = view.Origin,
 		BasisX = view.UpDirection.CrossProduct(view.ViewDirection),
@@ -13,5 +13,5 @@ internal static class ViewExtension
 		BasisZ = view.ViewDirection,
 	};
 
-	public static Transform GetWorld2ViewTransform(this View view) => view.GetView2WorldTransform().Inverse;
+	public static Transform GetWorld2ViewTransform(this View view) => GetView2WorldTransform(view).Inverse;
 }

@@ -168,7 +168,7 @@ namespace Landscape
         /// <param name="floor"></param>
         /// <param name="isIncludeOpenings"></param>
         /// <returns></returns>
-        private static List<Curve> GetFloorBoundaryCurves(Floor floor, bool isIncludeOpenings = true)
+        public static List<Curve> GetBoundaryCurves(this Floor floor, bool isIncludeOpenings = true)
         {
             List<Curve> boundaries = new List<Curve>();
             // Every curve of every sketch profile is collected, outer outline and inner loops

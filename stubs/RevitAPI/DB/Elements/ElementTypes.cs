@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
 
         public IList<CompoundStructureLayer> GetLayers() => layers.Select(l => l.Copy()).ToList();
 
-        internal double Width => layers.Sum(l => l.Width);
+        public double GetWidth() => layers.Sum(l => l.Width);
 
         internal CompoundStructure Copy() => new CompoundStructure(GetLayers()) { VariableLayerIndex = VariableLayerIndex };
     }

@@ -104,7 +104,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("floorTypeId is not a floor type.");
             var floor = new Floor();
             floor.SetParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0, dataType: SpecTypeId.Length);
-            var thickness = type.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? type.Structure?.Width ?? 0;
+            var thickness = type.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? type.Structure?.GetWidth() ?? 0;
             floor.SetParameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, thickness, dataType: SpecTypeId.Length);
             return CreateSketched(document, floor, profile, floorTypeId, levelId, BuiltInCategory.OST_Floors);
         }

@@ -2,7 +2,6 @@ using System;
 
 using Newtonsoft.Json;
 
-using Landscape.Common.Mvvm;
 
 namespace Landscape.Common.Models {
     public class NameAndId<TIDType>

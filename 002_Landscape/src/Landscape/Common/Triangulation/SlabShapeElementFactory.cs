@@ -55,7 +55,7 @@ namespace Landscape.Common.Triangulation
             var (param, curve) = sse.BoundaryCurves2D.SelectMany(x => x).Select(x =>
             {
                 return (point.IsTooClose2D(x, out var param) ? param : new double?(), x);
-            }).Where(x => x.Item1.HasValue)?.FirstOrDefault();
+            }).Where(x => x.Item1.HasValue).FirstOrDefault();
             // Points near a boundary edge are snapped onto that edge at their own height, which
             // avoids near-duplicate vertices beside it.
             if (param != null || curve != null)

@@ -55,7 +55,7 @@ internal class EdgeInfo
     {
         // Flattens the curve to plan at elevation zero; a null result means the edge cannot be
         // drawn in 2D.
-        var tmpCurve2Ds = CurveProjection.ProjectToPlan(Curve, 0, 0.04, doReverse: false);
+        var tmpCurve2Ds = CurveProjection.ProjectToPlan(Curve, 0, 0.04, false);
         if (tmpCurve2Ds == null)
             throw new Exception("Can not get 2D representation of the Edge");
 

@@ -1,6 +1,5 @@
 using ExtensibleStorageExtension.SimpleXData;
 using Landscape.Common.Models;
-using Landscape.SubElement.Properties.Models;
 using System.Collections.Generic;
 
 namespace Landscape.SubElement.InfillSlab.Models;

@@ -11,11 +11,12 @@ public static class FailurePreproccessorExtension
     /// Applies the same suppression as Implement, so either call may be used on a transaction
     /// before it commits.
     /// </summary>
-    public static void SetDefaultFailuresPreprocessor(this Transaction transaction, IEnumerable<FailureDefinitionId> supressedFailureIds = null)
+    public static Transaction SetDefaultFailuresPreprocessor(this Transaction transaction, IEnumerable<FailureDefinitionId> supressedFailureIds = null)
     {
         FailureHandlingOptions failureHandlingOptions = transaction.GetFailureHandlingOptions();
         failureHandlingOptions.SetFailuresPreprocessor(new FailurePreproccessor(supressedFailureIds));
         transaction.SetFailureHandlingOptions(failureHandlingOptions);
+        return transaction;
     }
 }
 public class FailurePreproccessor : IFailuresPreprocessor

@@ -50,9 +50,9 @@ namespace ZENBERA.Revit.Geometry
 			// points near the limit.
 			using (Line ray = Line.CreateBound(point2D, new(point2D.X > 0 ? -revitLimit : revitLimit, point2D.Y, z)))
 			{
-				// Starts with the last curve, so the first curve's start vertex is compared with
-				// its true predecessor.
-				Curve preCurve = curveLoopArr[curveLoopArr.Length - 1];
+				// Starts with the last curve the horizontal skip below keeps, so the first curve's
+				// start vertex is compared with its true predecessor.
+				Curve preCurve = curveLoopArr.LastOrDefault(c => !(c is Line l && l.Direction[1].IsAlmostEqual(0) && l.Origin[1].IsAlmostEqual(point2D[1]))) ?? curveLoopArr[curveLoopArr.Length - 1];
 				int intCount = 0;
 
 				foreach (Curve curve in curveLoopArr)

@@ -346,7 +346,7 @@ namespace ZENBERA.Revit.ShadowFinder
             int[] map_innersToMain_indexes = new int[pathsOrdered.Length];
 
             // For each loop, the search walks larger loops from the nearest in size outward. The
-            // last containing loop found, the largest, wins. Only the first vertex that is not on
+            // first containing loop found, the smallest, wins. Only the first vertex that is not on
             // the boundary decides the result.
             for (int i = pathsOrdered.Length - 1; i >= 1; i--)
             {
@@ -369,6 +369,8 @@ namespace ZENBERA.Revit.ShadowFinder
                             break;
                         }
                     }
+                    if (map_innersToMain_indexes[i] != -1)
+                        break;
                 }
             }
 

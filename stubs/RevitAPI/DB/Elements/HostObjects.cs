@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class HostObject : Element
+    public partial class HostObject : Element
     {
         internal HostObject() { }
 
@@ -14,14 +14,34 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal ElementId ProfileSketchId = ElementId.InvalidElementId;
 
-        // Shape-editing state, kept on the element (lists replaced, never changed in place) so a
-        // rollback restores it.
+        // Shape-editing state. The vertices are handles the add-in keeps: they change in place,
+        // and Snapshot/Restore carry their values so a rollback restores them.
         internal bool ShapeEnabled;
         internal List<SlabShapeVertex> ShapeVertices = new List<SlabShapeVertex>();
         internal List<SlabShapeCrease> ShapeCreases = new List<SlabShapeCrease>();
+        private List<(double x, double y, double offset, SlabShapeVertexType type)> vertexState;
         private SlabShapeEditor shapeEditor;
 
         internal SlabShapeEditor ShapeEditor => shapeEditor ?? (shapeEditor = new SlabShapeEditor(this));
+
+        internal override Element Snapshot()
+        {
+            var copy = (HostObject)base.Snapshot();
+            copy.ShapeVertices = ShapeVertices.ToList();
+            copy.ShapeCreases = ShapeCreases.ToList();
+            copy.vertexState = ShapeVertices.Select(v => (v.X, v.Y, v.Offset, v.VertexType)).ToList();
+            return copy;
+        }
+
+        internal override void Restore(Element snapshot)
+        {
+            base.Restore(snapshot);
+            var state = (HostObject)snapshot;
+            ShapeVertices = state.ShapeVertices.ToList();
+            ShapeCreases = state.ShapeCreases.ToList();
+            for (int i = 0; i < ShapeVertices.Count; i++)
+                (ShapeVertices[i].X, ShapeVertices[i].Y, ShapeVertices[i].Offset, ShapeVertices[i].VertexType) = state.vertexState[i];
+        }
 
         /// <summary>
         /// A sketched host moves its sketch in plan and its height offset vertically; shape points move along.
@@ -39,20 +59,25 @@ namespace Autodesk.Revit.DB
                 throw new NotImplementedException("Moving a host with no height offset vertically.");
             offset?.Set(offset.AsDouble() + translation.Z);
             sketch.TransformBy(Transform.CreateTranslation(new XYZ(translation.X, translation.Y, 0)));
-            var moved = ShapeVertices.ToDictionary(v => v, v => new SlabShapeVertex(v.Position + translation, v.VertexType));
-            ShapeVertices = moved.Values.ToList();
-            ShapeCreases = ShapeCreases.Select(c => new SlabShapeCrease(c.Curve.CreateTransformed(Transform.CreateTranslation(translation)),
-                c.EndPointList.Select(v => moved.TryGetValue(v, out var m) ? m : v), c.CreaseType)).ToList();
+            foreach (var vertex in ShapeVertices)
+            {
+                vertex.X += translation.X;
+                vertex.Y += translation.Y;
+            }
         }
 
         /// <summary>
-        /// The copy gets its own sketch and shape editor.
+        /// The copy gets its own sketch, shape editor and vertices.
         /// </summary>
         internal override ICollection<ElementId> CopyBy(XYZ translation)
         {
             var ids = base.CopyBy(XYZ.Zero).ToList();
             var copy = (HostObject)Document.GetElement(ids[0]);
             copy.shapeEditor = null;
+            copy.geometryCache = default;
+            var twins = ShapeVertices.ToDictionary(v => v, v => new SlabShapeVertex(copy, v.X, v.Y, v.Offset, v.VertexType));
+            copy.ShapeVertices = ShapeVertices.Select(v => twins[v]).ToList();
+            copy.ShapeCreases = ShapeCreases.Select(c => new SlabShapeCrease(twins[c.Start], twins[c.End])).ToList();
             if (Document.GetElement(ProfileSketchId) is Sketch sketch)
             {
                 var sketchIds = sketch.CopyFor(copy);
@@ -64,9 +89,51 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Derived from the sketch, level, height offset, type thickness and shape: not modelled yet.
+        /// Turns shape editing on with a Corner vertex at each corner of the sketch (outer loop and
+        /// holes) at the base; nothing when it is on.
         /// </summary>
-        public override GeometryElement get_Geometry(Options options) => throw new NotImplementedException("Derived host-object geometry.");
+        internal void EnableShape()
+        {
+            Document.EnsureModifiable();
+            if (ShapeEnabled) return;
+            ShapeEnabled = true;
+            foreach (var curve in (PlanLoops(false) ?? new List<List<Curve>>()).SelectMany(l => l))
+            {
+                var corner = curve.GetEndPoint(0);
+                if (!ShapeVertices.Any(v => Distance(v, corner) <= PlanTolerance))
+                    ShapeVertices.Add(new SlabShapeVertex(this, corner.X, corner.Y, 0, SlabShapeVertexType.Corner));
+            }
+        }
+
+        private static double Distance(SlabShapeVertex vertex, XYZ point) => Math.Sqrt((vertex.X - point.X) * (vertex.X - point.X) + (vertex.Y - point.Y) * (vertex.Y - point.Y));
+
+        /// <summary>
+        /// SlabShapeEditor.AddPoint: moves the vertex within PlanTolerance in plan to the point's
+        /// height, else adds an Edge vertex (put onto the boundary when within PlanTolerance of it)
+        /// or an Interior one; null outside the slab (openings included).
+        /// </summary>
+        internal SlabShapeVertex AddShapePoint(XYZ location, List<List<Curve>> loops = null)
+        {
+            Document.EnsureModifiable();
+            if (!ShapeEnabled) EnableShape();
+            loops = loops ?? PlanLoops() ?? throw new InvalidOperationException("The slab has no profile.");
+            var flat = new XYZ(location.X, location.Y, 0);
+            var type = SlabShapeVertexType.Interior;
+            var hit = loops.SelectMany(l => l).Select(c => c.Project(flat)).OrderBy(r => r.Distance).FirstOrDefault();
+            if (hit != null && hit.Distance <= PlanTolerance)
+            {
+                type = SlabShapeVertexType.Edge;
+                if (ShapeVertices.All(v => Distance(v, flat) > PlanTolerance)) flat = hit.XYZPoint;
+            }
+            var vertex = ShapeVertices.Where(v => Distance(v, flat) <= PlanTolerance).OrderBy(v => Distance(v, flat)).FirstOrDefault();
+            if (vertex == null)
+            {
+                if (type == SlabShapeVertexType.Interior && !InsidePlan(loops, flat)) return null;
+                ShapeVertices.Add(vertex = new SlabShapeVertex(this, flat.X, flat.Y, 0, type));
+            }
+            vertex.Offset = location.Z - ShapeBase;
+            return vertex;
+        }
 
         /// <summary>
         /// Adds a host sketched on a horizontal plane at the level's elevation.
@@ -115,7 +182,10 @@ namespace Autodesk.Revit.DB
 
         public SlabShapeEditor GetSlabShapeEditor() => ShapeEditor;
 
-        public XYZ GetVerticalProjectionPoint(XYZ point, FloorFace floorFace) => throw new NotImplementedException("Projection onto the derived floor faces.");
+        /// <summary>
+        /// The point on the top surface straight above or below point; null outside the floor in plan (in a hole too).
+        /// </summary>
+        public XYZ GetVerticalProjectionPoint(XYZ point, FloorFace floorFace) => TopPointAt(point);
     }
 
     public class Ceiling : CeilingAndFloor
@@ -136,11 +206,38 @@ namespace Autodesk.Revit.DB
             return CreateSketched(document, toposolid, profileLoops, topoTypeId, levelId, BuiltInCategory.OST_Toposolid);
         }
 
+        /// <summary>
+        /// A shape-edited toposolid: Corner vertices at the loops' corners, their heights from the
+        /// points' Delaunay surface (outside it, the nearest point's), then a vertex per point inside
+        /// the loops (a later point at an earlier one's plan position moves that vertex).
+        /// </summary>
         public static Toposolid Create(Document document, IList<CurveLoop> profileLoops, IList<XYZ> points, ElementId topoTypeId, ElementId levelId)
-            => throw new NotImplementedException("Toposolid from points (triangulation).");
+        {
+            if (points == null || points.Any(p => p == null)) throw new Exceptions.ArgumentException("The points are missing.");
+            var toposolid = Create(document, profileLoops, topoTypeId, levelId);
+            PlanTriangulation surface = null;
+            try { surface = PlanTriangulation.Delaunay(points); } catch (Exceptions.ArgumentException) { }
+            toposolid.EnableShape();
+            foreach (var corner in toposolid.ShapeVertices)
+            {
+                var at = corner.Position;
+                var height = surface?.HeightAt(at) ?? points.OrderBy(p => PlanTriangulation.PlanDistance(p, at)).FirstOrDefault()?.Z;
+                if (height != null) corner.Offset = height.Value - toposolid.ShapeBase;
+            }
+            var loops = toposolid.PlanLoops();
+            foreach (var point in points) toposolid.AddShapePoint(point, loops);
+            return toposolid;
+        }
 
+        /// <summary>
+        /// A toposolid over the points' convex hull in plan; ArgumentException for fewer than three points not on one line.
+        /// </summary>
         public static Toposolid Create(Document document, IList<XYZ> points, ElementId topoTypeId, ElementId levelId)
-            => throw new NotImplementedException("Toposolid from points (triangulation).");
+        {
+            var hull = PlanTriangulation.ConvexHull(points).Select(i => new XYZ(points[i].X, points[i].Y, 0)).ToList();
+            var loop = new CurveLoop(hull.Select((p, k) => (Curve)Line.CreateBound(p, hull[(k + 1) % hull.Count])));
+            return Create(document, new List<CurveLoop> { loop }, points, topoTypeId, levelId);
+        }
 
         /// <summary>
         /// The toposolid this one subdivides, or invalid.
@@ -292,35 +389,47 @@ namespace Autodesk.Revit.DB
         UserDrawn = 2,
     }
 
+    /// <summary>
+    /// A shape point: a handle whose plan position and offset above the slab's base change in place.
+    /// </summary>
     public class SlabShapeVertex : APIObject
     {
-        internal SlabShapeVertex(XYZ position, SlabShapeVertexType vertexType)
+        internal SlabShapeVertex(HostObject host, double x, double y, double offset, SlabShapeVertexType vertexType)
         {
-            Position = position;
+            Host = host;
+            X = x;
+            Y = y;
+            Offset = offset;
             VertexType = vertexType;
         }
 
-        public XYZ Position { get; internal set; }
+        internal readonly HostObject Host;
+
+        internal double X, Y, Offset;
+
+        public XYZ Position => new XYZ(X, Y, Host.ShapeBase + Offset);
 
         public SlabShapeVertexType VertexType { get; internal set; }
     }
 
     public class SlabShapeCrease : APIObject
     {
-        internal SlabShapeCrease(Curve curve, IEnumerable<SlabShapeVertex> endPoints, SlabShapeCreaseType creaseType)
+        internal SlabShapeCrease(SlabShapeVertex start, SlabShapeVertex end)
         {
-            Curve = curve;
-            EndPointList = endPoints.ToList();
-            CreaseType = creaseType;
+            Start = start;
+            End = end;
         }
 
-        internal readonly List<SlabShapeVertex> EndPointList;
+        internal readonly SlabShapeVertex Start, End;
 
-        public Curve Curve { get; }
+        /// <summary>
+        /// The line between the end points' current positions.
+        /// </summary>
+        public Curve Curve => Line.CreateBound(Start.Position, End.Position);
 
-        public SlabShapeCreaseType CreaseType { get; }
+        public SlabShapeCreaseType CreaseType => SlabShapeCreaseType.UserDrawn;
 
-        public SlabShapeVertexArray EndPoints => new SlabShapeVertexArray(EndPointList);
+        public SlabShapeVertexArray EndPoints => new SlabShapeVertexArray(new[] { Start, End });
     }
 
     public class SlabShapeVertexArray : APIObject, System.Collections.IEnumerable
@@ -359,13 +468,47 @@ namespace Autodesk.Revit.DB
 
         public SlabShapeCreaseArray SlabShapeCreases => new SlabShapeCreaseArray(Host.ShapeEnabled ? Host.ShapeCreases : new List<SlabShapeCrease>());
 
-        public void Enable() => throw new NotImplementedException("Shape editing: corner vertices from the derived slab.");
+        public void Enable() => Host.EnableShape();
 
-        public SlabShapeVertex AddPoint(XYZ location) => throw new NotImplementedException("Shape editing: adding points.");
+        public SlabShapeVertex AddPoint(XYZ location) => Host.AddShapePoint(location);
 
-        public IList<SlabShapeCrease> AddSplitLine(SlabShapeVertex startVertex, SlabShapeVertex endVertex) => throw new NotImplementedException("Shape editing: split lines.");
+        /// <summary>
+        /// Creases from startVertex to endVertex, split at the vertices on the way (within
+        /// PlanTolerance in plan); existing ones are not made again. Equal vertices: an empty list.
+        /// </summary>
+        public IList<SlabShapeCrease> AddSplitLine(SlabShapeVertex startVertex, SlabShapeVertex endVertex)
+        {
+            Host.Document.EnsureModifiable();
+            Own(startVertex);
+            Own(endVertex);
+            var made = new List<SlabShapeCrease>();
+            if (startVertex == endVertex) return made;
+            XYZ a = startVertex.Position, b = endVertex.Position;
+            double Along(SlabShapeVertex v) => ((v.X - a.X) * (b.X - a.X) + (v.Y - a.Y) * (b.Y - a.Y)) / Math.Pow(PlanTriangulation.PlanDistance(a, b), 2);
+            var chain = Host.ShapeVertices.Where(v => v != startVertex && v != endVertex && Along(v) > 0 && Along(v) < 1
+                    && Math.Abs((b.X - a.X) * (v.Y - a.Y) - (b.Y - a.Y) * (v.X - a.X)) / PlanTriangulation.PlanDistance(a, b) <= HostObject.PlanTolerance)
+                .OrderBy(Along).Prepend(startVertex).Append(endVertex).ToList();
+            for (int i = 0; i + 1 < chain.Count; i++)
+            {
+                if (Host.ShapeCreases.Any(c => c.Start == chain[i] && c.End == chain[i + 1] || c.Start == chain[i + 1] && c.End == chain[i])) continue;
+                var crease = new SlabShapeCrease(chain[i], chain[i + 1]);
+                Host.ShapeCreases.Add(crease);
+                made.Add(crease);
+            }
+            return made;
+        }
 
-        public void ModifySubElement(SlabShapeVertex vertex, double offset) => throw new NotImplementedException("Shape editing: vertex offsets.");
+        /// <summary>
+        /// Puts the vertex at the slab's base (level elevation plus height offset) plus offset.
+        /// </summary>
+        public void ModifySubElement(SlabShapeVertex vertex, double offset)
+        {
+            Host.Document.EnsureModifiable();
+            Own(vertex).Offset = offset;
+        }
+
+        private SlabShapeVertex Own(SlabShapeVertex vertex)
+            => vertex != null && Host.ShapeVertices.Contains(vertex) ? vertex : throw new Exceptions.ArgumentException("The vertex is not a shape vertex of this slab.");
 
         /// <summary>
         /// Removes every point and split line and disables shape editing (Revit docs).

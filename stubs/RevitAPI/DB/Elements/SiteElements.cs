@@ -226,10 +226,31 @@ namespace Autodesk.Revit.DB.Architecture
             Points = Points.Select(p => ReferenceEquals(p, found) ? movePointNewLocation : p).ToList();
         }
 
+        private (TopographySurface owner, List<XYZ> points, GeometryElement geometry) meshCache;
+
         /// <summary>
-        /// The Delaunay mesh of the points: not modelled yet.
+        /// One Mesh: the points' Delaunay triangulation in plan (counter-clockwise seen from above),
+        /// the same object until the points change.
         /// </summary>
-        public override GeometryElement get_Geometry(Options options) => throw new NotImplementedException("Topography surface mesh (Delaunay triangulation).");
+        public override GeometryElement get_Geometry(Options options)
+        {
+            lock (this)
+            {
+                if (meshCache.owner == this && meshCache.points == Points) return meshCache.geometry;
+                var triangulation = PlanTriangulation.Delaunay(Points);
+                var used = triangulation.Used.OrderBy(i => i).ToList();
+                var index = used.Select((p, k) => (p, k)).ToDictionary(x => x.p, x => x.k);
+                var mesh = new Mesh(used.Select(i => Points[i]), triangulation.Triangles.SelectMany(t => t.Select(i => index[i])));
+                meshCache = (this, Points, new GeometryElement(new GeometryObject[] { mesh }));
+                return meshCache.geometry;
+            }
+        }
+
+        public override BoundingBoxXYZ get_BoundingBox(View view) => new BoundingBoxXYZ
+        {
+            Min = new XYZ(Points.Min(p => p.X), Points.Min(p => p.Y), Points.Min(p => p.Z)),
+            Max = new XYZ(Points.Max(p => p.X), Points.Max(p => p.Y), Points.Max(p => p.Z)),
+        };
 
         private XYZ Find(XYZ point) => Points.FirstOrDefault(p => p.IsAlmostEqualTo(point, Tolerance));
 

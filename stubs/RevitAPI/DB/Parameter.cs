@@ -51,6 +51,8 @@ namespace Autodesk.Revit.DB
             if (type != StorageType) return false;
             Element?.Document?.EnsureModifiable();
             value = v;
+            // The level an element stands on is this parameter.
+            if (Element != null && v is ElementId id && (Definition as InternalDefinition)?.BuiltInParameter == BuiltInParameter.LEVEL_PARAM) Element.LevelId = id;
             return true;
         }
 

@@ -1,12 +1,12 @@
 // Stand-in for the host's API (Autodesk Revit 2025): the exceptions the add-in catches.
 namespace Autodesk.Revit.Exceptions
 {
-    public class ApplicationException : System.Exception
+    public partial class ApplicationException : System.Exception
     {
         public ApplicationException(string message) : base(message) { }
     }
 
-    public class ArgumentException : ApplicationException
+    public partial class ArgumentException : ApplicationException
     {
         public ArgumentException(string message) : base(message) { }
     }
@@ -14,7 +14,7 @@ namespace Autodesk.Revit.Exceptions
     /// <summary>
     /// Thrown when the user cancels a pick (Esc).
     /// </summary>
-    public class OperationCanceledException : ApplicationException
+    public partial class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException(string message = "The user aborted the pick operation.") : base(message) { }
     }

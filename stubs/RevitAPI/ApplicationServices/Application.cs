@@ -9,7 +9,7 @@ namespace Autodesk.Revit.ApplicationServices
     /// <summary>
     /// The events are raised by test calls, with this application as sender.
     /// </summary>
-    public class Application
+    public partial class Application
     {
         internal Application() { }
 

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public class APIObject : IDisposable
+    public partial class APIObject : IDisposable
     {
         public void Dispose() { }
     }
@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
     /// Geometry compares by identity, not by shape: two objects are equal when they stand for the
     /// same piece of the model (an edge shared by two faces is one identity).
     /// </summary>
-    public abstract class GeometryObject : APIObject
+    public abstract partial class GeometryObject : APIObject
     {
         /// <summary>
         /// The identity this object stands for; a copy made to share it (the same edge seen from

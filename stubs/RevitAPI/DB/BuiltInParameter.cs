@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Revit's English parameter names.
     /// </summary>
-    internal static class BuiltInParameterNames
+    internal static partial class BuiltInParameterNames
     {
         private static readonly Dictionary<BuiltInParameter, string> Names = new Dictionary<BuiltInParameter, string>
         {

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk Revit 2025): the kinds of change an updater is triggered by.
 namespace Autodesk.Revit.DB
 {
-    public class ChangeType
+    public partial class ChangeType
     {
         private readonly string kind;
 

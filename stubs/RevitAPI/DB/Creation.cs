@@ -5,7 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation
 {
-    public class ItemFactoryBase
+    public partial class ItemFactoryBase
     {
         internal ItemFactoryBase(DB.Document document) { Document = document; }
 
@@ -49,7 +49,7 @@ namespace Autodesk.Revit.Creation
             => FamilyInstance.Create(Document, origin, symbol, null, specView.Id);
     }
 
-    public class Document : ItemFactoryBase
+    public partial class Document : ItemFactoryBase
     {
         internal Document(DB.Document document) : base(document) { }
 

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// scope; Commit applies the edits (OnCommit) and runs failure processing, Cancel puts the
     /// document back as Start found it.
     /// </summary>
-    public abstract class EditScope : IDisposable
+    public abstract partial class EditScope : IDisposable
     {
         private List<(Element element, Element state)> snapshot;
 

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element : IDisposable
+    public partial class Element : IDisposable
     {
         /// <summary>
         /// Parameters by id (a built-in parameter's id is its enum number).
@@ -209,7 +209,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Passed to IExternalCommand.Execute.
     /// </summary>
-    public class ElementSet : APIObject
+    public partial class ElementSet : APIObject
     {
         internal ElementSet() { }
     }

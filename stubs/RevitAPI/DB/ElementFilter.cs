@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// PassesFilter is false for a null element.
     /// </summary>
-    public abstract class ElementFilter : IDisposable
+    public abstract partial class ElementFilter : IDisposable
     {
         internal ElementFilter() { }
 
@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class ElementClassFilter : ElementFilter
+    public partial class ElementClassFilter : ElementFilter
     {
         private readonly Type type;
         private readonly bool inverted;
@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => element != null && type.IsInstanceOfType(element) != inverted;
     }
 
-    public class ElementCategoryFilter : ElementFilter
+    public partial class ElementCategoryFilter : ElementFilter
     {
         private readonly ElementId categoryId;
 
@@ -41,7 +41,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => element?.Category != null && element.Category.Id == categoryId;
     }
 
-    public class ElementMulticategoryFilter : ElementFilter
+    public partial class ElementMulticategoryFilter : ElementFilter
     {
         private readonly HashSet<ElementId> categoryIds = new HashSet<ElementId>();
 
@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => element?.Category != null && categoryIds.Contains(element.Category.Id);
     }
 
-    public class ElementIdSetFilter : ElementFilter
+    public partial class ElementIdSetFilter : ElementFilter
     {
         private readonly HashSet<ElementId> ids;
 
@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => element != null && ids.Contains(element.Id);
     }
 
-    public class LogicalAndFilter : ElementFilter
+    public partial class LogicalAndFilter : ElementFilter
     {
         private readonly ElementFilter first, second;
 
@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => first.PassesFilter(element) && second.PassesFilter(element);
     }
 
-    public class LogicalOrFilter : ElementFilter
+    public partial class LogicalOrFilter : ElementFilter
     {
         private readonly ElementFilter first, second;
 
@@ -87,7 +87,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Passes elements whose bounding box (get_BoundingBox(null)) meets the outline widened by the tolerance.
     /// </summary>
-    public class BoundingBoxIntersectsFilter : ElementFilter
+    public partial class BoundingBoxIntersectsFilter : ElementFilter
     {
         private readonly XYZ min, max;
 
@@ -118,7 +118,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     /// <summary>
     /// Passes elements holding an entity of the schema.
     /// </summary>
-    public class ExtensibleStorageFilter : ElementFilter
+    public partial class ExtensibleStorageFilter : ElementFilter
     {
         private readonly Guid schemaGuid;
 

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk Revit 2025): element ids, compared by value.
 namespace Autodesk.Revit.DB
 {
-    public class ElementId
+    public partial class ElementId
     {
         public static ElementId InvalidElementId { get; } = new ElementId(-1L);
 

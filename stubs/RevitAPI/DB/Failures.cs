@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class FailureDefinitionId
+    public partial class FailureDefinitionId
     {
         public FailureDefinitionId(Guid guid) { Guid = guid; }
 
@@ -23,40 +23,40 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// The Guids are the stand-in's own (fixed, so equal across runs), not Revit's.
     /// </summary>
-    public static class BuiltInFailures
+    public static partial class BuiltInFailures
     {
         private static FailureDefinitionId Id(int n) => new FailureDefinitionId(new Guid($"5ca1ab1e-0000-4000-8000-{n:d12}"));
 
-        public static class FloorFailures
+        public static partial class FloorFailures
         {
             public static readonly FailureDefinitionId FloorSlopeExceedsThreshold = Id(1);
         }
 
-        public static class InaccurateFailures
+        public static partial class InaccurateFailures
         {
             public static readonly FailureDefinitionId InaccurateLine = Id(11);
             public static readonly FailureDefinitionId InaccurateRefPlane = Id(12);
             public static readonly FailureDefinitionId InaccurateSketchLine = Id(13);
         }
 
-        public static class OverlapFailures
+        public static partial class OverlapFailures
         {
             public static readonly FailureDefinitionId FloorsOverlap = Id(21);
             public static readonly FailureDefinitionId ToposolidFloorOverlap = Id(22);
             public static readonly FailureDefinitionId ToposolidOverlap = Id(23);
         }
 
-        public static class RoofFailures
+        public static partial class RoofFailures
         {
             public static readonly FailureDefinitionId RoofSlopeExceedsThreshold = Id(31);
         }
 
-        public static class SketchFailures
+        public static partial class SketchFailures
         {
             public static readonly FailureDefinitionId VarSketchInElementFailure = Id(41);
         }
 
-        public static class SlabShapeFailures
+        public static partial class SlabShapeFailures
         {
             public static readonly FailureDefinitionId SlabShapeFailedTooThin = Id(51);
             public static readonly FailureDefinitionId SlabShapeWarnVerticesDeleted = Id(52);
@@ -84,7 +84,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// One failure (a warning, or an error when IsError) raised at a commit.
     /// </summary>
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         private readonly FailureDefinitionId failureId;
         private readonly List<ElementId> failingElementIds;
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
         public void SetCurrentResolutionType(FailureResolutionType resolutionType) { CurrentResolutionType = resolutionType; }
     }
 
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         private readonly Document document;
 
@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => document;
     }
 
-    public class FailureHandlingOptions
+    public partial class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor;
 

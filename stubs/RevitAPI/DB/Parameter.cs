@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public class Parameter : APIObject
+    public partial class Parameter : APIObject
     {
         private object value;
 
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
         internal Parameter CloneFor(Element element) => new Parameter(element, Definition, value);
     }
 
-    public class Definition
+    public partial class Definition
     {
         internal Definition(string name) { Name = name; }
 
@@ -78,14 +78,14 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId GetDataType() => DataType;
     }
 
-    public class InternalDefinition : Definition
+    public partial class InternalDefinition : Definition
     {
         internal InternalDefinition(string name, BuiltInParameter builtInParameter) : base(name) { BuiltInParameter = builtInParameter; }
 
         public BuiltInParameter BuiltInParameter { get; }
     }
 
-    public class ParameterSet : IEnumerable
+    public partial class ParameterSet : IEnumerable
     {
         private readonly List<Parameter> parameters;
 

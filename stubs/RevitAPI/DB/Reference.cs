@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
     /// its index in the element's ReferencedGeometry), "linkUid:0:RVTLINK/inner" (in a link, inner
     /// being the reference's representation in the link document).
     /// </summary>
-    public class Reference : APIObject
+    public partial class Reference : APIObject
     {
         private const string LinkTag = ":0:RVTLINK/";
 

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk Revit 2025): a document's settings (its categories).
 namespace Autodesk.Revit.DB
 {
-    public class Settings : APIObject
+    public partial class Settings : APIObject
     {
         internal Settings(Document document)
         {

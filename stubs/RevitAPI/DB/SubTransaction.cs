@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
     /// Starts only while the document is modifiable; RollBack puts every element back as Start
     /// found it, Commit keeps the changes for the enclosing transaction to commit or undo.
     /// </summary>
-    public class SubTransaction : IDisposable
+    public partial class SubTransaction : IDisposable
     {
         private readonly Document document;
         private List<(Element element, Element state)> snapshot;

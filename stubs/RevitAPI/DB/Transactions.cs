@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
     /// scope); RollBack puts every element back as Start found it. Commit first runs failure
     /// processing on the failures queued on the document.
     /// </summary>
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         private readonly Document document;
         private List<(Element element, Element state)> snapshot;
@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Groups transactions: Assimilate keeps their changes as one, RollBack undoes them all.
     /// </summary>
-    public class TransactionGroup : IDisposable
+    public partial class TransactionGroup : IDisposable
     {
         private readonly Document document;
         private List<(Element element, Element state)> snapshot;

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.UI
     /// Revit runs the handler later, when it is idle; here Raise runs it at once with the last
     /// UIApplication made in the process.
     /// </summary>
-    public class ExternalEvent : IDisposable
+    public partial class ExternalEvent : IDisposable
     {
         private IExternalEventHandler handler;
 

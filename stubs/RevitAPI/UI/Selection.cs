@@ -34,7 +34,7 @@ namespace Autodesk.Revit.UI.Selection
         bool AllowReference(Reference reference, XYZ position);
     }
 
-    public class PickedBox
+    public partial class PickedBox
     {
         internal PickedBox(XYZ min, XYZ max)
         {
@@ -53,7 +53,7 @@ namespace Autodesk.Revit.UI.Selection
     /// could not be picked, so it is skipped. An empty queue or a queued cancel is the user
     /// pressing Esc: OperationCanceledException.
     /// </summary>
-    public class Selection
+    public partial class Selection
     {
         private sealed class Cancel { }
 

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         // The latest UIApplication made for each Application, so that a UIDocument built from a
         // bare Document finds it.
@@ -74,7 +74,7 @@ namespace Autodesk.Revit.UI
         internal void RaiseViewActivated(View currentActiveView) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(currentActiveView));
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         // Named and typed as in the real API: the add-in's bootstrapper reads it by reflection.
         private readonly UIApplication m_uiapplication;
@@ -84,14 +84,14 @@ namespace Autodesk.Revit.UI
         public AddInId ActiveAddInId => m_uiapplication.ActiveAddInId;
     }
 
-    public class ExternalCommandData
+    public partial class ExternalCommandData
     {
         internal ExternalCommandData(UIApplication application) { Application = application; }
 
         public UIApplication Application { get; }
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         internal readonly List<RibbonItem> Items = new List<RibbonItem>();
 
@@ -102,7 +102,7 @@ namespace Autodesk.Revit.UI
         public IList<RibbonItem> GetItems() => new List<RibbonItem>(Items);
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         private readonly Autodesk.Windows.RibbonItem item;
 
@@ -115,12 +115,12 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : EventArgs
+    public partial class IdlingEventArgs : EventArgs
     {
         internal IdlingEventArgs() { }
     }
 
-    public class ViewActivatedEventArgs : EventArgs
+    public partial class ViewActivatedEventArgs : EventArgs
     {
         internal ViewActivatedEventArgs(View currentActiveView) { CurrentActiveView = currentActiveView; }
 

@@ -11,9 +11,9 @@ namespace Autodesk.Revit.UI
     /// A thin wrapper, as in Revit: every UIDocument of one Document shares its selection, open
     /// views and redraw counts.
     /// </summary>
-    public class UIDocument
+    public partial class UIDocument
     {
-        internal sealed class State
+        internal sealed partial class State
         {
             internal Selection.Selection Selection;
             internal readonly List<UIView> OpenUIViews = new List<UIView>();
@@ -84,7 +84,7 @@ namespace Autodesk.Revit.UI
         public void UpdateAllOpenViews() => state.UpdateAllOpenViewsCount++;
     }
 
-    public class UIView
+    public partial class UIView
     {
         internal UIView(ElementId viewId) { ViewId = viewId; }
 
@@ -111,7 +111,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A window rectangle in screen pixels (Top above Bottom, so Top &lt; Bottom).
     /// </summary>
-    public class Rectangle
+    public partial class Rectangle
     {
         internal Rectangle(int left, int top, int right, int bottom)
         {

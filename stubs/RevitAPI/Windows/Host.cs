@@ -4,13 +4,13 @@ using System.Collections.Generic;
 
 namespace Autodesk.Windows
 {
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         // No host window here.
         public static IntPtr ApplicationWindow => IntPtr.Zero;
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         internal RibbonItem() { }
 
@@ -29,7 +29,7 @@ namespace UIFrameworkServices
     /// <summary>
     /// Host-internal (no public documentation). Nothing is undone here: calls are recorded.
     /// </summary>
-    public static class QuickAccessToolBarService
+    public static partial class QuickAccessToolBarService
     {
         internal static readonly List<(bool Undo, int Count)> UndoRedoCalls = new List<(bool Undo, int Count)>();
 

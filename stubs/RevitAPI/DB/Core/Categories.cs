@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// One Category object per document and category, made on first use.
     /// </summary>
-    public class Categories : APIObject
+    public partial class Categories : APIObject
     {
         // English name and parent id; subcategory parents outside BuiltInCategory (Doors, Windows) use Revit's numbers.
         private static readonly Dictionary<long, (string Name, long Parent)> BuiltIns = new Dictionary<long, (string, long)>
@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Category : APIObject
+    public partial class Category : APIObject
     {
         internal Category(Categories owner, ElementId id, string name, Category parent, bool isTagCategory)
         {
@@ -130,7 +130,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Subcategories by name; enumerates Category objects (as object) in name order.
     /// </summary>
-    public class CategoryNameMap : APIObject, IEnumerable
+    public partial class CategoryNameMap : APIObject, IEnumerable
     {
         private readonly SortedDictionary<string, Category> map = new SortedDictionary<string, Category>(System.StringComparer.Ordinal);
 

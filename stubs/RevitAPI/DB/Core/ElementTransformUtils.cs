@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Delegates to the element's MoveBy/RotateBy/MirrorBy/CopyBy, which element kinds override.
     /// </summary>
-    public static class ElementTransformUtils
+    public static partial class ElementTransformUtils
     {
         private static Element Get(Document document, ElementId elementId)
         {

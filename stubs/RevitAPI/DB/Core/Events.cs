@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Events
 {
-    public class DocumentChangedEventArgs : EventArgs
+    public partial class DocumentChangedEventArgs : EventArgs
     {
         private readonly Document document;
         private readonly List<ElementId> addedElementIds;
@@ -21,19 +21,19 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => document;
     }
 
-    public class DocumentClosedEventArgs : EventArgs
+    public partial class DocumentClosedEventArgs : EventArgs
     {
         internal DocumentClosedEventArgs() { }
     }
 
-    public class RevitAPIPreDocEventArgs : EventArgs
+    public partial class RevitAPIPreDocEventArgs : EventArgs
     {
         internal RevitAPIPreDocEventArgs(Document document) { Document = document; }
 
         public Document Document { get; }
     }
 
-    public class DocumentClosingEventArgs : RevitAPIPreDocEventArgs
+    public partial class DocumentClosingEventArgs : RevitAPIPreDocEventArgs
     {
         internal DocumentClosingEventArgs(Document document) : base(document) { }
     }

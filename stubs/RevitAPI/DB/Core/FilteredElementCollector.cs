@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
     /// Applies its filters to the document's elements each time it is enumerated, in id order.
     /// With a view: the elements shown in it, i.e. not types or views, owned by that view or by none.
     /// </summary>
-    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private readonly Document document;
         private readonly List<Func<Element, bool>> tests = new List<Func<Element, bool>>();

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
         All = 5,
     }
 
-    public class ReferenceIntersector
+    public partial class ReferenceIntersector
     {
         public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
         {
@@ -101,7 +101,7 @@ namespace Autodesk.Revit.DB
             : new[] { o });
     }
 
-    public class ReferenceWithContext
+    public partial class ReferenceWithContext
     {
         private readonly Reference reference;
 

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class AddInId
+    public partial class AddInId
     {
         internal AddInId(Guid guid) { Guid = guid; }
 
@@ -16,7 +16,7 @@ namespace Autodesk.Revit.DB
         public override int GetHashCode() => Guid.GetHashCode();
     }
 
-    public class UpdaterId
+    public partial class UpdaterId
     {
         public UpdaterId(AddInId addInId, Guid guid)
         {
@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
         string GetUpdaterName();
     }
 
-    public class UpdaterData
+    public partial class UpdaterData
     {
         private readonly Document document;
         private readonly List<ElementId> modifiedElementIds;
@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A recorded AddTrigger call: Document null = every document; either ElementIds or Filter is set.
     /// </summary>
-    internal class UpdaterTrigger
+    internal partial class UpdaterTrigger
     {
         internal Document Document;
         internal ICollection<ElementId> ElementIds;
@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Process-wide, as in Revit. Nothing fires updaters by itself: tests call IUpdater.Execute or Run.
     /// </summary>
-    public static class UpdaterRegistry
+    public static partial class UpdaterRegistry
     {
         private static readonly Dictionary<UpdaterId, (IUpdater Updater, List<UpdaterTrigger> Triggers)> updaters
             = new Dictionary<UpdaterId, (IUpdater, List<UpdaterTrigger>)>();

@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     /// A buffer of a fixed size (floats for vertices, shorts for indices). Map opens it for writing
     /// from the start (earlier content goes); a stream then appends up to the mapped size.
     /// </summary>
-    public abstract class Buffer
+    public abstract partial class Buffer
     {
         internal Buffer(int size) { Size = size; }
 
@@ -78,7 +78,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class VertexBuffer : Buffer
+    public partial class VertexBuffer : Buffer
     {
         internal readonly List<VertexPositionColored> Vertices = new List<VertexPositionColored>();
 
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public VertexStreamPositionColored GetVertexStreamPositionColored() => new VertexStreamPositionColored(this);
     }
 
-    public class IndexBuffer : Buffer
+    public partial class IndexBuffer : Buffer
     {
         // Vertex indices in write order: two per line, three per triangle.
         internal readonly List<int> Indices = new List<int>();
@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public IndexStreamTriangle GetIndexStreamTriangle() => new IndexStreamTriangle(this);
     }
 
-    public class VertexPositionColored
+    public partial class VertexPositionColored
     {
         public VertexPositionColored(XYZ position, ColorWithTransparency color)
         {
@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public static int GetSizeInFloats() => 4;
     }
 
-    public class IndexLine
+    public partial class IndexLine
     {
         public IndexLine(int index0, int index1)
         {
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public static int GetSizeInShortInts() => 2;
     }
 
-    public class IndexTriangle
+    public partial class IndexTriangle
     {
         public IndexTriangle(int index0, int index1, int index2)
         {
@@ -152,7 +152,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         public static int GetSizeInShortInts() => 3;
     }
 
-    public class VertexStreamPositionColored
+    public partial class VertexStreamPositionColored
     {
         private readonly VertexBuffer buffer;
 
@@ -165,7 +165,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class IndexStreamLine
+    public partial class IndexStreamLine
     {
         private readonly IndexBuffer buffer;
 
@@ -179,7 +179,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class IndexStreamTriangle
+    public partial class IndexStreamTriangle
     {
         private readonly IndexBuffer buffer;
 
@@ -194,23 +194,23 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class VertexFormat
+    public partial class VertexFormat
     {
         public VertexFormat(VertexFormatBits vertexFormatBits) { FormatBits = vertexFormatBits; }
 
         internal VertexFormatBits FormatBits { get; }
     }
 
-    public class EffectInstance
+    public partial class EffectInstance
     {
         public EffectInstance(VertexFormatBits vertexFormatBits) { FormatBits = vertexFormatBits; }
 
         internal VertexFormatBits FormatBits { get; }
     }
 
-    public static class DrawContext
+    public static partial class DrawContext
     {
-        internal sealed class Flush
+        internal sealed partial class Flush
         {
             internal VertexBuffer VertexBuffer;
             internal int VertexCount;

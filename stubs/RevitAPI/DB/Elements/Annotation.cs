@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
         Middle = 1024,
     }
 
-    public class TextNoteOptions
+    public partial class TextNoteOptions
     {
         public TextNoteOptions() { }
 
@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
     }
 
-    public class TextElement : Element
+    public partial class TextElement : Element
     {
         internal TextElement() { }
 
@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class TextNote : TextElement
+    public partial class TextNote : TextElement
     {
         internal TextNote() { }
 
@@ -106,7 +106,7 @@ namespace Autodesk.Revit.DB
     /// A tag of one or more references; leader ends and elbows are kept per tagged element.
     /// Collections are replaced, never changed in place, so a rollback restores them.
     /// </summary>
-    public class IndependentTag : Element
+    public partial class IndependentTag : Element
     {
         internal IndependentTag() { }
 
@@ -217,7 +217,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FilledRegion : Element
+    public partial class FilledRegion : Element
     {
         internal FilledRegion() { }
 

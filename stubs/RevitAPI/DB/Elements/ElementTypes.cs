@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         internal ElementType() { }
 
@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class HostObjAttributes : ElementType
+    public partial class HostObjAttributes : ElementType
     {
         internal HostObjAttributes() { }
 
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
         public CompoundStructure GetCompoundStructure() => Structure?.Copy();
     }
 
-    public class FloorType : HostObjAttributes
+    public partial class FloorType : HostObjAttributes
     {
         internal FloorType() { }
 
@@ -61,21 +61,21 @@ namespace Autodesk.Revit.DB
         public bool IsFoundationSlab { get; internal set; }
     }
 
-    public class RoofType : HostObjAttributes
+    public partial class RoofType : HostObjAttributes
     {
         internal RoofType() { }
 
         internal RoofType(string name, double thickness, ElementId materialId = null) : base(name, thickness, materialId) { TypeFamilyName = "Basic Roof"; }
     }
 
-    public class ToposolidType : HostObjAttributes
+    public partial class ToposolidType : HostObjAttributes
     {
         internal ToposolidType() { }
 
         internal ToposolidType(string name, double thickness, ElementId materialId = null) : base(name, thickness, materialId) { TypeFamilyName = "Toposolid"; }
     }
 
-    public class CompoundStructure : APIObject
+    public partial class CompoundStructure : APIObject
     {
         private readonly List<CompoundStructureLayer> layers;
 
@@ -90,7 +90,7 @@ namespace Autodesk.Revit.DB
         internal CompoundStructure Copy() => new CompoundStructure(GetLayers()) { VariableLayerIndex = VariableLayerIndex };
     }
 
-    public class CompoundStructureLayer : APIObject
+    public partial class CompoundStructureLayer : APIObject
     {
         internal CompoundStructureLayer(double width, ElementId materialId)
         {
@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         CurveBased = 5,
     }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         internal Family(string name, Category category, FamilyPlacementType placementType)
         {
@@ -131,7 +131,7 @@ namespace Autodesk.Revit.DB
             => new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         /// <summary>
         /// A type of the family (add the family to the document first); inactive until Activate.
@@ -155,7 +155,7 @@ namespace Autodesk.Revit.DB
         internal override string GetFamilyName() => Family?.Name ?? TypeFamilyName;
     }
 
-    public class FilledRegionType : ElementType
+    public partial class FilledRegionType : ElementType
     {
         internal FilledRegionType(string name) : base(name) { TypeFamilyName = "Filled region"; }
 
@@ -168,7 +168,7 @@ namespace Autodesk.Revit.DB
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public class TextNoteType : ElementType
+    public partial class TextNoteType : ElementType
     {
         internal TextNoteType(string name) : base(name) { TypeFamilyName = "Text"; }
     }
@@ -178,14 +178,14 @@ namespace Autodesk.Revit.DB
         ThreeDimensional = 102,
     }
 
-    public class ViewFamilyType : ElementType
+    public partial class ViewFamilyType : ElementType
     {
         internal ViewFamilyType(string name, ViewFamily viewFamily) : base(name) { ViewFamily = viewFamily; }
 
         public ViewFamily ViewFamily { get; internal set; }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         internal Material(string name) { Name = name; }
 
@@ -198,7 +198,7 @@ namespace Autodesk.Revit.DB
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public class GraphicsStyle : Element
+    public partial class GraphicsStyle : Element
     {
         internal GraphicsStyle(Category category)
         {
@@ -212,7 +212,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class RailingType : ElementType
+    public partial class RailingType : ElementType
     {
         internal RailingType(string name) : base(name) { TypeFamilyName = "Railing"; }
     }

@@ -156,12 +156,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class CeilingAndFloor : HostObject
+    public partial class CeilingAndFloor : HostObject
     {
         internal CeilingAndFloor() { }
     }
 
-    public class Floor : CeilingAndFloor
+    public partial class Floor : CeilingAndFloor
     {
         internal Floor() { }
 
@@ -188,12 +188,12 @@ namespace Autodesk.Revit.DB
         public XYZ GetVerticalProjectionPoint(XYZ point, FloorFace floorFace) => TopPointAt(point);
     }
 
-    public class Ceiling : CeilingAndFloor
+    public partial class Ceiling : CeilingAndFloor
     {
         internal Ceiling() { }
     }
 
-    public class Toposolid : CeilingAndFloor
+    public partial class Toposolid : CeilingAndFloor
     {
         internal Toposolid() { }
 
@@ -252,7 +252,7 @@ namespace Autodesk.Revit.DB
         public SlabShapeEditor GetSlabShapeEditor() => ShapeEditor;
     }
 
-    public class RoofBase : HostObject
+    public partial class RoofBase : HostObject
     {
         internal RoofBase() { }
 
@@ -261,7 +261,7 @@ namespace Autodesk.Revit.DB
         public SlabShapeEditor GetSlabShapeEditor() => ShapeEditor;
     }
 
-    public class FootPrintRoof : RoofBase
+    public partial class FootPrintRoof : RoofBase
     {
         internal FootPrintRoof() { }
 
@@ -272,7 +272,7 @@ namespace Autodesk.Revit.DB
             => CreateSketched(document, new FootPrintRoof(), footPrint, roofTypeId, levelId, BuiltInCategory.OST_Roofs);
     }
 
-    public class ExtrusionRoof : RoofBase
+    public partial class ExtrusionRoof : RoofBase
     {
         internal ExtrusionRoof() { }
     }
@@ -287,7 +287,7 @@ namespace Autodesk.Revit.DB
         Vertical = 0,
     }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         /// <summary>
         /// A straight-profile wall on its location curve from the base level up to height
@@ -315,7 +315,7 @@ namespace Autodesk.Revit.DB
         public WallCrossSection CrossSection { get; set; } = WallCrossSection.Vertical;
     }
 
-    public class Opening : Element
+    public partial class Opening : Element
     {
         internal Opening() { }
 
@@ -392,7 +392,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A shape point: a handle whose plan position and offset above the slab's base change in place.
     /// </summary>
-    public class SlabShapeVertex : APIObject
+    public partial class SlabShapeVertex : APIObject
     {
         internal SlabShapeVertex(HostObject host, double x, double y, double offset, SlabShapeVertexType vertexType)
         {
@@ -412,7 +412,7 @@ namespace Autodesk.Revit.DB
         public SlabShapeVertexType VertexType { get; internal set; }
     }
 
-    public class SlabShapeCrease : APIObject
+    public partial class SlabShapeCrease : APIObject
     {
         internal SlabShapeCrease(SlabShapeVertex start, SlabShapeVertex end)
         {
@@ -432,7 +432,7 @@ namespace Autodesk.Revit.DB
         public SlabShapeVertexArray EndPoints => new SlabShapeVertexArray(new[] { Start, End });
     }
 
-    public class SlabShapeVertexArray : APIObject, System.Collections.IEnumerable
+    public partial class SlabShapeVertexArray : APIObject, System.Collections.IEnumerable
     {
         private readonly List<SlabShapeVertex> items;
 
@@ -443,7 +443,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
-    public class SlabShapeCreaseArray : APIObject, System.Collections.IEnumerable
+    public partial class SlabShapeCreaseArray : APIObject, System.Collections.IEnumerable
     {
         private readonly List<SlabShapeCrease> items;
 
@@ -456,7 +456,7 @@ namespace Autodesk.Revit.DB
     /// The shape editor of a slab; its state lives on the slab. The vertex and crease arrays are
     /// snapshots, so adding while enumerating is safe.
     /// </summary>
-    public class SlabShapeEditor : APIObject
+    public partial class SlabShapeEditor : APIObject
     {
         internal SlabShapeEditor(HostObject host) { Host = host; }
 

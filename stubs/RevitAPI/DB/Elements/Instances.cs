@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Instance : Element
+    public partial class Instance : Element
     {
         internal Instance() { }
 
@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
     /// Placed at a LocationPoint; its transform is the point's rotation about Z, mirrored when
     /// Mirrored is set, moved to the point.
     /// </summary>
-    public class FamilyInstance : Instance
+    public partial class FamilyInstance : Instance
     {
         internal FamilyInstance(FamilySymbol symbol, XYZ point)
         {
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ImportInstance : Instance
+    public partial class ImportInstance : Instance
     {
         internal ImportInstance() { }
 
@@ -117,7 +117,7 @@ namespace Autodesk.Revit.DB
         public override GeometryElement get_Geometry(Options options) => throw new NotImplementedException("Import instance geometry.");
     }
 
-    public class RevitLinkInstance : Instance
+    public partial class RevitLinkInstance : Instance
     {
         internal RevitLinkInstance(Document linkDocument) { LinkDocument = linkDocument; }
 
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         public Document GetLinkDocument() => LinkDocument;
     }
 
-    public class DirectShape : Element
+    public partial class DirectShape : Element
     {
         internal DirectShape() { }
 

@@ -3,7 +3,7 @@ using System;
 
 namespace Autodesk.Revit.DB
 {
-    public class Location : APIObject
+    public partial class Location : APIObject
     {
         internal Location() { }
 
@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class LocationPoint : Location
+    public partial class LocationPoint : Location
     {
         internal LocationPoint(XYZ point) { this.point = point; }
 
@@ -97,7 +97,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class LocationCurve : Location
+    public partial class LocationCurve : Location
     {
         internal LocationCurve(Curve curve) { this.curve = curve; }
 

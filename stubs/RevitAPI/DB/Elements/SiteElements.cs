@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Level : Element
+    public partial class Level : Element
     {
         internal Level(double elevation) { elevation_ = elevation; }
 
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
             => document.AddElement(new Level(elevation) { Name = name ?? "Level " + (document.Elements.OfType<Level>().Count() + 1) });
     }
 
-    public class BasePoint : Element
+    public partial class BasePoint : Element
     {
         /// <summary>
         /// The project base point, with its angle to true north (radians) in BASEPOINT_ANGLETON_PARAM.
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// A named placement of the project in the shared coordinates.
     /// </summary>
-    public class ProjectLocation : Element
+    public partial class ProjectLocation : Element
     {
         /// <summary>
         /// Maps shared coordinates to the internal ones.
@@ -65,12 +65,12 @@ namespace Autodesk.Revit.DB
         public Transform GetTotalTransform() => new Transform(SharedToInternal);
     }
 
-    public class SpatialElementBoundaryOptions : APIObject
+    public partial class SpatialElementBoundaryOptions : APIObject
     {
         public SpatialElementBoundaryOptions() { }
     }
 
-    public class BoundarySegment : APIObject
+    public partial class BoundarySegment : APIObject
     {
         internal BoundarySegment(Curve curve, ElementId elementId = null)
         {
@@ -85,7 +85,7 @@ namespace Autodesk.Revit.DB
         public Curve GetCurve() => curve;
     }
 
-    public class SpatialElement : Element
+    public partial class SpatialElement : Element
     {
         internal SpatialElement() { }
 
@@ -101,17 +101,17 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement
+    public partial class Room : SpatialElement
     {
         internal Room() { }
     }
 
-    public class Stairs : Element
+    public partial class Stairs : Element
     {
         internal Stairs() { }
     }
 
-    public class Railing : Element
+    public partial class Railing : Element
     {
         internal Railing() { }
 
@@ -167,7 +167,7 @@ namespace Autodesk.Revit.DB.Architecture
     /// A deprecated topography surface: its points, changed only inside a started TopographyEditScope.
     /// The point list is replaced, never changed in place, so a rollback restores it.
     /// </summary>
-    public class TopographySurface : Element
+    public partial class TopographySurface : Element
     {
         internal TopographySurface() { }
 
@@ -278,7 +278,7 @@ namespace Autodesk.Revit.DB.Architecture
         }
     }
 
-    public class TopographyEditScope : EditScope
+    public partial class TopographyEditScope : EditScope
     {
         public TopographyEditScope(Document document, string name) : base(document, name) { }
 
@@ -298,7 +298,7 @@ namespace Autodesk.Revit.DB.Architecture
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public class Duct : Element
+    public partial class Duct : Element
     {
         internal Duct() { }
     }

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
-    public class CurveElement : Element
+    public partial class CurveElement : Element
     {
         internal CurveElement(Curve curve, ElementId sketchPlaneId)
         {
@@ -58,7 +58,7 @@ namespace Autodesk.Revit.DB
         internal override bool IsDependentOn(Element owner) => owner is SketchPlane && owner.Id == SketchPlaneId;
     }
 
-    public class ModelCurve : CurveElement
+    public partial class ModelCurve : CurveElement
     {
         internal ModelCurve(Curve curve, ElementId sketchPlaneId) : base(curve, sketchPlaneId) { }
 
@@ -70,14 +70,14 @@ namespace Autodesk.Revit.DB
         internal override bool IsDependentOn(Element owner) => base.IsDependentOn(owner) || owner is Sketch && owner.Id == SketchId;
     }
 
-    public class DetailCurve : CurveElement
+    public partial class DetailCurve : CurveElement
     {
         internal DetailCurve(Curve curve, ElementId sketchPlaneId) : base(curve, sketchPlaneId) { }
 
         internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
     }
 
-    public class SketchPlane : Element
+    public partial class SketchPlane : Element
     {
         internal SketchPlane(Plane plane) { Plane = plane; }
 
@@ -99,7 +99,7 @@ namespace Autodesk.Revit.DB
     /// A profile sketch: its ModelCurves (those whose SketchId is this sketch's) on its own plane,
     /// owned by a slab or an opening.
     /// </summary>
-    public class Sketch : Element
+    public partial class Sketch : Element
     {
         internal Sketch() { }
 
@@ -212,7 +212,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SketchEditScope : EditScope
+    public partial class SketchEditScope : EditScope
     {
         public SketchEditScope(Document document, string name) : base(document, name) { }
 
@@ -237,7 +237,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// The last started edit scope of each document, while it is active.
     /// </summary>
-    internal static class ActiveScopes
+    internal static partial class ActiveScopes
     {
         private static readonly ConditionalWeakTable<Document, EditScope> scopes = new ConditionalWeakTable<Document, EditScope>();
 

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     /// A triangulation in plan (X, Y; Z rides along): seeded from polygons or a convex hull, points
     /// inserted with Delaunay flips, constraint edges recovered by flipping (Sloan), border edges kept.
     /// </summary>
-    internal sealed class PlanTriangulation
+    internal sealed partial class PlanTriangulation
     {
         internal readonly List<XYZ> Points;
         private readonly List<int[]> tris = new List<int[]>();

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
     /// A view's data. Element overrides are kept per element id in a dictionary that is replaced,
     /// never changed in place, so a rollback restores it.
     /// </summary>
-    public class View : Element
+    public partial class View : Element
     {
         /// <summary>
         /// A view of the given type looking down (-Z) with +Y up; add it with Document.AddElement.
@@ -98,7 +98,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         // Revit's ViewType.ThreeD (4), which the stand-in does not name.
         internal View3D() : base((ViewType)4) { }
@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         CutPlane = 1,
     }
 
-    public class PlanViewRange : APIObject
+    public partial class PlanViewRange : APIObject
     {
         internal readonly Dictionary<PlanViewPlane, double> Offsets = new Dictionary<PlanViewPlane, double>();
 
@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewPlan : View
+    public partial class ViewPlan : View
     {
         internal ViewPlan(ViewType viewType = ViewType.FloorPlan) : base(viewType) { }
 
@@ -154,7 +154,7 @@ namespace Autodesk.Revit.DB
         public PlanViewRange GetViewRange() => ViewRange.Copy();
     }
 
-    public class ViewSection : View
+    public partial class ViewSection : View
     {
         internal ViewSection(ViewType viewType = ViewType.Section) : base(viewType) { }
     }
@@ -164,7 +164,7 @@ namespace Autodesk.Revit.DB
         Instance = 0,
     }
 
-    public class SchedulableField : APIObject
+    public partial class SchedulableField : APIObject
     {
         internal SchedulableField(ScheduleFieldType fieldType, ElementId parameterId)
         {
@@ -177,7 +177,7 @@ namespace Autodesk.Revit.DB
         public ElementId ParameterId { get; }
     }
 
-    public class ScheduleDefinition : APIObject
+    public partial class ScheduleDefinition : APIObject
     {
         internal ScheduleDefinition(ElementId categoryId) { CategoryId = categoryId; }
 
@@ -200,7 +200,7 @@ namespace Autodesk.Revit.DB
                 .ToList();
     }
 
-    public class ViewSchedule : View
+    public partial class ViewSchedule : View
     {
         // Revit's ViewType.Schedule (5), which the stand-in does not name.
         internal ViewSchedule(ElementId categoryId) : base((ViewType)5) { Definition = new ScheduleDefinition(categoryId); }
@@ -215,7 +215,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class OverrideGraphicSettings : APIObject
+    public partial class OverrideGraphicSettings : APIObject
     {
         public OverrideGraphicSettings() { }
 
@@ -254,7 +254,7 @@ namespace Autodesk.Revit.DB
     /// <summary>
     /// Stored sun values (angles in radians); a frame's angles come from Frames, or else the still values.
     /// </summary>
-    public class SunAndShadowSettings : Element
+    public partial class SunAndShadowSettings : Element
     {
         internal SunAndShadowSettings() { }
 

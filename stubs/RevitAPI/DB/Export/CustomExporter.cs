@@ -47,19 +47,19 @@ namespace Autodesk.Revit.DB
         void OnPolymesh(PolymeshTopology node);
     }
 
-    public abstract class RenderNode
+    public abstract partial class RenderNode
     {
         internal RenderNode() { }
     }
 
-    public class ViewNode : RenderNode
+    public partial class ViewNode : RenderNode
     {
         internal ViewNode(ElementId viewId) { ViewId = viewId; }
 
         internal ElementId ViewId { get; }
     }
 
-    public class GroupNode : RenderNode
+    public partial class GroupNode : RenderNode
     {
         private readonly Transform transform;
 
@@ -68,12 +68,12 @@ namespace Autodesk.Revit.DB
         public Transform GetTransform() => transform;
     }
 
-    public class InstanceNode : GroupNode
+    public partial class InstanceNode : GroupNode
     {
         internal InstanceNode(Transform transform) : base(transform) { }
     }
 
-    public class LinkNode : GroupNode
+    public partial class LinkNode : GroupNode
     {
         private readonly Document document;
 
@@ -82,27 +82,27 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => document;
     }
 
-    public class FaceNode : RenderNode
+    public partial class FaceNode : RenderNode
     {
         internal FaceNode() { }
     }
 
-    public class LightNode : RenderNode
+    public partial class LightNode : RenderNode
     {
         internal LightNode() { }
     }
 
-    public class MaterialNode : RenderNode
+    public partial class MaterialNode : RenderNode
     {
         internal MaterialNode() { }
     }
 
-    public class RPCNode : RenderNode
+    public partial class RPCNode : RenderNode
     {
         internal RPCNode() { }
     }
 
-    public class PolymeshTopology
+    public partial class PolymeshTopology
     {
         internal PolymeshTopology() { }
     }
@@ -113,7 +113,7 @@ namespace Autodesk.Revit.DB
     /// visible elements and OnLinkEnd), then OnViewEnd; finally Finish. No geometry nodes (faces,
     /// instances, meshes, materials) are sent. The End calls follow a Skip too (inferred).
     /// </summary>
-    public class CustomExporter
+    public partial class CustomExporter
     {
         private readonly Document document;
         private readonly IExportContext context;

@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     /// <summary>
     /// Elements keep copies of entities, so changing an entity changes no element until SetEntity.
     /// </summary>
-    public class Entity
+    public partial class Entity
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     /// <summary>
     /// An element that only holds entities.
     /// </summary>
-    public class DataStorage : Element
+    public partial class DataStorage : Element
     {
         internal DataStorage() { }
 

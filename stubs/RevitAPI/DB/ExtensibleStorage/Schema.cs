@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public class Schema
+    public partial class Schema
     {
         private static readonly Dictionary<Guid, Schema> schemas = new Dictionary<Guid, Schema>();
 
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
     }
 
-    public class SchemaBuilder
+    public partial class SchemaBuilder
     {
         private readonly Guid guid;
         private readonly Dictionary<string, Type> fields = new Dictionary<string, Type>();
@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 ? name : throw new Exceptions.ArgumentException($"'{name}' is not a valid schema or field name.");
     }
 
-    public class FieldBuilder
+    public partial class FieldBuilder
     {
         internal FieldBuilder() { }
     }

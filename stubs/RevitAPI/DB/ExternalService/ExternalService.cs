@@ -6,16 +6,16 @@ using ArgumentException = Autodesk.Revit.Exceptions.ArgumentException;
 
 namespace Autodesk.Revit.DB.ExternalService
 {
-    public class ExternalServiceId
+    public partial class ExternalServiceId
     {
         internal ExternalServiceId(Guid guid) { Guid = guid; }
 
         internal Guid Guid { get; }
     }
 
-    public static class ExternalServices
+    public static partial class ExternalServices
     {
-        public static class BuiltInExternalServices
+        public static partial class BuiltInExternalServices
         {
             public static ExternalServiceId DirectContext3DService { get; } = new ExternalServiceId(new Guid("2A2E8E36-4F45-46B8-9A4D-7C3C53B4F5A1"));
         }
@@ -34,7 +34,7 @@ namespace Autodesk.Revit.DB.ExternalService
         string GetDescription();
     }
 
-    public class ExternalService
+    public partial class ExternalService
     {
         internal ExternalService(ExternalServiceId serviceId) { ServiceId = serviceId; }
 
@@ -61,7 +61,7 @@ namespace Autodesk.Revit.DB.ExternalService
         internal virtual void OnServerRemoved(Guid serverId) { }
     }
 
-    public class MultiServerService : ExternalService
+    public partial class MultiServerService : ExternalService
     {
         private List<Guid> activeServerIds = new List<Guid>();
 
@@ -78,7 +78,7 @@ namespace Autodesk.Revit.DB.ExternalService
         internal override void OnServerRemoved(Guid serverId) => activeServerIds.Remove(serverId);
     }
 
-    public static class ExternalServiceRegistry
+    public static partial class ExternalServiceRegistry
     {
         private static MultiServerService directContext3D = new MultiServerService(ExternalServices.BuiltInExternalServices.DirectContext3DService);
 

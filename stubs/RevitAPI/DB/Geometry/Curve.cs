@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
     // A parametric curve P(t). Subclasses give the point and the first two derivatives at a raw
     // parameter; bounds, lengths, tessellation, projection and intersection are built on them here
     // (Line and Arc replace the numeric parts with closed forms).
-    public abstract class Curve : GeometryObject
+    public abstract partial class Curve : GeometryObject
     {
         // Application.ShortCurveTolerance: shorter curves cannot be made.
         internal const double ShortCurveTolerance = 0.00256026455729167;
@@ -262,7 +262,7 @@ namespace Autodesk.Revit.DB
         Equal = 64
     }
 
-    public class IntersectionResult : APIObject
+    public partial class IntersectionResult : APIObject
     {
         internal IntersectionResult() { }
 
@@ -272,7 +272,7 @@ namespace Autodesk.Revit.DB
         public double Distance { get; internal set; }
     }
 
-    public class IntersectionResultArray : APIObject, IEnumerable
+    public partial class IntersectionResultArray : APIObject, IEnumerable
     {
         internal readonly List<IntersectionResult> Items;
 
@@ -286,7 +286,7 @@ namespace Autodesk.Revit.DB
     }
 
     // Small vector helpers shared by the geometry types.
-    internal static class Geo
+    internal static partial class Geo
     {
         internal static double Mod(double a, double m) { double r = a % m; return r < 0 ? r + m : r; }
 

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class CurveLoop : IEnumerable<Curve>, IDisposable
+    public partial class CurveLoop : IEnumerable<Curve>, IDisposable
     {
         // Largest gap between consecutive curves of a loop (Revit's vertex tolerance).
         internal const double ContiguityTol = 0.0005233;
@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
 
     // Curves in order. As the stand-in's contract asks, Append checks that each curve starts
     // where the last one ends; the internal Add does not.
-    public class CurveArray : APIObject, IEnumerable
+    public partial class CurveArray : APIObject, IEnumerable
     {
         internal readonly List<Curve> Items = new List<Curve>();
 
@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
-    public class CurveArrArray : APIObject, IEnumerable
+    public partial class CurveArrArray : APIObject, IEnumerable
     {
         internal readonly List<CurveArray> Items = new List<CurveArray>();
 
@@ -132,7 +132,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.IFC
 {
-    public static class ExporterIFCUtils
+    public static partial class ExporterIFCUtils
     {
         // The area inside the first loop minus the areas of the others, each positive whatever its orientation.
         public static double ComputeAreaOfCurveLoops(IList<CurveLoop> curveLoops)

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
+    public partial class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         internal readonly List<GeometryObject> Objects;
 
@@ -39,7 +39,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class GeometryInstance : GeometryObject
+    public partial class GeometryInstance : GeometryObject
     {
         internal readonly Transform InstanceTransform;
         internal readonly GeometryElement SymbolGeometry;
@@ -72,14 +72,14 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => Document;
     }
 
-    public class SymbolGeometryId
+    public partial class SymbolGeometryId
     {
         internal SymbolGeometryId(ElementId symbolId) { SymbolId = symbolId; }
 
         public ElementId SymbolId { get; }
     }
 
-    public static class SolidUtils
+    public static partial class SolidUtils
     {
         // A transformed copy; edges shared between faces stay shared.
         public static Solid CreateTransformed(Solid solid, Transform transform) =>
@@ -92,7 +92,7 @@ namespace Autodesk.Revit.DB
             throw new NotSupportedException("Solid tessellation is not available in the stand-in.");
     }
 
-    public static class GeometryCreationUtilities
+    public static partial class GeometryCreationUtilities
     {
         // A prism: the planar profile loops (the largest is the outer one; holes inside it) swept
         // along extrusionDir by extrusionDist. Faces: bottom,
@@ -157,23 +157,23 @@ namespace Autodesk.Revit.DB
         Intersect = 2
     }
 
-    public static class BooleanOperationsUtils
+    public static partial class BooleanOperationsUtils
     {
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>
             throw new NotSupportedException("Solid booleans are not available in the stand-in.");
     }
 
-    public class VertexPair
+    public partial class VertexPair
     {
         internal VertexPair() { }
     }
 
-    public class SolidOrShellTessellationControls
+    public partial class SolidOrShellTessellationControls
     {
         public double LevelOfDetail { get; set; } = -1;
     }
 
-    public class TriangleInShellComponent
+    public partial class TriangleInShellComponent
     {
         internal TriangleInShellComponent(int v0, int v1, int v2) { VertexIndex0 = v0; VertexIndex1 = v1; VertexIndex2 = v2; }
 
@@ -182,7 +182,7 @@ namespace Autodesk.Revit.DB
         public int VertexIndex2 { get; }
     }
 
-    public class TriangulatedShellComponent
+    public partial class TriangulatedShellComponent
     {
         private readonly List<XYZ> vertices;
         private readonly List<TriangleInShellComponent> triangles;
@@ -200,7 +200,7 @@ namespace Autodesk.Revit.DB
         public XYZ GetVertex(int vertexIndex) => vertices[vertexIndex];
     }
 
-    public class TriangulatedSolidOrShell
+    public partial class TriangulatedSolidOrShell
     {
         private readonly List<TriangulatedShellComponent> components;
 
@@ -211,7 +211,7 @@ namespace Autodesk.Revit.DB
         public TriangulatedShellComponent GetShellComponent(int component) => components[component];
     }
 
-    public class ExtrusionAnalyzer
+    public partial class ExtrusionAnalyzer
     {
         private ExtrusionAnalyzer() { }
 

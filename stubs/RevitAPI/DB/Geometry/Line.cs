@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
 {
     // P(t) = base + t·Direction with a unit Direction, so the raw parameter is a length; a bound
     // line made from two points runs from 0 at the first to its length at the second.
-    public class Line : Curve
+    public partial class Line : Curve
     {
         internal XYZ Base, Dir;
 
@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
     }
 
     // P(t) = Center + Radius·(cos t·X + sin t·Y), t in radians, counter-clockwise about Normal = X × Y.
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         internal XYZ C, XDir, YDir;
         internal double R;
@@ -150,7 +150,7 @@ namespace Autodesk.Revit.DB
 
     // Curve-curve intersection: closed forms for line/arc pairs, Newton refinement of
     // tessellation crossings otherwise.
-    internal static class CurveIntersections
+    internal static partial class CurveIntersections
     {
         private const double Tol = Curve.Tol;
 

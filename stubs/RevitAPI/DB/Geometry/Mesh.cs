@@ -12,7 +12,7 @@ namespace Autodesk.Revit.DB
         OnePerFace = 2
     }
 
-    public class Mesh : GeometryObject
+    public partial class Mesh : GeometryObject
     {
         internal readonly List<XYZ> Points;
         internal readonly List<int> Indices;
@@ -73,7 +73,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class MeshTriangle : APIObject
+    public partial class MeshTriangle : APIObject
     {
         private readonly Mesh mesh;
         private readonly int index;
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class PolyLine : GeometryObject
+    public partial class PolyLine : GeometryObject
     {
         private readonly List<XYZ> points;
 

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB
 {
     // An edge of a face; its curve runs the way the face's loop does. The neighbouring face holds
     // a twin (reversed curve, same identity), so the two compare equal.
-    public class Edge : GeometryObject
+    public partial class Edge : GeometryObject
     {
         internal readonly Curve Curve;
 
@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
         internal Edge Twin() => new Edge(Curve.CreateReversed()) { Identity = Identity, Reference = Reference, GraphicsStyleId = GraphicsStyleId };
     }
 
-    public class EdgeArray : APIObject, IEnumerable
+    public partial class EdgeArray : APIObject, IEnumerable
     {
         internal readonly List<Edge> Items;
 
@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
-    public class EdgeArrayArray : APIObject, IEnumerable
+    public partial class EdgeArrayArray : APIObject, IEnumerable
     {
         internal readonly List<EdgeArray> Items;
 
@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
-    public class FaceArray : APIObject, IEnumerable
+    public partial class FaceArray : APIObject, IEnumerable
     {
         internal readonly List<Face> Items;
 
@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
     }
 
     // A face bounded by edge loops: the outer one counter-clockwise about the outward normal, holes clockwise.
-    public abstract class Face : GeometryObject
+    public abstract partial class Face : GeometryObject
     {
         internal readonly List<List<Edge>> Loops;
 
@@ -140,7 +140,7 @@ namespace Autodesk.Revit.DB
     }
 
     // A planar face: P(u, v) = Origin + u·XVector + v·YVector, normal FaceNormal = XVector × YVector.
-    public class PlanarFace : Face
+    public partial class PlanarFace : Face
     {
         internal readonly XYZ Origin, XVector, YVector, Normal;
         private List<List<UV>> polygons;
@@ -259,7 +259,7 @@ namespace Autodesk.Revit.DB
 
     // The side of an extrusion over a curve: P(u, v) = curve(u) + v·extrusion, v in [0, 1]; the
     // normal is ±curve′ × extrusion (the sign makes it point outward).
-    public class RuledFace : Face
+    public partial class RuledFace : Face
     {
         internal readonly Curve BaseCurve;
         internal readonly XYZ Extrusion;
@@ -312,7 +312,7 @@ namespace Autodesk.Revit.DB
                 transform.HasReflection ? -Sign : Sign, TransformedLoops(transform, ids)));
     }
 
-    public class Solid : GeometryObject
+    public partial class Solid : GeometryObject
     {
         internal readonly List<Face> FaceList;
 
@@ -346,7 +346,7 @@ namespace Autodesk.Revit.DB
     }
 
     // Ear clipping of a polygon with holes, the holes first joined to the outer loop by bridges.
-    internal static class PolygonTriangulation
+    internal static partial class PolygonTriangulation
     {
         private static double Cross(UV o, UV a, UV b) => (a.U - o.U) * (b.V - o.V) - (a.V - o.V) * (b.U - o.U);
 

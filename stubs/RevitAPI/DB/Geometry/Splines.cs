@@ -6,7 +6,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     // P(t) = Center + RadiusX·cos t·XDirection + RadiusY·sin t·YDirection.
-    public class Ellipse : Curve
+    public partial class Ellipse : Curve
     {
         internal XYZ C, X, Y;
         internal double Rx, Ry;
@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
 
     // A rational B-spline evaluated with Cox–de Boor basis functions and their derivatives; the
     // raw parameter runs over the knot domain [knots[degree], knots[count]].
-    public class NurbSpline : Curve
+    public partial class NurbSpline : Curve
     {
         internal int Deg;
         internal List<XYZ> Ctrl;
@@ -210,7 +210,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class HermiteSplineTangents
+    public partial class HermiteSplineTangents
     {
         public XYZ StartTangent { get; set; }
         public XYZ EndTangent { get; set; }
@@ -220,7 +220,7 @@ namespace Autodesk.Revit.DB
     // cumulative chord length at the points; missing tangents are Bessel's (the derivative of the
     // parabola through neighbouring points). A periodic spline closes from the last point back to
     // the first; internally its point and tangent lists repeat the first at the end.
-    public class HermiteSpline : Curve
+    public partial class HermiteSpline : Curve
     {
         internal List<XYZ> Pts, Tan;
         internal List<double> Nodes;

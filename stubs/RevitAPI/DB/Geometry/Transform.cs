@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
 {
     // An affine transform: OfPoint(p) = Origin + p.X·BasisX + p.Y·BasisY + p.Z·BasisZ.
     // No value equality, as in Revit.
-    public class Transform : APIObject
+    public partial class Transform : APIObject
     {
         internal Transform() { }
 
@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
         internal double Scale => BasisX.GetLength();
     }
 
-    public class Plane : APIObject
+    public partial class Plane : APIObject
     {
         private Plane(XYZ origin, XYZ xVec, XYZ yVec)
         {
@@ -109,7 +109,7 @@ namespace Autodesk.Revit.DB
             (Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? XYZ.BasisY.CrossProduct(n) : XYZ.BasisZ.CrossProduct(n)).Normalize();
     }
 
-    public class Frame
+    public partial class Frame
     {
         public Frame(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ)
         {
@@ -122,14 +122,14 @@ namespace Autodesk.Revit.DB
         internal XYZ BasisZ { get; }
     }
 
-    public class BoundingBoxXYZ : APIObject
+    public partial class BoundingBoxXYZ : APIObject
     {
         public XYZ Min { get; set; } = new XYZ(0, 0, 0);
         public XYZ Max { get; set; } = new XYZ(0, 0, 0);
         public Transform Transform { get; set; } = Transform.Identity;
     }
 
-    public class BoundingBoxUV : APIObject
+    public partial class BoundingBoxUV : APIObject
     {
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV)
         {
@@ -140,7 +140,7 @@ namespace Autodesk.Revit.DB
         public UV Max { get; set; }
     }
 
-    public class Outline : APIObject
+    public partial class Outline : APIObject
     {
         public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
 
@@ -164,7 +164,7 @@ namespace Autodesk.Revit.DB
             point.Z >= MinimumPoint.Z - tolerance && point.Z <= MaximumPoint.Z + tolerance;
     }
 
-    public class Options : APIObject
+    public partial class Options : APIObject
     {
         public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public class Color : APIObject
+    public partial class Color : APIObject
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
 
@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         internal byte Blue { get; }
     }
 
-    public class ColorWithTransparency : APIObject
+    public partial class ColorWithTransparency : APIObject
     {
         public ColorWithTransparency(uint red, uint green, uint blue, uint transparency)
         {
@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
     }
 
     // An identifier compared by its TypeId string.
-    public class ForgeTypeId : APIObject
+    public partial class ForgeTypeId : APIObject
     {
         internal ForgeTypeId(string typeId) { TypeId = typeId; }
 
@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => TypeId;
     }
 
-    public static class SpecTypeId
+    public static partial class SpecTypeId
     {
         public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length-2.0.0");
         public static ForgeTypeId Distance { get; } = new ForgeTypeId("autodesk.spec.aec:distance-2.0.0");
@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Number { get; } = new ForgeTypeId("autodesk.spec:spec.double-2.0.0");
     }
 
-    public static class UnitTypeId
+    public static partial class UnitTypeId
     {
         private static ForgeTypeId U(string name) => new ForgeTypeId("autodesk.unit.unit:" + name + "-1.0.1");
 
@@ -107,7 +107,7 @@ namespace Autodesk.Revit.DB
             unit != null && Table.TryGetValue(unit, out var e) ? e.Factor : throw new Exceptions.ArgumentException("The unit is not a measurable unit.");
     }
 
-    public static class UnitUtils
+    public static partial class UnitUtils
     {
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * UnitTypeId.Factor(unitTypeId);
 
@@ -117,13 +117,13 @@ namespace Autodesk.Revit.DB
             value / UnitTypeId.Factor(currentUnitTypeId) * UnitTypeId.Factor(desiredUnitTypeId);
     }
 
-    public static class LabelUtils
+    public static partial class LabelUtils
     {
         public static string GetLabelForUnit(ForgeTypeId unitTypeId) =>
             unitTypeId != null && UnitTypeId.Table.TryGetValue(unitTypeId, out var e) ? e.Label : throw new Exceptions.ArgumentException("The unit is not a measurable unit.");
     }
 
-    public class FormatOptions : APIObject
+    public partial class FormatOptions : APIObject
     {
         private ForgeTypeId unit;
 
@@ -137,7 +137,7 @@ namespace Autodesk.Revit.DB
     }
 
     // A document's display units: per spec, a FormatOptions object (the stored one, so tests can change it).
-    public class Units : APIObject
+    public partial class Units : APIObject
     {
         private readonly Dictionary<ForgeTypeId, FormatOptions> options = new Dictionary<ForgeTypeId, FormatOptions>();
 

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
 {
     // An immutable 3D point or vector. Like Revit's, it has operators but no value equality
     // (Equals/GetHashCode stay reference-based).
-    public class XYZ
+    public partial class XYZ
     {
         public XYZ() { }
 
@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F9}, {1:F9}, {2:F9})", X, Y, Z);
     }
 
-    public class UV
+    public partial class UV
     {
         public UV() { }
 

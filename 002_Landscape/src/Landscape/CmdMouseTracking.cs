@@ -156,7 +156,7 @@ namespace Landscape
                 {
                     // Each top-face edge of the floor is projected to plan, with a continuous
                     // offset of 0.04.
-                    var curves = edge.AsCurve().ProjectToPlan(offset: 0, contineousOffset: 0.04, false);
+                    var curves = edge.AsCurve().ProjectToPlan(0, 0.04, false);
                     if(curves != null && curves.Any())
                     {
                         curves.ForEach(c => doc.Create.NewModelCurve(c, sp));

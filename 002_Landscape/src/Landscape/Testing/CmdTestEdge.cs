@@ -6,8 +6,6 @@ using ZENBERA.Revit.Geometry;
 using ZENBERA.Revit.Geometry.LoopsBoolean;
 using ZENBERA.Revit.ShadowFinder;
 using ZENBERA.Revit.TransientGraphics;
-using Landscape.GUILight;
-using Landscape.MoundByPath.Services;
 using System.Timers;
 using LoopsBoolean = ZENBERA.Revit.Geometry.LoopsBoolean;
 using MessageBox = System.Windows.MessageBox;
@@ -514,7 +512,7 @@ public class CmdTestEdge : IExternalCommand
 
             var reference = uidoc.Selection.PickObject(ObjectType.Face);
             // The transform is null because the picked element is treated as host geometry.
-            var element = reference.GetElement(uidoc.Document, out var link) as CeilingAndFloor;
+            var element = uidoc.Document.GetElementAndLinkInstance(reference, out var link) as CeilingAndFloor;
             var elementTuple = (element, null as Transform);
 
             // Lifts the picked point to elevation 1 before building the plane.
@@ -1255,7 +1253,7 @@ public class CmdTestEdge : IExternalCommand
                 ts.Commit();
             }
 
-            editscope.Commit(new MyFailuresPreprocessor());
+            editscope.Commit(new FailurePreproccessor());
         }
     }
 

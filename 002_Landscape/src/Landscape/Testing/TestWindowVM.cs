@@ -2,11 +2,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DA.WPF;
 using DA.WPF.Extensions;
-using Landscape.PerformaceAdviser.Services;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Input;
-using static Landscape.PerformaceAdviser.Services.PAExecutor;
 
 namespace Landscape.Testing
 {

@@ -13,7 +13,6 @@ using Autodesk.Revit.UI;
 using DA.WPF;
 using Shared_Revit;
 using System.Windows;
-using static System.Windows.Forms.LinkLabel;
 using Landscape.Common.Views;
 using System.Collections.Generic;
 using DA.Common.SavedSettings;

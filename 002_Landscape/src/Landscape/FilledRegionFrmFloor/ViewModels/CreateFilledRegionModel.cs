@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DA.Common.SavedSettings;
 using Landscape.FilledRegionFrmFloor.Models;
-using Landscape.Materials.Models;
 using Shared_Revit;
 
 namespace Landscape.FilledRegionFrmFloor.ViewModels

@@ -47,6 +47,19 @@ internal static class DocumentExtensions
 		=> new FilteredElementCollector(document).OfClass(typeof(T)).OfType<T>();
 
 	/// <summary>
+	/// A 3D view for ray casts at fine detail: the active one, else a new isometric view (so call
+	/// it inside a transaction that is rolled back); null when the project has no 3D view type.
+	/// </summary>
+	public static View3D CreateView3D(this Document document)
+	{
+		var view = document.ActiveView as View3D;
+		var type = document.OfType<ViewFamilyType>().FirstOrDefault(x => x.ViewFamily == ViewFamily.ThreeDimensional);
+		view ??= type == null ? null : View3D.CreateIsometric(document, type.Id);
+		if (view != null && view.DetailLevel != ViewDetailLevel.Fine) view.DetailLevel = ViewDetailLevel.Fine;
+		return view;
+	}
+
+	/// <summary>
 	/// The referenced element; for a reference into a link, the element in the link document,
 	/// with the link instance in linkInstance (else null).
 	/// </summary>

@@ -240,7 +240,7 @@ namespace Landscape.Curb
 
                                     // A null path means nothing is created; the loop simply asks
                                     // for the next pick.
-                                    curveLoop = pathService.GetPath(hardscape, firstRef, startPoint, secondRef, endPoint, midRef, outerEdges, isMouseUsed: true);
+                                    curveLoop = pathService.GetPath(hardscape, firstRef, startPoint, secondRef, endPoint, midRef, outerEdges, isTryFindSketch: true);
                                     #endregion
                                 }
                                 if (curveLoop != null)

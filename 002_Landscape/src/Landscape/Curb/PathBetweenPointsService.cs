@@ -14,7 +14,7 @@ namespace Landscape.Curb
             doc = document;
         }
 
-        public CurveLoop GetPath(Element elem, Reference reference, List<Edge> edgeLoop, bool isTryFindSketch)
+        public CurveLoop GetPath(Element elem, Reference reference, List<Edge> edgeLoop, bool isTryFindSketch = false)
         {
             var curveLoop = GetCurveLoopFromElement(elem, reference, edgeLoop, isTryFindSketch);
             return curveLoop.ToCurveLoop();
@@ -22,7 +22,7 @@ namespace Landscape.Curb
 
         //This function will return list of curve that start from and end by specific points
         public CurveLoop GetPath(Element elem, Reference startReference, XYZ startPoint, Reference endReference, XYZ endPoint, 
-            Reference midReference, List<Edge> edgeLoop, bool isTryFindSketch)
+            Reference midReference, List<Edge> edgeLoop, bool isTryFindSketch = false)
         {
             // Only startReference decides which boundary loop is used.
             var curveLoop = GetCurveLoopFromElement(elem, startReference, edgeLoop, isTryFindSketch)

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 using DA.Common.SavedSettings;
 using Landscape.ElementOnPath.UI;
 using Landscape.ElementOnPath.Services;
-using Landscape.Base.BQPM;
 using System.Windows;
 using System.Linq;
 

@@ -8,7 +8,6 @@ using Landscape.ElementOnPath.Services;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB;
-using Landscape.Base.BQPM;
 using DA.Common.SavedSettings;
 
 namespace Landscape.ElementOnPath

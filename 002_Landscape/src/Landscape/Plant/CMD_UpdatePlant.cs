@@ -1,7 +1,5 @@
 using Landscape.Plant;
 using Landscape.Plant.Service;
-using Landscape.SharedData;
-using Landscape.UI.UI;
 using Shared_Revit;
 using System;
 using System.Linq;

@@ -30,7 +30,7 @@ namespace Landscape.Curb.UI
         /// </summary>
         public void PromptTextChangedEvent(object sender, TextChangedEventArgs e)
         {
-            promptPanel.BeginStoryboard(TextChangedStoryboard);
+            promptPanel.BeginStoryboard((Storyboard)promptPanel.Resources["TextChangedStoryboard"]);
         }
     }
 }

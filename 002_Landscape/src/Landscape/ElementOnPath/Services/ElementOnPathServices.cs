@@ -480,9 +480,9 @@ namespace Landscape.ElementOnPath.Services
         private IEnumerable<Transform> ProjectToElement(IEnumerable<Transform> locations, ElementOnPathOptions options)
         {
             var translate = new XYZ(0, 0, options.VerticalOffset);
-            // The transforms are changed in place, so the vertical offset is applied to the
-            // projected array itself.
-            return GetVerticalProjectionToElement(locations.ToList()).Select(tf => { tf.Origin += translate; return tf; });
+            // The transforms are changed in place, so the offset is applied once, here, and not
+            // again each time the caller enumerates the result.
+            return GetVerticalProjectionToElement(locations.ToList()).Select(tf => { tf.Origin += translate; return tf; }).ToList();
         }
 
         /// <summary>

@@ -39,6 +39,26 @@ namespace Landscape.FloorByTopo.Services
         }
 
         /// <summary>
+        /// Splits the curve at the point nearest the given one: curve1 runs from the start to it,
+        /// curve2 from it to the end; a half shorter than the host's short curve tolerance is null.
+        /// </summary>
+        public static void Split(this Curve curve, XYZ point, out Curve curve1, out Curve curve2)
+        {
+            double t = curve.Project(point).Parameter, s = curve.ComputeNormalizedParameter(t) * curve.Length;
+            curve1 = s < ShortCurveTolerance ? null : Piece(curve, curve.GetEndParameter(0), t);
+            curve2 = curve.Length - s < ShortCurveTolerance ? null : Piece(curve, t, curve.GetEndParameter(1));
+        }
+
+        private const double ShortCurveTolerance = 0.00256026455729167;
+
+        private static Curve Piece(Curve curve, double start, double end)
+        {
+            var piece = curve.Clone();
+            piece.MakeBound(start, end);
+            return piece;
+        }
+
+        /// <summary>
         /// The solids with faces in the element's geometry, nested instances included. Without
         /// options, references are computed (callers pick and compare edges). Empty when the
         /// element has no geometry.
@@ -90,7 +110,7 @@ namespace Landscape.FloorByTopo.Services
         /// <summary>
         /// The box around the curves' tessellated points.
         /// </summary>
-        public static BoundingBoxXYZ GetBoundingBox(IEnumerable<Curve> curves)
+        public static BoundingBoxXYZ GetBoundingBox(this IEnumerable<Curve> curves)
         {
             var points = curves.SelectMany(x => x.Tessellate()).ToList();
             return new BoundingBoxXYZ
@@ -175,6 +195,25 @@ namespace Landscape.FloorByTopo.Services
                 }
             }
             return isInside;
+        }
+
+        /// <summary>
+        /// Plan loops as outer loops with their holes, largest first: a loop inside an outer loop
+        /// and none of its holes is a hole of it, else (an island in a hole, or apart) a new outer loop.
+        /// </summary>
+        public static List<Tuple<CurveLoop, List<CurveLoop>>> GroupCurveLoops(this IEnumerable<CurveLoop> curveLoops)
+        {
+            var groups = new List<Tuple<CurveLoop, List<CurveLoop>>>();
+            foreach (var loop in curveLoops.OrderByDescending(x => Autodesk.Revit.DB.IFC.ExporterIFCUtils.ComputeAreaOfCurveLoops(new[] { x })))
+            {
+                var point = loop.First().GetEndPoint(0);
+                var group = groups.LastOrDefault(g => g.Item1.IsPointInsideLoop(point, false) && !g.Item2.Any(h => h.IsPointInsideLoop(point, false)));
+                if (group == null)
+                    groups.Add(Tuple.Create(loop, new List<CurveLoop>()));
+                else
+                    group.Item2.Add(loop);
+            }
+            return groups;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using ExtensibleStorageExtension.SimpleXData;
 using Landscape.Plant.Model;

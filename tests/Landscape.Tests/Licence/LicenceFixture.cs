@@ -9,7 +9,7 @@ using ZENBERA.NLM;
 
 namespace Landscape.Tests.Licence
 {
-    [CollectionDefinition("Licence")]
+    [CollectionDefinition("Licence", DisableParallelization = true)]
     public class LicenceCollection : ICollectionFixture<LicenceFixture> { }
 
     /// <summary>

@@ -129,4 +129,25 @@ internal static class ElementExtensions
 	/// The total width of the type's layers.
 	/// </summary>
 	public static double GetThickness(this HostObjAttributes type) => type.GetCompoundStructure()?.GetWidth() ?? 0;
+
+	/// <summary>
+	/// Gives the element the values of the parameters it shares with source (same id and storage
+	/// type); read-only ones and ones without a value are left.
+	/// </summary>
+	public static void CopyParametersFrom(this Element element, Element source)
+	{
+		foreach (Parameter from in source.Parameters)
+		{
+			var to = element.Parameters.Cast<Parameter>().FirstOrDefault(x => x.Id == from.Id && x.StorageType == from.StorageType);
+			if (to == null || to.IsReadOnly || !from.HasValue) continue;
+			_ = from.StorageType switch
+			{
+				StorageType.Double => to.Set(from.AsDouble()),
+				StorageType.Integer => to.Set(from.AsInteger()),
+				StorageType.ElementId => to.Set(from.AsElementId()),
+				StorageType.String => to.Set(from.AsString()),
+				_ => false,
+			};
+		}
+	}
 }

@@ -1,8 +1,11 @@
 using DA.Common.SavedSettings;
+using DA.IoC.Core.Extensions;
 using DA.IoC.Revit;
 using Landscape.Contours.IUpdaters;
 using Landscape.Contours.Services;
 using Landscape.SubElement.InfillSlab.Models;
+using Landscape.SubElement.InfillSlab.ViewModels;
+using Landscape.SubElement.InfillSlab.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Landscape;
@@ -22,5 +25,11 @@ public class SMPApp : RevitAppBase
         services.AddSingleton<ContourLabelUpdater>();
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabCreationSettings>(Landscape.Common.Constants.AppName));
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabUpdateSettings>(Landscape.Common.Constants.AppName));
+    }
+
+    protected override void RegisterViews(IServiceCollection services)
+    {
+        services.AddDialog<CreateInfillSlabWindow, CreateInfillSlabViewModel>();
+        services.AddDialog<UpdateInfillSlabWindow, UpdateInfillSlabViewModel>();
     }
 }

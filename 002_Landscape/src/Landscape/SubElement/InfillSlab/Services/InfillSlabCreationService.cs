@@ -6,7 +6,6 @@ using DA.Common.Extensions;
 using DA.Common.Services;
 using Landscape.Common.Models;
 using Landscape.Common.Services;
-using Landscape.Common.Utils;
 using Landscape.FloorByTopo.Services;
 using Landscape.SubElement.InfillSlab.Models;
 using ExtensibleStorageExtension.SimpleXData;

@@ -50,7 +50,7 @@ internal class SelectionService
                 // The pick must land on a floor or toposolid; linked elements resolve through
                 // linkins, which stays null for host picks.
                 var reference = uidoc.Selection.PickObject(SelectionType.PointOnElement, new CustomSelectionFilter(e => ElementFiltering(e)), msg);
-                element = reference.GetElement(doc, out linkins);
+                element = doc.GetElementAndLinkInstance(reference, out linkins);
             }
             catch
             {

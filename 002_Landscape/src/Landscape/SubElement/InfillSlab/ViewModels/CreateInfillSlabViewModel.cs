@@ -1,7 +1,6 @@
 using DA.Common.SavedSettings;
 using DA.IoC.Core;
 using DA.IoC.Core.Dialogs;
-using Landscape.Common.Helpers;
 using Landscape.Common.Models;
 using Landscape.SubElement.InfillSlab.Models;
 using System;

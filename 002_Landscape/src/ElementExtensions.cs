@@ -102,6 +102,30 @@ internal static class ElementExtensions
 		return deleted.Where(x => x != floor.Id && filter.PassesFilter(document.GetElement(x))).ToList();
 	}
 
+	/// <summary>
+	/// Gives the element the source's value of each parameter both have (the level included);
+	/// a parameter that can't be set keeps its value.
+	/// </summary>
+	public static void CopyParametersFrom(this Element element, Element source)
+	{
+		var targets = element.Parameters.Cast<Parameter>().ToDictionary(x => x.Id);
+		foreach (Parameter from in source.Parameters)
+		{
+			if (!from.HasValue || !targets.TryGetValue(from.Id, out var to) || to.StorageType != from.StorageType) continue;
+			try
+			{
+				_ = from.StorageType switch
+				{
+					StorageType.Double => to.Set(from.AsDouble()),
+					StorageType.Integer => to.Set(from.AsInteger()),
+					StorageType.ElementId => to.Set(from.AsElementId()),
+					_ => to.Set(from.AsString()),
+				};
+			}
+			catch { }
+		}
+	}
+
 	public static BoundingBoxXYZ GetBoundingBox(this Element element) => element.get_BoundingBox(null);
 
 	/// <summary>

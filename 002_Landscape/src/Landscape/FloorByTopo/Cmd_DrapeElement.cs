@@ -214,7 +214,7 @@ namespace Landscape.FloorByTopo
                         return Result.Cancelled;
                     }
 
-                    var settings = new SavedSettingsFile<Landscape.FloorByTopo.Services.DrapeSlabToElementUpdateSettings>("Site Modeller Pro").Instance;
+                    var settings = new SavedSettingsFile<DrapeSlabToElementUpdateSettings>("Site Modeller Pro").Instance;
 
 
                     double maxValue = 100;

@@ -34,13 +34,16 @@ namespace Landscape.FloorByTopo
             // floors keep the first valid level picked during creation.
             var floorLevel = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault(x => x.IsValidObject && x.Name.Equals(options.SelectedLevel));
             var floors = new List<Floor>();
-            doc.NewTransaction("Floor by Topo", () =>
+            doc.NewTransaction("Floor by Topo", true, () =>
             {
                 floors = GenerateFloorsFromTopographyBoundaries(floorType, progress);
                 if (floorLevel != null)
                 {
                     floors.ForEach((fl) => fl.SetLevel(floorLevel.Id));
                 }
+                // What the update reads: the topography, the floors made together, and the drape.
+                var xdata = new FloorFrmTopoXData { TopoUniqueId = TriangulatedElementWrapper.BaseElement.UniqueId, LinkInsUniqueId = TriangulatedElementWrapper.LinkInstance?.UniqueId, FloorGuids = floors.Select(x => x.UniqueId).ToList(), ElevationMethod = options.ElevationMethod, Offset = options.Offset };
+                floors.ForEach((fl) => fl.SetXData(xdata));
                 doc.Regenerate();
             });
 

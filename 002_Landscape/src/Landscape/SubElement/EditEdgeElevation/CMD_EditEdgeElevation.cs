@@ -21,7 +21,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Category = Autodesk.Revit.DB.Category;
-using TriangulationSetting = Landscape.Common.TriangulationSetting;
 namespace Landscape.SubElement.EditEdgeElevation
 {
     [Transaction(TransactionMode.Manual)]

@@ -4,8 +4,6 @@ using DA.Common;
 using ZENBERA.Revit.TransientGraphics;
 
 using Landscape.Common.Triangulation;
-using Landscape.Library.FormulaRegions;
-using Landscape.SubElement.SDC;
 
 using System;
 using System.Collections.Generic;
@@ -327,12 +325,12 @@ namespace Landscape.SubElement.EditEdgeElevation
 					case SetComparisonResult.Disjoint:
 						return false;  
 
-					case SetComparisonResult.Subset:
 					case SetComparisonResult.Superset:
 					case SetComparisonResult.Equal:
 						return true;
 
 					case SetComparisonResult.Overlap:
+					case SetComparisonResult.Subset:
 						if (resultArray.Size > 1)
 							return true;
 						else

@@ -1,7 +1,5 @@
 using DA.Common.SavedSettings;
 
-using Landscape.Library.FormulaRegions.UI;
-
 using System.Diagnostics.CodeAnalysis;
 
 namespace Landscape.SubElement.EditEdgeElevation

@@ -387,6 +387,7 @@ namespace Landscape.SubElement.SlopeDisplay
                     //Do nothing
                 }
             });
+            CMD_Close = new RelayCommand<Window>(p => p != null, p => p.Close());
         }
 
         /// <summary>

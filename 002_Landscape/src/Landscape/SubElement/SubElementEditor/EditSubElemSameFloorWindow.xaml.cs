@@ -22,7 +22,7 @@ namespace Landscape.SubElement.SubElementEditor
         public void PromptTextChangedEvent(object sender, TextChangedEventArgs e)
         {
             // The short fade-in makes the user notice each new prompt.
-            promptPanel.BeginStoryboard(TextChangedStoryboard);
+            promptPanel.BeginStoryboard((System.Windows.Media.Animation.Storyboard)promptPanel.FindResource("TextChangedStoryboard"));
 
         }
 

@@ -23,7 +23,7 @@ namespace Landscape.SubElement.SubElementEditor
         }
         public void PromptTextChangedEvent(object sender, TextChangedEventArgs e)
         {
-            this.promptPanel.BeginStoryboard(this.TextChangedStoryboard);
+            this.promptPanel.BeginStoryboard((Storyboard)this.promptPanel.FindResource("TextChangedStoryboard"));
         }
     }
 }

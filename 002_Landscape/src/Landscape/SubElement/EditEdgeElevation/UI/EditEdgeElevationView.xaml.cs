@@ -1,8 +1,6 @@
 using DA.Common;
 using ZENBERA.Revit;
 
-using Landscape.SubElement.SDC;
-
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -40,7 +38,7 @@ namespace Landscape.SubElement.EditEdgeElevation.UI
 
 		public void PromptTextChangedEvent(object sender, TextChangedEventArgs e)
 		{
-			promptPanel.BeginStoryboard(TextChangedStoryboard);
+			promptPanel.BeginStoryboard((System.Windows.Media.Animation.Storyboard)promptPanel.FindResource("TextChangedStoryboard"));
 		}
 	}
 

@@ -28,7 +28,7 @@ namespace Landscape.SubElement.EditEdgeSlope.UI
 
         public void PromptTextChangedEvent(object sender, TextChangedEventArgs e)
         {
-            promptPanel.BeginStoryboard(TextChangedStoryboard);
+            promptPanel.BeginStoryboard((System.Windows.Media.Animation.Storyboard)promptPanel.FindResource("TextChangedStoryboard"));
         }
     }
 }

@@ -112,9 +112,9 @@ namespace Autodesk.Revit.DB
         internal ImportInstance() { }
 
         /// <summary>
-        /// The imported geometry (nested block instances, curves on layers): not modelled yet.
+        /// One instance of the imported file's content (CADImports.cs), placed by the import's transform.
         /// </summary>
-        public override GeometryElement get_Geometry(Options options) => throw new NotImplementedException("Import instance geometry.");
+        public override GeometryElement get_Geometry(Options options) => new GeometryElement(new[] { new GeometryInstance(InstanceTransform, new GeometryElement(Content), TypeId, Document) });
     }
 
     public partial class RevitLinkInstance : Instance

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using DA.WPF;
 
-using Landscape.Base;
 using Serilog;
 
 using System;

@@ -145,7 +145,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                 // The counter is shared by floors and toposolids and is never reset, so it keeps
                 // counting across calls on the same instance.
                 totalSlabsCount++;
-                progress.UpdateProgress($"Total floors created: {totalSlabsCount}");
+                progress?.UpdateProgress($"Total floors created: {totalSlabsCount}");
                 return floor;
             }
 
@@ -233,7 +233,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
 
                 transaction.Commit();
                 totalSlabsCount++;
-                progress.UpdateProgress($"Total toposolids created: {totalSlabsCount}");
+                progress?.UpdateProgress($"Total toposolids created: {totalSlabsCount}");
                 return toposolid;
             }
 

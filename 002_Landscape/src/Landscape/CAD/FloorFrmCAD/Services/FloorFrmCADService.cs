@@ -254,13 +254,10 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                         return default;
                     }
 
-                    // Wildcards become regex syntax here: "?" turns into ".{1}" (exactly one
-                    // character) and "*" into ".*". For example, "WALL-?" becomes "WALL-.{1}".
-                    // Other characters in the key are passed to the regex unchanged. Matching
+                    // The key is a wildcard pattern ("?" one character, "*" any run) matched
+                    // against the whole layer name, as the layer filter does. Matching
                     // ignores case, but the type name lookup above does not.
-                    return (new System.Text.RegularExpressions.Regex(
-                        pair.Key.Replace("?", ".{1}").Replace("*", ".*"),
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase), (ElementType)type);
+                    return (pair.Key.GetWildcardRegex(), (ElementType)type);
                 })
                 .Where(x => x.Item1 != null || x.Item2 != null)
                 .ToList();
@@ -397,9 +394,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                         return default;
                     }
 
-                    return (new System.Text.RegularExpressions.Regex(
-                        pair.Key.Replace("?", ".{1}").Replace("*", ".*"),
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase), (ElementType)type);
+                    return (pair.Key.GetWildcardRegex(), (ElementType)type);
                 })
                 .Where(x => x.Item1 != null || x.Item2 != null)
                 .ToList();

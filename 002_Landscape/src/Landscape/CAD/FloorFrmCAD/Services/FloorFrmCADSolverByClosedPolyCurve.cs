@@ -137,11 +137,10 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                             progress?.UpdateProgress($"\t>> Creating floors...");
 
                             floors = temp_curveLoops.FloorsFromCurveLoops(
-                                document: doc,
-                                isCreateOpenning: _settings.IsCreateOpenningForInnerLoop,
-                                isCreateSlabForInnerLoop: _settings.IsCreateSlabForInnerLoop,
+                                doc: doc,
+                                isCreateOpeningForInnerLoops: _settings.IsCreateOpenningForInnerLoop,
+                                isCreateFloorForInnerLoops: _settings.IsCreateSlabForInnerLoop,
                                 floorTypeId: floorType.Id,
-                                offset: null,
                                 progress: progress);
 
                             if (floors?.Count > 0)

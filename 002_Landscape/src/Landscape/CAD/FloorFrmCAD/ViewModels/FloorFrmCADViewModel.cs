@@ -380,7 +380,7 @@ namespace Landscape.CAD.FloorFrmCAD.ViewModels
                         new CustomSelectionFilter(x => x is ImportInstance), prompt);
                     ImportInstance importInstance = doc.GetElement(r) as ImportInstance;
 
-                    var reader = new ImportInstanceReader(importInstance);
+                    var reader = new ImportInstanceReader(new[] { importInstance });
 
                     // Layer names are de-duplicated, blank names dropped and sorted; a null curve
                     // result sets AllLayers to null.

@@ -2,8 +2,12 @@ using DA.Common.SavedSettings;
 using DA.IoC.Revit;
 using Landscape.Contours.IUpdaters;
 using Landscape.Contours.Services;
+using Landscape.QuickMound.Services;
+using Landscape.QuickMound.ViewModels;
+using Landscape.QuickMound.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Microsoft.Extensions.DependencyInjection;
+using ZENBERA.Revit.TransientGraphics;
 
 namespace Landscape;
 
@@ -22,5 +26,15 @@ public class SMPApp : RevitAppBase
         services.AddSingleton<ContourLabelUpdater>();
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabCreationSettings>(Landscape.Common.Constants.AppName));
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabUpdateSettings>(Landscape.Common.Constants.AppName));
+        // Scoped: one quick mound run shares its preview graphics; the scope disposes them.
+        services.AddScoped<ActiveUIViewTracker>();
+        services.AddScoped(sp => new TransientGraphicsManager(sp.GetRequiredService<UIApplication>(), sp.GetRequiredService<ActiveUIViewTracker>()));
+        services.AddScoped<QuickMoundViewModel>();
+    }
+
+    protected override void RegisterViews(IServiceCollection services)
+    {
+        services.AddScoped<QuickMoundView>();
+        services.AddScoped<QuickSurfaceEditingService>();
     }
 }

@@ -4,12 +4,7 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using ZENBERA.Revit;
 using ZENBERA.Revit.TransientGraphics;
-using Landscape.DynamicPopulation;
-using Landscape.Enums;
-using Landscape.Services.ClippingTool;
 using Landscape.Services.PointFromCurve;
-using Landscape.Services.TopoEdit;
-using Landscape.ViewModel.ClippingTool;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -87,7 +82,7 @@ namespace Landscape.TopoByEdge
             }
         }
 
-        public void Execute(TopoByEdgeSettings options, IEnumerable<CurveElement> curveElems, RevitLinkInstance linkIns)
+        public void Execute(TopoByEdgeSettings options, IEnumerable<CurveElement> curveElems, RevitLinkInstance linkIns = null)
         {
             List<HistoryItem> findHistList = new List<HistoryItem> ();
             List<CurveElement> colllectCurveElems = new List<CurveElement>();

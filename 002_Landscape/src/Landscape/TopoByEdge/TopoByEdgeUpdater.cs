@@ -1,8 +1,6 @@
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using Landscape.Services.FailurePreProcessorHandling;
 using ExtensibleStorageExtension.SimpleXData;
-using Landscape.Services.ExternalEvent;
 using Newtonsoft.Json;
 using Serilog;
 using Autodesk.Revit.DB.Architecture;

@@ -26,7 +26,7 @@ public class ContourService
         double elevationInternal = option.GetInternalElevation(doc);
         var xdata = new ContourXData()
         {
-            Elevation = elevationInternal,
+            Elevation = option.Elevation,
             ElevationBase = option.ElevationBase,
             ContourId = contourId,
         };

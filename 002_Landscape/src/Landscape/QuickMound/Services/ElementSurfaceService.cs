@@ -218,7 +218,7 @@ namespace Landscape.QuickMound.Services
                 // before grid points are thinned among themselves.
                 var gridPInts = gridPointAndXYZ.Where(x => !(x.gridPoint.PointType == GridPointType.AtRangeEnds)).ToList();
 
-                for (int i = 0; i < rangePoints.Count - 1; i++)
+                for (int i = 0; i < rangePoints.Count; i++)
                 {
                     var tuple = rangePoints[i];
 

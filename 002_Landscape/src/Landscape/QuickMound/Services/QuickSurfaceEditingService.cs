@@ -6,6 +6,7 @@ using ZENBERA.Revit;
 using ZENBERA.Revit.TransientGraphics;
 using DA.WPF;
 using DA.WPF.Extensions;
+using Landscape.QuickMound.Models;
 using Landscape.QuickMound.Services;
 using Landscape.QuickMound.ViewModels;
 using Landscape.QuickMound.Views;

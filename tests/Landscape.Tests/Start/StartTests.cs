@@ -18,14 +18,16 @@ namespace Landscape.Tests.Start
     /// </summary>
     public class StartTests
     {
-        private static readonly UIApplication Host = new UIApplication(new Application()) { ActiveAddInId = new AddInId(new Guid("9d7a6140-d33a-4bc4-addd-8eb27d4a573f")) };
-        private static readonly UIControlledApplication StartingHost = new UIControlledApplication(Host);
-
-        // The views' registrations name WPF types, which don't load under Mono.
+        /// <summary>
+        /// The app without its views: registrations that name WPF types can't run under Mono.
+        /// </summary>
         public class HeadlessApp : SMPApp
         {
             protected override void RegisterViews(IServiceCollection services) { }
         }
+
+        private static readonly UIApplication Host = new UIApplication(new Application()) { ActiveAddInId = new AddInId(new Guid("9d7a6140-d33a-4bc4-addd-8eb27d4a573f")) };
+        private static readonly UIControlledApplication StartingHost = new UIControlledApplication(Host);
 
         [Fact]
         public void The_start_builds_one_app_and_registers_the_contour_label_updater()

@@ -1,7 +1,11 @@
 using DA.Common.SavedSettings;
+using DA.IoC.Core.Extensions;
 using DA.IoC.Revit;
 using Landscape.Contours.IUpdaters;
 using Landscape.Contours.Services;
+using Landscape.DrapeFamily.Models;
+using Landscape.DrapeFamily.ViewModels;
+using Landscape.DrapeFamily.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,5 +26,12 @@ public class SMPApp : RevitAppBase
         services.AddSingleton<ContourLabelUpdater>();
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabCreationSettings>(Landscape.Common.Constants.AppName));
         services.AddTransient(_ => new SavedSettingsFile<InfillSlabUpdateSettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<DrapeFamilySettings>(Landscape.Common.Constants.AppName));
+    }
+
+    protected override void RegisterViews(IServiceCollection services)
+    {
+        services.AddDialog<DrapeFamilyView, DrapeFamilyViewModel>();
+        services.AddDialog<UpdateDrapedFamilyView, UpdateDrapedFamilyViewModel>();
     }
 }

@@ -21,20 +21,26 @@ namespace Landscape.Tests.Start
         private static readonly UIApplication Host = new UIApplication(new Application()) { ActiveAddInId = new AddInId(new Guid("9d7a6140-d33a-4bc4-addd-8eb27d4a573f")) };
         private static readonly UIControlledApplication StartingHost = new UIControlledApplication(Host);
 
+        // The views' registrations name WPF types, which don't load under Mono.
+        public class HeadlessApp : SMPApp
+        {
+            protected override void RegisterViews(IServiceCollection services) { }
+        }
+
         [Fact]
         public void The_start_builds_one_app_and_registers_the_contour_label_updater()
         {
-            SMPApp app;
+            HeadlessApp app;
             using (new DLLLocator(null))
             {
-                app = RevitAppBootStrapper<SMPApp>.TryInit(StartingHost);
+                app = RevitAppBootStrapper<HeadlessApp>.TryInit(StartingHost);
                 app.ActiveServiceProvider.GetRequiredService<ContourLabelUpdater>();
                 AutoUpdateLoader.Instance.TryInitAutoUpdate(() => StartingHost);
             }
 
             Assert.True(UpdaterRegistry.IsUpdaterRegistered(new UpdaterId(Host.ActiveAddInId, new Guid("{141CD690-2A19-4378-A306-2B7A6FB00296}"))));
             Assert.Same(Host, app.UIApplication);
-            Assert.Same(app, RevitAppBootStrapper<SMPApp>.TryInit(Host));
+            Assert.Same(app, RevitAppBootStrapper<HeadlessApp>.TryInit(Host));
             Assert.Same(app.ActiveServiceProvider.GetRequiredService<ContourLabelUpdater>(), app.ActiveServiceProvider.GetRequiredService<ContourLabelUpdater>());
             var root = app.ActiveServiceProvider;
             using (app.NewScope())

@@ -120,7 +120,7 @@ namespace Landscape.DrapeFamily.ViewModels
             set => SetProperty(ref Settings.DetectHostInLinkedProject, value);
         }
 
-        public BuiltInCategoryWrapper[] AllCategories => Constants.ValidHostCategories;
+        public BuiltInCategoryWrapper[] AllCategories => Models.Constants.ValidHostCategories;
 
         [RelayCommand]
         private void OK(Window window)

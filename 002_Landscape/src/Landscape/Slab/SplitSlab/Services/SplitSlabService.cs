@@ -5,11 +5,7 @@ using ZENBERA.Revit.Geometry;
 using ZENBERA.Revit.Geometry.LoopsBoolean;
 using DA.WPF;
 using Landscape.Common;
-using Landscape.Common.Exceptions;
-using Landscape.Common.Extension;
 using Landscape.Common.Services;
-using Landscape.Common.Utils;
-using Landscape.Common.ViewModels;
 using Serilog;
 
 namespace Landscape.Slab.SplitSlab.Services

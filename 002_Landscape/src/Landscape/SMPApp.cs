@@ -6,6 +6,9 @@ using Landscape.Contours.Services;
 using Landscape.QuickMound.Services;
 using Landscape.QuickMound.ViewModels;
 using Landscape.QuickMound.Views;
+using Landscape.DrapeFamily.Models;
+using Landscape.DrapeFamily.ViewModels;
+using Landscape.DrapeFamily.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
@@ -33,6 +36,7 @@ public class SMPApp : RevitAppBase
         services.AddScoped<ActiveUIViewTracker>();
         services.AddScoped(sp => new TransientGraphicsManager(sp.GetRequiredService<UIApplication>(), sp.GetRequiredService<ActiveUIViewTracker>()));
         services.AddScoped<QuickMoundViewModel>();
+        services.AddTransient(_ => new SavedSettingsFile<DrapeFamilySettings>(Landscape.Common.Constants.AppName));
     }
 
     protected override void RegisterViews(IServiceCollection services)
@@ -41,5 +45,7 @@ public class SMPApp : RevitAppBase
         services.AddScoped<QuickSurfaceEditingService>();
         services.AddDialog<CreateInfillSlabWindow, CreateInfillSlabViewModel>();
         services.AddDialog<UpdateInfillSlabWindow, UpdateInfillSlabViewModel>();
+        services.AddDialog<DrapeFamilyView, DrapeFamilyViewModel>();
+        services.AddDialog<UpdateDrapedFamilyView, UpdateDrapedFamilyViewModel>();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the host's API (Autodesk Revit 2025): the bounding box of curve elements (contour lines).
+// Stand-in for the host's API (Autodesk Revit 2025): the bounding box of curve elements (contour lines, curves that split slabs).
 using System.Linq;
 
 namespace Autodesk.Revit.DB

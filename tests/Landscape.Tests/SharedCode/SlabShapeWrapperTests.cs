@@ -56,7 +56,7 @@ namespace Landscape.Tests.SharedCode
             Assert.Equal(before, Vertices(wrapper).Count);
 
             wrapper.AddLines(new[] { Tuple.Create(new XYZ(5, 5, 1), new XYZ(5.002, 5, 1)) }, false, true);
-            Assert.Single(Vertices(wrapper).Where(v => Math.Abs(v.X - 5) < 0.01 && v.Y == 5));
+            Assert.Single(Vertices(wrapper), v => Math.Abs(v.X - 5) < 0.01 && v.Y == 5);
             Assert.Empty(wrapper.SlabShapeEditor.SlabShapeCreases);
             t.Commit();
         }

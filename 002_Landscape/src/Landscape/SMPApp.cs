@@ -1,6 +1,7 @@
 using DA.Common.SavedSettings;
 using DA.IoC.Core.Extensions;
 using DA.IoC.Revit;
+using FluentValidation;
 using Landscape.Contours.IUpdaters;
 using Landscape.Contours.Services;
 using Landscape.QuickMound.Services;
@@ -9,9 +10,15 @@ using Landscape.QuickMound.Views;
 using Landscape.DrapeFamily.Models;
 using Landscape.DrapeFamily.ViewModels;
 using Landscape.DrapeFamily.Views;
+using Landscape.GroupTag.Models;
+using Landscape.GroupTag.Services;
+using Landscape.GroupTag.ViewModels;
+using Landscape.GroupTag.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
+using Landscape.TagArranger.Models;
+using Landscape.TagArranger.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using ZENBERA.Revit.TransientGraphics;
 
@@ -37,6 +44,11 @@ public class SMPApp : RevitAppBase
         services.AddScoped(sp => new TransientGraphicsManager(sp.GetRequiredService<UIApplication>(), sp.GetRequiredService<ActiveUIViewTracker>()));
         services.AddScoped<QuickMoundViewModel>();
         services.AddTransient(_ => new SavedSettingsFile<DrapeFamilySettings>(Landscape.Common.Constants.AppName));
+        // Scoped: a group tag run's dialog and selection service share the options.
+        services.AddScoped(_ => new SavedSettingsFile<GroupTagOptions>(Landscape.Common.Constants.AppName));
+        services.AddTransient<GroupTagSelectionService>();
+        services.AddTransient<GroupTaggingService>();
+        services.AddTransient(_ => new SavedSettingsFile<ArrangerSettings>(Landscape.Common.Constants.AppName));
     }
 
     protected override void RegisterViews(IServiceCollection services)
@@ -47,5 +59,8 @@ public class SMPApp : RevitAppBase
         services.AddDialog<UpdateInfillSlabWindow, UpdateInfillSlabViewModel>();
         services.AddDialog<DrapeFamilyView, DrapeFamilyViewModel>();
         services.AddDialog<UpdateDrapedFamilyView, UpdateDrapedFamilyViewModel>();
+        services.AddTransient<IValidator<GroupTagViewModel>, GroupTagViewModelValidator>();
+        services.AddDialog<GroupTagView, GroupTagViewModel>();
+        services.AddTransient<TagArrangerViewModel>();
     }
 }

@@ -7,7 +7,7 @@ namespace DA.Common.SavedSettings
     /// <summary>
     /// Settings of type T kept as JSON in the user's application data folder, under
     /// appName\(fileName ?? T's name + ".json"). Instance is read once per object; a missing or
-    /// unreadable file gives a new T. Edits go to that object and are written by Save.
+    /// unreadable file gives a new T. Edits go to that object (or one set in its place) and are written by Save.
     /// </summary>
     public class SavedSettingsFile<T> where T : class, new()
     {
@@ -39,6 +39,7 @@ namespace DA.Common.SavedSettings
                 }
                 return instance;
             }
+            set => instance = value;
         }
 
         public void Save()

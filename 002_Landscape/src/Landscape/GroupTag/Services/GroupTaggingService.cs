@@ -520,9 +520,9 @@ namespace Landscape.GroupTag.Services
             {
                 var p1 = familyLocations[i].ChangeElevation(0);
                 var p2 = familyLocations[i + 1].ChangeElevation(0);
-                // The toggle happens before the first arc. For FlipAdjacent, connectLeft starts
+                // The toggle happens before the first arc. For Alternate, connectLeft starts
                 // false, so the first arc is drawn on the left and later arcs alternate.
-                if (options.ConnectSide == ConnectSide.FlipAdjacent)
+                if (options.ConnectSide == ConnectSide.Alternate)
                     connectLeft = !connectLeft;
                 var curve = CreateCurve(p1, p2, options, connectLeft);
 

@@ -21,7 +21,7 @@ namespace Landscape.GroupTag.ViewModels;
 /// View model for the planting group tag dialog; most properties read and write straight through to
 /// the saved GroupTagOptions, so edits change the settings instance directly.
 /// </summary>
-internal class GroupTagViewModel : ObservableObject, IDialogAware
+internal partial class GroupTagViewModel : ObservableObject, IDialogAware
 {
     private readonly UIApplication uiApplication;
     private readonly IUnitConverter unitConverter;
@@ -431,7 +431,7 @@ internal class GroupTagViewModel : ObservableObject, IDialogAware
     {
         // Update mode is entered only when the parameters hold a non-empty list of tags; otherwise
         // the dialog creates a new tag.
-        if (parameters?.GetValue<List<IndependentTag>>() is [_, ..] selectedTags)
+        if (parameters?.GetValue<List<IndependentTag>>() is { Count: > 0 } selectedTags)
         {
             IsCreateTag = false;
             SelectedTagsToUpdate = selectedTags;

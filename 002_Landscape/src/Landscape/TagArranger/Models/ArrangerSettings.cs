@@ -1,4 +1,3 @@
-using Landscape.Models;
 using System;
 
 namespace Landscape.TagArranger.Models

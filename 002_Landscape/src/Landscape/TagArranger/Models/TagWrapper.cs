@@ -587,10 +587,4 @@ namespace Landscape.TagArranger.Models
             }
         }
     }
-
-    public enum Side
-    {
-        Left,
-        Right
-    }
 }

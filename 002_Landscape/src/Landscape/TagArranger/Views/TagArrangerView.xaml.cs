@@ -1,0 +1,12 @@
+using DA_HC.Controls;
+
+namespace Landscape.TagArranger.Views
+{
+    public partial class TagArrangerView : Window
+    {
+        public TagArrangerView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -12,7 +12,11 @@ using Landscape.DrapeFamily.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
+using Landscape.WallEditor.SlopeWall.Models;
+using Landscape.WallEditor.SlopeWall.Services;
+using Landscape.WallEditor.SlopeWall.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using ZENBERA.Revit.ObjectGrips;
 using ZENBERA.Revit.TransientGraphics;
 
 namespace Landscape;
@@ -37,6 +41,13 @@ public class SMPApp : RevitAppBase
         services.AddScoped(sp => new TransientGraphicsManager(sp.GetRequiredService<UIApplication>(), sp.GetRequiredService<ActiveUIViewTracker>()));
         services.AddScoped<QuickMoundViewModel>();
         services.AddTransient(_ => new SavedSettingsFile<DrapeFamilySettings>(Landscape.Common.Constants.AppName));
+        // Scoped: one slope wall edit shares its walls, profiles and grips.
+        services.AddScoped(_ => new List<Wall>());
+        services.AddScoped<GripManager>();
+        services.AddScoped<WallProfilesManager>();
+        services.AddScoped<SlopeWallEditorViewModel>();
+        services.AddScoped<FamilyCreationService>();
+        services.AddScoped<ApplyWallProfileService>();
     }
 
     protected override void RegisterViews(IServiceCollection services)

@@ -118,13 +118,13 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<CurveArray> Items = new List<CurveArray>();
 
-        internal CurveArrArray() { }
+        public CurveArrArray() { }
 
         internal CurveArrArray(IEnumerable<CurveArray> arrays) { Items.AddRange(arrays); }
 
         internal int Size => Items.Count;
 
-        internal void Append(CurveArray array) => Items.Add(array);
+        public void Append(CurveArray array) => Items.Add(array);
 
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }

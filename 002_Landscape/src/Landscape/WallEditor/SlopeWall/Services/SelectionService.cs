@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using Landscape.Utility.WallEditor;
 using Shared_Revit;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using Landscape.Utility.Base;
-using Landscape.Utility.WallEditor;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -35,12 +35,12 @@ namespace Landscape.WallEditor.SlopeWall.ViewModels
             // PointChanged reuses the click handler so Index and ActivePoint are re-read after a
             // point is edited elsewhere.
             this.wallProfilesManager.PointChanged += WallProfilesManager_PointClicked;
-            // The top profile is disabled when any wall reports WALL_BOTTOM_IS_ATTACHED as 1, and
+            // The top profile is disabled when any wall reports WALL_TOP_IS_ATTACHED as 1, and
             // a missing parameter counts as not attached.
-            IsEnableTopProfile = !wallProfilesManager.Walls.Any(x => x.get_Parameter(BuiltInParameter.WALL_BOTTOM_IS_ATTACHED)?.AsInteger() == 1);
-            // The bottom profile is disabled when any wall reports WALL_TOP_IS_ATTACHED as 1, and
+            IsEnableTopProfile = !wallProfilesManager.Walls.Any(x => x.get_Parameter(BuiltInParameter.WALL_TOP_IS_ATTACHED)?.AsInteger() == 1);
+            // The bottom profile is disabled when any wall reports WALL_BOTTOM_IS_ATTACHED as 1, and
             // a missing parameter counts as not attached.
-            IsEnableBottomProfile = !wallProfilesManager.Walls.Any(x => x.get_Parameter(BuiltInParameter.WALL_TOP_IS_ATTACHED)?.AsInteger() == 1);
+            IsEnableBottomProfile = !wallProfilesManager.Walls.Any(x => x.get_Parameter(BuiltInParameter.WALL_BOTTOM_IS_ATTACHED)?.AsInteger() == 1);
         }
 
         private Document document => uiApplication.ActiveUIDocument.Document;
@@ -61,7 +61,7 @@ namespace Landscape.WallEditor.SlopeWall.ViewModels
         {
             // A null property name tells WPF bindings that every property changed, so all
             // dependent Enable flags and values refresh at once.
-            OnPropertyChanged(null);
+            OnPropertyChanged((string)null);
         }
 
         public int Index { get; set; }

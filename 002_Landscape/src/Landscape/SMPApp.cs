@@ -19,7 +19,11 @@ using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
 using Landscape.TagArranger.Models;
 using Landscape.TagArranger.ViewModels;
+using Landscape.WallEditor.SlopeWall.Models;
+using Landscape.WallEditor.SlopeWall.Services;
+using Landscape.WallEditor.SlopeWall.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using ZENBERA.Revit.ObjectGrips;
 using ZENBERA.Revit.TransientGraphics;
 
 namespace Landscape;
@@ -49,6 +53,13 @@ public class SMPApp : RevitAppBase
         services.AddTransient<GroupTagSelectionService>();
         services.AddTransient<GroupTaggingService>();
         services.AddTransient(_ => new SavedSettingsFile<ArrangerSettings>(Landscape.Common.Constants.AppName));
+        // Scoped: one slope wall edit shares its walls, profiles and grips.
+        services.AddScoped(_ => new List<Wall>());
+        services.AddScoped<GripManager>();
+        services.AddScoped<WallProfilesManager>();
+        services.AddScoped<SlopeWallEditorViewModel>();
+        services.AddScoped<FamilyCreationService>();
+        services.AddScoped<ApplyWallProfileService>();
     }
 
     protected override void RegisterViews(IServiceCollection services)

@@ -9,6 +9,14 @@ using Landscape.QuickMound.Views;
 using Landscape.DrapeFamily.Models;
 using Landscape.DrapeFamily.ViewModels;
 using Landscape.DrapeFamily.Views;
+using Landscape.Interoperability.LandXML.Models;
+using Landscape.Interoperability.LandXML.Services;
+using Landscape.Interoperability.LandXML.ViewModels;
+using Landscape.Interoperability.LandXML.Views;
+using Landscape.ShadowAnalysis.Models;
+using Landscape.ShadowAnalysis.Services;
+using Landscape.ShadowAnalysis.ViewModels;
+using Landscape.ShadowAnalysis.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
@@ -37,6 +45,15 @@ public class SMPApp : RevitAppBase
         services.AddScoped(sp => new TransientGraphicsManager(sp.GetRequiredService<UIApplication>(), sp.GetRequiredService<ActiveUIViewTracker>()));
         services.AddScoped<QuickMoundViewModel>();
         services.AddTransient(_ => new SavedSettingsFile<DrapeFamilySettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<SurfaceFromLandXMLSettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<ExportLandXMLSettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<ShadowAnalysisOptions>(Landscape.Common.Constants.AppName));
+        services.AddTransient<ZENBERA.LandXML.Services.LandXMLReaderService>();
+        services.AddTransient<SurfaceFromLandXMLService>();
+        services.AddTransient<ILandXMLSurfaceExporter, LandXMLSurfaceExporter_V1_2>();
+        services.AddTransient<ExportLandXMLService>();
+        services.AddTransient<BaseElementsSelectionService>();
+        services.AddTransient<ShadowAnalysisService>();
     }
 
     protected override void RegisterViews(IServiceCollection services)
@@ -47,5 +64,8 @@ public class SMPApp : RevitAppBase
         services.AddDialog<UpdateInfillSlabWindow, UpdateInfillSlabViewModel>();
         services.AddDialog<DrapeFamilyView, DrapeFamilyViewModel>();
         services.AddDialog<UpdateDrapedFamilyView, UpdateDrapedFamilyViewModel>();
+        services.AddDialog<SurfaceFromLandXMLView, SurfaceFromLandXMLViewModel>();
+        services.AddDialog<ExportLandXMLView, ExportLandXMLViewModel>();
+        services.AddDialog<ShadowAnalysisView, ShadowAnalysisViewModel>();
     }
 }

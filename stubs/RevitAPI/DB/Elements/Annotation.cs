@@ -238,6 +238,7 @@ namespace Autodesk.Revit.DB
                 Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_DetailComponents),
                 Boundaries = boundaries.Select(l => l.ToList()).ToList(),
             };
+            region.SetParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
             return document.AddElement(region);
         }
 

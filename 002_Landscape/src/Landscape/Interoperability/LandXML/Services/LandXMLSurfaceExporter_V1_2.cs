@@ -1,6 +1,7 @@
 using Landscape.Interoperability.LandXML.Models;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 
@@ -39,10 +40,10 @@ namespace Landscape.Interoperability.LandXML.Services
             XmlElement units = xmlDocument.CreateElement("Units");
             root.AppendChild(units);
 
-            XmlElement metric = xmlDocument.CreateElement("Metric");
+            XmlElement metric = xmlDocument.CreateElement(isUnitMeter ? "Metric" : "Imperial");
             // The linear unit must match the factor that was applied to the coordinates when the
             // surface data was built.
-            metric.SetAttribute("linearUnit", isUnitMeter ? "meter" : "feet");
+            metric.SetAttribute("linearUnit", isUnitMeter ? "meter" : "foot");
             units.AppendChild(metric);
 
             XmlElement project = xmlDocument.CreateElement("Project");
@@ -94,9 +95,9 @@ namespace Landscape.Interoperability.LandXML.Services
                     continue;
                 }
                 index++;
-                // Values are formatted with the current culture, so a culture that uses a decimal
-                // comma would change the text written here.
-                AddPElement(xmlDoc, pnts, index.ToString(), $"{p[0]} {p[1]} {p[2]}");
+                // Values are formatted invariantly, so a culture that uses a decimal comma does not
+                // change the text written here.
+                AddPElement(xmlDoc, pnts, index.ToString(), FormattableString.Invariant($"{p[0]} {p[1]} {p[2]}"));
             }
         }
 
@@ -164,7 +165,7 @@ namespace Landscape.Interoperability.LandXML.Services
             XmlElement pntList3DElement = xmlDoc.CreateElement("PntList3D");
             // Point arrays are flattened into one whitespace-separated list, three values per
             // point.
-            pntList3DElement.InnerText = string.Join(" ", breaklineData.SelectMany(x => x).ToArray());
+            pntList3DElement.InnerText = string.Join(" ", breaklineData.SelectMany(x => x).Select(x => x.ToString(CultureInfo.InvariantCulture)));
             breaklineElement.AppendChild(pntList3DElement);
         }
 
@@ -177,7 +178,7 @@ namespace Landscape.Interoperability.LandXML.Services
             boundariesElement.AppendChild(boundaryElement);
 
             XmlElement pntList = xmlDoc.CreateElement(surfaceBoundary.IsPoint2D ? "PntList2D" : "PntList3D");
-            pntList.InnerText = string.Join(" ", surfaceBoundary.BoundaryPoints.SelectMany(x => x).ToArray());
+            pntList.InnerText = string.Join(" ", surfaceBoundary.BoundaryPoints.SelectMany(x => x).Select(x => x.ToString(CultureInfo.InvariantCulture)));
             boundaryElement.AppendChild(pntList);
         }
 

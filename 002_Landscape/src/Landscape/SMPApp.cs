@@ -14,6 +14,14 @@ using Landscape.GroupTag.Models;
 using Landscape.GroupTag.Services;
 using Landscape.GroupTag.ViewModels;
 using Landscape.GroupTag.Views;
+using Landscape.Interoperability.LandXML.Models;
+using Landscape.Interoperability.LandXML.Services;
+using Landscape.Interoperability.LandXML.ViewModels;
+using Landscape.Interoperability.LandXML.Views;
+using Landscape.ShadowAnalysis.Models;
+using Landscape.ShadowAnalysis.Services;
+using Landscape.ShadowAnalysis.ViewModels;
+using Landscape.ShadowAnalysis.Views;
 using Landscape.SubElement.InfillSlab.Models;
 using Landscape.SubElement.InfillSlab.ViewModels;
 using Landscape.SubElement.InfillSlab.Views;
@@ -60,6 +68,15 @@ public class SMPApp : RevitAppBase
         services.AddScoped<SlopeWallEditorViewModel>();
         services.AddScoped<FamilyCreationService>();
         services.AddScoped<ApplyWallProfileService>();
+        services.AddTransient(_ => new SavedSettingsFile<SurfaceFromLandXMLSettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<ExportLandXMLSettings>(Landscape.Common.Constants.AppName));
+        services.AddTransient(_ => new SavedSettingsFile<ShadowAnalysisOptions>(Landscape.Common.Constants.AppName));
+        services.AddTransient<ZENBERA.LandXML.Services.LandXMLReaderService>();
+        services.AddTransient<SurfaceFromLandXMLService>();
+        services.AddTransient<ILandXMLSurfaceExporter, LandXMLSurfaceExporter_V1_2>();
+        services.AddTransient<ExportLandXMLService>();
+        services.AddTransient<BaseElementsSelectionService>();
+        services.AddTransient<ShadowAnalysisService>();
     }
 
     protected override void RegisterViews(IServiceCollection services)
@@ -73,5 +90,8 @@ public class SMPApp : RevitAppBase
         services.AddTransient<IValidator<GroupTagViewModel>, GroupTagViewModelValidator>();
         services.AddDialog<GroupTagView, GroupTagViewModel>();
         services.AddTransient<TagArrangerViewModel>();
+        services.AddDialog<SurfaceFromLandXMLView, SurfaceFromLandXMLViewModel>();
+        services.AddDialog<ExportLandXMLView, ExportLandXMLViewModel>();
+        services.AddDialog<ShadowAnalysisView, ShadowAnalysisViewModel>();
     }
 }

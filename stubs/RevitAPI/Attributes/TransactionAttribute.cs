@@ -6,14 +6,11 @@ namespace Autodesk.Revit.Attributes
     public enum TransactionMode
     {
         Manual = 1,
-        ReadOnly = 2,
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-
-        internal TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }

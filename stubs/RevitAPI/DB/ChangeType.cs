@@ -3,13 +3,9 @@ namespace Autodesk.Revit.DB
 {
     public partial class ChangeType
     {
-        private readonly string kind;
+        private ChangeType() { }
 
-        private ChangeType(string kind) { this.kind = kind; }
-
-        internal static readonly ChangeType Any = new ChangeType("Any");
-        internal static readonly ChangeType Geometry = new ChangeType("Geometry");
-
-        public override string ToString() => kind;
+        internal static readonly ChangeType Any = new ChangeType();
+        internal static readonly ChangeType Geometry = new ChangeType();
     }
 }

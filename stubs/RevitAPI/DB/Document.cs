@@ -6,7 +6,7 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Document : IDisposable
+    public partial class Document
     {
         private readonly Dictionary<long, Element> elements = new Dictionary<long, Element>();
         private long nextId = 1;
@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
 
         public View ActiveView { get; internal set; }
 
-        public ProjectLocation ActiveProjectLocation { get; internal set; } = new ProjectLocation();
+        public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
 
         public bool IsLinked { get; internal set; }
 
@@ -54,11 +54,6 @@ namespace Autodesk.Revit.DB
         /// Failures the next Commit raises (queued by a test or by a regeneration); cleared by a rollback.
         /// </summary>
         internal readonly List<FailureMessageAccessor> QueuedFailures = new List<FailureMessageAccessor>();
-
-        /// <summary>
-        /// The failures left after the last commit's processing, which Revit would show to the user.
-        /// </summary>
-        internal List<FailureMessageAccessor> PostedFailures = new List<FailureMessageAccessor>();
 
         internal FailureMessageAccessor QueueFailure(FailureDefinitionId failureId, IEnumerable<ElementId> failingElementIds = null, bool isError = false)
         {
@@ -151,8 +146,6 @@ namespace Autodesk.Revit.DB
         /// A no-op in the stand-in.
         /// </summary>
         public void Regenerate() { }
-
-        public void Dispose() { }
     }
 
     public enum ElementTypeGroup

@@ -13,15 +13,9 @@ namespace Autodesk.Revit.DB
     {
         private List<(Element element, Element state)> snapshot;
 
-        internal EditScope(Document document, string name)
-        {
-            Document = document;
-            Name = name;
-        }
+        internal EditScope(Document document, string name) { Document = document; }
 
         internal Document Document { get; }
-
-        internal string Name { get; }
 
         internal bool IsActive { get; private set; }
 

@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Element : IDisposable
+    public partial class Element
     {
         /// <summary>
         /// Parameters by id (a built-in parameter's id is its enum number).
@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
 
         public string UniqueId { get; internal set; }
 
-        public virtual string Name { get; set; } = "";
+        public string Name { get; set; } = "";
 
         public Category Category { get; internal set; }
 
@@ -69,12 +69,7 @@ namespace Autodesk.Revit.DB
         /// the name defaults to Revit's English one.
         /// </summary>
         internal Parameter SetParameter(BuiltInParameter parameterId, object value, string name = null, ForgeTypeId dataType = null)
-        {
-            var definition = new InternalDefinition(name ?? BuiltInParameterNames.Get(parameterId), parameterId) { DataType = dataType };
-            var parameter = new Parameter(this, definition, value);
-            ParameterTable[(long)parameterId] = parameter;
-            return parameter;
-        }
+            => ParameterTable[(long)parameterId] = new Parameter(this, new InternalDefinition(name ?? BuiltInParameterNames.Get(parameterId), parameterId) { DataType = dataType }, value);
 
         private static readonly Dictionary<string, long> namedParameterIds = new Dictionary<string, long>();
 
@@ -86,10 +81,7 @@ namespace Autodesk.Revit.DB
             long key;
             lock (namedParameterIds)
                 if (!namedParameterIds.TryGetValue(name, out key)) namedParameterIds[name] = key = 900000000 + namedParameterIds.Count;
-            var definition = new InternalDefinition(name, BuiltInParameter.INVALID) { DataType = dataType, Id = new ElementId(key) };
-            var parameter = new Parameter(this, definition, value);
-            ParameterTable[key] = parameter;
-            return parameter;
+            return ParameterTable[key] = new Parameter(this, new InternalDefinition(name, BuiltInParameter.INVALID) { DataType = dataType, Id = new ElementId(key) }, value);
         }
 
         /// <summary>
@@ -150,8 +142,6 @@ namespace Autodesk.Revit.DB
             Location.TransformBy(Location.RotationAbout(axis, angle));
         }
 
-        internal virtual bool CanMirror => true;
-
         /// <summary>
         /// Mirrors this element in place (ElementTransformUtils.MirrorElement calls it on a fresh copy).
         /// </summary>
@@ -202,8 +192,6 @@ namespace Autodesk.Revit.DB
             foreach (var parameter in ParameterTable.Values) parameter.Element = this;
             Location.Restore(this, held);
         }
-
-        public void Dispose() { }
     }
 
     /// <summary>

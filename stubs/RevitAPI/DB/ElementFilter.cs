@@ -95,11 +95,9 @@ namespace Autodesk.Revit.DB
 
         public BoundingBoxIntersectsFilter(Outline outline, double tolerance)
         {
-            min = outline.MinimumPoint;
-            max = outline.MaximumPoint;
             var widen = new XYZ(tolerance, tolerance, tolerance);
-            min -= widen;
-            max += widen;
+            min = outline.MinimumPoint - widen;
+            max = outline.MaximumPoint + widen;
         }
 
         public override bool PassesFilter(Element element)

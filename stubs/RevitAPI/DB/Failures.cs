@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
         Continue,
         ProceedWithRollBack,
         ProceedWithCommit,
-        WaitForUserInput,
     }
 
     public enum FailureResolutionType
@@ -154,18 +153,15 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// Runs the preprocessor on the failures queued on the document (while the change is still open).
-        /// What is left afterwards goes to Document.PostedFailures: warnings are dismissed as the user
-        /// would; an error with no resolution type rolls back, one resolved by DeleteElements deletes its
-        /// failing elements.
+        /// Of what is left afterwards, warnings are dismissed as the user would; an error with no
+        /// resolution type rolls back, one resolved by DeleteElements deletes its failing elements.
         /// </summary>
         internal FailureProcessingResult Process(Document document)
         {
-            document.PostedFailures = new List<FailureMessageAccessor>();
             if (document.QueuedFailures.Count == 0) return FailureProcessingResult.Continue;
             var accessor = new FailuresAccessor(document, document.QueuedFailures);
             document.QueuedFailures.Clear();
             var result = Preprocessor?.PreprocessFailures(accessor) ?? FailureProcessingResult.Continue;
-            document.PostedFailures = accessor.Messages.ToList();
             if (result == FailureProcessingResult.ProceedWithRollBack) return result;
             var errors = accessor.Messages.Where(m => m.IsError).ToList();
             if (errors.Any(m => m.CurrentResolutionType == null)) return FailureProcessingResult.ProceedWithRollBack;

@@ -3,13 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public partial class Settings : APIObject
     {
-        internal Settings(Document document)
-        {
-            Document = document;
-            Categories = new Categories(document);
-        }
-
-        internal Document Document { get; }
+        internal Settings(Document document) { Categories = new Categories(document); }
 
         public Categories Categories { get; }
     }

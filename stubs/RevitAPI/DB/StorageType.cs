@@ -3,8 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum StorageType
     {
-        None,
-        Integer,
+        Integer = 1,
         Double,
         String,
         ElementId,

@@ -10,9 +10,6 @@ namespace Autodesk.Revit.DB
         Started,
         RolledBack,
         Committed,
-        Pending,
-        Error,
-        Proceed,
     }
 
     /// <summary>
@@ -27,13 +24,7 @@ namespace Autodesk.Revit.DB
         private object outerChange;
         private FailureHandlingOptions failureHandlingOptions = new FailureHandlingOptions();
 
-        public Transaction(Document document, string name)
-        {
-            this.document = document;
-            Name = name;
-        }
-
-        internal string Name { get; }
+        public Transaction(Document document, string name) { this.document = document; }
 
         internal TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
@@ -96,13 +87,7 @@ namespace Autodesk.Revit.DB
 
         public TransactionGroup(Document document) : this(document, "") { }
 
-        public TransactionGroup(Document document, string name)
-        {
-            this.document = document;
-            Name = name;
-        }
-
-        internal string Name { get; }
+        public TransactionGroup(Document document, string name) { this.document = document; }
 
         public TransactionStatus Start()
         {

@@ -77,14 +77,13 @@ namespace Autodesk.Revit.DB
         {
             if (categories.TryGetValue(id, out var category)) return category;
             var (name, parentId) = BuiltIns.TryGetValue(id, out var known) ? known : (((BuiltInCategory)id).ToString().Replace("OST_", ""), 0L);
-            var parent = parentId == 0 ? null : GetBuiltIn(parentId);
-            category = new Category(this, new ElementId(id), name, parent, id == (long)BuiltInCategory.OST_PlantingTags);
-            Register(category);
-            parent?.SubCategories.Insert(category);
-            return category;
+            return new Category(this, new ElementId(id), name, parentId == 0 ? null : GetBuiltIn(parentId), id == (long)BuiltInCategory.OST_PlantingTags);
         }
     }
 
+    /// <summary>
+    /// Registers itself with its owner and its parent when made.
+    /// </summary>
     public partial class Category : APIObject
     {
         internal Category(Categories owner, ElementId id, string name, Category parent, bool isTagCategory)
@@ -94,13 +93,15 @@ namespace Autodesk.Revit.DB
             Name = name;
             Parent = parent;
             IsTagCategory = isTagCategory;
+            owner.Register(this);
+            parent?.SubCategories.Insert(this);
         }
 
         internal Categories Owner { get; }
 
         public ElementId Id { get; }
 
-        public string Name { get; internal set; }
+        public string Name { get; }
 
         public Category Parent { get; }
 
@@ -118,13 +119,7 @@ namespace Autodesk.Revit.DB
         /// Adds a subcategory (a line style, an import layer) with the next element id of the document, or returns the one with that name.
         /// </summary>
         internal Category AddSubCategory(string name)
-        {
-            if (SubCategories.TryGet(name, out var existing)) return existing;
-            var category = new Category(Owner, Owner.Document.NewElementId(), name, this, false);
-            Owner.Register(category);
-            SubCategories.Insert(category);
-            return category;
-        }
+            => SubCategories.TryGet(name, out var existing) ? existing : new Category(Owner, Owner.Document.NewElementId(), name, this, false);
     }
 
     /// <summary>
@@ -139,8 +134,6 @@ namespace Autodesk.Revit.DB
         internal void Insert(Category category) => map[category.Name] = category;
 
         internal bool TryGet(string name, out Category category) => map.TryGetValue(name, out category);
-
-        internal int Size => map.Count;
 
         public IEnumerator GetEnumerator() => map.Values.GetEnumerator();
     }

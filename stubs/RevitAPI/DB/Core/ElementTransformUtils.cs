@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
             return document.GetElement(elementId) ?? throw new Exceptions.ArgumentException("The element does not exist in the document.");
         }
 
-        public static bool CanMirrorElement(Document document, ElementId elementId) => document.GetElement(elementId)?.CanMirror ?? false;
+        public static bool CanMirrorElement(Document document, ElementId elementId) => document.GetElement(elementId) != null;
 
         public static ICollection<ElementId> CopyElement(Document document, ElementId elementId, XYZ translation)
             => Get(document, elementId).CopyBy(translation);
@@ -24,11 +24,7 @@ namespace Autodesk.Revit.DB
         /// Makes a mirrored copy, as Revit 2025 does.
         /// </summary>
         public static void MirrorElement(Document document, ElementId elementId, Plane plane)
-        {
-            var element = Get(document, elementId);
-            if (!element.CanMirror) throw new Exceptions.ArgumentException("The element cannot be mirrored.");
-            document.GetElement(element.CopyBy(XYZ.Zero).First()).MirrorBy(plane);
-        }
+            => document.GetElement(Get(document, elementId).CopyBy(XYZ.Zero).First()).MirrorBy(plane);
 
         public static void MoveElement(Document document, ElementId elementId, XYZ translation) => Get(document, elementId).MoveBy(translation);
 

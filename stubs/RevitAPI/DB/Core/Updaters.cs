@@ -77,19 +77,15 @@ namespace Autodesk.Revit.DB
         internal ICollection<ElementId> ElementIds;
         internal ElementFilter Filter;
         internal ChangeType ChangeType;
-
-        internal bool Matches(Document document, Element element)
-            => (Document == null || Document == document)
-            && (ElementIds != null ? ElementIds.Contains(element.Id) : Filter.PassesFilter(element));
     }
 
     /// <summary>
-    /// Process-wide, as in Revit. Nothing fires updaters by itself: tests call IUpdater.Execute or Run.
+    /// Process-wide, as in Revit. Nothing fires updaters: tests call IUpdater.Execute.
     /// </summary>
     public static partial class UpdaterRegistry
     {
-        private static readonly Dictionary<UpdaterId, (IUpdater Updater, List<UpdaterTrigger> Triggers)> updaters
-            = new Dictionary<UpdaterId, (IUpdater, List<UpdaterTrigger>)>();
+        // The triggers of each registered updater.
+        private static readonly Dictionary<UpdaterId, List<UpdaterTrigger>> updaters = new Dictionary<UpdaterId, List<UpdaterTrigger>>();
 
         public static void RegisterUpdater(IUpdater updater)
         {
@@ -97,7 +93,7 @@ namespace Autodesk.Revit.DB
             lock (updaters)
             {
                 if (updaters.ContainsKey(id)) throw new InvalidOperationException("An updater with this id is already registered.");
-                updaters[id] = (updater, new List<UpdaterTrigger>());
+                updaters[id] = new List<UpdaterTrigger>();
             }
         }
 
@@ -125,43 +121,14 @@ namespace Autodesk.Revit.DB
         {
             lock (updaters)
             {
-                if (!updaters.TryGetValue(id, out var entry)) throw new Exceptions.ArgumentException("The updater is not registered.");
-                entry.Triggers.Add(trigger);
+                if (!updaters.TryGetValue(id, out var triggers)) throw new Exceptions.ArgumentException("The updater is not registered.");
+                triggers.Add(trigger);
             }
-        }
-
-        internal static IUpdater GetUpdater(UpdaterId id)
-        {
-            lock (updaters) return updaters.TryGetValue(id, out var entry) ? entry.Updater : null;
         }
 
         internal static IList<UpdaterTrigger> GetTriggers(UpdaterId id)
         {
-            lock (updaters) return updaters.TryGetValue(id, out var entry) ? entry.Triggers.ToList() : new List<UpdaterTrigger>();
-        }
-
-        /// <summary>
-        /// Forgets every updater (between tests).
-        /// </summary>
-        internal static void Clear()
-        {
-            lock (updaters) updaters.Clear();
-        }
-
-        /// <summary>
-        /// Executes each registered updater on those of the modified elements its triggers match,
-        /// whatever the kind of change, in ChangePriority order.
-        /// </summary>
-        internal static void Run(Document document, ICollection<ElementId> modifiedElementIds)
-        {
-            List<(IUpdater Updater, List<UpdaterTrigger> Triggers)> entries;
-            lock (updaters) entries = updaters.Values.OrderBy(e => e.Updater.GetChangePriority()).ToList();
-            foreach (var (updater, triggers) in entries)
-            {
-                var ids = modifiedElementIds.Select(document.GetElement)
-                    .Where(e => e != null && triggers.Any(t => t.Matches(document, e))).Select(e => e.Id).ToList();
-                if (ids.Count > 0) updater.Execute(new UpdaterData(document, ids));
-            }
+            lock (updaters) return updaters.TryGetValue(id, out var triggers) ? triggers.ToList() : new List<UpdaterTrigger>();
         }
     }
 }

@@ -93,8 +93,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("The parameter range exceeds the period of the curve.");
             if (!InDomain(startParameter, endParameter))
                 throw new Exceptions.ArgumentException("The parameters are outside the domain of the curve.");
-            if (LengthBetween(startParameter, endParameter) < ShortCurveTolerance)
-                throw new Exceptions.ArgumentException("Curve length is too small for Revit's tolerance (as identified by Application.ShortCurveTolerance).");
+            ThrowIfShort(LengthBetween(startParameter, endParameter));
             T0 = startParameter;
             T1 = endParameter;
             Bound = true;
@@ -104,7 +103,7 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> Tessellate()
         {
-            if (!Bound && Period == 0) throw new InvalidOperationException("The curve is unbound.");
+            CheckDomain();
             return TessParams().Select(P).ToList();
         }
 
@@ -154,6 +153,15 @@ namespace Autodesk.Revit.DB
 
         internal static List<double> Uniform(double a, double b, int n) => Enumerable.Range(0, n + 1).Select(i => i == n ? b : a + (b - a) * i / n).ToList();
 
+        // [a, b] cut at the cuts inside it (knots, nodes), each piece split in four.
+        internal static List<double> Quartered(double a, IEnumerable<double> cuts, double b)
+        {
+            List<double> ends = cuts.Where(x => x > a && x < b).Distinct().OrderBy(x => x).Prepend(a).Append(b).ToList();
+            var res = new List<double> { a };
+            for (int i = 0; i + 1 < ends.Count; i++) res.AddRange(Uniform(ends[i], ends[i + 1], 4).Skip(1));
+            return res;
+        }
+
         private static readonly double[] GaussX = { -0.9061798459386640, -0.5384693101056831, 0, 0.5384693101056831, 0.9061798459386640 };
         private static readonly double[] GaussW = { 0.2369268850561891, 0.4786286704993665, 0.5688888888888889, 0.4786286704993665, 0.2369268850561891 };
 
@@ -172,8 +180,9 @@ namespace Autodesk.Revit.DB
             return sum;
         }
 
-        private double StartT => Bound ? T0 : 0;
-        private double EndT => Bound ? T1 : Period;
+        // The parameter range: the bounds, or one period of an unbound cyclic curve.
+        internal double StartT => Bound ? T0 : 0;
+        internal double EndT => Bound ? T1 : Period;
 
         // Parameters of the tessellation points: the pieces of Breaks halved until each chord stays
         // within TessTol of the curve.
@@ -230,8 +239,7 @@ namespace Autodesk.Revit.DB
             double tol = Tol / Math.Max(D1(t).GetLength(), 1e-12);
             if (Period > 0)
             {
-                double lo = Bound ? T0 : 0;
-                t = lo + Geo.Mod(t - lo, Period);
+                t = StartT + Geo.Mod(t - StartT, Period);
                 if (!Bound) return true;
                 if (t <= T1 + tol) { t = Math.Min(t, T1); return true; }
                 if (t >= T0 + Period - tol) { t = T0; return true; }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class CurveLoop : IEnumerable<Curve>, IDisposable
+    public partial class CurveLoop : IEnumerable<Curve>
     {
         // Largest gap between consecutive curves of a loop (Revit's vertex tolerance).
         internal const double ContiguityTol = 0.0005233;
@@ -49,12 +49,8 @@ namespace Autodesk.Revit.DB
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public void Dispose() { }
-
         // The same loop run the other way.
         internal CurveLoop Reversed() => new CurveLoop(Curves.AsEnumerable().Reverse().Select(c => c.CreateReversed()));
-
-        internal CurveLoop Transformed(Transform transform) => new CurveLoop(Curves.Select(c => c.CreateTransformed(transform)));
 
         // The enclosed area, positive when the loop runs counter-clockwise about
         // normal (default: the loop's own normal, so always positive). Arcs are exact.
@@ -95,14 +91,6 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<Curve> Items = new List<Curve>();
 
-        public CurveArray() { }
-
-        internal CurveArray(IEnumerable<Curve> curves) { Items.AddRange(curves); }
-
-        internal int Size => Items.Count;
-
-        internal Curve get_Item(int index) => Items[index];
-
         public void Append(Curve curve)
         {
             CurveLoop.CheckNext(Items.LastOrDefault(), curve);
@@ -117,10 +105,6 @@ namespace Autodesk.Revit.DB
     public partial class CurveArrArray : APIObject, IEnumerable
     {
         internal readonly List<CurveArray> Items = new List<CurveArray>();
-
-        public CurveArrArray() { }
-
-        internal CurveArrArray(IEnumerable<CurveArray> arrays) { Items.AddRange(arrays); }
 
         internal int Size => Items.Count;
 

@@ -173,9 +173,10 @@ namespace Autodesk.Revit.DB
         public double LevelOfDetail { get; set; } = -1;
     }
 
+    // Only TessellateSolidOrShell, which the stand-in lacks, makes the three below.
     public partial class TriangleInShellComponent
     {
-        internal TriangleInShellComponent(int v0, int v1, int v2) { VertexIndex0 = v0; VertexIndex1 = v1; VertexIndex2 = v2; }
+        private TriangleInShellComponent() { }
 
         public int VertexIndex0 { get; }
         public int VertexIndex1 { get; }
@@ -184,31 +185,22 @@ namespace Autodesk.Revit.DB
 
     public partial class TriangulatedShellComponent
     {
-        private readonly List<XYZ> vertices;
-        private readonly List<TriangleInShellComponent> triangles;
+        private TriangulatedShellComponent() { }
 
-        internal TriangulatedShellComponent(IEnumerable<XYZ> vertices, IEnumerable<TriangleInShellComponent> triangles)
-        {
-            this.vertices = vertices.ToList();
-            this.triangles = triangles.ToList();
-        }
+        public int TriangleCount { get; }
 
-        public int TriangleCount => triangles.Count;
+        public TriangleInShellComponent GetTriangle(int triangleIndex) => throw new NotSupportedException();
 
-        public TriangleInShellComponent GetTriangle(int triangleIndex) => triangles[triangleIndex];
-
-        public XYZ GetVertex(int vertexIndex) => vertices[vertexIndex];
+        public XYZ GetVertex(int vertexIndex) => throw new NotSupportedException();
     }
 
     public partial class TriangulatedSolidOrShell
     {
-        private readonly List<TriangulatedShellComponent> components;
+        private TriangulatedSolidOrShell() { }
 
-        internal TriangulatedSolidOrShell(IEnumerable<TriangulatedShellComponent> components) { this.components = components.ToList(); }
+        public int ShellComponentCount { get; }
 
-        public int ShellComponentCount => components.Count;
-
-        public TriangulatedShellComponent GetShellComponent(int component) => components[component];
+        public TriangulatedShellComponent GetShellComponent(int component) => throw new NotSupportedException();
     }
 
     public partial class ExtrusionAnalyzer

@@ -73,8 +73,6 @@ namespace Autodesk.Revit.DB
         public XYZ Center => C;
         public double Radius => R;
         public XYZ Normal => XDir.CrossProduct(YDir);
-        internal XYZ XDirection => XDir;
-        internal XYZ YDirection => YDir;
 
         // An arc in the plane, from startAngle to endAngle
         // (radians about the plane's normal from its XVec); a range of 2π makes a full circle.
@@ -115,19 +113,17 @@ namespace Autodesk.Revit.DB
 
         internal override List<double> TessParams()
         {
-            double a = Bound ? T0 : 0, b = Bound ? T1 : 2 * Math.PI, sweep = b - a;
-            double step = TessTol < 2 * R ? 2 * Math.Acos(1 - TessTol / R) : Math.PI;
+            double sweep = EndT - StartT, step = TessTol < 2 * R ? 2 * Math.Acos(1 - TessTol / R) : Math.PI;
             int n = (int)Math.Min(2000, Math.Max(Math.Ceiling(sweep / (Math.PI / 8)), Math.Ceiling(sweep / step)));
-            return Uniform(a, b, Math.Max(n, 1));
+            return Uniform(StartT, EndT, Math.Max(n, 1));
         }
 
         internal override double ClosestParam(XYZ p)
         {
             XYZ v = p - C;
             double x = v.DotProduct(XDir), y = v.DotProduct(YDir);
-            double lo = Bound ? T0 : 0;
-            if (Math.Abs(x) < 1e-15 && Math.Abs(y) < 1e-15) return lo;
-            double t = lo + Geo.Mod(Math.Atan2(y, x) - lo, 2 * Math.PI);
+            if (Math.Abs(x) < 1e-15 && Math.Abs(y) < 1e-15) return StartT;
+            double t = StartT + Geo.Mod(Math.Atan2(y, x) - StartT, 2 * Math.PI);
             if (!Bound || t <= T1) return t;
             return P(T0).DistanceTo(p) <= P(T1).DistanceTo(p) ? T0 : T1;
         }

@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
 {
     public enum DistributionOfNormals
     {
-        AtEachPoint = 0,
         OnEachFacet = 1,
         OnePerFace = 2
     }
@@ -94,8 +93,6 @@ namespace Autodesk.Revit.DB
         private readonly List<XYZ> points;
 
         internal PolyLine(IEnumerable<XYZ> coordinates) { points = coordinates.ToList(); }
-
-        internal static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
 
         public int NumberOfCoordinates => points.Count;
 

@@ -30,8 +30,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => Items.Count;
 
-        internal Edge get_Item(int index) => Items[index];
-
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
@@ -40,8 +38,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<EdgeArray> Items;
 
         internal EdgeArrayArray(IEnumerable<EdgeArray> loops) { Items = loops.ToList(); }
-
-        internal int Size => Items.Count;
 
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
@@ -53,8 +49,6 @@ namespace Autodesk.Revit.DB
         internal FaceArray(IEnumerable<Face> faces) { Items = faces.ToList(); }
 
         public int Size => Items.Count;
-
-        internal Face get_Item(int index) => Items[index];
 
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
@@ -68,7 +62,7 @@ namespace Autodesk.Revit.DB
 
         public Reference Reference { get; internal set; }
 
-        public bool OrientationMatchesSurfaceOrientation { get; internal set; } = true;
+        public bool OrientationMatchesSurfaceOrientation => true;
 
         public EdgeArrayArray EdgeLoops => new EdgeArrayArray(Loops.Select(l => new EdgeArray(l)));
 
@@ -318,22 +312,6 @@ namespace Autodesk.Revit.DB
 
         // A solid bounded by faces (outward normals); edges shared by two faces are twins.
         internal Solid(IEnumerable<Face> faces) { FaceList = faces.ToList(); }
-
-        // A solid from faces made separately: an edge that runs back along another face's edge
-        // (same end points reversed, same midpoint, within 1e-6) becomes its twin.
-        internal static Solid Welded(IEnumerable<Face> faces)
-        {
-            var solid = new Solid(faces);
-            string Key(XYZ a, XYZ b) => string.Join(",", new[] { a.X, a.Y, a.Z, b.X, b.Y, b.Z }.Select(x => Math.Round(x * 1e6).ToString("R")));
-            var seen = new Dictionary<string, Edge>();
-            foreach (Edge e in solid.FaceList.SelectMany(f => f.Loops.SelectMany(l => l)))
-            {
-                XYZ s = e.Curve.GetEndPoint(0), t = e.Curve.GetEndPoint(1), m = e.Curve.Evaluate(0.5, true);
-                if (seen.TryGetValue(Key(t, s), out Edge other) && other.Curve.Evaluate(0.5, true).DistanceTo(m) <= 1e-6) e.Identity = other.Identity;
-                else seen[Key(s, t)] = e;
-            }
-            return solid;
-        }
 
         public FaceArray Faces => new FaceArray(FaceList);
 

@@ -189,15 +189,7 @@ namespace Autodesk.Revit.DB
             return a >= Kn[Deg] - eps && b <= Kn[Ctrl.Count] + eps;
         }
 
-        internal override List<double> Breaks(double a, double b)
-        {
-            var cuts = new List<double> { a };
-            cuts.AddRange(Kn.Where(k => k > a && k < b).Distinct());
-            cuts.Add(b);
-            var res = new List<double> { a };
-            for (int i = 0; i + 1 < cuts.Count; i++) res.AddRange(Uniform(cuts[i], cuts[i + 1], 4).Skip(1));
-            return res;
-        }
+        internal override List<double> Breaks(double a, double b) => Quartered(a, Kn, b);
 
         internal override Curve Copy(Transform transform) =>
             new NurbSpline(Deg, Kn, Ctrl.Select(transform.OfPoint).ToList(), W) { T0 = T0, T1 = T1, Bound = Bound };
@@ -307,14 +299,8 @@ namespace Autodesk.Revit.DB
 
         internal override List<double> Breaks(double a, double b)
         {
-            var cuts = new List<double> { a };
             int k0 = Periodic ? (int)Math.Floor((a - Nodes[0]) / Period) : 0, k1 = Periodic ? (int)Math.Ceiling((b - Nodes[0]) / Period) : 0;
-            for (int k = k0; k <= k1; k++) cuts.AddRange(Nodes.Select(x => x + k * Period).Where(x => x > a && x < b));
-            cuts = cuts.Distinct().OrderBy(x => x).ToList();
-            cuts.Add(b);
-            var res = new List<double> { a };
-            for (int i = 0; i + 1 < cuts.Count; i++) res.AddRange(Uniform(cuts[i], cuts[i + 1], 4).Skip(1));
-            return res;
+            return Quartered(a, Enumerable.Range(k0, k1 - k0 + 1).SelectMany(k => Nodes.Select(x => x + k * Period)), b);
         }
 
         internal override Curve Copy(Transform transform) =>

@@ -73,8 +73,6 @@ namespace Autodesk.Revit.DB
 
         // A new transform with the basis vectors scaled; the origin stays.
         public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX * scale, BasisY * scale, BasisZ * scale);
-
-        internal double Scale => BasisX.GetLength();
     }
 
     public partial class Plane : APIObject
@@ -111,15 +109,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Frame
     {
-        public Frame(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ)
-        {
-            Origin = origin; BasisX = basisX; BasisY = basisY; BasisZ = basisZ;
-        }
-
-        internal XYZ Origin { get; }
-        internal XYZ BasisX { get; }
-        internal XYZ BasisY { get; }
-        internal XYZ BasisZ { get; }
+        public Frame(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ) { }
     }
 
     public partial class BoundingBoxXYZ : APIObject
@@ -157,11 +147,6 @@ namespace Autodesk.Revit.DB
             MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
             MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
         }
-
-        internal bool Contains(XYZ point, double tolerance) =>
-            point.X >= MinimumPoint.X - tolerance && point.X <= MaximumPoint.X + tolerance &&
-            point.Y >= MinimumPoint.Y - tolerance && point.Y <= MaximumPoint.Y + tolerance &&
-            point.Z >= MinimumPoint.Z - tolerance && point.Z <= MaximumPoint.Z + tolerance;
     }
 
     public partial class Options : APIObject

@@ -6,24 +6,12 @@ namespace Autodesk.Revit.DB
 {
     public partial class Color : APIObject
     {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-
-        internal byte Red { get; }
-        internal byte Green { get; }
-        internal byte Blue { get; }
+        public Color(byte red, byte green, byte blue) { }
     }
 
     public partial class ColorWithTransparency : APIObject
     {
-        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency)
-        {
-            Red = red; Green = green; Blue = blue; Transparency = transparency;
-        }
-
-        internal uint Red { get; }
-        internal uint Green { get; }
-        internal uint Blue { get; }
-        internal uint Transparency { get; }
+        public ColorWithTransparency(uint red, uint green, uint blue, uint transparency) { }
     }
 
     // An identifier compared by its TypeId string.
@@ -79,7 +67,7 @@ namespace Autodesk.Revit.DB
         internal static ForgeTypeId General { get; } = U("general");
 
         // Per unit: the factor from internal units (feet, radians, square feet) and the English label.
-        internal static readonly Dictionary<ForgeTypeId, (double Factor, string Label)> Table = new Dictionary<ForgeTypeId, (double, string)>
+        private static readonly Dictionary<ForgeTypeId, (double Factor, string Label)> Table = new Dictionary<ForgeTypeId, (double, string)>
         {
             { Feet, (1, "Feet") },
             { FeetFractionalInches, (1, "Feet and fractional inches") },
@@ -103,37 +91,34 @@ namespace Autodesk.Revit.DB
             { General, (1, "General") },
         };
 
-        internal static double Factor(ForgeTypeId unit) =>
-            unit != null && Table.TryGetValue(unit, out var e) ? e.Factor : throw new Exceptions.ArgumentException("The unit is not a measurable unit.");
+        internal static (double Factor, string Label) Entry(ForgeTypeId unit) =>
+            unit != null && Table.TryGetValue(unit, out var e) ? e : throw new Exceptions.ArgumentException("The unit is not a measurable unit.");
     }
 
     public static partial class UnitUtils
     {
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * UnitTypeId.Factor(unitTypeId);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * UnitTypeId.Entry(unitTypeId).Factor;
 
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTypeId.Factor(unitTypeId);
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTypeId.Entry(unitTypeId).Factor;
 
         public static double Convert(double value, ForgeTypeId currentUnitTypeId, ForgeTypeId desiredUnitTypeId) =>
-            value / UnitTypeId.Factor(currentUnitTypeId) * UnitTypeId.Factor(desiredUnitTypeId);
+            ConvertFromInternalUnits(ConvertToInternalUnits(value, currentUnitTypeId), desiredUnitTypeId);
     }
 
     public static partial class LabelUtils
     {
-        public static string GetLabelForUnit(ForgeTypeId unitTypeId) =>
-            unitTypeId != null && UnitTypeId.Table.TryGetValue(unitTypeId, out var e) ? e.Label : throw new Exceptions.ArgumentException("The unit is not a measurable unit.");
+        public static string GetLabelForUnit(ForgeTypeId unitTypeId) => UnitTypeId.Entry(unitTypeId).Label;
     }
 
     public partial class FormatOptions : APIObject
     {
-        private ForgeTypeId unit;
+        private readonly ForgeTypeId unit;
 
         internal FormatOptions(ForgeTypeId unitTypeId, double accuracy) { unit = unitTypeId; Accuracy = accuracy; }
 
         public double Accuracy { get; set; }
 
         public ForgeTypeId GetUnitTypeId() => unit;
-
-        internal void SetUnitTypeId(ForgeTypeId unitTypeId) => unit = unitTypeId;
     }
 
     // A document's display units: per spec, a FormatOptions object (the stored one, so tests can change it).

@@ -1,6 +1,6 @@
 // Replacement for the gong-wpf-dragdrop package (GongSolutions.Wpf.DragDrop), which is not served
-// here: the attached settings and drop-target contract the add-in uses. It stores the settings;
-// nothing in the add-in turns them on, so it starts no drag.
+// here: the attached settings and drop-target contract the add-in uses. It keeps no settings
+// (nothing reads them back) and starts no drag.
 using System;
 using System.Windows;
 
@@ -8,20 +8,11 @@ namespace GongSolutions.Wpf.DragDrop
 {
     public static class DragDrop
     {
-        private static readonly DependencyProperty IsDragSourceProperty =
-            DependencyProperty.RegisterAttached("IsDragSource", typeof(bool), typeof(DragDrop), new PropertyMetadata(false));
+        public static void SetIsDragSource(UIElement target, bool value) { }
 
-        private static readonly DependencyProperty IsDropTargetProperty =
-            DependencyProperty.RegisterAttached("IsDropTarget", typeof(bool), typeof(DragDrop), new PropertyMetadata(false));
+        public static void SetIsDropTarget(UIElement target, bool value) { }
 
-        private static readonly DependencyProperty DropHandlerProperty =
-            DependencyProperty.RegisterAttached("DropHandler", typeof(IDropTarget), typeof(DragDrop));
-
-        public static void SetIsDragSource(UIElement target, bool value) => target.SetValue(IsDragSourceProperty, value);
-
-        public static void SetIsDropTarget(UIElement target, bool value) => target.SetValue(IsDropTargetProperty, value);
-
-        public static void SetDropHandler(UIElement target, IDropTarget value) => target.SetValue(DropHandlerProperty, value);
+        public static void SetDropHandler(UIElement target, IDropTarget value) { }
     }
 
     public interface IDropTarget

@@ -7,8 +7,6 @@ namespace Autodesk.Revit.UI
     {
         Accepted = 0,
         Denied = 1,
-        Pending = 2,
-        TimedOut = 3,
     }
 
     public interface IExternalEventHandler

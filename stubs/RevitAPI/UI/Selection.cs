@@ -36,11 +36,7 @@ namespace Autodesk.Revit.UI.Selection
 
     public partial class PickedBox
     {
-        internal PickedBox(XYZ min, XYZ max)
-        {
-            Min = min;
-            Max = max;
-        }
+        internal PickedBox() { }
 
         public XYZ Min { get; }
 
@@ -48,15 +44,13 @@ namespace Autodesk.Revit.UI.Selection
     }
 
     /// <summary>
-    /// Each Pick* call takes the next queued answer: a Reference (PickObject), a list of them
-    /// (PickObjects), a point (PickPoint) or a box (PickBox). A queued reference the filter rejects
-    /// could not be picked, so it is skipped. An empty queue or a queued cancel is the user
-    /// pressing Esc: OperationCanceledException.
+    /// Each Pick* call takes the next queued answer; a test queues single references (PickObject's
+    /// answers), so PickObjects, PickPoint and PickBox find none of theirs. A queued reference the
+    /// filter rejects could not be picked, so it is skipped. An empty queue is the user pressing
+    /// Esc: OperationCanceledException.
     /// </summary>
     public partial class Selection
     {
-        private sealed class Cancel { }
-
         private readonly Document document;
         private readonly Queue<object> picks = new Queue<object>();
         private List<ElementId> elementIds = new List<ElementId>();
@@ -64,16 +58,6 @@ namespace Autodesk.Revit.UI.Selection
         internal Selection(Document document) { this.document = document; }
 
         internal void QueuePick(Reference reference) => picks.Enqueue(reference);
-
-        internal void QueuePicks(IEnumerable<Reference> references) => picks.Enqueue(references.ToList());
-
-        internal void QueuePoint(XYZ point) => picks.Enqueue(point);
-
-        internal void QueueBox(XYZ min, XYZ max) => picks.Enqueue(new PickedBox(min, max));
-
-        internal void QueueCancel() => picks.Enqueue(new Cancel());
-
-        internal int PendingPicks => picks.Count;
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(elementIds);
 
@@ -107,18 +91,14 @@ namespace Autodesk.Revit.UI.Selection
 
         private T Next<T>(Func<T, bool> accept) where T : class
         {
-            while (true)
+            while (picks.Count > 0)
             {
-                if (picks.Count == 0 || picks.Peek() is Cancel)
-                {
-                    if (picks.Count > 0) picks.Dequeue();
-                    throw new OperationCanceledException();
-                }
                 var item = picks.Dequeue();
                 if (!(item is T answer))
                     throw new InvalidOperationException($"The next queued pick is a {item.GetType().Name}, not a {typeof(T).Name}.");
                 if (accept(answer)) return answer;
             }
+            throw new OperationCanceledException();
         }
 
         /// <summary>

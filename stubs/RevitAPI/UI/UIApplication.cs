@@ -56,14 +56,8 @@ namespace Autodesk.Revit.UI
 
         public bool IsValidObject { get; internal set; } = true;
 
-        /// <summary>
-        /// The add-in's panels per tab name; tests fill it.
-        /// </summary>
-        internal readonly Dictionary<string, List<RibbonPanel>> RibbonTabs = new Dictionary<string, List<RibbonPanel>>();
-
-        // A tab with no panels gives an empty list (inferred).
-        public List<RibbonPanel> GetRibbonPanels(string tabName)
-            => RibbonTabs.TryGetValue(tabName, out var panels) ? new List<RibbonPanel>(panels) : new List<RibbonPanel>();
+        // The add-in makes no ribbon panels here, so a tab has none: an empty list (inferred).
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => new List<RibbonPanel>();
 
         public event EventHandler<IdlingEventArgs> Idling;
 
@@ -93,23 +87,17 @@ namespace Autodesk.Revit.UI
 
     public partial class RibbonPanel
     {
-        internal readonly List<RibbonItem> Items = new List<RibbonItem>();
+        internal RibbonPanel() { }
 
-        internal RibbonPanel(string name) { Name = name; }
-
-        internal string Name { get; }
-
-        public IList<RibbonItem> GetItems() => new List<RibbonItem>(Items);
+        public IList<RibbonItem> GetItems() => new List<RibbonItem>();
     }
 
     public partial class RibbonItem
     {
-        private readonly Autodesk.Windows.RibbonItem item;
+        internal RibbonItem() { }
 
-        internal RibbonItem(Autodesk.Windows.RibbonItem item) { this.item = item; }
-
-        // Non-public as in the real API; the add-in reaches it by reflection.
-        internal Autodesk.Windows.RibbonItem getRibbonItem() => item;
+        // Non-public as in the real API; the add-in reaches it by reflection. No item is made here.
+        internal Autodesk.Windows.RibbonItem getRibbonItem() => null;
     }
 }
 

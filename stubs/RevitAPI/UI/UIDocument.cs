@@ -8,8 +8,7 @@ using Autodesk.Revit.DB;
 namespace Autodesk.Revit.UI
 {
     /// <summary>
-    /// A thin wrapper, as in Revit: every UIDocument of one Document shares its selection, open
-    /// views and redraw counts.
+    /// A thin wrapper, as in Revit: every UIDocument of one Document shares its selection and open views.
     /// </summary>
     public partial class UIDocument
     {
@@ -17,8 +16,6 @@ namespace Autodesk.Revit.UI
         {
             internal Selection.Selection Selection;
             internal readonly List<UIView> OpenUIViews = new List<UIView>();
-            internal int UpdateAllOpenViewsCount;
-            internal int RefreshActiveViewCount;
         }
 
         private static readonly ConditionalWeakTable<Document, State> states = new ConditionalWeakTable<Document, State>();
@@ -55,22 +52,11 @@ namespace Autodesk.Revit.UI
         }
 
         /// <summary>
-        /// The windows open on this document; ActiveView's is opened on use.
-        /// </summary>
-        internal List<UIView> OpenUIViews => state.OpenUIViews;
-
-        internal int UpdateAllOpenViewsCount => state.UpdateAllOpenViewsCount;
-
-        internal int RefreshActiveViewCount => state.RefreshActiveViewCount;
-
-        /// <summary>
         /// The open window showing view, opened (with UIView's default rectangle and corners) when there is none.
         /// </summary>
-        internal UIView OpenUIView(View view)
+        private void OpenUIView(View view)
         {
-            var uiview = state.OpenUIViews.FirstOrDefault(v => v.ViewId == view.Id);
-            if (uiview == null) state.OpenUIViews.Add(uiview = new UIView(view.Id));
-            return uiview;
+            if (state.OpenUIViews.All(v => v.ViewId != view.Id)) state.OpenUIViews.Add(new UIView(view.Id));
         }
 
         public IList<UIView> GetOpenUIViews()
@@ -79,9 +65,10 @@ namespace Autodesk.Revit.UI
             return new List<UIView>(state.OpenUIViews);
         }
 
-        public void RefreshActiveView() => state.RefreshActiveViewCount++;
+        // Nothing is drawn here.
+        public void RefreshActiveView() { }
 
-        public void UpdateAllOpenViews() => state.UpdateAllOpenViewsCount++;
+        public void UpdateAllOpenViews() { }
     }
 
     public partial class UIView
@@ -90,19 +77,13 @@ namespace Autodesk.Revit.UI
 
         public ElementId ViewId { get; }
 
-        // Defaults (inferred, any non-degenerate window): a 1000 x 800 px window showing 100 x 80 ft.
-        internal Rectangle WindowRectangle = new Rectangle(0, 0, 1000, 800);
-
-        internal XYZ ZoomCorner0 = new XYZ(-50, -40, 0);
-
-        internal XYZ ZoomCorner1 = new XYZ(50, 40, 0);
-
-        public Rectangle GetWindowRectangle() => WindowRectangle;
+        // No window exists here; any non-degenerate one does (inferred): 1000 x 800 px showing 100 x 80 ft.
+        public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 1000, 800);
 
         /// <summary>
         /// The lower-left and upper-right corners of the window's extent, in model coordinates.
         /// </summary>
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { ZoomCorner0, ZoomCorner1 };
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { new XYZ(-50, -40, 0), new XYZ(50, 40, 0) };
     }
 }
 
@@ -121,12 +102,12 @@ namespace Autodesk.Revit.DB
             Bottom = bottom;
         }
 
-        public int Left { get; internal set; }
+        public int Left { get; }
 
-        public int Top { get; internal set; }
+        public int Top { get; }
 
-        public int Right { get; internal set; }
+        public int Right { get; }
 
-        public int Bottom { get; internal set; }
+        public int Bottom { get; }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the host's API (Autodesk Revit 2025): the host window's ribbon items, main window handle and quick access toolbar service.
 using System;
-using System.Collections.Generic;
 
 namespace Autodesk.Windows
 {
@@ -12,8 +11,6 @@ namespace Autodesk.Windows
 
     public partial class RibbonItem
     {
-        internal RibbonItem() { }
-
         public string Name { get; internal set; }
 
         public string Id { get; internal set; }
@@ -27,12 +24,10 @@ namespace Autodesk.Windows
 namespace UIFrameworkServices
 {
     /// <summary>
-    /// Host-internal (no public documentation). Nothing is undone here: calls are recorded.
+    /// Host-internal (no public documentation). Nothing is undone here.
     /// </summary>
     public static partial class QuickAccessToolBarService
     {
-        internal static readonly List<(bool Undo, int Count)> UndoRedoCalls = new List<(bool Undo, int Count)>();
-
-        public static void performMultipleUndoRedoOperations(bool undo, int count) => UndoRedoCalls.Add((undo, count));
+        public static void performMultipleUndoRedoOperations(bool undo, int count) { }
     }
 }

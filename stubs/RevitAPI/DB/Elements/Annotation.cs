@@ -23,19 +23,18 @@ namespace Autodesk.Revit.DB
 
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
 
-        // Revit's defaults are Left and Top, which the stand-in does not name.
-        public HorizontalTextAlignment HorizontalAlignment { get; set; } = (HorizontalTextAlignment)64;
+        public HorizontalTextAlignment HorizontalAlignment { get; set; }
 
-        public VerticalTextAlignment VerticalAlignment { get; set; } = (VerticalTextAlignment)512;
+        public VerticalTextAlignment VerticalAlignment { get; set; }
 
         public bool KeepRotatedTextReadable { get; set; }
 
         public double Rotation { get; set; }
     }
 
-    public partial class TextElement : Element
+    public partial class TextNote : Element
     {
-        internal TextElement() { }
+        internal TextNote() { }
 
         private string text = "";
 
@@ -51,6 +50,8 @@ namespace Autodesk.Revit.DB
 
         internal XYZ Coord;
 
+        internal double Rotation;
+
         internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
 
         internal override void MoveBy(XYZ translation)
@@ -58,16 +59,6 @@ namespace Autodesk.Revit.DB
             Document.EnsureModifiable();
             Coord = Coord + translation;
         }
-    }
-
-    public partial class TextNote : TextElement
-    {
-        internal TextNote() { }
-
-        internal HorizontalTextAlignment HorizontalAlignment;
-        internal VerticalTextAlignment VerticalAlignment;
-        internal bool KeepRotatedTextReadable;
-        internal double Rotation;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, TextNoteOptions options)
         {
@@ -80,9 +71,6 @@ namespace Autodesk.Revit.DB
                 TypeId = options.TypeId,
                 OwnerViewId = viewId,
                 Coord = position,
-                HorizontalAlignment = options.HorizontalAlignment,
-                VerticalAlignment = options.VerticalAlignment,
-                KeepRotatedTextReadable = options.KeepRotatedTextReadable,
                 Rotation = options.Rotation,
             };
             document.AddElement(note);
@@ -113,7 +101,6 @@ namespace Autodesk.Revit.DB
         internal List<Reference> References = new List<Reference>();
         internal Dictionary<long, XYZ> LeaderEnds = new Dictionary<long, XYZ>();
         internal Dictionary<long, XYZ> LeaderElbows = new Dictionary<long, XYZ>();
-        internal TagOrientation Orientation;
         private XYZ tagHeadPosition;
         private bool hasLeader;
         private LeaderEndCondition leaderEndCondition = LeaderEndCondition.Attached;
@@ -131,7 +118,6 @@ namespace Autodesk.Revit.DB
                 OwnerViewId = ownerDBViewId,
                 Category = symbol?.Category,
                 References = new List<Reference> { referenceToTag },
-                Orientation = tagOrientation,
                 tagHeadPosition = pnt,
                 hasLeader = addLeader,
             };

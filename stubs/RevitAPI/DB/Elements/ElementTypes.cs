@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class ElementType : Element
     {
-        internal ElementType() { }
-
         internal ElementType(string name) { Name = name; }
 
         internal string TypeFamilyName = "";
@@ -33,8 +31,6 @@ namespace Autodesk.Revit.DB
 
     public partial class HostObjAttributes : ElementType
     {
-        internal HostObjAttributes() { }
-
         /// <summary>
         /// The type's layers: one layer of the given thickness and material.
         /// </summary>
@@ -45,13 +41,11 @@ namespace Autodesk.Revit.DB
 
         internal CompoundStructure Structure;
 
-        public CompoundStructure GetCompoundStructure() => Structure?.Copy();
+        public CompoundStructure GetCompoundStructure() => Structure.Copy();
     }
 
     public partial class FloorType : HostObjAttributes
     {
-        internal FloorType() { }
-
         internal FloorType(string name, double thickness, ElementId materialId = null) : base(name, thickness, materialId)
         {
             TypeFamilyName = "Floor";
@@ -63,15 +57,11 @@ namespace Autodesk.Revit.DB
 
     public partial class RoofType : HostObjAttributes
     {
-        internal RoofType() { }
-
         internal RoofType(string name, double thickness, ElementId materialId = null) : base(name, thickness, materialId) { TypeFamilyName = "Basic Roof"; }
     }
 
     public partial class ToposolidType : HostObjAttributes
     {
-        internal ToposolidType() { }
-
         internal ToposolidType(string name, double thickness, ElementId materialId = null) : base(name, thickness, materialId) { TypeFamilyName = "Toposolid"; }
     }
 

@@ -25,12 +25,9 @@ namespace Autodesk.Revit.DB
         {
             var points = BoundaryCurves.Cast<Curve>().SelectMany(c => c.Tessellate()).ToList();
             if (points.Count == 0) return null;
-            var z = points.Min(p => p.Z);
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), z),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), System.Math.Max(z + Height, points.Max(p => p.Z))),
-            };
+            var box = BoundingBoxXYZ.Of(points);
+            box.Max = new XYZ(box.Max.X, box.Max.Y, System.Math.Max(box.Min.Z + Height, box.Max.Z));
+            return box;
         }
     }
 }

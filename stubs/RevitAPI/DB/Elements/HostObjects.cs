@@ -54,7 +54,7 @@ namespace Autodesk.Revit.DB
                 return;
             }
             Document.EnsureModifiable();
-            var offset = get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM) ?? get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM);
+            var offset = HeightOffsetParameter;
             if (Math.Abs(translation.Z) > 1e-9 && offset == null)
                 throw new NotImplementedException("Moving a host with no height offset vertically.");
             offset?.Set(offset.AsDouble() + translation.Z);
@@ -78,12 +78,7 @@ namespace Autodesk.Revit.DB
             var twins = ShapeVertices.ToDictionary(v => v, v => new SlabShapeVertex(copy, v.X, v.Y, v.Offset, v.VertexType));
             copy.ShapeVertices = ShapeVertices.Select(v => twins[v]).ToList();
             copy.ShapeCreases = ShapeCreases.Select(c => new SlabShapeCrease(twins[c.Start], twins[c.End])).ToList();
-            if (Document.GetElement(ProfileSketchId) is Sketch sketch)
-            {
-                var sketchIds = sketch.CopyFor(copy);
-                copy.ProfileSketchId = sketchIds[0];
-                ids.AddRange(sketchIds);
-            }
+            if (Document.GetElement(ProfileSketchId) is Sketch sketch) copy.ProfileSketchId = sketch.CopyFor(copy, ids);
             if (!translation.IsZeroLength()) copy.MoveBy(translation);
             return ids;
         }
@@ -105,7 +100,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        private static double Distance(SlabShapeVertex vertex, XYZ point) => Math.Sqrt((vertex.X - point.X) * (vertex.X - point.X) + (vertex.Y - point.Y) * (vertex.Y - point.Y));
+        private static double Distance(SlabShapeVertex vertex, XYZ point) => PlanTriangulation.PlanDistance(new XYZ(vertex.X, vertex.Y, 0), point);
 
         /// <summary>
         /// SlabShapeEditor.AddPoint: moves the vertex within PlanTolerance in plan to the point's
@@ -171,7 +166,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("floorTypeId is not a floor type.");
             var floor = new Floor();
             floor.SetParameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM, 0.0, dataType: SpecTypeId.Length);
-            var thickness = type.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? type.Structure?.GetWidth() ?? 0;
+            var thickness = type.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? type.Structure.GetWidth();
             floor.SetParameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM, thickness, dataType: SpecTypeId.Length);
             return CreateSketched(document, floor, profile, floorTypeId, levelId, BuiltInCategory.OST_Floors);
         }
@@ -264,12 +259,6 @@ namespace Autodesk.Revit.DB
     public partial class FootPrintRoof : RoofBase
     {
         internal FootPrintRoof() { }
-
-        /// <summary>
-        /// A flat footprint roof on the level (Revit's NewFootPrintRoof is not part of the stand-in).
-        /// </summary>
-        internal static FootPrintRoof Create(Document document, IList<CurveLoop> footPrint, ElementId roofTypeId, ElementId levelId)
-            => CreateSketched(document, new FootPrintRoof(), footPrint, roofTypeId, levelId, BuiltInCategory.OST_Roofs);
     }
 
     public partial class ExtrusionRoof : RoofBase
@@ -352,12 +341,7 @@ namespace Autodesk.Revit.DB
         {
             var ids = base.CopyBy(XYZ.Zero).ToList();
             var copy = (Opening)Document.GetElement(ids[0]);
-            if (Document.GetElement(SketchId) is Sketch sketch)
-            {
-                var sketchIds = sketch.CopyFor(copy);
-                copy.SketchId = sketchIds[0];
-                ids.AddRange(sketchIds);
-            }
+            if (Document.GetElement(SketchId) is Sketch sketch) copy.SketchId = sketch.CopyFor(copy, ids);
             if (!translation.IsZeroLength()) copy.MoveBy(translation);
             return ids;
         }
@@ -378,7 +362,6 @@ namespace Autodesk.Revit.DB
 
     public enum SlabShapeVertexType
     {
-        Invalid = -1,
         Corner = 0,
         Edge = 1,
         Interior = 2,

@@ -5,7 +5,8 @@ namespace Autodesk.Revit.DB
 {
     public partial class Parameter
     {
-        public bool IsReadOnly { get; internal set; }
+        // No stored parameter is read-only here.
+        public bool IsReadOnly => false;
     }
 
     public partial class SlabShapeEditor

@@ -11,11 +11,6 @@ namespace Autodesk.Revit.DB
 
         private double elevation_;
 
-        /// <summary>
-        /// Elevation of the level's elevation base (the project base point) above the project origin.
-        /// </summary>
-        internal double ElevationBase;
-
         public double Elevation
         {
             get => elevation_;
@@ -26,7 +21,8 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double ProjectElevation => elevation_ + ElevationBase;
+        // The elevation base (the project base point) is at the project origin.
+        public double ProjectElevation => elevation_;
 
         /// <summary>
         /// Adds a level (Revit's Level.Create is not part of the stand-in).
@@ -72,38 +68,22 @@ namespace Autodesk.Revit.DB
 
     public partial class BoundarySegment : APIObject
     {
-        internal BoundarySegment(Curve curve, ElementId elementId = null)
-        {
-            this.curve = curve;
-            ElementId = elementId ?? ElementId.InvalidElementId;
-        }
+        internal BoundarySegment(Curve curve) { this.curve = curve; }
 
         private readonly Curve curve;
 
-        internal ElementId ElementId;
-
         public Curve GetCurve() => curve;
-    }
-
-    public partial class SpatialElement : Element
-    {
-        internal SpatialElement() { }
-
-        /// <summary>
-        /// The boundary loops, as a test set them.
-        /// </summary>
-        internal List<List<Curve>> Boundary = new List<List<Curve>>();
-
-        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
-            => Boundary.Select(loop => (IList<BoundarySegment>)loop.Select(c => new BoundarySegment(c)).ToList()).ToList();
     }
 }
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public partial class Room : SpatialElement
+    public partial class Room : Element
     {
         internal Room() { }
+
+        // No room is made here, so none has a boundary.
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => new List<IList<BoundarySegment>>();
     }
 
     public partial class Stairs : Element
@@ -180,8 +160,7 @@ namespace Autodesk.Revit.DB.Architecture
         /// </summary>
         public static TopographySurface Create(Document document, IList<XYZ> points)
         {
-            if (points == null || !HasArea(points))
-                throw new Exceptions.ArgumentException("At least three points not on one line are needed.");
+            PlanTriangulation.ConvexHull(points);
             var surface = new TopographySurface
             {
                 Category = document.Settings.Categories.get_Item(BuiltInCategory.OST_Topography),
@@ -246,11 +225,7 @@ namespace Autodesk.Revit.DB.Architecture
             }
         }
 
-        public override BoundingBoxXYZ get_BoundingBox(View view) => new BoundingBoxXYZ
-        {
-            Min = new XYZ(Points.Min(p => p.X), Points.Min(p => p.Y), Points.Min(p => p.Z)),
-            Max = new XYZ(Points.Max(p => p.X), Points.Max(p => p.Y), Points.Max(p => p.Z)),
-        };
+        public override BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Of(Points);
 
         private XYZ Find(XYZ point) => Points.FirstOrDefault(p => p.IsAlmostEqualTo(point, Tolerance));
 
@@ -266,15 +241,6 @@ namespace Autodesk.Revit.DB.Architecture
             foreach (var point in points)
                 if (!result.Any(p => p.IsAlmostEqualTo(point, Tolerance))) result.Add(point);
             return result;
-        }
-
-        private static bool HasArea(IList<XYZ> points)
-        {
-            var distinct = Distinct(points.Select(p => new XYZ(p.X, p.Y, 0)));
-            if (distinct.Count < 3) return false;
-            var first = distinct[0];
-            var direction = (distinct.Skip(1).FirstOrDefault(p => !p.IsAlmostEqualTo(first, Tolerance)) - first).Normalize();
-            return distinct.Any(p => Math.Abs(direction.CrossProduct(p - first).Z) > Tolerance);
         }
     }
 

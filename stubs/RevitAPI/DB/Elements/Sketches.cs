@@ -169,12 +169,13 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// Adds a copy of this sketch (its plane and curves) owned by owner; returns the new ids.
+        /// Adds a copy of this sketch (its plane and curves) owned by owner; adds the new ids to ids and returns the copy's.
         /// </summary>
-        internal List<ElementId> CopyFor(Element owner)
+        internal ElementId CopyFor(Element owner, List<ElementId> ids)
         {
             var copy = Create(Document, owner, Loops().Select(l => l.Select(c => c.GeometryCurve)), SketchPlane.GetPlane());
-            return new[] { copy.Id, copy.SketchPlaneId }.Concat(copy.Curves.Select(c => c.Id)).ToList();
+            ids.AddRange(new[] { copy.Id, copy.SketchPlaneId }.Concat(copy.Curves.Select(c => c.Id)));
+            return copy.Id;
         }
 
         internal override bool IsDependentOn(Element owner) => owner.Id == OwnerId;

@@ -219,7 +219,7 @@ namespace Autodesk.Revit.DB
                     while (hull.Count >= start + 2 && Orient(points[hull[hull.Count - 2]], points[hull[hull.Count - 1]], points[i]) <= 1e-12) hull.RemoveAt(hull.Count - 1);
                     hull.Add(i);
                 }
-                hull.RemoveAt(hull.Count - 1);
+                if (hull.Count > start) hull.RemoveAt(hull.Count - 1);
             }
             if (hull.Count < 3 || Math.Abs(Enumerable.Range(0, hull.Count).Sum(k => Orient(points[hull[0]], points[hull[k]], points[hull[(k + 1) % hull.Count]]))) < 1e-9)
                 throw new Exceptions.ArgumentException("At least three points not on one line are needed.");
@@ -252,15 +252,15 @@ namespace Autodesk.Revit.DB
 
         internal Level HostLevel => Document?.GetElement(LevelId) as Level;
 
-        internal double HeightOffset => (get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM) ?? get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM))?.AsDouble() ?? 0;
+        internal Parameter HeightOffsetParameter => get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM) ?? get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM);
 
         /// <summary>
         /// The top of the unedited slab: the level's project elevation plus the height offset.
         /// </summary>
-        internal double ShapeBase => (HostLevel?.ProjectElevation ?? 0) + HeightOffset;
+        internal double ShapeBase => (HostLevel?.ProjectElevation ?? 0) + (HeightOffsetParameter?.AsDouble() ?? 0);
 
         internal double Thickness => Document?.GetElement(TypeId) is HostObjAttributes type
-            ? type.Structure?.GetWidth() ?? type.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0
+            ? type.Structure.GetWidth()
             : get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0;
 
         /// <summary>
@@ -355,13 +355,8 @@ namespace Autodesk.Revit.DB
         public override BoundingBoxXYZ get_BoundingBox(View view)
         {
             if (PlanLoops(false) == null) return base.get_BoundingBox(view);
-            var points = get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.FaceList).SelectMany(f => f.Loops.SelectMany(l => l))
-                .SelectMany(e => e.Curve.Tessellate()).ToList();
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            };
+            return BoundingBoxXYZ.Of(get_Geometry(new Options()).OfType<Solid>().SelectMany(s => s.FaceList).SelectMany(f => f.Loops.SelectMany(l => l))
+                .SelectMany(e => e.Curve.Tessellate()).ToList());
         }
 
         /// <summary>

@@ -28,26 +28,25 @@ namespace Autodesk.Revit.Creation
         internal FamilyItemFactory(DB.Document document) : base(document) { }
 
         public Extrusion NewExtrusion(bool isSolid, CurveArrArray profile, SketchPlane sketchPlane, double end)
-            => Document.AddElement(new Extrusion { IsSolid = isSolid, Profile = profile, SketchPlane = sketchPlane, End = end });
+            => Document.AddElement(new Extrusion { IsSolid = isSolid, Profile = profile, End = end });
     }
 }
 
 namespace Autodesk.Revit.DB
 {
     /// <summary>
-    /// The profile extruded from its sketch plane along the plane's normal by End, kept as given.
+    /// The profile extruded from its sketch plane along the plane's normal by End, kept as given (the plane is not kept).
     /// </summary>
     public partial class Extrusion : Element
     {
         internal bool IsSolid;
         internal CurveArrArray Profile;
-        internal SketchPlane SketchPlane;
         internal double End;
     }
 
     public partial class Document
     {
-        public string Title { get; internal set; } = "";
+        internal string Title = "";
 
         public Creation.FamilyItemFactory FamilyCreate { get; internal set; }
 

@@ -24,8 +24,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A view's data. Element overrides are kept per element id in a dictionary that is replaced,
-    /// never changed in place, so a rollback restores it.
+    /// A view's data. Element overrides carry nothing that is read, so none are kept.
     /// </summary>
     public partial class View : Element
     {
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.DB
         /// </summary>
         internal View(ViewType viewType) { ViewType = viewType; }
 
-        internal Dictionary<long, OverrideGraphicSettings> Overrides = new Dictionary<long, OverrideGraphicSettings>();
         internal ElementId SketchPlaneId = ElementId.InvalidElementId;
         private ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
         private int scale = 100;
@@ -88,14 +86,9 @@ namespace Autodesk.Revit.DB
 
         public SunAndShadowSettings SunAndShadowSettings => sunAndShadowSettings ?? (sunAndShadowSettings = new SunAndShadowSettings());
 
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId)
-            => Overrides.TryGetValue(elementId.Value, out var settings) ? new OverrideGraphicSettings(settings) : new OverrideGraphicSettings();
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => new OverrideGraphicSettings();
 
-        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
-        {
-            Document?.EnsureModifiable();
-            Overrides = new Dictionary<long, OverrideGraphicSettings>(Overrides) { [elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings) };
-        }
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => Document?.EnsureModifiable();
     }
 
     public partial class View3D : View
@@ -126,32 +119,21 @@ namespace Autodesk.Revit.DB
         CutPlane = 1,
     }
 
+    /// <summary>
+    /// Offsets from the view's level: Revit's default, the cut plane at 4 ft (the only plane named here).
+    /// </summary>
     public partial class PlanViewRange : APIObject
     {
-        internal readonly Dictionary<PlanViewPlane, double> Offsets = new Dictionary<PlanViewPlane, double>();
+        internal PlanViewRange() { }
 
-        internal PlanViewRange(double cutPlaneOffset) { Offsets[PlanViewPlane.CutPlane] = cutPlaneOffset; }
-
-        public double GetOffset(PlanViewPlane planViewPlane) => Offsets.TryGetValue(planViewPlane, out var offset) ? offset : 0;
-
-        internal PlanViewRange Copy()
-        {
-            var copy = new PlanViewRange(0);
-            foreach (var pair in Offsets) copy.Offsets[pair.Key] = pair.Value;
-            return copy;
-        }
+        public double GetOffset(PlanViewPlane planViewPlane) => 4.0;
     }
 
     public partial class ViewPlan : View
     {
         internal ViewPlan(ViewType viewType = ViewType.FloorPlan) : base(viewType) { }
 
-        /// <summary>
-        /// Offsets from the view's level; the cut plane at 4 ft, as Revit's default.
-        /// </summary>
-        internal PlanViewRange ViewRange = new PlanViewRange(4.0);
-
-        public PlanViewRange GetViewRange() => ViewRange.Copy();
+        public PlanViewRange GetViewRange() => new PlanViewRange();
     }
 
     public partial class ViewSection : View
@@ -183,15 +165,13 @@ namespace Autodesk.Revit.DB
 
         internal ElementId CategoryId;
 
-        /// <summary>
-        /// Fields a test set, or else one instance field per parameter of the category's instances.
-        /// </summary>
-        internal List<SchedulableField> Fields;
-
         internal Document Document;
 
+        /// <summary>
+        /// One instance field per parameter of the category's instances.
+        /// </summary>
         public IList<SchedulableField> GetSchedulableFields()
-            => Fields?.ToList() ?? Document.Elements
+            => Document.Elements
                 .Where(e => !(e is ElementType) && e.Category != null && e.Category.Id == CategoryId)
                 .SelectMany(e => e.Parameters.Cast<Parameter>().Select(p => p.Id))
                 .Where(id => id != ElementId.InvalidElementId)
@@ -215,32 +195,19 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>
+    /// Nothing reads overrides back, so the settings keep no values.
+    /// </summary>
     public partial class OverrideGraphicSettings : APIObject
     {
         public OverrideGraphicSettings() { }
 
-        public OverrideGraphicSettings(OverrideGraphicSettings other)
-        {
-            ProjectionLineColor = other.ProjectionLineColor;
-            SurfaceTransparency = other.SurfaceTransparency;
-        }
+        public OverrideGraphicSettings(OverrideGraphicSettings other) { }
 
-        internal Color ProjectionLineColor;
-
-        internal int SurfaceTransparency;
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color)
-        {
-            ProjectionLineColor = color;
-            return this;
-        }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
-        {
-            if (transparency < 0 || transparency > 100) throw new Exceptions.ArgumentException("The transparency must be between 0 and 100.");
-            SurfaceTransparency = transparency;
-            return this;
-        }
+            => transparency < 0 || transparency > 100 ? throw new Exceptions.ArgumentException("The transparency must be between 0 and 100.") : this;
     }
 
     public enum SunAndShadowType
@@ -252,13 +219,11 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Stored sun values (angles in radians); a frame's angles come from Frames, or else the still values.
+    /// Stored sun values (angles in radians); no study has frames here, so each frame has the still values.
     /// </summary>
     public partial class SunAndShadowSettings : Element
     {
         internal SunAndShadowSettings() { }
-
-        internal readonly Dictionary<double, (double Altitude, double Azimuth)> Frames = new Dictionary<double, (double, double)>();
 
         public SunAndShadowType SunAndShadowType { get; set; } = SunAndShadowType.StillImage;
 
@@ -272,8 +237,8 @@ namespace Autodesk.Revit.DB
 
         public string ProjectLocationName { get; internal set; } = "Project Location";
 
-        public double GetFrameAltitude(double frame) => Frames.TryGetValue(frame, out var angles) ? angles.Altitude : Altitude;
+        public double GetFrameAltitude(double frame) => Altitude;
 
-        public double GetFrameAzimuth(double frame) => Frames.TryGetValue(frame, out var angles) ? angles.Azimuth : Azimuth;
+        public double GetFrameAzimuth(double frame) => Azimuth;
     }
 }

@@ -47,19 +47,12 @@ namespace Autodesk.Revit.DB
         void OnPolymesh(PolymeshTopology node);
     }
 
-    public abstract partial class RenderNode
+    public partial class ViewNode
     {
-        internal RenderNode() { }
+        internal ViewNode() { }
     }
 
-    public partial class ViewNode : RenderNode
-    {
-        internal ViewNode(ElementId viewId) { ViewId = viewId; }
-
-        internal ElementId ViewId { get; }
-    }
-
-    public partial class GroupNode : RenderNode
+    public partial class GroupNode
     {
         private readonly Transform transform;
 
@@ -82,22 +75,22 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => document;
     }
 
-    public partial class FaceNode : RenderNode
+    public partial class FaceNode
     {
         internal FaceNode() { }
     }
 
-    public partial class LightNode : RenderNode
+    public partial class LightNode
     {
         internal LightNode() { }
     }
 
-    public partial class MaterialNode : RenderNode
+    public partial class MaterialNode
     {
         internal MaterialNode() { }
     }
 
-    public partial class RPCNode : RenderNode
+    public partial class RPCNode
     {
         internal RPCNode() { }
     }
@@ -132,7 +125,7 @@ namespace Autodesk.Revit.DB
             foreach (var view in views)
             {
                 if (context.IsCanceled()) break;
-                if (context.OnViewBegin(new ViewNode(view.Id)) == RenderNodeAction.Proceed)
+                if (context.OnViewBegin(new ViewNode()) == RenderNodeAction.Proceed)
                     ExportElements(document, view.Id);
                 context.OnViewEnd(view.Id);
             }

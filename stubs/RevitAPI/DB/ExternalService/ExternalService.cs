@@ -80,17 +80,12 @@ namespace Autodesk.Revit.DB.ExternalService
 
     public static partial class ExternalServiceRegistry
     {
-        private static MultiServerService directContext3D = new MultiServerService(ExternalServices.BuiltInExternalServices.DirectContext3DService);
+        private static readonly MultiServerService directContext3D = new MultiServerService(ExternalServices.BuiltInExternalServices.DirectContext3DService);
 
         /// <summary>
         /// Only the DirectContext3D service exists here; any other id gives null.
         /// </summary>
         public static ExternalService GetService(ExternalServiceId serviceId)
             => serviceId?.Guid == directContext3D.ServiceId.Guid ? directContext3D : null;
-
-        /// <summary>
-        /// Forgets every registered server (the service is process-wide).
-        /// </summary>
-        internal static void Reset() => directContext3D = new MultiServerService(ExternalServices.BuiltInExternalServices.DirectContext3DService);
     }
 }

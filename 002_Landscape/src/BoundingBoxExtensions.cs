@@ -33,24 +33,18 @@ internal static class BoundingBoxExtensions
 	/// </summary>
 	public static Outline ToOutline(this BoundingBoxXYZ box, double offset = 0)
 	{
-		var placed = box.CreateTransformed(box.Transform);
-		var delta = new XYZ(offset, offset, offset);
-		return new Outline(placed.Min - delta, placed.Max + delta);
+		var placed = box.CreateTransformed(box.Transform).AddOffset(offset);
+		return new Outline(placed.Min, placed.Max);
 	}
 
 	/// <summary>
 	/// The axis-aligned box of the eight transformed corners.
 	/// </summary>
 	public static BoundingBoxXYZ CreateTransformed(this BoundingBoxXYZ box, Transform transform)
-	{
-		var corners = (from x in new[] { box.Min.X, box.Max.X }
+		=> (from x in new[] { box.Min.X, box.Max.X }
 			from y in new[] { box.Min.Y, box.Max.Y }
 			from z in new[] { box.Min.Z, box.Max.Z }
-			select transform.OfPoint(new XYZ(x, y, z))).ToList();
-		var result = corners[0].CreateBoundingBox(corners[0]);
-		corners.ForEach(result.ExpandToContain);
-		return result;
-	}
+			select transform.OfPoint(new XYZ(x, y, z))).GetBoundingBox();
 
 	public static bool IsIntersect(this BoundingBoxUV box, BoundingBoxUV other)
 		=> box.Min.U <= other.Max.U && other.Min.U <= box.Max.U && box.Min.V <= other.Max.V && other.Min.V <= box.Max.V;

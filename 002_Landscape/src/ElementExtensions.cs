@@ -29,23 +29,16 @@ internal static class ElementExtensions
 		var document = linkInstance?.Document ?? element.Document;
 		var offsets = new[] { 0.0 }.Concat(tolerances ?? Enumerable.Empty<double>()).Distinct().ToList();
 		var nudges = (from dx in offsets from dy in offsets select (dx, dy)).ToList();
+		bool IsElement(ReferenceWithContext hit) => hit.GetReference() is var x
+			&& (linkInstance == null ? x.LinkedElementId == ElementId.InvalidElementId : x.ElementId == linkInstance.Id && x.LinkedElementId == element.Id);
 		void Project(View3D view)
 		{
 			var intersector = new ReferenceIntersector(new ElementIdSetFilter(new[] { element.Id }), targetType, view) { FindReferencesInRevitLinks = linkInstance != null };
 			for (int i = 0; i < points.Count; i++)
 			{
 				var point = points[i];
-				foreach (var (dx, dy) in nudges)
-				{
-					var origin = new XYZ(point.X + dx, point.Y + dy, point.Z);
-					var heights = intersector.Find(origin, XYZ.BasisZ).Concat(intersector.Find(origin, -XYZ.BasisZ))
-						.Select(x => x.GetReference())
-						.Where(x => linkInstance == null ? x.LinkedElementId == ElementId.InvalidElementId : x.ElementId == linkInstance.Id && x.LinkedElementId == element.Id)
-						.Select(x => x.GlobalPoint.Z).ToList();
-					if (heights.Count == 0) continue;
-					result[i] = new XYZ(point.X, point.Y, fromTop ? heights.Max() : heights.Min());
-					break;
-				}
+				var hit = nudges.Select(n => intersector.FindVerticalHit(new XYZ(point.X + n.dx, point.Y + n.dy, point.Z), IsElement, fromTop)).FirstOrDefault(x => x != null);
+				if (hit != null) result[i] = new XYZ(point.X, point.Y, hit.GetReference().GlobalPoint.Z);
 			}
 		}
 		// The intersector needs a 3D view; without one, a view is made in a transaction that is rolled back.
@@ -58,15 +51,21 @@ internal static class ElementExtensions
 	}
 
 	/// <summary>
+	/// The highest hit that passes the filter on the vertical line through origin (the farthest
+	/// one up, else the nearest one down), or the lowest when not fromTop; null when none.
+	/// </summary>
+	public static ReferenceWithContext FindVerticalHit(this ReferenceIntersector intersector, XYZ origin, Func<ReferenceWithContext, bool> filter, bool fromTop = true)
+	{
+		var first = fromTop ? XYZ.BasisZ : -XYZ.BasisZ;
+		return intersector.Find(origin, first).Where(filter).OrderByDescending(x => x.Proximity).FirstOrDefault()
+			?? intersector.Find(origin, -first).Where(filter).OrderBy(x => x.Proximity).FirstOrDefault();
+	}
+
+	/// <summary>
 	/// The upward-facing faces of the element's solids (instances included).
 	/// </summary>
 	public static IEnumerable<Face> GetTopFaces(this Element element)
-		=> Solids(element.get_Geometry(new Options { ComputeReferences = true }) ?? Enumerable.Empty<GeometryObject>())
-			.SelectMany(x => x.Faces.Cast<Face>())
-			.Where(x => x.ComputeNormal(UV.Zero).Z > 1e-6);
-
-	private static IEnumerable<Solid> Solids(IEnumerable<GeometryObject> objects) => objects.SelectMany(x =>
-		x is Solid solid ? new[] { solid } : x is GeometryInstance instance ? Solids(instance.GetInstanceGeometry()) : Enumerable.Empty<Solid>());
+		=> element.GetAllSolids().SelectMany(x => x.Faces.Cast<Face>()).Where(x => x.ComputeNormal(UV.Zero).Z > 1e-6);
 
 	/// <summary>
 	/// Every edge of the top faces; an edge between two top faces comes once per face.

@@ -57,14 +57,7 @@ namespace Shared_Revit
         /// no caller shows their meaning.
         /// </summary>
         public static Task RunInTransaction(Action action, Document document, bool commit, string name, bool reserved = false, object state = null)
-            => Run(() =>
-            {
-                using var transaction = new Transaction(document, name);
-                transaction.Start();
-                action();
-                if (commit) transaction.Commit();
-                else transaction.RollBack();
-            });
+            => Run(() => document.RunInTransaction(name, commit, action));
 
         /// <summary>
         /// Drops the event; actions still queued are cancelled. The next Initialize or Run makes a

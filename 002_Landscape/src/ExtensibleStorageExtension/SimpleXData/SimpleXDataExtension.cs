@@ -37,12 +37,15 @@ public static class SimpleXDataExtension
     /// Stores data for the whole document, on the document's data storage element of the schema
     /// (made on the first write).
     /// </summary>
-    public static bool SetXData<T>(this Document doc, T data) where T : class
-    {
-        var storage = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).WherePasses(typeof(T).GetExtensibleStorageFilter()).FirstOrDefault()
-            ?? DataStorage.Create(doc);
-        return storage.SetXData(data);
-    }
+    public static bool SetXData<T>(this Document doc, T data) where T : class => (DataStorageOf<T>(doc) ?? DataStorage.Create(doc)).SetXData(data);
+
+    /// <summary>
+    /// The data stored for the whole document, or null.
+    /// </summary>
+    public static T GetXData<T>(this Document doc, JsonSerializerSettings settings = null) where T : class => DataStorageOf<T>(doc)?.GetXData<T>(settings);
+
+    private static Element DataStorageOf<T>(Document doc)
+        => new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).WherePasses(typeof(T).GetExtensibleStorageFilter()).FirstOrDefault();
 
     public static void DeleteXData<T>(this Element element) where T : class
     {

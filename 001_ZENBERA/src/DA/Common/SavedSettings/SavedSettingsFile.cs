@@ -5,23 +5,16 @@ using Newtonsoft.Json;
 namespace DA.Common.SavedSettings
 {
     /// <summary>
-    /// Settings of type T kept as JSON in the user's application data folder, under
-    /// appName\(fileName ?? T's name + ".json"). Instance is read once per object; a missing or
-    /// unreadable file gives a new T. Edits go to that object (or one set in its place) and are written by Save.
+    /// Settings of type T kept as JSON by a derived class. Instance is read once per object; a missing or
+    /// unreadable value gives a new T. Edits go to that object (or one set in its place) and are written by Save.
     /// </summary>
-    public class SavedSettingsFile<T> where T : class, new()
+    public abstract class SavedSettingsStore<T> where T : class, new()
     {
-        private readonly object saveLock = new object();
+        private static readonly object saveLock = new object();
         private readonly JsonSerializerSettings jsonSettings;
-        private readonly string filePath;
         private T instance;
 
-        public SavedSettingsFile(string appName, string fileName = null, JsonSerializerSettings settings = null)
-        {
-            jsonSettings = settings;
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appName ?? "");
-            filePath = Path.Combine(folder, fileName ?? typeof(T).Name + ".json");
-        }
+        protected SavedSettingsStore(JsonSerializerSettings settings) => jsonSettings = settings;
 
         public T Instance
         {
@@ -31,8 +24,8 @@ namespace DA.Common.SavedSettings
                 {
                     try
                     {
-                        if (File.Exists(filePath))
-                            instance = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), jsonSettings);
+                        if (Read() is string json)
+                            instance = JsonConvert.DeserializeObject<T>(json, jsonSettings);
                     }
                     catch { }
                     instance = instance ?? new T();
@@ -45,10 +38,33 @@ namespace DA.Common.SavedSettings
         public void Save()
         {
             lock (saveLock)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-                File.WriteAllText(filePath, JsonConvert.SerializeObject(Instance, jsonSettings));
-            }
+                Write(JsonConvert.SerializeObject(Instance, jsonSettings));
+        }
+
+        /// <summary>
+        /// The stored JSON, or null when there is none.
+        /// </summary>
+        protected abstract string Read();
+
+        protected abstract void Write(string json);
+    }
+
+    /// <summary>
+    /// Settings kept in the user's application data folder, under appName\(fileName ?? T's name + ".json").
+    /// </summary>
+    public class SavedSettingsFile<T> : SavedSettingsStore<T> where T : class, new()
+    {
+        private readonly string filePath;
+
+        public SavedSettingsFile(string appName, string fileName = null, JsonSerializerSettings settings = null) : base(settings)
+            => filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appName ?? "", fileName ?? typeof(T).Name + ".json");
+
+        protected override string Read() => File.Exists(filePath) ? File.ReadAllText(filePath) : null;
+
+        protected override void Write(string json)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            File.WriteAllText(filePath, json);
         }
     }
 }

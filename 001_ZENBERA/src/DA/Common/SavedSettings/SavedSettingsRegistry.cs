@@ -4,55 +4,30 @@ using Newtonsoft.Json;
 namespace DA.Common.SavedSettings
 {
     /// <summary>
-    /// The same contract as SavedSettingsFile, kept as a JSON value in the current user's registry:
-    /// HKCU\Software\(appName ?? "ZENBERA"), value (name ?? T's name).
+    /// Settings kept as a JSON value in the current user's registry: HKCU\Software\(appName ?? "ZENBERA"),
+    /// value (name ?? T's name).
     /// </summary>
-    public class SavedSettingsRegistry<T> where T : class, new()
+    public class SavedSettingsRegistry<T> : SavedSettingsStore<T> where T : class, new()
     {
-        private static readonly object saveLock = new object();
-        private readonly JsonSerializerSettings jsonSettings;
         private readonly string keyPath;
         private readonly string valueName;
-        private T instance;
 
-        public SavedSettingsRegistry(string appName = null, string name = null, JsonSerializerSettings settings = null)
+        public SavedSettingsRegistry(string appName = null, string name = null, JsonSerializerSettings settings = null) : base(settings)
         {
-            jsonSettings = settings;
             keyPath = @"Software\" + (appName ?? "ZENBERA");
             valueName = name ?? typeof(T).Name;
         }
 
-        public T Instance
+        protected override string Read()
         {
-            get
-            {
-                if (instance == null)
-                {
-                    try
-                    {
-                        using (var key = Registry.CurrentUser.OpenSubKey(keyPath))
-                        {
-                            if (key?.GetValue(valueName) is string json)
-                                instance = JsonConvert.DeserializeObject<T>(json, jsonSettings);
-                        }
-                    }
-                    catch { }
-                    instance = instance ?? new T();
-                }
-                return instance;
-            }
+            using (var key = Registry.CurrentUser.OpenSubKey(keyPath))
+                return key?.GetValue(valueName) as string;
         }
 
-        public void Save()
+        protected override void Write(string json)
         {
-            lock (saveLock)
-            {
-                var json = JsonConvert.SerializeObject(Instance, jsonSettings);
-                using (var key = Registry.CurrentUser.CreateSubKey(keyPath))
-                {
-                    key.SetValue(valueName, json);
-                }
-            }
+            using (var key = Registry.CurrentUser.CreateSubKey(keyPath))
+                key.SetValue(valueName, json);
         }
     }
 }

@@ -34,17 +34,7 @@ public static class CollectionExtensions
     /// Index of the first item with the largest key; -1 when the list is empty or every key is
     /// double.MinValue (callers give items that must not be chosen that key).
     /// </summary>
-    public static int FindMaxIndex<T>(this IList<T> list, Func<T, double> key)
-    {
-        int index = -1;
-        double max = double.MinValue;
-        for (int i = 0; i < list.Count; i++)
-        {
-            var value = key(list[i]);
-            if (value > max) { max = value; index = i; }
-        }
-        return index;
-    }
+    public static int FindMaxIndex<T>(this IList<T> list, Func<T, double> key) => list.MinIndex(x => -key(x));
 
     /// <summary>
     /// Circular index: Count gives the first item, -1 the last.

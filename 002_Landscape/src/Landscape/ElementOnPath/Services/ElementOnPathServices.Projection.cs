@@ -14,8 +14,7 @@ namespace Landscape.ElementOnPath.Services
             };
             for (int i = 0; i < seeds.Count; i++)
             {
-                var hit = intersector.Find(seeds[i].Origin, XYZ.BasisZ).Where(x => IsSelectedObject(x) && IsProjectableElement(x)).OrderByDescending(x => x.Proximity).FirstOrDefault()
-                    ?? intersector.Find(seeds[i].Origin, -XYZ.BasisZ).Where(x => IsSelectedObject(x) && IsProjectableElement(x)).OrderBy(x => x.Proximity).FirstOrDefault();
+                var hit = intersector.FindVerticalHit(seeds[i].Origin, x => IsSelectedObject(x) && IsProjectableElement(x));
                 result[i] = new Transform(seeds[i]);
                 if (hit != null)
                     result[i].Origin = hit.GetReference().GlobalPoint;

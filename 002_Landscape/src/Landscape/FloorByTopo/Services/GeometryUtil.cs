@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using ZENBERA.Revit.Geometry;
 
 namespace Landscape.FloorByTopo.Services
 {
@@ -18,8 +19,7 @@ namespace Landscape.FloorByTopo.Services
         private const double DefaultTolerance = 1e-9;
 
         /// <summary>
-        /// The host's vertex tolerance: curve ends closer than this are joined, and points closer
-        /// than this to a loop lie on it.
+        /// The host's vertex tolerance: points closer than this to a loop lie on it.
         /// </summary>
         private const double VertexTolerance = 0.0005233;
 
@@ -110,9 +110,14 @@ namespace Landscape.FloorByTopo.Services
         /// <summary>
         /// The box around the curves' tessellated points.
         /// </summary>
-        public static BoundingBoxXYZ GetBoundingBox(this IEnumerable<Curve> curves)
+        public static BoundingBoxXYZ GetBoundingBox(this IEnumerable<Curve> curves) => curves.SelectMany(x => x.Tessellate()).GetBoundingBox();
+
+        /// <summary>
+        /// The axis-aligned box around the points.
+        /// </summary>
+        public static BoundingBoxXYZ GetBoundingBox(this IEnumerable<XYZ> corners)
         {
-            var points = curves.SelectMany(x => x.Tessellate()).ToList();
+            var points = corners.ToList();
             return new BoundingBoxXYZ
             {
                 Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
@@ -136,40 +141,7 @@ namespace Landscape.FloorByTopo.Services
         /// growing once it closes.
         /// </summary>
         public static List<List<Curve>> GroupConnectedCurves(this IEnumerable<Curve> curves)
-        {
-            var rest = curves.ToList();
-            var groups = new List<List<Curve>>();
-            while (rest.Count > 0)
-            {
-                var chain = new List<Curve> { rest[0] };
-                rest.RemoveAt(0);
-                while (!IsJoined(chain[chain.Count - 1].GetEndPoint(1), chain[0].GetEndPoint(0)) && TryExtendChain(chain, rest)) { }
-                groups.Add(chain);
-            }
-            return groups;
-        }
-
-        /// <summary>
-        /// Moves the first curve of rest that meets the chain's tail or head onto that end.
-        /// </summary>
-        private static bool TryExtendChain(List<Curve> chain, List<Curve> rest)
-        {
-            XYZ head = chain[0].GetEndPoint(0), tail = chain[chain.Count - 1].GetEndPoint(1);
-            for (int i = 0; i < rest.Count; i++)
-            {
-                var curve = rest[i];
-                if (IsJoined(curve.GetEndPoint(0), tail)) chain.Add(curve);
-                else if (IsJoined(curve.GetEndPoint(1), tail)) chain.Add(curve.CreateReversed());
-                else if (IsJoined(curve.GetEndPoint(1), head)) chain.Insert(0, curve);
-                else if (IsJoined(curve.GetEndPoint(0), head)) chain.Insert(0, curve.CreateReversed());
-                else continue;
-                rest.RemoveAt(i);
-                return true;
-            }
-            return false;
-        }
-
-        private static bool IsJoined(XYZ a, XYZ b) => a.DistanceTo(b) <= VertexTolerance;
+            => PolyCurve.FromCurves(curves).Select(x => x.GetCurves()).ToList();
 
         /// <summary>
         /// Whether the point lies inside the closed loop in plan (the point is taken to the loop's
@@ -177,24 +149,8 @@ namespace Landscape.FloorByTopo.Services
         /// </summary>
         public static bool IsPointInsideLoop(this IEnumerable<Curve> loop, XYZ point, bool includeBoundary = true)
         {
-            var curves = loop.ToList();
-            var p = new XYZ(point.X, point.Y, curves[0].GetEndPoint(0).Z);
-            if (curves.Any(x => x.Distance(p) <= VertexTolerance))
-                return includeBoundary;
-
-            // Even-odd rule on the tessellated segments, counting crossings of a ray towards +X.
-            bool isInside = false;
-            foreach (var curve in curves)
-            {
-                var points = curve.Tessellate();
-                for (int i = 1; i < points.Count; i++)
-                {
-                    XYZ a = points[i - 1], b = points[i];
-                    if ((a.Y > p.Y) != (b.Y > p.Y) && p.X < a.X + (p.Y - a.Y) * (b.X - a.X) / (b.Y - a.Y))
-                        isInside = !isInside;
-                }
-            }
-            return isInside;
+            var location = point.PointLocationInCurveLoop(loop, VertexTolerance);
+            return location > 0 || includeBoundary && location == 0;
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using DA.Common.Extensions.Documents;
 using ExtensibleStorageExtension.SimpleXData;
 
 namespace Landscape.Plant.Service
@@ -19,11 +20,11 @@ namespace Landscape.Plant.Service
             var linked = new List<ElementId>();
             var ids = hosts.Select(x =>
             {
-                var element = x.LinkInstanceUniqueId is null ? doc.GetElement(x.ElementUniqueId)
-                    : (doc.GetElement(x.LinkInstanceUniqueId) as RevitLinkInstance)?.GetLinkDocument()?.GetElement(x.ElementUniqueId);
-                if (element != null && x.LinkInstanceUniqueId != null)
+                if (!doc.TryGetElementAndLinkInstance(x.LinkInstanceUniqueId, x.ElementUniqueId, out var link, out var element))
+                    return null;
+                if (link != null)
                     linked.Add(element.Id);
-                return element?.Id;
+                return element.Id;
             }).Where(x => x != null).ToList();
             if (ids.Count == 0)
                 return points;
@@ -38,10 +39,7 @@ namespace Landscape.Plant.Service
             var result = new List<XYZ>();
             foreach (var point in points)
             {
-                var hit = tolerances.Select(t =>
-                        intersector.Find(point + t, XYZ.BasisZ).Where(IsHost).OrderByDescending(x => x.Proximity).FirstOrDefault()
-                        ?? intersector.Find(point + t, -XYZ.BasisZ).Where(IsHost).OrderBy(x => x.Proximity).FirstOrDefault())
-                    .FirstOrDefault(x => x != null);
+                var hit = tolerances.Select(t => intersector.FindVerticalHit(point + t, IsHost)).FirstOrDefault(x => x != null);
                 if (hit != null)
                     result.Add(new XYZ(point.X, point.Y, hit.GetReference().GlobalPoint.Z));
             }

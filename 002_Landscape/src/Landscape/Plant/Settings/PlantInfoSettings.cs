@@ -25,8 +25,7 @@ namespace Landscape.Plant.Settings
         public static PlantInfoSettings Read(Document doc, UnitConverter unitConverter)
         {
             var json = new JsonSerializerSettings { Converters = { new Creator<PlantMix>(() => new PlantMix(unitConverter)), new Creator<PlantFamilySymbol>(() => new PlantFamilySymbol(unitConverter)) } };
-            var result = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).WherePasses(typeof(PlantInfoSettings).GetExtensibleStorageFilter()).FirstOrDefault()
-                ?.GetXData<PlantInfoSettings>(json) ?? new PlantInfoSettings();
+            var result = doc.GetXData<PlantInfoSettings>(json) ?? new PlantInfoSettings();
             foreach (var item in result.PlantMixes.SelectMany(x => x.PlantItems))
                 item.FamilySymbol = doc.GetElement(item.FamilySymbolUniqueId) as FamilySymbol;
             result.PlantFamilySymbols = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Planting).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()

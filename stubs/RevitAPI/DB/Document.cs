@@ -16,6 +16,10 @@ namespace Autodesk.Revit.DB
             Application = application;
             Create = new Creation.Document(this);
             Settings = new Settings(this);
+            // Revit's documents are made with their project base point.
+            OpenChange = this;
+            AddElement(new BasePoint(Settings.Categories.get_Item(BuiltInCategory.OST_ProjectBasePoint)));
+            OpenChange = null;
         }
 
         public Application Application { get; }

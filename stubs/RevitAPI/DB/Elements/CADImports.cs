@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         internal static ImportInstance Create(Document document, string fileName, Transform placement = null)
         {
             var category = new Category(document.Settings.Categories, document.NewElementId(), fileName, null, false);
-            document.Settings.Categories.Register(category);
             return document.AddElement(new ImportInstance { Name = fileName, Category = category, InstanceTransform = placement ?? Transform.Identity });
         }
 

@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
 
     public partial class RevitLinkInstance : Instance
     {
-        internal RevitLinkInstance(Document linkDocument) { LinkDocument = linkDocument; }
+        internal RevitLinkInstance(Document linkDocument) { LinkDocument = linkDocument; linkDocument.IsLinked = true; }
 
         internal Document LinkDocument;
 

@@ -12,6 +12,8 @@ using Xunit;
 
 namespace Landscape.Tests.Developer
 {
+    // The external-event queue is process-wide: its users don't run side by side.
+    [Collection("ExternalEvent")]
     public class CmdTestUpdaterTests
     {
         [Fact]

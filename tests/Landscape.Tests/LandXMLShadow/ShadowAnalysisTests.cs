@@ -15,6 +15,8 @@ using ZENBERA.Revit.ShadowFinder;
 
 namespace Landscape.Tests.LandXMLShadow
 {
+    // The external-event queue is process-wide: its users don't run side by side.
+    [Collection("ExternalEvent")]
     public class ShadowAnalysisTests
     {
         private static Floor Slab(Document doc, double x0, double y0, double x1, double y1, double elevation, double thickness)

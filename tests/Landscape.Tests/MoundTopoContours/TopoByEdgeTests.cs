@@ -13,6 +13,8 @@ using ZENBERA.Revit.TransientGraphics;
 
 namespace Landscape.Tests.MoundTopoContours
 {
+    // The external-event queue is process-wide: its users don't run side by side.
+    [Collection("ExternalEvent")]
     public class TopoByEdgeTests
     {
         private static (Document doc, UIApplication uiapp) NewDocument()

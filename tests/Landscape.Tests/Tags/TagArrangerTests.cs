@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Landscape.Tests.Tags
 {
+    // The external-event queue is process-wide: its users don't run side by side.
+    [Collection("ExternalEvent")]
     public class TagArrangerTests
     {
         private readonly TagSite site = new TagSite();

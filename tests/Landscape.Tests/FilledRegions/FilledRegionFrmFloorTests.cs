@@ -154,9 +154,10 @@ namespace Landscape.Tests.FilledRegions
         }
 
         [Fact]
-        public void Sketch_failures_keep_the_region_data_with_arcs_tessellated_by_retry_count_and_others_continue()
+        public void Sketch_failures_keep_the_region_data_with_arcs_tessellated_by_retry_count_commit_the_good_regions_and_others_continue()
         {
             var site = new Site();
+            Autodesk.Revit.DB.FilledRegion good = null, failed = null;
             var outer = new List<Curve> { Line.CreateBound(new XYZ(0, 0, 0), new XYZ(400, 0, 0)), Arc.Create(new XYZ(400, 0, 0), new XYZ(0, 0, 0), new XYZ(200, 200, 0)) };
             var hole = new List<Curve> { Arc.Create(new XYZ(199, 50, 0), new XYZ(201, 50, 0), new XYZ(200, 51, 0)), Arc.Create(new XYZ(201, 50, 0), new XYZ(199, 50, 0), new XYZ(200, 49, 0)) };
             int Arcs(CurveLoop loop) => loop.Count(c => c is Arc);
@@ -165,7 +166,8 @@ namespace Landscape.Tests.FilledRegions
                 var processor = new FilledRegionSketchConstraintsFailureProcessor { RetryCount = retry };
                 using var t = new Transaction(site.Doc, "t");
                 t.Start();
-                var region = Autodesk.Revit.DB.FilledRegion.Create(site.Doc, site.Type.Id, site.A.Id, new[] { CurveLoop.Create(outer), CurveLoop.Create(hole) });
+                good = site.Region(site.A, "good");
+                var region = failed = Autodesk.Revit.DB.FilledRegion.Create(site.Doc, site.Type.Id, site.A.Id, new[] { CurveLoop.Create(outer), CurveLoop.Create(hole) });
                 region.SetXData(site.XData("g"));
                 site.Doc.QueueFailure(failure, new[] { region.Id });
                 t.SetFailureHandlingOptions(t.GetFailureHandlingOptions().SetFailuresPreprocessor(processor));
@@ -174,7 +176,9 @@ namespace Landscape.Tests.FilledRegions
             }
 
             var loops = Failed(0, BuiltInFailures.SketchFailures.VarSketchInElementFailure, out var status);
-            Assert.Equal(TransactionStatus.RolledBack, status);
+            Assert.Equal(TransactionStatus.Committed, status);
+            Assert.Same(good, site.Doc.GetElement(good.Id));
+            Assert.Null(site.Doc.GetElement(failed.Id));
             Assert.Equal(new[] { 1, 0 }, loops.Select(Arcs));
             Assert.Equal(new[] { 1, 2 }, Failed(1, BuiltInFailures.SketchFailures.VarSketchInElementFailure, out _).Select(Arcs));
             Assert.Equal(new[] { 0, 0 }, Failed(2, BuiltInFailures.SketchFailures.VarSketchInElementFailure, out _).Select(Arcs));

@@ -104,7 +104,8 @@ namespace Landscape.Tests.FloorByTopo
             Assert.Contains(vertices, p => p.IsAlmostEqualTo(new XYZ(5, 5, 6)));
             Assert.Contains(vertices, p => p.IsAlmostEqualTo(new XYZ(10, 8, 11)));
             Assert.Contains(vertices, p => p.IsAlmostEqualTo(new XYZ(12, 2, 0)));
-            Assert.NotEmpty(editor.SlabShapeCreases);
+            // The base edge from the corner (10, 0), outside the slab, to the apex crosses the slab's boundary at (8, 2).
+            Assert.Contains(editor.SlabShapeCreases.Cast<SlabShapeCrease>(), c => c.Curve.Distance(new XYZ(8, 2, 9)) < 1e-6 && c.Curve.Distance(new XYZ(5, 5, 6)) < 1e-6);
         }
 
         [Fact]

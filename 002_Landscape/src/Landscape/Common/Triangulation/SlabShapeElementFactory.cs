@@ -33,11 +33,11 @@ namespace Landscape.Common.Triangulation
     {
         /// <summary>
         /// Returns the existing vertex when one lies close in plan, updating its height, and null
-        /// when the point falls outside the plan bounding box.
+        /// when the point falls outside the plan bounding box grown by the snapping tolerance.
         /// </summary>
         public static SlabShapeVertex AddPoint(this ISlabShapeElement sse, XYZ point)
         {
-            if (!sse.BoundingBox.IsPoint2DInside(point)) return null;
+            if (!sse.BoundingBox.AddOffset(0.002560265).IsPoint2DInside(point)) return null;
 
             foreach (SlabShapeVertex vtx in sse.SlabShapeEditor.SlabShapeVertices)
             {

@@ -59,9 +59,9 @@ internal class FilledRegionSketchConstraintsFailureProcessor : IFailuresPreproce
             failure.SetCurrentResolutionType(FailureResolutionType.DeleteElements);
             failuresAccessor.DeleteElements([.. filledRegions.Select(x => x.Id)]);
         }
-        // The transaction is rolled back once any sketch failure was found, so the saved outlines
-        // are the only trace of the deleted regions.
-        return FailureProcessingResult.ProceedWithRollBack;
+        // The transaction is committed without the deleted regions, so the good regions stay and
+        // the saved outlines are the only trace of the failed ones.
+        return FailureProcessingResult.ProceedWithCommit;
     }
     private void ExtractFilledRegionData(FilledRegion filledRegion)
     {

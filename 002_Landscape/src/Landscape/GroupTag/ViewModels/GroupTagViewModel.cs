@@ -93,10 +93,10 @@ internal partial class GroupTagViewModel : ObservableObject, IDialogAware
         {
             double _internal = unitConverter.LengthToInternal(value);
 
-            // Converted values at or below 0.0026 internal units are dropped, and so is a
-            // conversion that returns the input unchanged; the change notification still fires, so
-            // the box snaps back to the stored length.
-            if (_internal > 0.0026 && _internal != value)
+            // Converted values at or below 0.0026 internal units are dropped, and so is one equal
+            // to the stored length; the change notification still fires, so the box snaps back to
+            // the stored length.
+            if (_internal > 0.0026 && _internal != GroupTagOptions.ElbowLength)
             {
                 GroupTagOptions.ElbowLength = _internal;
             }
@@ -142,9 +142,9 @@ internal partial class GroupTagViewModel : ObservableObject, IDialogAware
         {
             double _internal = unitConverter.LengthToInternal(value);
 
-            // Same rule as ElbowLength: tiny or unconverted values leave the stored distance
+            // Same rule as ElbowLength: tiny or unchanged values leave the stored distance
             // unchanged, and the view is told to re-read it.
-            if (_internal > 0.0026 && _internal != value)
+            if (_internal > 0.0026 && _internal != GroupTagOptions.Distance)
             {
                 GroupTagOptions.Distance = _internal;
             }

@@ -5,6 +5,7 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using DA.WPF;
+using Landscape.CAD.FloorFrmCAD.CADReader;
 using Landscape.CAD.FloorFrmCAD.Models;
 using Landscape.CAD.FloorFrmCAD.Services;
 using Xunit;
@@ -83,7 +84,7 @@ namespace Landscape.Tests.CAD
         }
 
         [Fact]
-        public void Loose_lines_circles_and_loops_in_nested_blocks_are_found_in_model_coordinates()
+        public void Loose_lines_circles_and_loops_in_nested_blocks_are_found_in_model_coordinates_and_their_layers_are_listed()
         {
             Add("LINES", SharedCode.Shapes.Rectangle(0, 0, 10, 10).ToArray());
             Add("CIRCLE", new Arc(new XYZ(50, 0, 0), 2, XYZ.BasisX, XYZ.BasisY, 0, 2 * Math.PI, false));
@@ -102,6 +103,7 @@ namespace Landscape.Tests.CAD
             var plot = Assert.Single(loops["PLOT"]);
             Assert.All(plot, c => Assert.InRange(c.GetEndPoint(0).X, 100 - 1e-9, 105 + 1e-9));
             Assert.All(plot, c => Assert.InRange(c.GetEndPoint(0).Y, 100 - 1e-9, 105 + 1e-9));
+            Assert.Equal(loops.Keys.OrderBy(x => x), new ImportInstanceReader(new[] { import }).GetAllCurves().Select(x => x.Item2).Distinct().OrderBy(x => x));
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace Landscape.CAD.FloorFrmCAD.CADReader
                 var instance = obj as GeometryInstance;
                 // Every top-level geometry object is assumed to be a GeometryInstance; any other
                 // kind leaves instance null and throws.
-                foreach (var geo in instance.GetInstanceGeometry())
+                foreach (var geo in Flatten(instance.GetInstanceGeometry()))
                 {
                     var style = doc.GetElement(geo.GraphicsStyleId) as GraphicsStyle;
                     var layer = style?.GraphicsStyleCategory?.Name;
@@ -69,6 +69,12 @@ namespace Landscape.CAD.FloorFrmCAD.CADReader
 
             return res;
         }
+
+        /// <summary>
+        /// The geometry with the content of nested blocks in its place, as CADImportInstanceService2 reads it.
+        /// </summary>
+        private static IEnumerable<GeometryObject> Flatten(IEnumerable<GeometryObject> geometry)
+            => geometry.SelectMany(x => x is GeometryInstance block ? Flatten(block.GetInstanceGeometry()) : new[] { x });
 
         private List<Curve> PolylineToLines(PolyLine pl)
         {

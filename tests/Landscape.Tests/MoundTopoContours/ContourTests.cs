@@ -160,6 +160,18 @@ namespace Landscape.Tests.MoundTopoContours
             Assert.Equal("12", label1.Text);
         }
 
+        /// <summary>
+        /// Closing the window (its view model disposed) ends the pick loop as Apply does.
+        /// </summary>
+        [Fact]
+        public void Closing_the_set_elevation_window_ends_the_pick_loop()
+        {
+            var vm = new Landscape.Contours.UI.SetContourElevationViewModel(new Shared_Revit.RevitContext(new ExternalCommandData(uiapp)));
+            // The Escape goes to the host's window through user32, which only Windows has.
+            try { vm.Dispose(); } catch (TypeLoadException) { }
+            Assert.True(vm.IsClosing);
+        }
+
         [Fact]
         public void Clearing_by_contours_or_by_labels_deletes_only_those_contour_labels()
         {

@@ -49,6 +49,8 @@ public class CmdCreateContourLabelsAlongLine : IExternalCommand
                     }
                     var start = uidoc.Selection.PickPoint("Pick the start of a line across the contours");
                     var end = uidoc.Selection.PickPoint("Pick the end of the line");
+                    // The same point picked twice makes no line: that pick is skipped.
+                    if (start.IsTooClose(end)) continue;
                     using var t = new Transaction(doc, "Create Contour Labels");
                     t.Start();
                     service.CreateContourLabel(doc, start, end, settings);

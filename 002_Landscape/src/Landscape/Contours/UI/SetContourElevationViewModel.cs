@@ -215,12 +215,14 @@ public class SetContourElevationViewModel : BaseViewModel, IDisposable
     }
 
     /// <summary>
-    /// Saves the options whether the dialog was applied or cancelled, then sends one more Escape to
-    /// the Revit window.
+    /// Saves the options whether the dialog was applied or cancelled, then, as the window is gone,
+    /// sends one more Escape to the Revit window with IsClosing set, so a running pick ends as Apply
+    /// ends it.
     /// </summary>
     public void Dispose()
     {
         savedSetting?.Save();
+        IsClosing = true;
         SendKey.Send(revitWindowHandle, EscapeKeyCode);
     }
 }

@@ -64,7 +64,7 @@ namespace Landscape.Tests.FloorByTopo
         }
 
         [Fact]
-        public void An_update_replaces_the_floors_with_ones_that_follow_the_changed_toposurface()
+        public void An_update_replaces_the_floors_with_ones_that_follow_the_changed_toposurface_or_keeps_the_old_ones_when_asked()
         {
             var old = Create(new FloorFrmTopoSettings { FloorTypeUniqueId = type.UniqueId, ElevationMethod = SlabDrapeMethodEnum.TopToTop, Offset = 0.5, SelectedLevel = "L1" }).Single();
             using (var t = new Transaction(doc, "comment")) { t.Start(); old.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).Set("kept"); t.Commit(); }
@@ -79,21 +79,25 @@ namespace Landscape.Tests.FloorByTopo
             }
             var oldId = old.Id;
 
-            List<Floor> floors;
-            using (var t = new Transaction(doc, "update"))
+            List<Floor> Update(Floor selected, bool isDeleteFloor)
             {
+                using var t = new Transaction(doc, "update");
                 t.Start();
-                floors = new FloorByTopoSolver(TriangulatedElementFactory.CreateNew(topo, null)).UpdateFloorsFromTopo(new List<Floor> { old }, new DA.WPF.ProgressInformation(null));
+                var floors = new FloorByTopoSolver(TriangulatedElementFactory.CreateNew(topo, null)).UpdateFloorsFromTopo(new List<Floor> { selected }, isDeleteFloor, new DA.WPF.ProgressInformation(null));
                 t.Commit();
+                return floors;
             }
 
-            var floor = Assert.Single(floors);
+            var floor = Assert.Single(Update(old, true));
             Assert.Null(doc.GetElement(oldId));
             Assert.Equal(floor.UniqueId, floor.GetXData<FloorFrmTopoXData>().FloorGuids.Single());
             Assert.Equal("kept", floor.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
             Assert.Equal("L1", (doc.GetElement(floor.LevelId) as Level).Name);
             Assert.Contains(Vertices(floor), p => p.IsAlmostEqualTo(new XYZ(10, 10, 9.5)));
             Assert.Contains(Vertices(floor), p => p.IsAlmostEqualTo(new XYZ(0, 0, 5.5)));
+
+            Assert.NotSame(floor, Assert.Single(Update(floor, false)));
+            Assert.Same(floor, doc.GetElement(floor.Id));
         }
 
         private class FailuresPreprocessor : IFailuresPreprocessor

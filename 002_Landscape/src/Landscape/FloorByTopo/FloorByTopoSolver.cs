@@ -71,7 +71,7 @@ namespace Landscape.FloorByTopo
 
             return floors;
         }
-        public List<Floor> UpdateFloorsFromTopo(List<Floor> selectedFloors, ProgressInformation progress)
+        public List<Floor> UpdateFloorsFromTopo(List<Floor> selectedFloors, bool isDeleteFloor, ProgressInformation progress)
         {
             // Prefers a non-foundation floor as the source of type, parameters and stored data,
             // and falls back to the first floor. An empty selection throws.
@@ -112,8 +112,9 @@ namespace Landscape.FloorByTopo
                 DrapeFloor(slabWrapper, drapeSettings,null);
             }
 
-            // Old floors are deleted only after the new ones are created and draped. Failed
-            // deletions are ignored, so stale floors may remain.
+            // Old floors are deleted, when asked, only after the new ones are created and draped.
+            // Failed deletions are ignored, so stale floors may remain.
+            if (!isDeleteFloor) return floors;
             progress.UpdateProgress($"\t>> Delete existing floors [{string.Join(",", selectedFloors.Select(f => f.Id.GetValue().ToString()))}]");
             foreach (var f in selectedFloors)
             {

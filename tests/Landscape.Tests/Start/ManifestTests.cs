@@ -23,6 +23,7 @@ namespace Landscape.Tests.Start
             var named = entries.Select(e => typeof(EntryPoint).Assembly.GetType((string)e.Element("FullClassName"), true)).ToList();
 
             Assert.Equal(typeof(EntryPoint), named[entries.FindIndex(e => (string)e.Attribute("Type") == "Application")]);
+            Assert.Equal("Landscape", (string)entries.Single(e => (string)e.Attribute("Type") == "Application").Element("Name"));
             Assert.All(named, t => Assert.True(t.IsPublic, t.FullName));
             var commands = types.Where(t => t.IsPublic && !t.IsAbstract && t.GetInterface(typeof(IExternalCommand).FullName) != null).Select(t => t.FullName);
             Assert.Empty(commands.Except(named.Select(t => t.FullName)));

@@ -120,7 +120,12 @@ namespace Autodesk.Revit.DB
             return EntityTable.Remove(schema.GUID);
         }
 
-        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) => new List<ElementId>();
+        /// <summary>
+        /// The materials of the type's layers; nothing is painted here, so painted materials are none.
+        /// </summary>
+        public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials)
+            => returnPaintMaterials || !(Document?.GetElement(TypeId) is HostObjAttributes type) ? new List<ElementId>()
+                : type.Structure.GetLayers().Select(l => l.MaterialId).Where(id => id != ElementId.InvalidElementId).Distinct().ToList();
 
         public static ChangeType GetChangeTypeAny() => ChangeType.Any;
 

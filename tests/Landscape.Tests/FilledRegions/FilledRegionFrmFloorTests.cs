@@ -149,6 +149,17 @@ namespace Landscape.Tests.FilledRegions
             });
             Assert.Equal(3, new FilteredElementCollector(site.Doc).OfClass(typeof(FilledRegionType)).Count());
 
+            // A toposolid subdivision takes the patterned material of its own, named after both.
+            site.Edit(() =>
+            {
+                var topoType = site.Doc.AddElement(new ToposolidType("TT", 1, site.Floor.FloorType.Structure.GetLayers()[0].MaterialId));
+                var points = new[] { new XYZ(0, 0, 0), new XYZ(5, 0, 0), new XYZ(0, 5, 0) };
+                var host = Toposolid.Create(site.Doc, points, topoType.Id, site.Floor.LevelId);
+                var sub = Toposolid.Create(site.Doc, points, topoType.Id, site.Floor.LevelId);
+                sub.HostTopoId = host.Id;
+                Assert.Equal("FRT-" + sub.Name + " M", new FilledRegionTypeSolver(site.Doc).GetFilledRegionType(new FilledRegionFrmFloorXD { HostElementUniqueId = sub.UniqueId, IsFromMaterial = true }).Name);
+            });
+
             var plain = new Site();
             plain.Edit(() => Assert.ThrowsAny<Exception>(() => new FilledRegionTypeSolver(plain.Doc).GetFilledRegionType(new FilledRegionFrmFloorXD { HostElementUniqueId = plain.Floor.UniqueId, IsFromMaterial = true })));
         }

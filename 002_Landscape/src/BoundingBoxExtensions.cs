@@ -41,10 +41,7 @@ internal static class BoundingBoxExtensions
 	/// The axis-aligned box of the eight transformed corners.
 	/// </summary>
 	public static BoundingBoxXYZ CreateTransformed(this BoundingBoxXYZ box, Transform transform)
-		=> (from x in new[] { box.Min.X, box.Max.X }
-			from y in new[] { box.Min.Y, box.Max.Y }
-			from z in new[] { box.Min.Z, box.Max.Z }
-			select transform.OfPoint(new XYZ(x, y, z))).GetBoundingBox();
+		=> ZENBERA.Revit.ShadowFinder.Helpers.TransformBoundingBox(box, transform);
 
 	public static bool IsIntersect(this BoundingBoxUV box, BoundingBoxUV other)
 		=> box.Min.U <= other.Max.U && other.Min.U <= box.Max.U && box.Min.V <= other.Max.V && other.Min.V <= box.Max.V;

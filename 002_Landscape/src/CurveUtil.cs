@@ -25,13 +25,7 @@ internal static class CurveUtil
 	}
 
 	// The curve projected vertically onto elevation z; null when it is vertical (a point in plan).
-	private static Curve Flatten(Curve curve, double z)
-	{
-		if (curve is Line) return curve.ProjectToPlan(z)?[0];
-		var points = curve.Tessellate();
-		if (points.All(x => Math.Abs(x.Z - points[0].Z) < 1e-9)) return curve.ChangeCurveElevation(z);
-		return HermiteSpline.Create(points.Select(x => x.ChangeElevation(z)).ToList(), false);
-	}
+	private static Curve Flatten(Curve curve, double z) => curve.ProjectToPlan(z)?.FirstOrDefault();
 
 	/// <summary>
 	/// The curves as one loop, in the given order unless sort, which joins them end to start

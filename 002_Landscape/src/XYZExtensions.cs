@@ -47,18 +47,10 @@ internal static class XYZExtensions
 
 	/// <summary>
 	/// True when the point lies within the tolerance of segment start–end in plan; t is the
-	/// fraction of the segment (0 at start, 1 at end) at the point's foot.
+	/// fraction of the segment (0 at start, 1 at end) at the nearest point of the segment.
 	/// </summary>
 	public static bool IsTooClose2D(this XYZ point, XYZ start, XYZ end, double tolerance, out double t)
-	{
-		t = 0;
-		double vx = end.X - start.X, vy = end.Y - start.Y, lengthSquared = vx * vx + vy * vy;
-		if (lengthSquared < 1e-18) return false;
-		t = ((point.X - start.X) * vx + (point.Y - start.Y) * vy) / lengthSquared;
-		if (t < 0 || t > 1) return false;
-		double dx = start.X + t * vx - point.X, dy = start.Y + t * vy - point.Y;
-		return dx * dx + dy * dy <= tolerance * tolerance;
-	}
+		=> ZENBERA.Revit.Geometry.Helpers.Distance2DSquaredTo(point, start, end, out _, out t) <= tolerance * tolerance;
 
 	public static double Distance2dToSquared(this XYZ point, XYZ other)
 	{

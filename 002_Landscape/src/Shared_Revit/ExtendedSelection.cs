@@ -29,9 +29,7 @@ namespace Shared_Revit
         private static CustomSelectionFilter LinkFilter(Func<Element, bool> filter, Document doc)
             => new CustomSelectionFilter(e => e is RevitLinkInstance || filter(e), (e, r, p) =>
             {
-                var element = r.LinkedElementId != ElementId.InvalidElementId
-                    ? (doc.GetElement(r.ElementId) as RevitLinkInstance)?.GetLinkDocument()?.GetElement(r.LinkedElementId)
-                    : doc.GetElement(r.ElementId);
+                var element = doc.GetElementAndLinkInstance(r, out _);
                 return element != null && filter(element);
             });
     }

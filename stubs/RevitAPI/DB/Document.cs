@@ -48,6 +48,11 @@ namespace Autodesk.Revit.DB
         internal object OpenChange;
 
         /// <summary>
+        /// The last started edit scope (active while its IsActive holds).
+        /// </summary>
+        internal EditScope ActiveEditScope;
+
+        /// <summary>
         /// True while a transaction, sub-transaction or edit scope is open.
         /// </summary>
         public bool IsModifiable => OpenChange != null;

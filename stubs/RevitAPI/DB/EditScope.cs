@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
 {
     /// <summary>
     /// While started, the document may be changed, directly or in transactions started inside the
-    /// scope; Commit applies the edits (OnCommit) and runs failure processing, Cancel puts the
+    /// scope; Commit runs failure processing, Cancel puts the
     /// document back as Start found it.
     /// </summary>
     public abstract partial class EditScope : IDisposable
@@ -28,13 +28,13 @@ namespace Autodesk.Revit.DB
                 throw new InvalidOperationException("Another transaction or edit scope is already open.");
             snapshot = Document.TakeSnapshot();
             Document.OpenChange = this;
+            Document.ActiveEditScope = this;
             IsActive = true;
         }
 
         public void Commit(IFailuresPreprocessor failuresPreprocessor)
         {
             EnsureActive();
-            OnCommit();
             var result = new FailureHandlingOptions().SetFailuresPreprocessor(failuresPreprocessor).Process(Document);
             if (result == FailureProcessingResult.ProceedWithRollBack) Document.RestoreSnapshot(snapshot);
             Document.OpenChange = null;
@@ -55,11 +55,6 @@ namespace Autodesk.Revit.DB
             if (!IsActive) throw new InvalidOperationException("The edit scope is not active.");
             if (Document.OpenChange != this) throw new InvalidOperationException("A transaction inside the edit scope is still open.");
         }
-
-        /// <summary>
-        /// Applies the scope's edits to its element (a sketch rebuilds its slab).
-        /// </summary>
-        internal virtual void OnCommit() { }
 
         public void Dispose()
         {

@@ -98,9 +98,9 @@ namespace Autodesk.Revit.DB
 
         /// <summary>
         /// True for an element that belongs to owner: deleted with it and listed by
-        /// GetDependentElements (a slab's sketch, a sketch's curves).
+        /// GetDependentElements (a view's own elements, a slab's sketch, a sketch's curves).
         /// </summary>
-        internal virtual bool IsDependentOn(Element owner) => false;
+        internal virtual bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
 
         /// <summary>
         /// A copy of the element's entity of the schema, or an invalid entity.

@@ -134,8 +134,8 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public void DeleteElements(IList<ElementId> idsToDelete)
         {
-            var deleted = new HashSet<ElementId>(document.Delete(idsToDelete.ToList()));
-            Messages.RemoveAll(m => m.GetFailingElementIds().Count > 0 && m.GetFailingElementIds().All(id => deleted.Contains(id) || document.GetElement(id) == null));
+            document.Delete(idsToDelete.ToList());
+            Messages.RemoveAll(m => m.GetFailingElementIds().Count > 0 && m.GetFailingElementIds().All(id => document.GetElement(id) == null));
         }
 
         public Document GetDocument() => document;
@@ -166,7 +166,7 @@ namespace Autodesk.Revit.DB
             var errors = accessor.Messages.Where(m => m.IsError).ToList();
             if (errors.Any(m => m.CurrentResolutionType == null)) return FailureProcessingResult.ProceedWithRollBack;
             foreach (var error in errors)
-                document.Delete(error.GetFailingElementIds().Where(id => document.GetElement(id) != null).ToList());
+                document.Delete(error.GetFailingElementIds().ToList());
             return result;
         }
     }

@@ -85,8 +85,6 @@ namespace Autodesk.Revit.DB
         private List<(Element element, Element state)> snapshot;
         private TransactionStatus status = TransactionStatus.Uninitialized;
 
-        public TransactionGroup(Document document) : this(document, "") { }
-
         public TransactionGroup(Document document, string name) { this.document = document; }
 
         public TransactionStatus Start()

@@ -36,7 +36,7 @@ namespace Autodesk.Revit.UI.Selection
 
     public partial class PickedBox
     {
-        internal PickedBox() { }
+        internal PickedBox(XYZ min, XYZ max) { Min = min; Max = max; }
 
         public XYZ Min { get; }
 
@@ -44,9 +44,8 @@ namespace Autodesk.Revit.UI.Selection
     }
 
     /// <summary>
-    /// Each Pick* call takes the next queued answer; a test queues single references (PickObject's
-    /// answers), so PickObjects, PickPoint and PickBox find none of theirs. A queued reference the
-    /// filter rejects could not be picked, so it is skipped. An empty queue is the user pressing
+    /// Each Pick* call takes the next queued answer (a test queues a Reference, a list of them, an XYZ
+    /// or a PickedBox). A queued reference the filter rejects could not be picked, so it is skipped. An empty queue is the user pressing
     /// Esc: OperationCanceledException.
     /// </summary>
     public partial class Selection
@@ -57,7 +56,7 @@ namespace Autodesk.Revit.UI.Selection
 
         internal Selection(Document document) { this.document = document; }
 
-        internal void QueuePick(Reference reference) => picks.Enqueue(reference);
+        internal void QueuePick(object answer) => picks.Enqueue(answer);
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(elementIds);
 

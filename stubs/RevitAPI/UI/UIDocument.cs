@@ -52,11 +52,11 @@ namespace Autodesk.Revit.UI
         }
 
         /// <summary>
-        /// The open window showing view, opened (with UIView's default rectangle and corners) when there is none.
+        /// The open window showing view, opened (with UIView's default rectangle and extent) when there is none.
         /// </summary>
         private void OpenUIView(View view)
         {
-            if (state.OpenUIViews.All(v => v.ViewId != view.Id)) state.OpenUIViews.Add(new UIView(view.Id));
+            if (state.OpenUIViews.All(v => v.ViewId != view.Id)) state.OpenUIViews.Add(new UIView(view));
         }
 
         public IList<UIView> GetOpenUIViews()
@@ -73,17 +73,24 @@ namespace Autodesk.Revit.UI
 
     public partial class UIView
     {
-        internal UIView(ElementId viewId) { ViewId = viewId; }
+        internal UIView(View view) { this.view = view; }
 
-        public ElementId ViewId { get; }
+        private readonly View view;
+
+        public ElementId ViewId => view.Id;
 
         // No window exists here; any non-degenerate one does (inferred): 1000 x 800 px showing 100 x 80 ft.
         public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 1000, 800);
 
         /// <summary>
-        /// The lower-left and upper-right corners of the window's extent, in model coordinates.
+        /// The lower-left and upper-right corners of the window's extent, in model coordinates: 100 x 80 ft
+        /// about the view's origin, in the view's plane.
         /// </summary>
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { new XYZ(-50, -40, 0), new XYZ(50, 40, 0) };
+        public IList<XYZ> GetZoomCorners()
+        {
+            var half = 50 * view.UpDirection.CrossProduct(view.ViewDirection) + 40 * view.UpDirection;
+            return new List<XYZ> { view.Origin - half, view.Origin + half };
+        }
     }
 }
 

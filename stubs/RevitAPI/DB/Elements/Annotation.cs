@@ -52,8 +52,6 @@ namespace Autodesk.Revit.DB
 
         internal double Rotation;
 
-        internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
-
         internal override void MoveBy(XYZ translation)
         {
             Document.EnsureModifiable();
@@ -192,8 +190,6 @@ namespace Autodesk.Revit.DB
 
         private void Modify() => Document?.EnsureModifiable();
 
-        internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
-
         internal override void MoveBy(XYZ translation)
         {
             Modify();
@@ -227,8 +223,6 @@ namespace Autodesk.Revit.DB
             region.SetParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, "");
             return document.AddElement(region);
         }
-
-        internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
 
         internal override void MoveBy(XYZ translation)
         {

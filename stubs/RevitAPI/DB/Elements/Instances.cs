@@ -58,8 +58,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        internal override bool IsDependentOn(Element owner) => owner.Id == OwnerViewId;
-
         /// <summary>
         /// About a vertical axis only: the point turns about it and the rotation grows.
         /// </summary>

@@ -11,15 +11,7 @@ namespace Autodesk.Revit.DB
 
         private double elevation_;
 
-        public double Elevation
-        {
-            get => elevation_;
-            set
-            {
-                Document?.EnsureModifiable();
-                elevation_ = value;
-            }
-        }
+        public double Elevation => elevation_;
 
         // The elevation base (the project base point) is at the project origin.
         public double ProjectElevation => elevation_;
@@ -231,7 +223,7 @@ namespace Autodesk.Revit.DB.Architecture
 
         private void EnsureEditing()
         {
-            if (!(ActiveScopes.Get(Document) is TopographyEditScope scope) || scope.SurfaceId != Id)
+            if (!(Document.ActiveEditScope is TopographyEditScope { IsActive: true } scope) || scope.SurfaceId != Id)
                 throw new InvalidOperationException("The surface is not being edited in a started TopographyEditScope.");
         }
 
@@ -256,7 +248,6 @@ namespace Autodesk.Revit.DB.Architecture
                 throw new Exceptions.ArgumentException("The element is not a topography surface.");
             Begin();
             SurfaceId = topoSurfaceId;
-            ActiveScopes.Set(Document, this);
             return topoSurfaceId;
         }
     }

@@ -1,7 +1,6 @@
 // Stand-in for the host's API (Autodesk Revit 2025): curve elements, sketch planes, sketches and sketch editing.
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -225,35 +224,12 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("The element is not a sketch.");
             Begin();
             SketchId = sketchId;
-            ActiveScopes.Set(Document, this);
         }
 
         /// <summary>
         /// The sketch being edited in the document, or null.
         /// </summary>
         internal static Sketch EditedSketch(Document document)
-            => ActiveScopes.Get(document) is SketchEditScope scope ? document.GetElement(scope.SketchId) as Sketch : null;
-    }
-
-    /// <summary>
-    /// The last started edit scope of each document, while it is active.
-    /// </summary>
-    internal static partial class ActiveScopes
-    {
-        private static readonly ConditionalWeakTable<Document, EditScope> scopes = new ConditionalWeakTable<Document, EditScope>();
-
-        internal static void Set(Document document, EditScope scope)
-        {
-            lock (scopes)
-            {
-                scopes.Remove(document);
-                scopes.Add(document, scope);
-            }
-        }
-
-        internal static EditScope Get(Document document)
-        {
-            lock (scopes) return scopes.TryGetValue(document, out var scope) && scope.IsActive ? scope : null;
-        }
+            => document.ActiveEditScope is SketchEditScope { IsActive: true } scope ? document.GetElement(scope.SketchId) as Sketch : null;
     }
 }

@@ -35,7 +35,6 @@ namespace Autodesk.Revit.DB
 
         internal ElementId SketchPlaneId = ElementId.InvalidElementId;
         private ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
-        private int scale = 100;
         private SunAndShadowSettings sunAndShadowSettings;
 
         public ViewType ViewType { get; internal set; }
@@ -53,16 +52,7 @@ namespace Autodesk.Revit.DB
 
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
 
-        public int Scale
-        {
-            get => scale;
-            set
-            {
-                if (value < 1 || value > 24000) throw new Exceptions.ArgumentException("The scale must be between 1 and 24000.");
-                Document?.EnsureModifiable();
-                scale = value;
-            }
-        }
+        public int Scale { get; } = 100;
 
         public ViewDetailLevel DetailLevel
         {

@@ -134,7 +134,8 @@ namespace Autodesk.Revit.DB
 
         private void ExportElements(Document doc, ElementId viewId)
         {
-            foreach (var element in doc.Elements.Where(e => IsVisible(e, viewId)).ToList())
+            // Link instances, and the view's elements that have a category and geometry.
+            foreach (var element in new FilteredElementCollector(doc, viewId).Where(e => e is RevitLinkInstance || e.Category != null && e.get_Geometry(new Options()) != null).ToList())
             {
                 if (context.IsCanceled()) return;
                 if (context.OnElementBegin(element.Id) == RenderNodeAction.Proceed
@@ -147,18 +148,6 @@ namespace Autodesk.Revit.DB
                 }
                 context.OnElementEnd(element.Id);
             }
-        }
-
-        /// <summary>
-        /// Link instances, and elements with a category and geometry that are model elements or
-        /// belong to the exported view; not types or views.
-        /// </summary>
-        private static bool IsVisible(Element element, ElementId viewId)
-        {
-            if (element is RevitLinkInstance) return true;
-            if (element.Category == null || element is ElementType || element is View) return false;
-            if (element.OwnerViewId != ElementId.InvalidElementId && element.OwnerViewId != viewId) return false;
-            return element.get_Geometry(new Options()) != null;
         }
     }
 }

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.DB
     // (Equals/GetHashCode stay reference-based).
     public partial class XYZ
     {
-        public XYZ() { }
-
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }

@@ -46,7 +46,7 @@ namespace Landscape.CAD.FloorFrmCAD
             var settings = ss.Instance;
             settings.AllLevels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Select(x => x.Name).ToList();
             settings.AllLayers = new ImportInstanceReader(new[] { importInstance }).GetAllCurves()
-                .Select(x => x.Item2).Distinct().OrderBy(x => x).ToList();
+                .Select(x => x.Item2).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().OrderBy(x => x).ToList();
             settings.AllSlabTypes = (settings.IsCreateToposolid
                     ? new FilteredElementCollector(doc).OfClass(typeof(ToposolidType)).Select(x => x.Name)
                     : new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().Where(x => !x.IsFoundationSlab).Select(x => x.Name))

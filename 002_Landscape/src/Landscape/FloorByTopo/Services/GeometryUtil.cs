@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Landscape.Common.Services;
 using ZENBERA.Revit.Geometry;
 
 namespace Landscape.FloorByTopo.Services
@@ -158,35 +159,13 @@ namespace Landscape.FloorByTopo.Services
         /// and none of its holes is a hole of it, else (an island in a hole, or apart) a new outer loop.
         /// </summary>
         public static List<Tuple<CurveLoop, List<CurveLoop>>> GroupCurveLoops(this IEnumerable<CurveLoop> curveLoops)
-        {
-            var groups = new List<Tuple<CurveLoop, List<CurveLoop>>>();
-            foreach (var loop in curveLoops.OrderByDescending(x => Autodesk.Revit.DB.IFC.ExporterIFCUtils.ComputeAreaOfCurveLoops(new[] { x })))
-            {
-                var point = loop.First().GetEndPoint(0);
-                var group = groups.LastOrDefault(g => g.Item1.IsPointInsideLoop(point, false) && !g.Item2.Any(h => h.IsPointInsideLoop(point, false)));
-                if (group == null)
-                    groups.Add(Tuple.Create(loop, new List<CurveLoop>()));
-                else
-                    group.Item2.Add(loop);
-            }
-            return groups;
-        }
+            => curveLoops.GetFlattenGroupByCurveLoop(x => x)
+                .Select(g => Tuple.Create(g.MainLoopObject, g.InnerGroups.Select(h => h.MainLoopObject).ToList())).ToList();
 
         /// <summary>
         /// Stretches the curve so it keeps its start and ends at newEnd: a line is rebuilt, any
         /// other curve is turned and scaled about its start. newEnd is expected near the old end.
         /// </summary>
-        public static Curve ScaleCurveToFit(Curve curve, XYZ newEnd)
-        {
-            XYZ start = curve.GetEndPoint(0);
-            if (curve is Line)
-                return Line.CreateBound(start, newEnd);
-            XYZ from = curve.GetEndPoint(1) - start, to = newEnd - start;
-            var axis = from.CrossProduct(to);
-            var rotation = axis.IsZeroLength() ? Transform.Identity : Transform.CreateRotation(axis.Normalize(), from.AngleTo(to));
-            var transform = rotation.ScaleBasis(to.GetLength() / from.GetLength());
-            transform.Origin = start - transform.OfVector(start);
-            return curve.CreateTransformed(transform);
-        }
+        public static Curve ScaleCurveToFit(Curve curve, XYZ newEnd) => curve.AlignScaleEndPoint(newEnd);
     }
 }

@@ -36,9 +36,11 @@ namespace Landscape.Plant.Service
         {
             var references = new ExtendedSelection(uidoc).PickObjects(vm.GetPrompt(),
                 e => e is TopographySurface || e is Floor || e is RoofBase || e is Ceiling || e is Stairs || (e.Category != null && e.Category.Id.IsEquals(BuiltInCategory.OST_Toposolid)), doc, true);
-            vm.HostReferences = references.Select(r => doc.GetElement(r) is RevitLinkInstance link
-                ? new SimpleReference { LinkInstanceUniqueId = link.UniqueId, ElementUniqueId = link.GetLinkDocument().GetElement(r.LinkedElementId).UniqueId }
-                : new SimpleReference { ElementUniqueId = doc.GetElement(r).UniqueId }).ToList();
+            vm.HostReferences = references.Select(r => new SimpleReference
+            {
+                ElementUniqueId = doc.GetElementAndLinkInstance(r, out var link).UniqueId,
+                LinkInstanceUniqueId = link?.UniqueId,
+            }).ToList();
         }
 
         /// <summary>

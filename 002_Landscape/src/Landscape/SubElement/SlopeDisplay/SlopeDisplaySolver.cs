@@ -25,7 +25,7 @@ internal class SlopeDisplaySolver
     {
         var doc = host.Document;
         var typeId = settings.TextStyle?.Id ?? doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
-        var topFaces = host.GetAllSolids().SelectMany(s => s.Faces.OfType<PlanarFace>()).Where(f => f.FaceNormal.Z > 1e-9).ToList();
+        var topFaces = host.GetTopFaces().OfType<PlanarFace>().ToList();
         var labels = new List<(double slope, XYZ at)>();
         if (settings.IsSlopeOnFace)
             foreach (var face in topFaces)

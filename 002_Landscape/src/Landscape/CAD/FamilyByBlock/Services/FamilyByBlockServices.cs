@@ -140,7 +140,7 @@ namespace Landscape.CAD.FamilyByBlock.Services
                                     }
                                 }
                             }
-                            progress.UpdateProgress($"    >>Family {type.Name} created");
+                            progress?.UpdateProgress($"    >>Family {type.Name} created");
 
                             // Only successfully created blocks are removed, so a block that fails
                             // stays available to later items.
@@ -149,16 +149,16 @@ namespace Landscape.CAD.FamilyByBlock.Services
                         }
                         catch (Exception ex)
                         {
-                            progress.UpdateProgress($"    >>Error: Can not create family: {ex.Message}");
+                            progress?.UpdateProgress($"    >>Error: Can not create family: {ex.Message}");
                         }
                     }
                 }
 
                 families += foundBlocks;
                 createdFamilies += createdBlocks;
-                progress.UpdateProgress(createdBlocks == 0 ? "No family created" : $"{createdBlocks}/{foundBlocks} families created");
+                progress?.UpdateProgress(createdBlocks == 0 ? "No family created" : $"{createdBlocks}/{foundBlocks} families created");
             }
-            progress.UpdateProgress($"Done:  {(createdFamilies == 0 ? "No family created" : $"{createdFamilies}/{families} families created")}\n");
+            progress?.UpdateProgress($"Done:  {(createdFamilies == 0 ? "No family created" : $"{createdFamilies}/{families} families created")}\n");
         }
         /// <summary>
         /// Returns (block name, world transform) for each nested block in the first import

@@ -63,6 +63,17 @@ namespace Landscape.Tests.CAD
         }
 
         [Fact]
+        public void A_closed_polyline_shorter_than_the_tolerance_is_left_out()
+        {
+            Add("PAVE", Square(0, 0, 10), Square(20, 20, 0.0005));
+            var settings = new FloorFrmCADSettings { SelectedSlabType = "Generic 150mm", SelectedLevel = "Level 1", SlabCreationBehaviour = SlabCreationBehaviourEnum.Island };
+
+            var floors = new FloorFrmCADService(new CADImportInstanceService2(null), new ClosedLoopsToSlabService(Progress()), null).CreateFloors(import, settings);
+
+            Assert.Equal(1, LoopCount(Assert.Single(floors)));
+        }
+
+        [Fact]
         public void Each_mode_turns_nested_loops_into_its_own_slabs()
         {
             var loops = new[] { Loop(5, 5, 10), Loop(0, 0, 30), Loop(8, 8, 4) };

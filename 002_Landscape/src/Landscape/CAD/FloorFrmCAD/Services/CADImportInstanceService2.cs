@@ -344,8 +344,12 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                         // The last point is snapped onto the first so the lines meet exactly for
                         // CurveLoop.Create.
                         points[points.Count - 1] = points[0];
-                        CurveLoop closedLoop = CurveLoop.Create(this.PolylinePointsToLines(points));
-                        result.Add(closedLoop);
+                        List<Curve> loopLines = this.PolylinePointsToLines(points);
+                        if (loopLines.Count > 0)
+                        {
+                            CurveLoop closedLoop = CurveLoop.Create(loopLines);
+                            result.Add(closedLoop);
+                        }
                         cleanedPolylines.RemoveAt(i);
                     }
                 }

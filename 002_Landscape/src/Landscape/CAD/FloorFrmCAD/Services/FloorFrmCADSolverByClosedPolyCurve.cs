@@ -89,12 +89,24 @@ namespace Landscape.CAD.FloorFrmCAD.Services
 
                     // Layer wildcards become regex: "?" is any one character and "*" any run.
                     // Other regex characters in the pattern are not escaped and keep their regex
-                    // meaning.
-                    Regex regex = new Regex(
-                        def_FloorType.Key
-                            .Replace("?", ".{1}")
-                            .Replace("*", ".*"),
-                        RegexOptions.IgnoreCase);
+                    // meaning, unless the pattern is not valid regex; then they are matched literally.
+                    Regex regex;
+                    try
+                    {
+                        regex = new Regex(
+                            def_FloorType.Key
+                                .Replace("?", ".{1}")
+                                .Replace("*", ".*"),
+                            RegexOptions.IgnoreCase);
+                    }
+                    catch (ArgumentException)
+                    {
+                        regex = new Regex(
+                            Regex.Escape(def_FloorType.Key)
+                                .Replace(@"\?", ".{1}")
+                                .Replace(@"\*", ".*"),
+                            RegexOptions.IgnoreCase);
+                    }
 
                     var handledLayers = new List<string>();
 
@@ -144,7 +156,10 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                                 progress: progress);
 
                             if (floors?.Count > 0)
+                            {
+                                UpdateLevels(floors);
                                 progress?.UpdateProgress($"\t>> {floors?.Count} floors on layer '{item.Key}' created");
+                            }
                         }
                     }
 

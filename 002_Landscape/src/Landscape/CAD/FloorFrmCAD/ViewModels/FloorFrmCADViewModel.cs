@@ -363,6 +363,8 @@ namespace Landscape.CAD.FloorFrmCAD.ViewModels
 
             // Choose Floor/Toposolid Type
             // Get value
+            // Remember the saved type for the current mode so refreshing the list keeps it
+            this.SelectedSlabType = this.SelectedSlabType;
             this.IsCreateToposolid = this.IsCreateToposolid;
 
 

@@ -132,7 +132,7 @@ namespace Landscape.Common.AttachedProperties {
                 // gives 3.
                 Int32 visibleNoneOrderConcernedInsertIndex = dropInfo.InsertIndex;
                 foreach( (Int32 itemsToMoveIndex, Object itemsToMoveObj) in itemsToMove ) {
-                    if( itemsToMoveIndex < dropInfo.InsertIndex ) {
+                    if( itemsToMoveIndex >= 0 && itemsToMoveIndex < dropInfo.InsertIndex ) {
                         --visibleNoneOrderConcernedInsertIndex;
                     }
                 }

@@ -85,7 +85,8 @@ namespace Landscape.Common.Triangulation
                 return minDistanceSquaredVertex.Index;
 
             // An exact-position match upgrades the type but never downgrades a LockedPoint.
-            var sameLocationVertex = this.FirstOrDefault(x => x.IsMatch2D(point, 0.0026, 6.76e-06));
+            var sameLocationVertex = new XYZ(point.X, point.Y, 0).IsAlmostEqualTo(new XYZ(minDistanceSquaredVertex.Location.X, minDistanceSquaredVertex.Location.Y, 0))
+                ? minDistanceSquaredVertex : null;
             if (sameLocationVertex != null)
             {
                 if (sameLocationVertex.VertexType != SlabShapeVertexType.LockedPoint)

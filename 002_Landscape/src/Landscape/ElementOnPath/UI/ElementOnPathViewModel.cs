@@ -415,7 +415,7 @@ internal class ElementOnPathViewModel : BaseViewModel, IDisposable
                                 {
                                     var target = item.Key < 0 ? null : doc.GetElement(item.Key.CreateElementId()) as RevitLinkInstance;
                                     var elemId = (target == null) ? doc.GetElement(item.Value.CreateElementId())?.Id : target.GetLinkDocument().GetElement(item.Value.CreateElementId())?.Id;
-                                    return new MyPair<RevitLinkInstance, ElementId>(target, elemId);
+                                    return elemId == null ? null : new MyPair<RevitLinkInstance, ElementId>(target, elemId);
                                 }
                                 catch (Exception)
                                 {

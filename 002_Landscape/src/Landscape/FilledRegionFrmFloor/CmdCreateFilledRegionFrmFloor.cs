@@ -92,8 +92,15 @@ namespace Landscape.FilledRegionFrmFloor
                         FilledRegionFromFloorService service = new FilledRegionFromFloorService(m_doc, progressDia);
                         service.CreateNewFilledRegionForFloors(vm);
                     }
+                    catch (OperationCanceledException)
+                    {
+                        return Result.Cancelled;
+                    }
                     catch (Exception ex)
                     {
+                        Log.Error(ex, "Failed to create filled regions from floors/roofs");
+                        message = ex.Message;
+                        return Result.Failed;
                     }
                     finally
                     {

@@ -30,11 +30,11 @@ namespace Landscape.FilledRegionFrmFloor
                     var maxY = double.MinValue;
                     var maxZ = double.MinValue;
 
-                    // Only the start point of each curve is read; in a closed loop each end point
-                    // is the next curve's start.
+                    // Each curve is tessellated so that arcs bulging past their end points are
+                    // included in the box.
                     foreach (var curve in this.Loop)
+                    foreach (var point in curve.Tessellate())
                     {
-                        var point = curve.GetEndPoint(0);
                         if (point.X < minX)
                             minX = point.X;
 

@@ -336,7 +336,7 @@ namespace Landscape.FilledRegionFrmFloor.ViewModels
                 {
                     var instruction = "Select Floors, Toposolids or Roofs (by Footprint) to create Filled Regions:";
                     form.Show(instruction);
-                    var filter = new CustomSelectionFilter(e => e is Floor || e is Toposolid, null, null, false);
+                    var filter = new CustomSelectionFilter(e => e is Floor || e is Toposolid || e is FootPrintRoof, null, null, false);
                     // The current hosts are passed as the preselection, so picking adds to or
                     // removes from the existing set rather than starting over.
                     HostElements = m_uidoc.Selection.PickObjects(ObjectType.Element, filter, instruction, HostElements.Select(x => new Reference(x)).ToArray())

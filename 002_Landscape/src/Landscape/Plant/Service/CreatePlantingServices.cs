@@ -135,11 +135,11 @@ namespace Landscape.Plant.Service
 
                 doc.RunInTransaction("temp", false, () =>
                 {
-                    view3D = view3D ?? doc.CreateView3D();
-                    if (view3D is null)
+                    var view = view3D ?? doc.CreateView3D();
+                    if (view is null)
                         return;
 
-                    newPoints = this.GetPointsAlongPath(mix, polycurve, settings, hostReferences, view3D)?.ToArray();
+                    newPoints = this.GetPointsAlongPath(mix, polycurve, settings, hostReferences, view)?.ToArray();
                 });
 
                 // Unlike the area mode, an empty path stops the whole operation.
@@ -160,13 +160,13 @@ namespace Landscape.Plant.Service
         {
             // get plant document
             var plantSymbols = mix.GetPlantItems();
-            // Only valid symbols are counted here. `First()` below can still pick an invalid one.
+            // Only valid symbols are counted here, and the document is taken from the first valid one.
             if (plantSymbols is null || plantSymbols.Count(x => x.FamilySymbol?.IsValidObject == true) <= 0)
             {
                 throw new ArgumentException($"No plantings in the plant mix");
             }
 
-            var doc = plantSymbols.First().FamilySymbol.Document;
+            var doc = plantSymbols.First(x => x.FamilySymbol?.IsValidObject == true).FamilySymbol.Document;
 
             var xdata = new CreatePlantingXData
             {
@@ -196,11 +196,11 @@ namespace Landscape.Plant.Service
 
                 doc.RunInTransaction("Temp", false, () =>
                 {
-                    view3D = view3D ?? doc.CreateView3D();
-                    if (view3D is null)
+                    var view = view3D ?? doc.CreateView3D();
+                    if (view is null)
                         return;
 
-                    newPoints = this.GetPointsWithinCurveLoop(mix, curveLoopGroup, settings, hostReferences, view3D)?.ToArray();
+                    newPoints = this.GetPointsWithinCurveLoop(mix, curveLoopGroup, settings, hostReferences, view)?.ToArray();
                 });
 
                 // Groups that give no points are skipped, so one small region does not stop the
@@ -421,9 +421,9 @@ namespace Landscape.Plant.Service
             var rand = new Random();
             if (settings.PlaceAtBothEnds)
             {
-                // A zero spacing, or a path shorter than half the spacing, makes this count zero.
-                // The step below then becomes infinite and the range below gets a negative count.
-                int howManyElements = (int)System.Math.Round(curve.XYLength / mix.InternalSpacing);
+                // The count is at least one, so a path shorter than half the spacing gets only its
+                // two ends.
+                int howManyElements = System.Math.Max(1, (int)System.Math.Round(curve.XYLength / mix.InternalSpacing));
                 var normalizedSpacing = 1.0 / howManyElements;
                 // Jitter is at most 80% of one step at Randomize 100, so with the ±0.5 offset
                 // neighbours shift by under 0.4 step each and cannot cross.
@@ -540,8 +540,8 @@ namespace Landscape.Plant.Service
             // side.
             var bias = (xSpacing * xNum - width) / 2;
             var biasY = (ySpacing * yNum - length) / 2;
-            var min1 = min.X - bias;
-            var min2 = min.Y - biasY;
+            var min1 = min.X - bias + xSpacing / 2;
+            var min2 = min.Y - biasY + ySpacing / 2;
 
             var allPoints = new List<XYZ>();
 

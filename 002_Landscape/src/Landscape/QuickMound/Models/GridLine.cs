@@ -142,7 +142,7 @@ namespace Landscape.QuickMound.Models
                     //start and end points are part of the validRanges
                     //so no need to limit their distance
                     AllPoints = new List<GridPoint> { Start };
-                    var start = Math.Floor(Start.Parameter);
+                    var start = Math.Ceiling(Start.Parameter);
                     //magic number  0.0052 yields in a separation of around 1/300 inch
                     //it is possible the point end up out of alignment by 0.01mm but only for up to 32000 grids in both directions
                     //as radially 32k squared would be 32million*3.14 i.e. area of 100 million square feet,

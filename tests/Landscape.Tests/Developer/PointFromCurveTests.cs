@@ -32,5 +32,15 @@ namespace Landscape.Tests.Developer
             Assert.Equal(5, onArc.Count);
             Assert.True(onArc.First().IsAlmostEqualTo(new XYZ(1, 0, 0)) && onArc.Last().IsAlmostEqualTo(new XYZ(-1, 0, 0)));
         }
+
+        [Fact]
+        public void Mid_ordinate_points_go_on_past_the_turn_of_an_s_curve()
+        {
+            var sCurve = HermiteSpline.Create(new[] { XYZ.Zero, new XYZ(2, 1, 0), new XYZ(4, 0, 0), new XYZ(6, -1, 0), new XYZ(8, 0, 0) }, false);
+
+            var points = PointFromCurveService.GetPoints(sCurve, new PointFromCurveSettings { IsAddPointOnCurve = true, IsCurveMidordinate = true, CurveMidordinate = 0.05 });
+
+            Assert.Contains(points, p => p.X > 5 && p.X < 7.5);
+        }
     }
 }

@@ -104,6 +104,7 @@ internal class PointFromCurveService
                             {
                                 points.Add(tessellates[j]);
                                 i = j - 1;
+                                isFind = true;
                                 break;
                             }
 

@@ -42,6 +42,8 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.RolledBack;
         }
 
+        public TransactionStatus GetStatus() => status;
+
         private void EnsureStarted()
         {
             if (status != TransactionStatus.Started || document.OpenChange != this)

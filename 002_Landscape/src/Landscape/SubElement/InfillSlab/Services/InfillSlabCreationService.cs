@@ -121,6 +121,7 @@ namespace Landscape.SubElement.InfillSlab.Services
 
             transaction.Commit();
 
+            output = results.Select(x => x.Item1).ToList();
             return output!;
         }
 
@@ -324,6 +325,8 @@ namespace Landscape.SubElement.InfillSlab.Services
             {
                 var slabsInfos = grouping.ToList();
                 var firstSlabInfo = slabsInfos[0];
+                using var subTrans = new SubTransaction(document);
+                subTrans.Start();
                 try
                 {
                     var linkIns = string.IsNullOrWhiteSpace(firstSlabInfo.Item2.LinkInsGuid) ? null : document.GetElement(firstSlabInfo.Item2.LinkInsGuid) as RevitLinkInstance;
@@ -430,12 +433,13 @@ namespace Landscape.SubElement.InfillSlab.Services
                             }
                         }
                     }
+                    subTrans.Commit();
                 }
                 catch (Exception)
                 {
                     // Output collects the slabs that were not rebuilt. Here that is every slab in
-                    // the failed group, including any whose replacement was already created
-                    // earlier in this group.
+                    // the failed group; replacements already made in this group are rolled back.
+                    if (subTrans.GetStatus() == TransactionStatus.Started) subTrans.RollBack();
                     output.AddRange(grouping.Select(x => x.Item1));
                 }
             }

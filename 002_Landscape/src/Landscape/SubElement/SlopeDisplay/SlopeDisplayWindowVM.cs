@@ -325,7 +325,7 @@ namespace Landscape.SubElement.SlopeDisplay
                 }
                 catch (Exception)
                 {
-                    //Do nothing
+                    p.Close();
                 }
             });
 
@@ -384,7 +384,7 @@ namespace Landscape.SubElement.SlopeDisplay
                 }
                 catch (Exception)
                 {
-                    //Do nothing
+                    p.Close();
                 }
             });
             CMD_Close = new RelayCommand<Window>(p => p != null, p => p.Close());

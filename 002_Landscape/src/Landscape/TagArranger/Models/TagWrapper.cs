@@ -445,7 +445,7 @@ namespace Landscape.TagArranger.Models
                 {
                     var move = new XYZ(0, leaderEnd_ViewCoordinate.Y - tagCentroid.Y, 0);
                     tagCentroid += move;
-                    Tag.TagHeadPosition += move;
+                    Tag.TagHeadPosition += view2WorldTransform.OfVector(move);
 
                 }
 
@@ -580,9 +580,12 @@ namespace Landscape.TagArranger.Models
             var taggedReferences = Tag.GetTaggedReferences();
             foreach (var taggedReference in taggedReferences)
             {
-                var element = Tag.Document.GetElement(taggedReference);
-                var boundingBoxXyz = element.get_BoundingBox(Tag.Document.ActiveView);
+                RevitLinkInstance linkInstance;
+                var element = Tag.Document.GetElementAndLinkInstance(taggedReference, out linkInstance);
+                var boundingBoxXyz = linkInstance == null ? element.get_BoundingBox(Tag.Document.ActiveView) : element.get_BoundingBox(null);
                 var point = (boundingBoxXyz.Min + boundingBoxXyz.Max) / 2;
+                if (linkInstance != null)
+                    point = linkInstance.GetTotalTransform().OfPoint(point);
                 Tag.SetLeaderEnd(taggedReference, point);
             }
         }

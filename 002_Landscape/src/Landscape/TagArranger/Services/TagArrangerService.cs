@@ -144,7 +144,8 @@ internal class TagArrangerService
                 pos: tagWrapper.GetTagCentroid(),
                 side: tagWrapper.DetectTagSide()
                 ));
-            // If every tag is invalid this sequence is empty and the row grouping throws.
+            // If every tag is invalid this sequence is empty and there is nothing to group.
+            if (!validTagWrapper.Any()) return;
             var groups = GroupTagsByRow(validTagWrapper);
             foreach (var group in groups)
             {

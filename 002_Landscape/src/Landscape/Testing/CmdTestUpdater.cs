@@ -35,6 +35,8 @@ namespace Landscape.Testing
                 TopoByEdgeUpdater.Instance = new TopoByEdgeUpdater(commandData.Application);
             }
             var topo = doc.GetElement(uidoc.Selection.PickObject(ObjectType.Element, "topo")) as TopographySurface;
+            if (topo == null)
+                return Result.Cancelled;
 
             // Only edges or curves on floors can be picked.
             var reference = uidoc.Selection.PickObject(ObjectType.Edge, new CustomSelectionFilter

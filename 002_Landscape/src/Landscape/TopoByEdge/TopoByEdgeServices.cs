@@ -466,6 +466,7 @@ namespace Landscape.TopoByEdge
                                 {
                                     points.Add(tessellatePnts[j]);
                                     i = j - 1;
+                                    isFound = true;
                                     break;
                                 }
 

@@ -223,13 +223,21 @@ public class TopoByEdgeUpdater : IUpdater, IDisposable
 
             // The changed settings are saved in one transaction after all terrains are done. This
             // includes entries removed for missing terrains or unresolved edges.
-            using (var _ = new Transaction(doc, "Update"))
+            UpdaterRegistry.DisableUpdater(_UpdaterId);
+            try
             {
-                _.Start();
+                using (var _ = new Transaction(doc, "Update"))
+                {
+                    _.Start();
 
-                UpdateXData(elem_datas);
+                    UpdateXData(elem_datas);
 
-                _.Commit();
+                    _.Commit();
+                }
+            }
+            finally
+            {
+                UpdaterRegistry.EnableUpdater(_UpdaterId);
             }
         });
     }

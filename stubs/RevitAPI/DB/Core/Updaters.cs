@@ -87,6 +87,9 @@ namespace Autodesk.Revit.DB
         // The triggers of each registered updater.
         private static readonly Dictionary<UpdaterId, List<UpdaterTrigger>> updaters = new Dictionary<UpdaterId, List<UpdaterTrigger>>();
 
+        // Updaters whose triggers are switched off until they are enabled again.
+        private static readonly HashSet<UpdaterId> disabled = new HashSet<UpdaterId>();
+
         public static void RegisterUpdater(IUpdater updater)
         {
             var id = updater.GetUpdaterId();
@@ -106,6 +109,20 @@ namespace Autodesk.Revit.DB
         {
             lock (updaters)
                 if (!updaters.Remove(id)) throw new Exceptions.ArgumentException("The updater is not registered.");
+        }
+
+        public static void DisableUpdater(UpdaterId id)
+        {
+            lock (updaters)
+            {
+                if (!updaters.ContainsKey(id)) throw new Exceptions.ArgumentException("The updater is not registered.");
+                disabled.Add(id);
+            }
+        }
+
+        public static void EnableUpdater(UpdaterId id)
+        {
+            lock (updaters) disabled.Remove(id);
         }
 
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
@@ -128,7 +145,7 @@ namespace Autodesk.Revit.DB
 
         internal static IList<UpdaterTrigger> GetTriggers(UpdaterId id)
         {
-            lock (updaters) return updaters.TryGetValue(id, out var triggers) ? triggers.ToList() : new List<UpdaterTrigger>();
+            lock (updaters) return updaters.TryGetValue(id, out var triggers) && !disabled.Contains(id) ? triggers.ToList() : new List<UpdaterTrigger>();
         }
     }
 }

@@ -165,6 +165,10 @@ namespace Landscape.WallEditor.SlopeWall.Services
                                                 }
                                                 break;
                                             default:
+                                                // OK or Cancel chosen during a pick is handed to the
+                                                // command handling below.
+                                                if (viewModel.ActionType == ActionTypeEnum.OK || viewModel.ActionType == ActionTypeEnum.Cancel)
+                                                    throw new OperationCanceledException();
                                                 viewModel.ActionType = ActionTypeEnum.None;
                                                 break;
                                         }

@@ -186,6 +186,9 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
                             clippings = originalClippings.Select(x => x.Item2.Clone()).ToList();
                             clippings.ForEach(x => x.Reverse());
 
+                            nonIntersectSubjects.Clear();
+                            nonIntersectClippings.Clear();
+
                             DividingLoop();
 
                             ClassifyIntersection(LoopType.Subject);
@@ -229,9 +232,8 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
             private void GetValidNonIntersectingLoops(ref List<Loop> loops, LoopType loopType, BooleanType booleanType)
             {
                 var originalData = loopType == LoopType.Subject ? originalClippings : originalSubjects;
-                // These lists fill up in ClassifyIntersection and are never cleared. In
-                // Difference, the loops from the first pass stay here, and the second Cut reads
-                // them again.
+                // These lists fill up in ClassifyIntersection. In Difference, they are cleared
+                // before the second Cut, so it reads only its own loops.
                 var nonIntersectLoops = loopType == LoopType.Subject ? nonIntersectSubjects : nonIntersectClippings;
 
                 if (nonIntersectLoops.Count > 0)

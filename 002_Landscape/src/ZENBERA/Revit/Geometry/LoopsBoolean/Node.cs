@@ -108,8 +108,8 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
                 return false;
             }
 
-            // The tolerance arguments are not passed on, so the default epsilon is always used.
-            return Point.IsTooClose(other.Point, epsilon, epsilonSqrd);
+            // The tolerance arguments are passed on to the distance check.
+            return Point.IsTooClose(other.Point, tolerance, toleranceSqrd);
         }
         /// <summary>
         /// Проверяет, находится ли точка в том же расположении
@@ -123,7 +123,7 @@ namespace ZENBERA.Revit.Geometry.LoopsBoolean
                 return false;
             }
 
-            return Point.IsTooClose(point, epsilon, epsilonSqrd);
+            return Point.IsTooClose(point, tolerance, toleranceSqrd);
         }
         /// <summary>
         /// Получает все предыдущие точки

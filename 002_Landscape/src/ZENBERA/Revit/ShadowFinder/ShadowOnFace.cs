@@ -31,16 +31,16 @@ namespace ZENBERA.Revit.ShadowFinder
         //----------------------------------------------
         Transform GetPlane2WorldTransform()
         {
-          // Plane creation throws for a degenerate normal, and the transform then becomes null
-          // instead of failing the whole search.
+          // Plane creation throws for a degenerate normal, and that is reported as an invalid
+          // triangle plane.
           try
           {
             using (var plane = Plane.CreateByNormalAndOrigin(Normal, BaseTriangle.P0))
               return plane.GetTransform();
           }
-          catch (Exception)
+          catch (Exception ex)
           {
-            return null;
+            throw new InvalidOperationException("Cannot create a plane from the triangle normal.", ex);
           }
         }
         //----------------------------------------------

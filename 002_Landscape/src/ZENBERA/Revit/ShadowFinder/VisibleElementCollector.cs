@@ -36,9 +36,9 @@ namespace ZENBERA.Revit.ShadowFinder
       public static List<(Element element, Transform transform)> GetVisible3DElementsInView(View3D view)
       {
         var allElements = GetVisibleElementsInView(view);
-        // Drops elements whose category id is in IgnoreCategories, and an element with a null
-        // Category would throw here.
-        var res = allElements.Where(x=> !IgnoreCategories.Contains(x.element.Category.Id.GetValue())).ToList();
+        // Drops elements whose category id is in IgnoreCategories; an element with a null
+        // Category is kept.
+        var res = allElements.Where(x=> x.element.Category == null || !IgnoreCategories.Contains(x.element.Category.Id.GetValue())).ToList();
         return res;
       }
     }
@@ -52,6 +52,7 @@ namespace ZENBERA.Revit.ShadowFinder
         }
         private DocumentSet currentDocumentSet;
         private DocumentSet mainDocumentSet;
+        private Stack<DocumentSet> documentSetStack = new Stack<DocumentSet>();
         public List<(Element element, Transform transform)> ElementInfos { get; set; }
         internal VisibleElementContext(Document doc)
         {
@@ -99,14 +100,15 @@ namespace ZENBERA.Revit.ShadowFinder
             Document linkedDoc = node.GetDocument();
             Transform transform = node.GetTransform();
             // Elements inside a link are looked up in the linked document and carry the link
-            // transform. Nested links are not stacked, because OnLinkEnd always resets to the
-            // host.
+            // transform. Nested links are stacked, so OnLinkEnd returns to the enclosing
+            // document.
+            documentSetStack.Push(currentDocumentSet);
             currentDocumentSet = new DocumentSet() { Document = linkedDoc, Transform = transform };
             return RenderNodeAction.Proceed;
         }
         public void OnLinkEnd(LinkNode node)
         {
-            currentDocumentSet = mainDocumentSet;
+            currentDocumentSet = documentSetStack.Count > 0 ? documentSetStack.Pop() : mainDocumentSet;
         }
         public RenderNodeAction OnFaceBegin(FaceNode node)
         {

@@ -79,6 +79,9 @@ namespace Autodesk.Revit.UI
 
         public ElementId ViewId => view.Id;
 
+        // The window stays open while its view exists.
+        public bool IsValidObject => view.IsValidObject;
+
         // No window exists here; any non-degenerate one does (inferred): 1000 x 800 px showing 100 x 80 ft.
         public Rectangle GetWindowRectangle() => new Rectangle(0, 0, 1000, 800);
 

@@ -73,7 +73,14 @@ public class ActiveUIViewTracker : IDisposable
         if (doc is null) return null;
 
         var viewCache = activeViewCache.Get(doc);
-        return documentCache.Get(doc).Get(viewCache.Id);
+        var uiViews = documentCache.Get(doc);
+        var uiView = uiViews.Get(viewCache.Id);
+        if (uiView is not null && !uiView.IsValidObject)
+        {
+            uiViews.Remove(viewCache.Id);
+            uiView = uiViews.Get(viewCache.Id);
+        }
+        return uiView;
     }
 
     /// <summary>

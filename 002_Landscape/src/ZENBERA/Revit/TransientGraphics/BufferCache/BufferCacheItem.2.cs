@@ -11,7 +11,7 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
 
         public CubePointBufferCacheItem(XYZ point, ColorWithTransparency color, double size, Transform transform)
         {
-            this.point = point;
+            this.point = transform == null || Transform.Identity.Equals(transform) ? point : transform.OfPoint(point);
             Color = color;
             // Size is the base size before zoom scaling; GenerateMeshes multiplies it by
             // sizeFactor and never lets the result drop below minPointSize.
@@ -85,7 +85,9 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
             Outline?.Dispose();
             // The two endpoints alone can give a box that misses the bulge of an arc, so the
             // midpoint at normalized parameter 0.5 is added to the box.
-            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(1) + addPoint);
+            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(0) + addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) - addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) + addPoint);
             Outline.AddPoint(curve.Evaluate(0.5, true));
             return PrimitiveService.GetPrimitives(curve, Color, calculatedSize).ToArray();
         }
@@ -109,7 +111,9 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
             var calculatedSize = Math.Max(Size * sizeFactor, minCurveSize);
             var addPoint = new XYZ(1, 1, 1);
             Outline?.Dispose();
-            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(1) + addPoint);
+            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(0) + addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) - addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) + addPoint);
             Outline.AddPoint(curve.Evaluate(0.5, true));
             return PrimitiveService.GetPrimitives(curve, Color, calculatedSize).ToArray();
         }
@@ -155,8 +159,9 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
             }
             else
             {
-                // This branch passes no Transform, so the geometry curve is drawn as it is.
-                return PrimitiveService.GetPrimitives(this.curveElement.GeometryCurve, Color, calculatedSize).ToArray();
+                // This branch moves the geometry curve by Transform before it is drawn.
+                var geometryCurve = Transform != null && !Transform.IsIdentity ? this.curveElement.GeometryCurve.CreateTransformed(Transform) : this.curveElement.GeometryCurve;
+                return PrimitiveService.GetPrimitives(geometryCurve, Color, calculatedSize).ToArray();
             }
         }
     }
@@ -178,7 +183,9 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
             var calculatedSize = Math.Max(Size * sizeFactor, minCurveSize);
             var addPoint = new XYZ(1, 1, 1);
             Outline?.Dispose();
-            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(1) + addPoint);
+            Outline = new Outline(curve.GetEndPoint(0) - addPoint, curve.GetEndPoint(0) + addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) - addPoint);
+            Outline.AddPoint(curve.GetEndPoint(1) + addPoint);
             Outline.AddPoint(curve.Evaluate(0.5, true));
 
             // The arrow head is given a size of 10 times the curve thickness.

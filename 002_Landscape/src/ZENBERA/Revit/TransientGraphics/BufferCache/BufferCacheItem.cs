@@ -106,7 +106,8 @@ namespace ZENBERA.Revit.TransientGraphics.BufferCache
                     }
 
                     return curves
-                        .SelectMany(c => GetPrimitives(c, cwt, edgeThickness));
+                        .SelectMany(c => GetPrimitives(c, cwt, edgeThickness))
+                        .ToArray();
                 }
                 catch (Exception)
                 {

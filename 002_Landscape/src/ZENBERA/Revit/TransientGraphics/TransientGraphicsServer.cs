@@ -517,7 +517,11 @@ internal sealed class TransientGraphicsServer :
     /// <returns>Success or not,Success will be true</returns>
     public bool Remove(string key)
     {
-        if (bufferCache.Remove(key))
+        var pending = itemQueue.Where(x => x.key != key).ToArray();
+        var removedPending = pending.Length != itemQueue.Count;
+        itemQueue.Clear();
+        foreach (var pendingItem in pending) itemQueue.Enqueue(pendingItem);
+        if (bufferCache.Remove(key) | removedPending)
         {
             ReCheckViewDiagonal();
             if (bufferCache.Count > 0)
@@ -567,6 +571,7 @@ internal sealed class TransientGraphicsServer :
     public void Clear()
     {
         bufferCache.Clear();
+        itemQueue.Clear();
         this.m_uiDocument.UpdateAllOpenViews();
     }
     #endregion Remove
@@ -1105,8 +1110,8 @@ internal sealed class TransientGraphicsServer :
                     {
                         result.Add(innerList);
                         innerList = new() { mesh };
-                        vertexCount = 0;
-                        primitiveCount = 0;
+                        vertexCount = mesh.Mesh.Vertices.Count;
+                        primitiveCount = mesh.Mesh.NumTriangles;
                         continue;
                     }
                 }

@@ -91,12 +91,12 @@ public class CmdTestEdge : IExternalCommand
         var res = LoopsBooleanService.Cut(new LoopsBoolean.Loop[] { loop1, loop2 }, new LoopsBoolean.Loop[] { loop3 });
 
         string direction = string.Empty;
-        int i5 = 0;
+        int loopNumber = 0;
         foreach (var loop in res)
         {
-            var text5 = string.Join("\n", loop.GetAllNodes().Select(x => x.ToString()));
-            i5++;
-            direction += i5.ToString() + "==========\n" + text5 + "\n\n\n";
+            var nodesText = string.Join("\n", loop.GetAllNodes().Select(x => x.ToString()));
+            loopNumber++;
+            direction += loopNumber.ToString() + "==========\n" + nodesText + "\n\n\n";
         }
         // Overwrites the same output file as the other tests; the folder must already exist.
         File.WriteAllText("C:\\Test\\Loop.txt", direction);
@@ -207,12 +207,12 @@ public class CmdTestEdge : IExternalCommand
         var res = LoopsBooleanService.Union(new LoopsBoolean.Loop[] { loop1 , loop5}, new LoopsBoolean.Loop[] { loop3 , loop2 , loop4 , loop6, loop7, loop8 });
 
         string direction = string.Empty;
-        int i5 = 0;
+        int loopNumber = 0;
         foreach (var loop in res)
         {
-            var text5 = string.Join("\n", loop.GetAllNodes().Select(x => x.ToString()));
-            i5++;
-            direction += i5.ToString() + "==========\n" + text5 + "\n\n\n";
+            var nodesText = string.Join("\n", loop.GetAllNodes().Select(x => x.ToString()));
+            loopNumber++;
+            direction += loopNumber.ToString() + "==========\n" + nodesText + "\n\n\n";
         }
         File.WriteAllText("C:\\Test\\Loop.txt", direction);
     }

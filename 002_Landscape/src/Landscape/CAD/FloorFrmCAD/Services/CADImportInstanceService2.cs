@@ -579,9 +579,9 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                     baseVectorMultiplyFactor = 0.0;
                     return false;
                 }
-                double num1 = baseVector.X * baseVector.X + baseVector.Y * baseVector.Y + baseVector.Z * baseVector.Z;
-                double num2 = baseVector.DotProduct(otherVector);
-                baseVectorMultiplyFactor = num2 / num1;
+                double baseLengthSquared = baseVector.X * baseVector.X + baseVector.Y * baseVector.Y + baseVector.Z * baseVector.Z;
+                double dotProduct = baseVector.DotProduct(otherVector);
+                baseVectorMultiplyFactor = dotProduct / baseLengthSquared;
                 return true;
             }
 
@@ -617,14 +617,14 @@ namespace Landscape.CAD.FloorFrmCAD.Services
 
             private double DistanceToLine(XYZ point, XYZ lineStart, XYZ lineEnd, out XYZ pointOnline)
             {
-                double num1 = lineStart.X - lineEnd.X;
-                double num2 = lineStart.Y - lineEnd.Y;
-                double num3 = lineStart.Z - lineEnd.Z;
-                double num4 = num1 * num1 + num2 * num2 + num3 * num3;
-                // num4 is the squared segment length. Below this threshold (its square root is
+                double dx = lineStart.X - lineEnd.X;
+                double dy = lineStart.Y - lineEnd.Y;
+                double dz = lineStart.Z - lineEnd.Z;
+                double lengthSquared = dx * dx + dy * dy + dz * dz;
+                // Below this threshold on the squared length (its square root is
                 // about 0.00256, the same as shortCurveTolerance) the segment is treated as a
                 // point, which also avoids dividing by a near-zero length on the next line.
-                if (num4 < 0.0000065549568702249994)
+                if (lengthSquared < 0.0000065549568702249994)
                 {
                     pointOnline = lineStart;
                     return point.DistanceTo(lineStart);
@@ -633,7 +633,7 @@ namespace Landscape.CAD.FloorFrmCAD.Services
                 // distance to the segment, not the infinite line. Example: start (0,0,0), end
                 // (10,0,0), point (12,1,0) gives t = 1.2, clamped to 1, so the distance is to
                 // (10,0,0), about 2.236.
-                double t = Math.Max(0.0, Math.Min(1.0, (point - lineStart).DotProduct(lineEnd - lineStart) / num4));
+                double t = Math.Max(0.0, Math.Min(1.0, (point - lineStart).DotProduct(lineEnd - lineStart) / lengthSquared));
                 pointOnline = lineStart + t * (lineEnd - lineStart);
                 return point.DistanceTo(pointOnline);
             }

@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// A view's data. Element overrides carry nothing that is read, so none are kept.
+    /// A view's data, with the graphic overrides set on its elements.
     /// </summary>
     public partial class View : Element
     {
@@ -36,6 +36,8 @@ namespace Autodesk.Revit.DB
         internal ElementId SketchPlaneId = ElementId.InvalidElementId;
         private ViewDetailLevel detailLevel = ViewDetailLevel.Medium;
         private SunAndShadowSettings sunAndShadowSettings;
+        // Replaced, not changed, by each set, so a transaction's snapshot keeps the overrides it saw.
+        private Dictionary<ElementId, OverrideGraphicSettings> elementOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
 
         public ViewType ViewType { get; internal set; }
 
@@ -76,9 +78,14 @@ namespace Autodesk.Revit.DB
 
         public SunAndShadowSettings SunAndShadowSettings => sunAndShadowSettings ?? (sunAndShadowSettings = new SunAndShadowSettings());
 
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => new OverrideGraphicSettings();
+        public OverrideGraphicSettings GetElementOverrides(ElementId elementId)
+            => elementOverrides.TryGetValue(elementId, out var settings) ? new OverrideGraphicSettings(settings) : new OverrideGraphicSettings();
 
-        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings) => Document?.EnsureModifiable();
+        public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
+        {
+            Document?.EnsureModifiable();
+            elementOverrides = new Dictionary<ElementId, OverrideGraphicSettings>(elementOverrides) { [elementId] = new OverrideGraphicSettings(overrideGraphicSettings) };
+        }
     }
 
     public partial class View3D : View
@@ -186,18 +193,33 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Nothing reads overrides back, so the settings keep no values.
+    /// The settings of an element's override.
     /// </summary>
     public partial class OverrideGraphicSettings : APIObject
     {
+        private Color projectionLineColor;
+        private int surfaceTransparency;
+
         public OverrideGraphicSettings() { }
 
-        public OverrideGraphicSettings(OverrideGraphicSettings other) { }
+        public OverrideGraphicSettings(OverrideGraphicSettings other)
+        {
+            projectionLineColor = other.projectionLineColor;
+            surfaceTransparency = other.surfaceTransparency;
+        }
 
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
+        public OverrideGraphicSettings SetProjectionLineColor(Color color)
+        {
+            projectionLineColor = color;
+            return this;
+        }
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
-            => transparency < 0 || transparency > 100 ? throw new Exceptions.ArgumentException("The transparency must be between 0 and 100.") : this;
+        {
+            if (transparency < 0 || transparency > 100) throw new Exceptions.ArgumentException("The transparency must be between 0 and 100.");
+            surfaceTransparency = transparency;
+            return this;
+        }
     }
 
     public enum SunAndShadowType

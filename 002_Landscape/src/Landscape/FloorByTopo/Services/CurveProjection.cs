@@ -70,9 +70,16 @@ namespace Landscape.FloorByTopo.Services
                 }
 
                 // The arc runs through the flattened midpoint, so a flattened shape that is one
-                // arc is kept as one arc.
-                var arc2 = Arc.Create(p0, p2, p1);
-                if (points is not null && points.Skip(1).Any(x => !IsPointOnCurve(x, arc2, tolerance)) == false)
+                // arc is kept as one arc; a midpoint on the chord gives no arc.
+                Arc? arc2 = null;
+                try
+                {
+                    arc2 = Arc.Create(p0, p2, p1);
+                }
+                catch (Exception)
+                {
+                }
+                if (arc2 is not null && points is not null && points.Skip(1).Any(x => !IsPointOnCurve(x, arc2, tolerance)) == false)
                 {
                     return new List<Curve>() { arc2 };
                 }
@@ -99,32 +106,42 @@ namespace Landscape.FloorByTopo.Services
                         return curves;
                     }
 
-                    double lineDeviation;
+                    double lineDeviation = 0;
                     // Extends the line one sample at a time until some inner sample deviates by
-                    // tolerance or more, or the points run out; the accepted line is unbound and
-                    // ends at that sample.
+                    // tolerance or more, or the points run out; the accepted line is the last one
+                    // within tolerance, bound from the start to its end sample.
                     while (true)
                     {
-                        var candidateLine = Line.CreateUnbound(points[0], points[index] - points[0]);
-                        lineDeviation = 0;
+                        var candidateLine = Line.CreateBound(points[0], points[index]);
+                        double deviation = 0;
                         for (int k = 1; k < index; k++)
                         {
-                            lineDeviation = Math.Max(lineDeviation, candidateLine.Distance(points[k]));
+                            deviation = Math.Max(deviation, candidateLine.Distance(points[k]));
                         }
-                        if (lineDeviation >= tolerance || index == points.Count - 1)
+                        if (deviation >= tolerance && fitted is not null)
                         {
-                            fitted = candidateLine;
+                            candidateLine.Dispose();
+                            index--;
                             break;
                         }
-                        candidateLine.Dispose();
+                        fitted?.Dispose();
+                        fitted = candidateLine;
+                        lineDeviation = deviation;
+                        if (deviation >= tolerance || index == points.Count - 1)
+                        {
+                            break;
+                        }
                         index++;
                     }
 
                     if (index > 1)
                     {
                         // Tries an arc through the start, the end and the sample halfway between
-                        // them; it replaces the line only if it reaches further or fits closer.
+                        // them; the last arc within tolerance replaces the line only if it reaches
+                        // further or fits closer.
                         int arcIndex = index;
+                        Arc? fittedArc = null;
+                        double fittedArcDeviation = 0;
                         try
                         {
                             while (true)
@@ -135,7 +152,14 @@ namespace Landscape.FloorByTopo.Services
                                 {
                                     arcDeviation = Math.Max(arcDeviation, candidateArc.Distance(points[k]));
                                 }
-                                if (arcDeviation >= tolerance || arcIndex == points.Count - 1)
+                                if (arcDeviation >= tolerance && fittedArc is not null)
+                                {
+                                    candidateArc.Dispose();
+                                    candidateArc = fittedArc;
+                                    arcDeviation = fittedArcDeviation;
+                                    arcIndex--;
+                                }
+                                if (arcDeviation >= tolerance || arcIndex == points.Count - 1 || candidateArc == fittedArc)
                                 {
                                     if (arcIndex > index || arcDeviation < lineDeviation)
                                     {
@@ -144,7 +168,9 @@ namespace Landscape.FloorByTopo.Services
                                     }
                                     break;
                                 }
-                                candidateArc.Dispose();
+                                fittedArc?.Dispose();
+                                fittedArc = candidateArc;
+                                fittedArcDeviation = arcDeviation;
                                 arcIndex++;
                             }
                         }
@@ -202,10 +228,10 @@ namespace Landscape.FloorByTopo.Services
             {
                 HermiteSplineTangents tangents = new();
                 var startTangent = spl.Tangents.First();
-                // The tangent's Z is replaced by the elevation before normalising.
-                startTangent = new XYZ(startTangent.X, startTangent.Y, newElevation).Normalize();
+                // The tangent's Z is dropped before normalising, so it lies in the plane.
+                startTangent = startTangent.ChangeElevation().Normalize();
                 var endTangent = spl.Tangents.Last();
-                endTangent = new XYZ(endTangent.X, endTangent.Y, newElevation).Normalize();
+                endTangent = endTangent.ChangeElevation().Normalize();
                 tangents.StartTangent = startTangent;
                 tangents.EndTangent = endTangent;
             
@@ -216,7 +242,7 @@ namespace Landscape.FloorByTopo.Services
                 {
                     for (int index = spl.Tangents.Count - 2; index >= 1; index--)
                     {
-                        newSpl.Tangents[index] = spl.Tangents[index];
+                        newSpl.Tangents[index] = spl.Tangents[index].ChangeElevation();
                     }
                 }
                 return new() { newSpl };

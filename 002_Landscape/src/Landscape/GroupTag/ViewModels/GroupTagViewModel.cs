@@ -464,6 +464,10 @@ internal partial class GroupTagViewModel : ObservableObject, IDialogAware
                 // instance is replaced.
                 OnPropertyChanged((string)null);
             }
+            else
+            {
+                TagType = _options.TagType;
+            }
         }
         else
         {
@@ -505,7 +509,7 @@ internal partial class GroupTagViewModel : ObservableObject, IDialogAware
                 TreesLocation = SelectedTagsToUpdate[0].GetTaggedReferences()
                     .Select(x => Document.GetElement(x))
                     .Select(x => x as FamilyInstance)
-                    .Select(x => x.Location)
+                    .Select(x => x?.Location)
                     .Select(x => x as LocationPoint)
                     .Where(x => x is not null)
                     .Select(x => x.Point)

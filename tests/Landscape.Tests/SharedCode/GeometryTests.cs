@@ -93,6 +93,23 @@ namespace Landscape.Tests.SharedCode
             Assert.Empty(islandInHole.Single(g => Math.Abs(Helpers.GetArea(g.Item1)) < 5).Item2);
         }
 
+        /// <summary>
+        /// The hole's last edge runs a thousandth inside the outline's edge from (0, 0) down, so the
+        /// two are snapped together and the hole opens into the outline, keeping its corner (5, -5).
+        /// </summary>
+        [Fact]
+        public void A_hole_a_hair_inside_the_outline_opens_into_it_with_all_its_corners()
+        {
+            var outline = new PathD { new PointD(-1, 3), new PointD(0, 0), new PointD(0, -10), new PointD(10, -10), new PointD(10, 3) };
+            var hole = new PathD { new PointD(0.001, 2), new PointD(5, 2), new PointD(5, -5), new PointD(0.001, -5) };
+
+            var group = new PathsGroupingService(new[] { outline, hole }, 6).Execute().Single();
+
+            Assert.Empty(group.Item2);
+            Assert.Contains(group.Item1, p => p.x == 5 && p.y == -5);
+            Assert.Equal(131.5 - 7 * 5, Math.Abs(Helpers.GetArea(group.Item1)), 2);
+        }
+
         [Fact]
         public void Nested_loops_become_outlines_with_their_holes()
         {

@@ -168,17 +168,18 @@ namespace ZENBERA.Revit.ShadowFinder
         }
 
         /// <summary>
-        /// Points are written in descending factor order, so an insertion at Index1 does not shift
-        /// the index that a later, smaller-factor insert relies on.
+        /// A point on Index0 is written first, and the rest in descending factor order, so an
+        /// insertion at Index1 does not shift an index that a later write relies on; on the closing
+        /// edge Index1 is 0, where an insertion shifts every vertex.
         /// </summary>
         private void SnapPointsOnPaths(List<PointSegmentIntersectionInfo> intersections)
         {
-            foreach (var x in intersections.OrderByDescending(x => x.PointOnPathA.Factor))
+            foreach (var x in intersections.OrderBy(x => x.PointOnPathA.Factor != 0).ThenByDescending(x => x.PointOnPathA.Factor))
             {
                 x.PointOnPathA.SetPoint(x.Point);
             }
 
-            foreach (var x in intersections.OrderByDescending(x => x.PointOnPathB.Factor))
+            foreach (var x in intersections.OrderBy(x => x.PointOnPathB.Factor != 0).ThenByDescending(x => x.PointOnPathB.Factor))
             {
                 x.PointOnPathB.SetPoint(x.Point);
             }
